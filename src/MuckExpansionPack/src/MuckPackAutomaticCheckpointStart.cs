@@ -1,0 +1,4 @@
+namespace MuckExpansionPack
+{
+    public enum MuckPackAutomaticRestartDecision { Wait, Start, ShowLobby }
+}

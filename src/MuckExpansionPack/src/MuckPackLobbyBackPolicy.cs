@@ -1,0 +1,4 @@
+namespace MuckExpansionPack
+{
+    public enum MuckPackLobbyBackDecision { AllowFullClose, ConsumeTransition, SuppressRepeatedAction }
+}

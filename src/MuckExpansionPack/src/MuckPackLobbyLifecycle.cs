@@ -1,0 +1,7 @@
+using HarmonyLib;
+using Steamworks.Data;
+
+namespace MuckExpansionPack
+{
+    public enum MuckPackLobbyLifecycleSignal { LobbyOpened, HostLobbyStarted }
+}

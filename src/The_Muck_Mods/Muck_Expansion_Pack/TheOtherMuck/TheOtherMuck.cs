@@ -1,0 +1,20 @@
+namespace TheOtherMuck
+{
+    public enum TheOtherMuckState
+    {
+        Inactive,
+        BobDefeated,
+        Voyaging,
+        OnOtherMuck,
+        OtherBobSummoned,
+        Complete,
+        SmeagullSummoned,
+        SmeagullDefeated,
+        PortalOpened,
+        ReturnedToMuck,
+        FinalArmyActive,
+        FinalArmyDefeated,
+        BalanceRestored,
+        FinalComplete
+    }
+}
