@@ -252,7 +252,7 @@ namespace MuckExpansionPack
             }
 
             int mobId = MobManager.Instance.GetNextId();
-            MobSpawner.Instance.ServerSpawnNewMob(mobId, mob.id, spawnPosition, multiplier, 1f, Mob.BossType.NotBoss, -1);
+            MobSpawner.Instance.ServerSpawnNewMob(mobId, mob.id, spawnPosition, multiplier, 1f, Mob.BossType.None, -1);
             return mobId;
         }
 

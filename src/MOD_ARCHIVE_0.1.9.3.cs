@@ -164,7 +164,7 @@ namespace MuckExpansionPack
 
         private static void TryRequestProgressionSnapshot()
         {
-            bool inGame = GameManager.instance != null && GameManager.state == GameManager.GameState.Playing;
+            bool inGame = GameManager.instance != null && GameManager.state == GameManager.GameState.Game;
             if (!MuckPackMultiplayerPolicy.ShouldRequestProgressionSnapshot(
                     IsHost(), inGame, progressionSnapshotReceived) || Time.unscaledTime < nextProgressionSnapshotRequestAt)
             {

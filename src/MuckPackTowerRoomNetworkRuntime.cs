@@ -63,7 +63,7 @@ namespace MuckExpansionPack
         {
             position = Vector3.zero;
             PlayerManager player;
-            if (GameManager.state != GameManager.GameState.Playing || !Known(id, out _) || GameManager.players == null ||
+            if (GameManager.state != GameManager.GameState.Game || !Known(id, out _) || GameManager.players == null ||
                 !GameManager.players.TryGetValue(id, out player) || player == null || player.dead || player.disconnected ||
                 Server.clients[id].player.dead || Server.clients[id].player.currentHp <= 0)
                 return false;

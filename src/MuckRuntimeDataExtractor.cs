@@ -98,7 +98,7 @@ namespace TheOtherMuck
                    GameLoop.Instance != null &&
                    MobSpawner.Instance != null &&
                    GameManager.instance != null &&
-                   GameManager.state == GameManager.GameState.GAME;
+                   GameManager.state == GameManager.GameState.Game;
         }
 
         private static void Extract()
@@ -604,7 +604,7 @@ namespace TheOtherMuck
             foreach (var item in ItemManager.Instance.allScriptableItems ?? new InventoryItem[0])
             {
                 if (item == null) continue;
-                if (item.type != InventoryItem.ItemType.TOOL && item.type != InventoryItem.ItemType.WEAPON && item.type != InventoryItem.ItemType.RANGED && item.type != InventoryItem.ItemType.SHIELD && item.tag != InventoryItem.ItemTag.Tool && !item.IsArmour() && item.attackDamage <= 1 && item.resourceDamage <= 1 && item.armor <= 0) continue;
+                if (item.type != InventoryItem.ItemType.Tool && item.type != InventoryItem.ItemType.Weapon && item.type != InventoryItem.ItemType.RANGED && item.type != InventoryItem.ItemType.Shield && item.tag != InventoryItem.ItemTag.Tool && !item.IsArmour() && item.attackDamage <= 1 && item.resourceDamage <= 1 && item.armor <= 0) continue;
                 sb.AppendLine("| " + item.id + " | " + SafeCell(item.name) + " | " + item.type + " | " + item.tier + " | " + item.attackDamage + " | " + item.resourceDamage + " | " + F(item.attackSpeed) + " | " + F(item.attackRange) + " | " + item.armor + " | " + SafeCell(RequirementText(item)) + " | " + SafeCell(SafeName(item.stationRequirement)) + " |");
             }
             sb.AppendLine();

@@ -93,7 +93,8 @@ namespace TheOtherMuck
                 target,
                 TheOtherMuckRuntime.GetOtherMuckSpawnMultiplier(supportType),
                 1f,
-                Mob.BossType.None);
+                Mob.BossType.None,
+                -1);
             if (MobManager.Instance.mobs != null && MobManager.Instance.mobs.TryGetValue(mobId, out Mob spawned) && spawned != null)
             {
                 spawned.gameObject.AddComponent<SmeagullSupportMobMarker>();

@@ -36,7 +36,7 @@ namespace TheOtherMuck
                 return;
             }
 
-            if (TheOtherMuckRuntime.State == TheOtherMuckState.NotStarted)
+            if (TheOtherMuckRuntime.State == TheOtherMuckState.Inactive)
             {
                 TheOtherMuckRuntime.HandleBobDefeated();
                 TheOtherMuckRuntime.DebugTeleportPlayersToBoat();
@@ -55,7 +55,7 @@ namespace TheOtherMuck
                 return;
             }
 
-            if (TheOtherMuckRuntime.State == TheOtherMuckState.NotStarted)
+            if (TheOtherMuckRuntime.State == TheOtherMuckState.Inactive)
             {
                 TheOtherMuckRuntime.HandleBobDefeated();
             }

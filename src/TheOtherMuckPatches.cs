@@ -477,10 +477,19 @@ namespace TheOtherMuck
                 traderProjectileSpawnDepth = Math.Max(0, traderProjectileSpawnDepth - 1);
         }
 
-        [HarmonyPatch(typeof(SpawnAttackFx), "SpawnFx")]
-        [HarmonyPatch(typeof(Titan), "StompFx")]
-        [HarmonyPatch(typeof(Titan), "JumpFx")]
-        [HarmonyPrefix]
+        [HarmonyPatch]
+        private static class AdaptiveAttackFxPatches
+        {
+            [HarmonyTargetMethods]
+            private static IEnumerable<MethodBase> TargetMethods() => new[] { AccessTools.Method(typeof(SpawnAttackFx), "SpawnFx"), AccessTools.Method(typeof(Titan), "StompFx"), AccessTools.Method(typeof(Titan), "JumpFx") };
+
+            [HarmonyPrefix]
+            private static void Prefix(Component __instance, out MobProjectileSpawnState __state) => SpawnAdaptiveAttackFxPrefix(__instance, out __state);
+
+            [HarmonyFinalizer]
+            private static Exception Finalizer(Exception __exception, MobProjectileSpawnState __state) => SpawnAdaptiveAttackFxFinalizer(__exception, __state);
+        }
+
         private static void SpawnAdaptiveAttackFxPrefix(Component __instance, out MobProjectileSpawnState __state)
         {
             __state = new MobProjectileSpawnState();
@@ -492,10 +501,6 @@ namespace TheOtherMuck
                              TheOtherMuckRuntime.GetArmyAttackScale(mob) * TheOtherMuckRuntime.GetOtherMuckSpeciesAttackScale(mob);
         }
 
-        [HarmonyPatch(typeof(SpawnAttackFx), "SpawnFx")]
-        [HarmonyPatch(typeof(Titan), "StompFx")]
-        [HarmonyPatch(typeof(Titan), "JumpFx")]
-        [HarmonyFinalizer]
         private static Exception SpawnAdaptiveAttackFxFinalizer(Exception __exception, MobProjectileSpawnState __state)
         {
             RestoreMobProjectileSpawnState(__state);

@@ -165,7 +165,7 @@ namespace TheOtherMuck
         public static bool DebugBeginVoyageWithoutCheckpoint()
         {
             if (!Enabled || LocalClient.instance == null ||
-                !LocalClient.serverOwner || State != TheOtherMuckState.NotTriggered)
+                !LocalClient.serverOwner || State != TheOtherMuckState.Inactive)
             {
                 return false;
             }
@@ -183,7 +183,7 @@ namespace TheOtherMuck
             {
                 return;
             }
-            if (State == TheOtherMuckState.NotTriggered)
+            if (State == TheOtherMuckState.Inactive)
             {
                 State = TheOtherMuckState.BobDefeated;
             }
@@ -242,7 +242,7 @@ namespace TheOtherMuck
         public static void TryShowFirstNightWarning()
         {
             if (GameManager.instance == null ||
-                GameManager.state != GameManager.GameState.Running ||
+                GameManager.state != GameManager.GameState.Game ||
                 firstNightWarningRunning ||
                 !TheOtherMuckTuningPolicy.ShouldShowFirstNightWarning(
                     GameManager.instance.currentDay,

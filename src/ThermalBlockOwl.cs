@@ -552,7 +552,7 @@ namespace TheOtherMuck {
             int zoneId = CreateOtherMuckTraderZone(position, woodmanType);
             int mobId = GetNextUnbuffedWoodmanMobId();
             otherMuckTraderMobId = mobId;
-            MobSpawner.Instance.ServerSpawnNewMob(mobId, woodmanType.id, position, 1f, 1f, Mob.BossType.none, -1);
+            MobSpawner.Instance.ServerSpawnNewMob(mobId, woodmanType.id, position, 1f, 1f, Mob.BossType.None, -1);
             ScheduleOtherMuckTraderRoleFix(mobId, zoneId);
             NotifyNetworkStateChanged();
 

@@ -10,7 +10,7 @@ namespace TheOtherMuck
 
         public static TheOtherMuckState OnBobDefeated(TheOtherMuckState current)
         {
-            return current == TheOtherMuckState.None ? TheOtherMuckState.BobDefeated : current;
+            return current == TheOtherMuckState.Inactive ? TheOtherMuckState.BobDefeated : current;
         }
 
         public static TheOtherMuckState OnVoyageStarted(TheOtherMuckState current)

@@ -16,7 +16,7 @@ namespace TheOtherMuck
                 State == TheOtherMuckState.SmeagullSummoned || State == TheOtherMuckState.SmeagullDefeated ||
                 State == TheOtherMuckState.PortalOpened) return true;
             return GameManager.instance != null && GameManager.instance.boatLeft &&
-                (State == TheOtherMuckState.Locked || State == TheOtherMuckState.BobDefeated);
+                (State == TheOtherMuckState.Inactive || State == TheOtherMuckState.BobDefeated);
         }
 
         public static bool ShouldForceOtherMuckNightAtmosphere() =>

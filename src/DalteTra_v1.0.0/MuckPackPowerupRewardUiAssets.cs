@@ -19,7 +19,7 @@ namespace MuckExpansionPack
 
         public static Sprite GetPanelSprite(MuckPackPowerupPanelKind kind)
         {
-            if (kind == MuckPackPowerupPanelKind.Status)
+            if (kind == MuckPackPowerupPanelKind.ChoiceRoot)
             {
                 if (!darkLoadAttempted)
                 {

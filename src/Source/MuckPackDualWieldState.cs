@@ -118,7 +118,7 @@ internal sealed class MuckPackDaggerController : MonoBehaviour
 
     private bool GameplayReady()
     {
-        return GameManager.state == GameManager.GameState.Playing && PlayerStatus.Instance != null && PlayerStatus.Instance.hp > 0f && OtherInput.Instance != null && !OtherInput.Instance.IsAnyMenuOpen() && Cursor.lockState == CursorLockMode.Locked && Time.timeScale > 0f;
+        return GameManager.state == GameManager.GameState.Game && PlayerStatus.Instance != null && PlayerStatus.Instance.hp > 0f && OtherInput.Instance != null && !OtherInput.Instance.IsAnyMenuOpen() && Cursor.lockState == CursorLockMode.Locked && Time.timeScale > 0f;
     }
 
     public bool HandleUse(UseInventory use)

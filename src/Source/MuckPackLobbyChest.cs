@@ -64,7 +64,7 @@ namespace MuckExpansionPack
             pendingGrantNonce = 0;
             rewardAcknowledged = false;
             nextRewardRetry = 0f;
-            Lifecycle.BeginSession(networkReady: false);
+            Lifecycle.BeginSession(visualsReady: false);
             sceneBindingAttempts = 0;
             nextSceneBindingAttempt = 0f;
             discoveryFailureLogged = false;
@@ -122,7 +122,7 @@ namespace MuckExpansionPack
             var local = MuckPackLobbyAvatarRuntime.GetLocalSteamIdValue();
             if (MuckPackLobbyUi.IsLobbyHost())
             {
-                TryClaim(local, localClaimSequence, localHost: true);
+                TryClaim(local, localClaimSequence, snapshot.SessionNonce, localHost: true);
             }
             else
             {
@@ -138,7 +138,7 @@ namespace MuckExpansionPack
         {
             TickSceneChestBindingAndInput();
 
-            if (!LocalClient.serverOwner || snapshot == null || snapshot.State != MuckPackLobbyChestState.Consumed || rewardAcknowledged || MuckPackCheckpointRuntime.IsContinuing || GameManager.state != GameManager.GameState.InGame || Time.unscaledTime < nextRewardRetry)
+            if (!LocalClient.serverOwner || snapshot == null || snapshot.State != MuckPackLobbyChestState.Consumed || rewardAcknowledged || MuckPackCheckpointRuntime.IsContinuing || GameManager.state != GameManager.GameState.Game || Time.unscaledTime < nextRewardRetry)
             {
                 return;
             }
@@ -162,10 +162,10 @@ namespace MuckExpansionPack
                 return;
             }
 
-            TryClaim(claimantSteamId, sequence, localHost: false);
+            TryClaim(claimantSteamId, sequence, requestNonce, localHost: false);
         }
 
-        private static void TryClaim(ulong steamId, long sequence, bool localHost)
+        private static void TryClaim(ulong steamId, long sequence, long requestNonce, bool localHost)
         {
             if (snapshot == null)
             {
@@ -181,8 +181,8 @@ namespace MuckExpansionPack
                 Lifecycle.ClaimsOpen && LobbyVisuals.Instance != null,
                 snapshot.State == MuckPackLobbyChestState.Available,
                 distance,
-                sessionNonce: snapshot.SessionNonce,
-                requestNonce: snapshot.SessionNonce,
+                requestedNonce: requestNonce,
+                currentNonce: snapshot.SessionNonce,
                 previousSequence: previousSequence,
                 requestSequence: sequence))
             {

@@ -704,7 +704,7 @@ namespace MuckExpansionPack
             }
 
             var decision = MuckPackCheckpointUi.HandleLobbyBack(Time.frameCount);
-            if (decision != MuckPackLobbyBackDecision.PerformVanilla)
+            if (decision != MuckPackLobbyBackDecision.AllowFullClose)
             {
                 if (decision
                     == MuckPackLobbyBackDecision.ConsumeTransition)
@@ -759,7 +759,7 @@ namespace MuckExpansionPack
             }
 
             var decision = MuckPackCheckpointUi.HandleLobbyBack(Time.frameCount);
-            if (decision != MuckPackLobbyBackDecision.PerformVanilla)
+            if (decision != MuckPackLobbyBackDecision.AllowFullClose)
             {
                 if (decision
                     == MuckPackLobbyBackDecision.ConsumeTransition)

@@ -245,7 +245,7 @@ namespace TheOtherMuck
                     StructureSpawner.WeightedSpawn coalLikeTemplate = coalTemplate != null
                         ? coalTemplate
                         : oreTemplate;
-                    StructureSpawner.WeightedSpawn[] coalObsidianSpawns = OtherMuckResourceFactory.CreateCoalObsidianPool(
+                    IEnumerable<StructureSpawner.WeightedSpawn> coalObsidianSpawns = OtherMuckResourceFactory.CreateCoalObsidianPool(
                         coalLikeTemplate,
                         obamiumTemplate,
                         ore.Weight);

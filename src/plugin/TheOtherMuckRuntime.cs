@@ -272,7 +272,7 @@ namespace TheOtherMuck
             Vector3 position = GetMuckGroundPosition(opening ? center + new Vector3((slot % 10 - 4.5f) * 4f, 4f, slot < 10 ? 58f : 64f) : center + new Vector3(Mathf.Cos(angle) * distance, 4f, Mathf.Sin(angle) * distance), 1.2f);
             int id = MobManager.Instance.GetNextId();
             finalArmyMobIds.Add(id);
-            MobSpawner.Instance.ServerSpawnNewMob(id, mob.id, position, brute ? 2f : 1f, OtherMuckFinalArmyBalancePolicy.HealthScale(GameManager.gameSettings.difficulty, true), Mob.BossType.None);
+            MobSpawner.Instance.ServerSpawnNewMob(id, mob.id, position, brute ? 2f : 1f, OtherMuckFinalArmyBalancePolicy.HealthScale(GameManager.gameSettings.difficulty, true), Mob.BossType.None, -1);
             if (brute) MarkOtherMuckNightBrute(id);
             if (!mob.boss)
             {
@@ -373,7 +373,7 @@ namespace TheOtherMuck
                 Vector3 position = GetValidatedGroundPosition(islandCenter, mob.transform.position + offset, 0.25f);
                 int childId = MobManager.Instance.GetNextId();
                 Splitters.RegisterChild(childId);
-                MobSpawner.Instance.ServerSpawnNewMob(childId, mob.mobType.id, position, GetOtherMuckSpawnMultiplier(mob.mobType) * 0.5f, OtherMuckSplitterPolicy.EncodeBossMultiplier(1f, true), Mob.BossType.None);
+                MobSpawner.Instance.ServerSpawnNewMob(childId, mob.mobType.id, position, GetOtherMuckSpawnMultiplier(mob.mobType) * 0.5f, OtherMuckSplitterPolicy.EncodeBossMultiplier(1f, true), Mob.BossType.None, -1);
             }
 
             logInfo("Split " + mob.mobType.name + " into two smaller Other Muck enemies.");
@@ -446,7 +446,7 @@ namespace TheOtherMuck
                 return;
             }
 
-            if (State == TheOtherMuckState.Normal && Boat.Instance != null && Boat.Instance.dragonBoss != null && mob.mobType.id == Boat.Instance.dragonBoss.id)
+            if (State == TheOtherMuckState.Inactive && Boat.Instance != null && Boat.Instance.dragonBoss != null && mob.mobType.id == Boat.Instance.dragonBoss.id)
             {
                 OtherMuckAudio.PlayBobFight();
             }

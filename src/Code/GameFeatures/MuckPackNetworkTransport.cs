@@ -3,23 +3,6 @@ using Steamworks.Data;
 
 namespace MuckExpansionPack
 {
-    public static class MuckPackNetworkTransportPolicy
-    {
-        public static bool ShouldAccept(
-            MuckPackNetworkDirection direction,
-            bool localOwnsLobby,
-            bool senderOwnsLobby,
-            bool senderIsKnownLobbyMember)
-        {
-            if (direction == MuckPackNetworkDirection.HostToClients)
-            {
-                return senderOwnsLobby;
-            }
-
-            return localOwnsLobby && senderIsKnownLobbyMember;
-        }
-    }
-
     /// <summary>
     /// This prefix lets the Pack transport handle its own packets and allows the
     /// original method to continue for every non-Pack packet.

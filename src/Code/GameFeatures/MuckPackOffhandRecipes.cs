@@ -98,7 +98,7 @@ namespace MuckExpansionPack
             darkTorch.craftAmount = 1;
             darkTorch.stationRequirement = workbench;
             darkTorch.type = InventoryItem.ItemType.Miscelaneous;
-            darkTorch.tag = InventoryItem.ItemTag.NONE;
+            darkTorch.tag = InventoryItem.ItemTag.None;
             darkTorch.buildable = false;
             darkTorch.grid = false;
             darkTorch.material = CreateDarkTorchMaterial(torch.material);
@@ -187,7 +187,7 @@ namespace MuckExpansionPack
             shield.craftAmount = 1;
             shield.stationRequirement = station;
             shield.type = InventoryItem.ItemType.Shield;
-            shield.tag = InventoryItem.ItemTag.NONE;
+            shield.tag = InventoryItem.ItemTag.None;
             shield.armor = 0;
             MuckPackShieldVisualAsset visual = MuckPackShieldGlbLoader.Load(definition);
             shield.material = visual != null && visual.Material != null

@@ -77,9 +77,9 @@ namespace TheOtherMuck
         public static bool ShouldSuppressVanillaMusic(TheOtherMuckState state)
         {
             return state == TheOtherMuckState.OnOtherMuck ||
-                   state == TheOtherMuckState.EnteringOtherMuck ||
-                   state == TheOtherMuckState.LeavingOtherMuck ||
-                   state == TheOtherMuckState.ReturningOtherMuck;
+                   state == TheOtherMuckState.Voyaging ||
+                   state == TheOtherMuckState.PortalOpened ||
+                   state == TheOtherMuckState.ReturnedToMuck;
         }
 
         public static int EncodeSharedCue(OtherMuckSharedAudioKind kind, int trackIndex)

@@ -159,7 +159,7 @@ namespace MuckExpansionPack
         public static MuckPackPowerupPanelStyle GetPanelStyle(
             MuckPackPowerupPanelKind kind)
         {
-            if (kind == MuckPackPowerupPanelKind.Status)
+            if (kind == MuckPackPowerupPanelKind.ChoiceRoot)
             {
                 return new MuckPackPowerupPanelStyle(
                     0.38f, 0.270f, 0.190f, 0.98f, 2f, 5f, 0f, false);

@@ -36,7 +36,7 @@ namespace TheOtherMuck
             }
             foreach (CraftingUI.Tab tab in __instance.tabs)
                 if (tab != null && tab.items != null && !tab.items.Any(item => item != null && item.id == scuba.id)
-                    && tab.items.Any(item => item != null && item.tag == InventoryItem.ItemTag.Helmet))
+                    && tab.items.Any(item => item != null && item.tag == InventoryItem.ItemTag.ArmorHelmet))
                 {
                     TryAddScubaToTab(tab, scuba);
                     Debug.Log("[TheOtherMuck] Added Scuba Gear to helmet crafting tab.");
@@ -103,7 +103,7 @@ namespace TheOtherMuck
                 new InventoryItem.CraftRequirement{ item=bar, amount=OtherMuckSpecialItems.ScubaGearRequirements["Obsidian Bar"] }};
             item.craftAmount = 1;
             item.stationRequirement = anvil;
-            item.tag = InventoryItem.ItemTag.Helmet;
+            item.tag = InventoryItem.ItemTag.ArmorHelmet;
             item.type = InventoryItem.ItemType.Armor;
             item.material = CreateBlackMaterial(helmet.material);
             item.rarity = InventoryItem.ItemRarity.Rare;
@@ -141,7 +141,7 @@ namespace TheOtherMuck
         {
             foreach (string name in new[] { "Obamium Helmet", "Adamantite Helmet", "Mithril Helmet", "Iron Helmet" })
             { InventoryItem item = FindItem(name); if (item != null) return item; }
-            return ItemManager.Instance.allItems.Values.FirstOrDefault(item => item != null && item.tag == InventoryItem.ItemTag.Helmet);
+            return ItemManager.Instance.allItems.Values.FirstOrDefault(item => item != null && item.tag == InventoryItem.ItemTag.ArmorHelmet);
         }
         private static void AddItem(ItemManager manager, InventoryItem item)
         {

@@ -28,7 +28,7 @@ namespace TheOtherMuck
         public bool ShouldHoldAtmosphere(TheOtherMuckState state, bool skiesCleared)
         {
             return !skiesCleared && ((state == TheOtherMuckState.Voyaging && landingPrepared) ||
-                (state >= TheOtherMuckState.Transitioning && state <= TheOtherMuckState.Epilogue));
+                (state >= TheOtherMuckState.OnOtherMuck && state <= TheOtherMuckState.PortalOpened));
         }
 
         public void Reset() { landingPrepared = completed = presented = false; }

@@ -1,5 +1,5 @@
 using HarmonyLib;
-using MuckPackRuntime = MuckExpansionPack.ExpansionPackRuntime;
+using MuckPackRuntime = MuckExpansionPack.MuckPackRuntime;
 using OtherMuckObeliskLoader = TheOtherMuck.OtherMuckObeliskGlbLoader;
 using System;
 using UnityEngine;

@@ -104,7 +104,7 @@ namespace TheOtherMuck
         private static bool CanStartVoyage()
         {
             return GameManager.instance != null
-                && GameManager.state == GameManager.GameState.Playing
+                && GameManager.state == GameManager.GameState.Game
                 && GameManager.players != null
                 && GameManager.players.Count > 0
                 && PlayerMovement.Instance != null

@@ -281,7 +281,7 @@ namespace TheOtherMuck
             OtherMuckRosterTier tier)
         {
             var day = Math.Max(0, otherMuckDay);
-            if (tier == OtherMuckRosterTier.King)
+            if (tier == OtherMuckRosterTier.Common)
             {
                 return true;
             }

@@ -299,13 +299,13 @@ namespace MoreMod
 
             switch (tag)
             {
-                case InventoryItem.ItemTag.Helmet:
+                case InventoryItem.ItemTag.ArmorHelmet:
                     return 0;
-                case InventoryItem.ItemTag.Chestplate:
+                case InventoryItem.ItemTag.ArmorChestplate:
                     return 1;
-                case InventoryItem.ItemTag.Pants:
+                case InventoryItem.ItemTag.ArmorPants:
                     return 2;
-                case InventoryItem.ItemTag.Boots:
+                case InventoryItem.ItemTag.ArmorBoots:
                     return 3;
                 default:
                     return 9;

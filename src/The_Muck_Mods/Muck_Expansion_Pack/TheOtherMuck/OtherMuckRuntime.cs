@@ -10,14 +10,6 @@ namespace TheOtherMuck
         Heavy
     }
 
-    public enum OtherMuckTowerGateState
-    {
-        Locked,
-        Ready,
-        Opening,
-        Open
-    }
-
     public enum OtherMuckEncounterMusicCue
     {
         None,

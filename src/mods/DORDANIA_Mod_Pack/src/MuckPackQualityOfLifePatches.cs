@@ -68,7 +68,7 @@ namespace MuckExpansionPack
         [HarmonyPostfix]
         private static void BowZoomPostfix(MoveCamera __instance)
         {
-            if (__instance == null || __instance.state != MoveCamera.CameraState.Normal)
+            if (__instance == null || __instance.state != MoveCamera.CameraState.Player)
             {
                 BowAimHint.SetVisible(false);
                 return;
@@ -124,7 +124,7 @@ namespace MuckExpansionPack
             BowAimHint.SetVisible(MuckPackBowHintPolicy.ShouldShowHint(
                 bowSelected,
                 menuOpen,
-                GameManager.state == GameManager.GameState.Play,
+                GameManager.state == GameManager.GameState.Game,
                 Time.time,
                 bowHintVisibleUntil));
         }
