@@ -430,7 +430,15 @@ public class PowerupInventory : MonoBehaviour
     }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    public float GetStrengthMultiplier(int[] playerPowerups) { return 1f; }
+    public float GetStrengthMultiplier(int[] playerPowerups)
+    {
+        // Each Dumbbell adds 0.1 (the pack's rebalanced postfix takes exactly that off again).
+        int[] stacks = playerPowerups ?? powerups;
+        int dumbbell;
+        return ItemManager.Instance.stringToPowerupId.TryGetValue("Dumbbell", out dumbbell) && dumbbell < stacks.Length
+            ? 1f + 0.1f * stacks[dumbbell]
+            : 1f;
+    }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public float GetSpeedMultiplier(int[] playerPowerups) { return 1f; }

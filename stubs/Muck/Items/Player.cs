@@ -290,9 +290,19 @@ public class HitBox : MonoBehaviour
 
 public class Arrow : MonoBehaviour
 {
+    public int damage;
+
+    // The arrow hits the mob it collides with: its damage times the shooter's strength, sent to the server.
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void OnCollisionEnter(Collision other)
     {
+        HitableMob mob = other.gameObject != null ? other.gameObject.GetComponentInParent<HitableMob>() : null;
+        if (mob == null || PowerupInventory.Instance == null)
+        {
+            return;
+        }
+        int hit = Mathf.RoundToInt(damage * PowerupInventory.Instance.GetStrengthMultiplier(null));
+        ClientSend.PlayerDamageMob(mob.GetId(), hit, 1f, 0, transform.position, (int)InventoryItem.ItemType.Bow);
     }
 }
 
