@@ -14,6 +14,7 @@ namespace MoreMod
 
         [HarmonyPatch(typeof(ItemManager), "InitAllItems")]
         [HarmonyPostfix]
+        [HarmonyPriority(Priority.First)]
         private static void RegisterItems()
         {
             ItemManager itemManager = ItemManager.Instance;
