@@ -1,4 +1,5 @@
 using System.Linq;
+using TMPro;
 using UnityEngine;
 using T = InventoryItem.ItemType;
 using G = InventoryItem.ItemTag;
@@ -8,7 +9,7 @@ namespace MuckExpansionPack.Tests
     /// <summary>The base game items the pack copies by name, and a fresh ItemManager filled with them.</summary>
     internal static class ItemContent
     {
-        public static ItemManager Init()
+        public static ItemManager Init(params InventoryItem[] extra)
         {
             Scene.Clear();
             InventoryItem workbench = Make("Workbench", T.Buildable), anvil = Make("Anvil", T.Buildable), furnace = Make("Furnace", T.Buildable);
@@ -35,6 +36,7 @@ namespace MuckExpansionPack.Tests
                 Make("Obamium Pants", T.Armor, G.ArmorPants, station: anvil, req: new[] { Req(obamiumBar, 7) }),
                 Make("Obamium Boots", T.Armor, G.ArmorBoots, station: anvil, req: new[] { Req(obamiumBar, 4) }),
             };
+            items = items.Concat(extra).ToArray();
             foreach (InventoryItem ore in items.Where(item => item.name.EndsWith("Ore") || item.name.EndsWith("ore")))
             {
                 ore.processable = true;
@@ -67,6 +69,35 @@ namespace MuckExpansionPack.Tests
             item.mesh = new Mesh();
             return item;
         }
+
+        public static CraftingUI.Tab Tab(string label, params InventoryItem[] items)
+        {
+            CraftingUI.Tab tab = new CraftingUI.Tab { items = items };
+            TabLabels[tab] = label;
+            return tab;
+        }
+
+        /// <summary>A crafting screen (inactive, so its Awake runs when the caller activates it) with one labelled header per tab.</summary>
+        public static CraftingUI Crafting(string name, params CraftingUI.Tab[] tabs)
+        {
+            GameObject go = new GameObject(name, typeof(RectTransform));
+            go.SetActive(false);
+            CraftingUI ui = go.AddComponent<CraftingUI>();
+            ui.tabParent = new GameObject("Tabs", typeof(RectTransform)).transform;
+            ui.tabParent.SetParent(go.transform, false);
+            foreach (CraftingUI.Tab tab in tabs)
+            {
+                GameObject header = new GameObject(TabLabels[tab], typeof(RectTransform));
+                header.transform.SetParent(ui.tabParent, false);
+                TextMeshProUGUI label = new GameObject("Label", typeof(RectTransform)).AddComponent<TextMeshProUGUI>();
+                label.transform.SetParent(header.transform, false);
+                label.text = TabLabels[tab];
+            }
+            ui.tabs = tabs;
+            return ui;
+        }
+
+        private static readonly System.Collections.Generic.Dictionary<CraftingUI.Tab, string> TabLabels = new System.Collections.Generic.Dictionary<CraftingUI.Tab, string>();
 
         public static InventoryItem.CraftRequirement Req(InventoryItem item, int amount)
         {

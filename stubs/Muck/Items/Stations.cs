@@ -164,7 +164,7 @@ public class FurnaceSync : Chest
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public bool CanProcess()
     {
-        return cells.Length > 0 && cells[0] != null && cells[0].processable;
+        return cells.Length > 1 && cells[1] != null && cells[1].processable;
     }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -172,7 +172,7 @@ public class FurnaceSync : Chest
     {
         processing = true;
         currentProcessTime = 0f;
-        timeToProcess = cells[0].processTime;
+        timeToProcess = cells[1].processTime;
     }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
