@@ -60,7 +60,7 @@ namespace MuckExpansionPack.Tests
             Assert.StartsWith("Dark Anvil\n", anvil.GetComponent<CraftingInteract>().GetName());
 
             UiEvents events = new GameObject("UiEvents").AddComponent<UiEvents>();
-            Inventory(input);
+            Inventory();
             anvil.GetComponent<CraftingInteract>().Interact();
             Assert.True(Traverse.Create(events).Field("stationsUnlocked").GetValue<bool[]>()[dark.id]);
         }
@@ -141,7 +141,7 @@ namespace MuckExpansionPack.Tests
             OtherInput input = new GameObject("Input").AddComponent<OtherInput>();
             CraftingUI screen = Crafting("Anvil UI", Tab("Weapons", Get("Adamantite Sword")), Tab("Tools", Get("Adamantite Axe")), Tab("Armor"), Tab("Armor (S)"));
             screen.gameObject.SetActive(true);
-            InventoryUI inventory = Inventory(input);
+            InventoryUI inventory = Inventory();
             inventory.CraftingUi = screen;
             StatusMessage status = new GameObject("Status").AddComponent<StatusMessage>();
             status.text = new GameObject("Text").AddComponent<TextMeshProUGUI>();
@@ -296,8 +296,7 @@ namespace MuckExpansionPack.Tests
         [Fact]
         public void PackItemsGetStableIdsInTheirRangeAndDuplicatesAreRemoved()
         {
-            InventoryItem duplicate = Make("Titanium Bar");
-            Init(duplicate, Make("Titanium Bar"));
+            Init(Make("Titanium Bar"), Make("Titanium Bar"));
             IReadOnlyList<string> names = MuckPackItemCatalog.GetPackItemNames();
             foreach (string name in names)
             {
@@ -414,7 +413,7 @@ namespace MuckExpansionPack.Tests
             world.AddComponent<ChestManager>();
         }
 
-        private static InventoryUI Inventory(OtherInput input)
+        private static InventoryUI Inventory()
         {
             GameObject go = new GameObject("Inventory");
             InventoryUI inventory = go.AddComponent<InventoryUI>();
