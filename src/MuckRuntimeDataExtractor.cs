@@ -14,8 +14,10 @@ namespace TheOtherMuck
     public static class MuckRuntimeDataExtractor
     {
         public const string CommandLineFlag = "--codex-muck-data-extract";
-        public static readonly string JsonPath = @"C:\Users\player\OneDrive\Documents\Muck\dist\muck-runtime-data.json";
-        public static readonly string SummaryPath = @"C:\Users\player\OneDrive\Documents\Muck\dist\muck-runtime-data-summary.md";
+        // MUCK_DIST_DIR points the output at a folder of this machine; the default is the developer's own.
+        private static readonly string DistDirectory = Environment.GetEnvironmentVariable("MUCK_DIST_DIR") ?? @"C:\Users\player\OneDrive\Documents\Muck\dist";
+        public static readonly string JsonPath = Path.Combine(DistDirectory, "muck-runtime-data.json");
+        public static readonly string SummaryPath = Path.Combine(DistDirectory, "muck-runtime-data-summary.md");
 
         private static bool lobbyStarted;
         private static bool gameStarted;

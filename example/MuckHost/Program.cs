@@ -1,6 +1,7 @@
 // The host's part of the stand-in and no more: what BepInEx does (load the mod's assembly and create
 // its [BepInPlugin] class on a GameObject, so that Awake runs) and what Unity does (step frames, so
-// that Update, Invoke and coroutines run). The plugin's log goes to the console.
+// that Update, Invoke and coroutines run, until the game asks to quit) and the scenes Unity loads
+// (MuckScenes: the menu at start, the game scene once a match has started). The plugin's log goes to the console.
 using System;
 using System.IO;
 using System.Linq;
@@ -10,7 +11,7 @@ using UnityEngine;
 
 public static class MuckHost
 {
-    public const float DefaultSeconds = 5f;
+    public const float DefaultSeconds = 60f;
 
     public static BaseUnityPlugin StartPlugin()
     {
@@ -24,9 +25,16 @@ public static class MuckHost
     public static void Main(string[] args)
     {
         StartPlugin();
+        MuckScenes.LoadMenu();
+        bool gameLoaded = false;
         for (float t = 0f; t < DefaultSeconds && !Application.QuitRequested; t += Time.deltaTime)
         {
             FrameLoop.Step();
+            if (!gameLoaded && GameManager.state == GameManager.GameState.Game)
+            {
+                gameLoaded = true;
+                MuckScenes.LoadGame();
+            }
         }
     }
 }

@@ -13,14 +13,17 @@ namespace IxdeTia
         public const string RedSwordCommandLineFlag = "--codex-red-sword-visual-test";
         public const string GreenPickaxeCommandLineFlag = "--codex-green-pickaxe-visual-test";
         public const string PinkAxeCommandLineFlag = "--codex-pink-axe-visual-test";
+        // MUCK_DIST_DIR points the screenshots at a folder of this machine; the default is the developer's own.
+        private static readonly string DistDirectory =
+            Environment.GetEnvironmentVariable("MUCK_DIST_DIR") ?? @"C:\Users\galrefen\OneDrive\Documents\Muck\dist";
         public static readonly string ScreenshotPath =
-            @"C:\Users\galrefen\OneDrive\Documents\Muck\dist\captain-bolt-held.png";
+            System.IO.Path.Combine(DistDirectory, "captain-bolt-held.png");
         public static readonly string RedSwordScreenshotPath =
-            @"C:\Users\galrefen\OneDrive\Documents\Muck\dist\red-gem-sword-held.png";
+            System.IO.Path.Combine(DistDirectory, "red-gem-sword-held.png");
         public static readonly string GreenPickaxeScreenshotPath =
-            @"C:\Users\galrefen\OneDrive\Documents\Muck\dist\green-gem-pickaxe-held.png";
+            System.IO.Path.Combine(DistDirectory, "green-gem-pickaxe-held.png");
         public static readonly string PinkAxeScreenshotPath =
-            @"C:\Users\galrefen\OneDrive\Documents\Muck\dist\pink-gem-axe-held.png";
+            System.IO.Path.Combine(DistDirectory, "pink-gem-axe-held.png");
         private static bool lobbyStarted;
         private static bool gameStarted;
         private static bool captured;

@@ -105,6 +105,14 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
+            // A key is one entry of the file: binding it again returns the entry already bound.
+            foreach (ConfigEntryBase bound in entries)
+            {
+                if (bound.Section == section && bound.Key == key && bound is ConfigEntry<T> same)
+                {
+                    return same;
+                }
+            }
             var entry = new ConfigEntry<T>(this, section, key, defaultValue, description);
             if (fileValues.TryGetValue(section + "\n" + key, out string text))
             {

@@ -8,8 +8,10 @@ namespace TheOtherMuck
 {
     public static class TheOtherMuckVisualTestAutomation
     {
-        public static readonly string ScreenshotPath
-            = @"C:\Users\player\OneDrive\Documents\Muck\dist\the-other-muck-visual-test.png";
+        // MUCK_DIST_DIR points the screenshot at a folder of this machine; the default is the developer's own.
+        public static readonly string ScreenshotPath = Path.Combine(
+            System.Environment.GetEnvironmentVariable("MUCK_DIST_DIR") ?? @"C:\Users\player\OneDrive\Documents\Muck\dist",
+            "the-other-muck-visual-test.png");
         public const string CommandLineFlag = "--codex-the-other-muck-visual-test";
 
         private static bool lobbyStarted;
