@@ -194,7 +194,6 @@ namespace IxdeTia
 
         [HarmonyLib.HarmonyPatch(typeof(ItemManager), "InitAllItems")]
         [HarmonyLib.HarmonyPostfix]
-        [HarmonyLib.HarmonyPriority(HarmonyLib.Priority.Low)]
         private static void RegisterGemTools()
         {
             ItemManager manager = ItemManager.Instance;

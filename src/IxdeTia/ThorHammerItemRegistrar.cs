@@ -16,7 +16,6 @@ namespace IxdeTia {
 
         [HarmonyPatch(typeof(ItemManager), "InitAllItems")]
         [HarmonyPostfix]
-        [HarmonyPriority(Priority.Low)]
         private static void RegisterThorHammer() {
             ItemManager itemManager = ItemManager.Instance;
             if (itemManager == null || itemManager.allItems == null || itemManager.allItems.Count == 0) {
