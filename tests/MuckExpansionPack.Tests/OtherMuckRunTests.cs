@@ -10,6 +10,8 @@ namespace MuckExpansionPack.Tests
     [Collection(GameCollection.Name)]
     public sealed class OtherMuckRunTests
     {
+        internal const int Seed = 7177;
+
         private static InventoryItem Item(string name, InventoryItem.ItemType type = InventoryItem.ItemType.Item)
         {
             InventoryItem item = ScriptableObject.CreateInstance<InventoryItem>();
@@ -22,7 +24,6 @@ namespace MuckExpansionPack.Tests
         internal static void StartHostGame(int remotes)
         {
             Scene.Clear();
-            TheOtherMuckRuntime.CheckpointRequested = null;
             SteamClient.SteamId = 100UL;
             SteamClient.Name = "Host";
             GameObject net = new GameObject("Net");
@@ -31,8 +32,10 @@ namespace MuckExpansionPack.Tests
             net.AddComponent<LocalClient>();
             net.AddComponent<SteamPacketManager>();
             net.AddComponent<ResourceManager>();
+            net.AddComponent<World>().water = new GameObject("Water").transform;
             ItemManager items = net.AddComponent<ItemManager>();
             items.allScriptableItems = new[] { "Coin", "Apple", "Coal", "Blue Gem", "Anvil", "Rock" }.Select(n => Item(n)).ToArray();
+            items.allScriptableItems[1].tag = InventoryItem.ItemTag.Food;
             items.InitAllItems();
             new GameObject("GameManager").AddComponent<GameManager>();
             GameObject boat = new GameObject("Boat");
@@ -45,7 +48,7 @@ namespace MuckExpansionPack.Tests
             }
             // The match starts the way the game's StartGame handler starts it (the pack's lobby handshake is another issue's job).
             GameManager.players.Clear();
-            GameManager.gameSettings = new GameSettings(7, 0, 0, (int)GameSettings.Difficulty.Normal, 0, 1);
+            GameManager.gameSettings = new GameSettings(Seed, 0, 0, (int)GameSettings.Difficulty.Normal, 0, 1);
             GameManager.instance.StartGame();
             for (int i = 0; i <= remotes; i++)
             {
@@ -58,8 +61,11 @@ namespace MuckExpansionPack.Tests
         public void BobDefeatedContinuesTheRunAndOffersTheVoyage()
         {
             StartHostGame(2);
-            int requested = 0;
-            TheOtherMuckRuntime.CheckpointRequested = () => requested++;
+            string saves = System.IO.Path.Combine(BepInEx.Paths.ConfigPath, "MuckExpansionPack", "checkpoints");
+            if (System.IO.Directory.Exists(saves))
+            {
+                System.IO.Directory.Delete(saves, true);
+            }
             GameManager.players[2].dead = true;
             InventoryItem heart = MoreMod.MoreItemRegistrar.FindRegisteredItem("Bob's Heart");
             Assert.NotNull(heart);
@@ -69,7 +75,7 @@ namespace MuckExpansionPack.Tests
             Object.Destroy(bob);
 
             Assert.Equal(TheOtherMuckState.BobDefeated, TheOtherMuckRuntime.State);
-            Assert.Equal(1, requested);
+            Assert.Contains(System.IO.Directory.GetFiles(saves, "*.json"), file => System.IO.File.ReadAllText(file).Contains(Seed.ToString()));
             Assert.False(GameManager.players[2].dead);
             Assert.Equal(3, Object.FindObjectsOfType<Item>().Count(i => i.item != null && i.item.id == heart.id));
             Assert.Null(Boat.Instance.wheel.GetComponent<Interactable>());
@@ -79,6 +85,68 @@ namespace MuckExpansionPack.Tests
             Assert.NotNull(wheel);
             Assert.Equal("Travel to The Other Muck", wheel.GetName());
             Assert.False(wheel.IsStarted());
+        }
+
+        /// <summary>The first island's content the island generator copies: a combat shrine and a Coal ore node.</summary>
+        internal static void AddFirstIslandContent()
+        {
+            GameObject shrine = new GameObject("Combat Shrine");
+            shrine.AddComponent<ShrineInteractable>();
+            shrine.SetActive(false);
+            new GameObject("Structures").AddComponent<StructureSpawner>().structurePrefabs = new[] { new StructureSpawner.WeightedSpawn { prefab = shrine, weight = 1f } };
+            GameObject coal = new GameObject("Coal Rock");
+            HitableResource ore = coal.AddComponent<HitableResource>();
+            ore.compatibleItem = InventoryItem.ItemType.Pickaxe;
+            ore.dropItem = ItemManager.Instance.GetItemByName("Coal");
+            ore.maxHp = ore.hp = 100;
+            coal.SetActive(false);
+            ResourceGenerator rocks = new GameObject("Rocks").AddComponent<ResourceGenerator>();
+            rocks.resourcePrefabs = new[] { new StructureSpawner.WeightedSpawn { prefab = coal, weight = 1f } };
+            rocks.randomScale = Vector2.one;
+        }
+
+        /// <summary>Bob falls, the wheel turns on after 15 s and a player uses it.</summary>
+        internal static void DefeatBobAndUseTheWheel(int remotes)
+        {
+            StartHostGame(remotes);
+            AddFirstIslandContent();
+            Boat.Instance.LeaveIsland();
+            World.Instance.water.position = new Vector3(0f, 6f, 0f);
+            GameObject bob = new GameObject("Bob");
+            bob.AddComponent<Dragon>();
+            Object.Destroy(bob);
+            FrameLoop.Run(15.2f, 0.1f);
+            Boat.Instance.wheel.GetComponent<Interactable>().Interact();
+        }
+
+        [Fact]
+        public void TheVoyageGeneratesTheIslandAndLandsThePlayers()
+        {
+            DefeatBobAndUseTheWheel(1);
+            Assert.Equal(TheOtherMuckState.Voyaging, TheOtherMuckRuntime.State);
+            FrameLoop.Run(40f, 0.1f);
+
+            Assert.Equal(TheOtherMuckState.OnOtherMuck, TheOtherMuckRuntime.State);
+            GameObject island = GameObject.Find("The Other Muck Island");
+            Vector3 center = TheOtherMuckRuntime.IslandCenter;
+            Assert.Equal(center, island.transform.position);
+            Assert.True(center.x > 1500f && center.x == center.z);
+            string[] parts = Enumerable.Range(0, island.transform.childCount).Select(i => island.transform.GetChild(i).name).ToArray();
+            Assert.NotNull(island.transform.Find("The Other Muck Terrain").GetComponent<MeshCollider>().sharedMesh);
+            Assert.Contains("The Other Muck Surrounding Water", parts);
+            Assert.Equal(5, parts.Count(n => n == "Combat Shrine(Clone)"));
+            Assert.Equal(4, parts.Count(n => n == "Other Muck Ancient Pillar"));
+            Assert.Contains("The Other Bob Arena", parts);
+            Assert.Contains("The Other Muck Trader Camp", parts);
+            Assert.Contains("Muckshroom", parts);
+            Assert.Contains(Object.FindObjectsOfType<HitableResource>(), r => r.dropItem != null && r.dropItem.name == "Coal" && (r.transform.position - center).magnitude < 300f);
+            Assert.Equal(0f, World.Instance.water.position.y);
+            foreach (PlayerManager player in GameManager.players.Values)
+            {
+                Vector3 flat = player.transform.position - center;
+                flat.y = 0f;
+                Assert.True(flat.magnitude < TheOtherMuckPlacementPolicy.TerrainSize / 2f && player.transform.position.y > 0f, player.transform.position.ToString());
+            }
         }
     }
 }
