@@ -12,7 +12,7 @@ namespace TheOtherMuck
         public static bool IsOtherBob(Mob mob)
         {
             return State == TheOtherMuckState.OtherBobSummoned && mob != null &&
-                mob.mobType != null && mob.mobType.behaviour == MobType.MobBehaviour.Boss &&
+                mob.mobType != null && mob.mobType.behaviour == MobType.MobBehaviour.GroundedDragon &&
                 IsOtherBobCandidate(mob);
         }
 

@@ -258,7 +258,7 @@ namespace TheOtherMuck {
                     continue;
                 }
 
-                if (mobType.behaviour == MobType.MobBehaviour.DragonBoss || mobType.name == "Bob") {
+                if (mobType.behaviour == MobType.MobBehaviour.GroundedDragon || mobType.name == "Bob") {
                     return mobType;
                 }
             }
@@ -272,7 +272,7 @@ namespace TheOtherMuck {
             }
 
             foreach (MobType mobType in MobSpawner.Instance.allMobs) {
-                if (mobType == null || mobType.boss || mobType.behaviour == MobType.MobBehaviour.DragonBoss) {
+                if (mobType == null || mobType.boss || mobType.behaviour == MobType.MobBehaviour.GroundedDragon) {
                     continue;
                 }
 

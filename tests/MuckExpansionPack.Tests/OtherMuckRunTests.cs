@@ -106,10 +106,11 @@ namespace MuckExpansionPack.Tests
         }
 
         /// <summary>Bob falls, the wheel turns on after 15 s and a player uses it.</summary>
-        internal static void DefeatBobAndUseTheWheel(int remotes)
+        internal static void DefeatBobAndUseTheWheel(int remotes, System.Action content = null)
         {
             StartHostGame(remotes);
             AddFirstIslandContent();
+            content?.Invoke();
             Boat.Instance.LeaveIsland();
             World.Instance.water.position = new Vector3(0f, 6f, 0f);
             GameObject bob = new GameObject("Bob");
@@ -148,5 +149,115 @@ namespace MuckExpansionPack.Tests
                 Assert.True(flat.magnitude < TheOtherMuckPlacementPolicy.TerrainSize / 2f && player.transform.position.y > 0f, player.transform.position.ToString());
             }
         }
+
+        /// <summary>Spawner, manager and loop with the mob types the mod looks for by name.</summary>
+        internal static MobType[] AddMobs(params string[] names)
+        {
+            GameObject mobs = new GameObject("Mobs");
+            mobs.AddComponent<MobManager>();
+            GameObject prefabs = new GameObject("Mob Prefabs");
+            prefabs.SetActive(false);
+            MobType[] types = names.Select((name, i) =>
+            {
+                MobType type = ScriptableObject.CreateInstance<MobType>();
+                type.name = name;
+                type.id = i;
+                type.behaviour = MobType.MobBehaviour.AggressiveGround;
+                type.mobPrefab = new GameObject(name);
+                type.mobPrefab.transform.SetParent(prefabs.transform);
+                type.mobPrefab.AddComponent<HitableMob>().maxHp = 100;
+                return type;
+            }).ToArray();
+            mobs.AddComponent<MobSpawner>().allMobs = types;
+            GameLoop loop = mobs.AddComponent<GameLoop>();
+            loop.mobs = new[] { new GameLoop.MobSpawn { mob = types[0], maxWeight = 1f, currentWeight = 1f } };
+            GameLoop.currentMobCap = 50;
+            return types;
+        }
+
+        internal static void ArriveOnOtherMuck(int remotes, System.Action content = null)
+        {
+            DefeatBobAndUseTheWheel(remotes, content);
+            FrameLoop.Run(36f, 0.25f);
+            Assert.Equal(TheOtherMuckState.OnOtherMuck, TheOtherMuckRuntime.State);
+        }
+
+        [Fact]
+        public void SurvivalOnTheIslandHoldsVanillaSpawnsAndSendsDarkNightPressure()
+        {
+            MobType[] types = null;
+            ArriveOnOtherMuck(0, () => types = AddMobs("Goblin", "Golem"));
+            Vector3 center = TheOtherMuckRuntime.IslandCenter;
+
+            GameLoop.Instance.SendMessage("StartNight");
+            GameLoop.Instance.SendMessage("CheckMobSpawns");
+            Assert.Empty(MobManager.Instance.mobs);
+
+            FrameLoop.Run(30f, 0.25f);
+            Assert.Empty(MobManager.Instance.mobs);
+            FrameLoop.Run(20f, 0.25f);
+            Mob[] pressure = MobManager.Instance.mobs.Values.ToArray();
+            Assert.NotEmpty(pressure);
+            Assert.All(pressure, mob => Assert.StartsWith("Dark ", mob.gameObject.name));
+            Assert.All(pressure, mob => Assert.True((mob.transform.position - center).magnitude < 700f));
+
+            int day = GameManager.instance.currentDay;
+            GameManager.instance.UpdateDay(day + 1);
+            Assert.Equal(1, OtherMuckProgressionState.OtherMuckDay);
+
+            int golemId = MobManager.Instance.GetNextId();
+            MobSpawner.Instance.ServerSpawnNewMob(golemId, types[1].id, center + Vector3.up * 40f, 1f, 2f, Mob.BossType.None, -1);
+            Assert.Equal("Dark Golem", MobManager.Instance.mobs[golemId].gameObject.name);
+            int before = MobManager.Instance.mobs.Count;
+            MobManager.Instance.mobs[golemId].hitable.Hit(1000, 1f, 0, center, 0);
+            Mob[] children = MobManager.Instance.mobs.Where(pair => pair.Key > golemId).Select(pair => pair.Value).ToArray();
+            Assert.Equal(before + 1, MobManager.Instance.mobs.Count);
+            Assert.Equal(2, children.Length);
+            Assert.All(children, child => Assert.True(child.transform.localScale.x < 1f));
+        }
+
+        [Fact]
+        public void DragonDestroyedRoutesBobAndBobsMommy()
+        {
+            MobType bob = null;
+            ArriveOnOtherMuck(1, () =>
+            {
+                bob = AddMobs("Golem", "Bob")[1];
+                bob.behaviour = MobType.MobBehaviour.GroundedDragon;
+                bob.boss = true;
+                bob.mobPrefab.AddComponent<BobMob>();
+                bob.mobPrefab.AddComponent<Dragon>();
+                Boat.Instance.dragonBoss = bob;
+            });
+            InventoryItem blackLung = ItemManager.Instance.GetItemByName("Black Lung");
+            InventoryItem coin = ItemManager.Instance.GetItemByName("Coin");
+            System.Func<InventoryItem, int> dropped = item => Object.FindObjectsOfType<Item>().Where(i => i.item != null && i.item.id == item.id).Sum(i => i.item.amount);
+
+            // Another dragon dying on the island ends nothing and drops nothing.
+            GameObject stray = new GameObject("Stray Dragon");
+            stray.AddComponent<Dragon>();
+            Object.Destroy(stray);
+            Assert.Equal(TheOtherMuckState.OnOtherMuck, TheOtherMuckRuntime.State);
+            Assert.Equal(0, dropped(blackLung));
+
+            int mommyId = MobManager.Instance.GetNextId();
+            MobSpawner.Instance.ServerSpawnNewMob(mommyId, bob.id, TheOtherMuckRuntime.BossArenaPosition + Vector3.up * 30f, 1f, 2.5f, Mob.BossType.Dragon, -1);
+            Mob mommy = MobManager.Instance.mobs[mommyId];
+            Assert.Equal("Bob's Mommy", mommy.gameObject.name);
+            Assert.Equal(TheOtherMuckState.OtherBobSummoned, TheOtherMuckRuntime.State);
+            Assert.True(TheOtherMuckRuntime.IsOtherBob(mommy));
+
+            mommy.hitable.Hit(100000, 1f, 0, mommy.transform.position, 0);
+            Assert.Equal(TheOtherMuckState.Complete, TheOtherMuckRuntime.State);
+            Assert.Equal(2, dropped(blackLung));
+            Assert.Equal(1000, dropped(coin));
+
+            GameObject late = new GameObject("Late Dragon");
+            late.AddComponent<Dragon>();
+            Object.Destroy(late);
+            Assert.Equal(TheOtherMuckState.Complete, TheOtherMuckRuntime.State);
+            Assert.Equal(2, dropped(blackLung));
+        }
     }
 }
+
