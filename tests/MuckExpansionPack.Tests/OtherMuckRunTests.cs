@@ -197,6 +197,10 @@ namespace MuckExpansionPack.Tests
             Assert.Empty(MobManager.Instance.mobs);
             FrameLoop.Run(20f, 0.25f);
             Mob[] pressure = MobManager.Instance.mobs.Values.ToArray();
+            OtherMuckArrivalSnapshot scaling = TheOtherMuckRuntime.ArrivalScalingSnapshot;
+            Assert.Equal(TheOtherMuckRuntime.RunGeneration, scaling.Generation);
+            Assert.Equal(1, scaling.ActivePlayers);
+            Assert.True(scaling.CommonHpAtArrival > 0f && scaling.MedianOffense > 0f);
             Assert.NotEmpty(pressure);
             Assert.All(pressure, mob => Assert.StartsWith("Dark ", mob.gameObject.name));
             Assert.All(pressure, mob => Assert.True((mob.transform.position - center).magnitude < 700f));
@@ -258,6 +262,35 @@ namespace MuckExpansionPack.Tests
             Assert.Equal(TheOtherMuckState.Complete, TheOtherMuckRuntime.State);
             Assert.Equal(2, dropped(blackLung));
         }
+
+        [Fact]
+        public void ClientTakesOverTheHostSnapshotAndItsFinalArmyWave()
+        {
+            StartHostGame(0);
+            LocalClient.serverOwner = false;
+            int waves = TheOtherMuckTuningPolicy.GetFinalArmyWaveCount(GameSettings.Difficulty.Normal);
+            int[] sent = { (int)TheOtherMuckState.FinalArmyActive, 4, 1, 1, 1, 20, 3, 0, 1, 0, 0, -1, -1, 1250, 1, 70000, 600000, 210000, 82800, 1, 0, -1, 0, 0, 0, 0, 0 };
+            TheOtherMuckRuntime.ApplyNetworkSnapshot(OtherMuckNetworkSnapshot.FromInts(sent));
+
+            int[] rebuilt = TheOtherMuckRuntime.BuildNetworkSnapshot().ToInts();
+            foreach (int i in new[] { 0, 1, 2, 3, 4, 5, 6, 8, 13, 14, 15, 16, 17, 18, 19 })
+            {
+                Assert.True(sent[i] == rebuilt[i], "int " + i + ": sent " + sent[i] + ", rebuilt " + rebuilt[i]);
+            }
+            Assert.Equal(70f, TheOtherMuckRuntime.ArrivalScalingSnapshot.MedianOffense, 3);
+            Assert.False(TheOtherMuckRuntime.IsCurrentFinalArmyWaveCleared);
+            Assert.True(TheOtherMuckRuntime.HasUnspawnedFinalArmySlots);
+
+            sent[6] = 0;
+            sent[19] = waves;
+            TheOtherMuckRuntime.ApplyNetworkSnapshot(OtherMuckNetworkSnapshot.FromInts(sent));
+            Assert.True(TheOtherMuckRuntime.IsCurrentFinalArmyWaveCleared);
+            Assert.False(TheOtherMuckRuntime.HasUnspawnedFinalArmySlots);
+
+            sent[0] = 99;
+            TheOtherMuckRuntime.ApplyNetworkSnapshot(OtherMuckNetworkSnapshot.FromInts(sent));
+            Assert.Equal(TheOtherMuckState.Inactive, TheOtherMuckRuntime.State);
+            LocalClient.serverOwner = true;
+        }
     }
 }
-
