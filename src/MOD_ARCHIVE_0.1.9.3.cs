@@ -544,8 +544,8 @@ namespace MuckExpansionPack
                         entry.Value
                             ? MuckPackNetworkEvent.AncientTotemCompleted
                             : MuckPackNetworkEvent.AncientTotemStarted,
+                        0,
                         entry.Key,
-                        -1,
                         string.Empty);
                 }
 
@@ -554,8 +554,8 @@ namespace MuckExpansionPack
                     SendEventToClient(
                         clientId,
                         MuckPackNetworkEvent.OtherMuckPillarStarted,
-                        entry.Key,
                         entry.Value ? 1 : 0,
+                        entry.Key,
                         string.Empty);
                 }
 

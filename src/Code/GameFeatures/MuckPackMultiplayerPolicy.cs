@@ -38,7 +38,7 @@ namespace MuckExpansionPack
         public static bool IsValidEvent(int value)
         {
             return value >= 1 &&
-                value <= 25;
+                value <= 29;
         }
 
         public static bool IsValidRequest(int value)
