@@ -50,6 +50,25 @@ namespace MuckExpansionPack.Tests
             game.AddComponent<MobSpawner>();
             game.AddComponent<ResourceManager>();
             game.AddComponent<World>();
+            ItemManager items = game.AddComponent<ItemManager>();
+            items.allScriptableItems = new[] { "Coin", "Red Gem", "Yellow Gem", "Green Gem", "Pink Gem", "Coal", "Dark Torch", "Adamantite Bar", "Obsidian Bar", "Anvil", "Furnace" }
+                .Select(name => { InventoryItem item = ScriptableObject.CreateInstance<InventoryItem>(); item.name = name; item.max = 999; return item; }).ToArray();
+            items.powerupsWhite = new[] { "Dumbbell", "Orange Juice" }.Select(name => { Powerup p = ScriptableObject.CreateInstance<Powerup>(); p.name = name; return p; }).ToArray();
+            items.InitAllItems();
+            string[] mobNames = { "Goblin", "Wolf", "Dave", "Golem", "Gronk", "Chief", "Bob" };
+            MobSpawner.Instance.allMobs = mobNames.Select((name, id) =>
+            {
+                MobType type = ScriptableObject.CreateInstance<MobType>();
+                type.name = name;
+                type.id = id;
+                type.boss = name == "Gronk" || name == "Chief" || name == "Bob";
+                type.behaviour = name == "Bob" ? MobType.MobBehaviour.GroundedDragon : MobType.MobBehaviour.Aggressive;
+                GameObject prefab = new GameObject(name + " Prefab");
+                if (name == "Bob") prefab.AddComponent<BobMob>();
+                prefab.AddComponent<HitableMob>().maxHp = 100;
+                type.mobPrefab = prefab;
+                return type;
+            }).ToArray();
             SteamLobby.Instance.StartLobby(SteamClient.SteamId, SteamMatchmaking.CreateLobbyAsync(8).Result.Value);
             MuckPackHandshakeDescriptor hello = MuckPackHandshakePolicy.Create("0.1.88");
             for (int i = 0; i < remotes; i++)
@@ -76,16 +95,44 @@ namespace MuckExpansionPack.Tests
     [Collection(GameCollection.Name)]
     public sealed class OtherMuckEncounterTests
     {
+        private static void KillAll(System.Collections.Generic.IEnumerable<int> mobIds)
+        {
+            foreach (int id in mobIds.ToArray())
+            {
+                if (MobManager.Instance.mobs.TryGetValue(id, out Mob mob)) mob.hitable.Hit(100000, 1f, 0, mob.transform.position, 0);
+            }
+        }
+
+        [Fact]
+        public void AncientPillarEncounterDropsTheSeededGemAndAPowerupAndShowsTheBeacon()
+        {
+            OtherMuckRun.HostOnIsland();
+            Component pillar = UnityEngine.Object.FindObjectsOfType<MonoBehaviour>().First(c => c.GetType().Name == "OtherMuckAncientPillarInteractable"
+                && HarmonyLib.Traverse.Create(c).Field("pillarIndex").GetValue<int>() == 2);
+            Assert.Equal("Activate Ancient Pillar", ((Interactable)pillar).GetName());
+            int[] before = MobManager.Instance.mobs.Keys.ToArray();
+
+            ((Interactable)pillar).Interact();
+            Scene.Step();
+            int[] spawned = MobManager.Instance.mobs.Keys.Except(before).ToArray();
+            Assert.Equal(4 + 1, spawned.Length); // Easy: four enemies and one brute
+            Assert.Equal(1, spawned.Count(id => MobManager.Instance.mobs[id].gameObject.name.StartsWith("Brute ")));
+            Assert.NotNull(pillar.GetComponent<OtherMuckPillarBeacon>());
+
+            KillAll(spawned);
+            Scene.Step(60);
+            string gemName = OtherMuckPillarRewardPolicy.GetGemName(GameManager.GetSeed(), TheOtherMuckRuntime.RunGeneration, 2);
+            Assert.Single(ItemManager.Instance.list.Values, drop => drop != null && drop.name == gemName);
+            Assert.Single(ItemManager.Instance.list.Values, drop => drop != null && (drop.name == "Dumbbell" || drop.name == "Orange Juice"));
+            Assert.Equal(1, TheOtherMuckRuntime.AncientPillarsCompleted);
+            Assert.Contains(OtherMuckAncientPillarInteractable_Presentation(), entry => entry.Key == 2 && entry.Value);
+        }
+
+        private static System.Collections.Generic.IEnumerable<System.Collections.Generic.KeyValuePair<int, bool>> OtherMuckAncientPillarInteractable_Presentation() =>
+            (System.Collections.Generic.IEnumerable<System.Collections.Generic.KeyValuePair<int, bool>>)OtherMuckRun.Call("TheOtherMuck.OtherMuckAncientPillarInteractable", "GetPresentation");
+
         private readonly ITestOutputHelper output;
         public OtherMuckEncounterTests(ITestOutputHelper output) { this.output = output; }
 
-        [Fact]
-        public void Explore()
-        {
-            int before = ManualLogSource.Lines.Count;
-            try { OtherMuckRun.HostOnIsland(); }
-            finally { foreach (string l in ManualLogSource.Lines.Skip(before)) output.WriteLine(l); }
-            output.WriteLine("gate=" + OtherMuckRun.Static("TheOtherMuck.OtherMuckTowerGateRuntime", "Instance") + " " + OtherMuckRun.Static("TheOtherMuck.OtherMuckTowerGateRuntime", "Owner"));
-        }
     }
 }
