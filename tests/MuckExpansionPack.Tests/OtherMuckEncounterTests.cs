@@ -34,6 +34,39 @@ namespace MuckExpansionPack.Tests
             SteamNetworking.SendP2PPacketFrom(from, SteamClient.SteamId, packet.ToArray(), channel);
         }
 
+        /// <summary>Drains what the host sent to a remote on channel 0 and returns the pack events (their ints).</summary>
+        public static System.Collections.Generic.List<int[]> SentEvents(ulong to)
+        {
+            var events = new System.Collections.Generic.List<int[]>();
+            for (P2Packet? sent = SteamNetworking.ReadP2PPacketSentTo(to, 0); sent.HasValue; sent = SteamNetworking.ReadP2PPacketSentTo(to, 0))
+            {
+                using Packet packet = new Packet(sent.Value.Data);
+                packet.ReadInt();
+                if (packet.ReadInt() != 1950101) continue;
+                packet.ReadInt();
+                packet.ReadInt();
+                string session = packet.ReadString();
+                packet.ReadString();
+                int[] ints = new int[packet.ReadInt()];
+                for (int i = 0; i < ints.Length; i++) ints[i] = packet.ReadInt();
+                if (session == "muck.expansionpack.events.client") events.Add(ints);
+            }
+            return events;
+        }
+
+        public static OtherMuckNetworkSnapshot LastSnapshot(System.Collections.Generic.IEnumerable<int[]> events) =>
+            OtherMuckNetworkSnapshot.FromInts(events.Last(e => e[0] == (int)MuckPackNetworkEvent.ProgressionSnapshot).Skip(3).ToArray());
+
+        public static void CompleteAllPillars()
+        {
+            for (int i = 0; i < 4; i++) TheOtherMuckRuntime.RegisterAncientPillarCompleted(TheOtherMuckRuntime.IslandCenter);
+        }
+
+        public static void Run(float seconds)
+        {
+            for (float t = 0f; t < seconds; t += 0.1f) FrameLoop.Step(0.1f);
+        }
+
         public static void HostOnIsland(int remotes = 1)
         {
             Scene.Clear();
@@ -126,6 +159,54 @@ namespace MuckExpansionPack.Tests
             Assert.Single(ItemManager.Instance.list.Values, drop => drop != null && (drop.name == "Dumbbell" || drop.name == "Orange Juice"));
             Assert.Equal(1, TheOtherMuckRuntime.AncientPillarsCompleted);
             Assert.Contains(OtherMuckAncientPillarInteractable_Presentation(), entry => entry.Key == 2 && entry.Value);
+        }
+
+        [Fact]
+        public void FourthPillarBendsTheBeamsOntoTheSummitAndRaisesTheSkyBeacon()
+        {
+            OtherMuckRun.HostOnIsland();
+            OtherMuckRun.CompleteAllPillars();
+            OtherMuckPillarBeacon[] beacons = UnityEngine.Object.FindObjectsOfType<OtherMuckPillarBeacon>();
+            Assert.Equal(4, beacons.Length);
+            Vector3 summit = HarmonyLib.Traverse.Create(UnityEngine.Object.FindObjectsOfType<MonoBehaviour>().First(c => c.GetType().Name == "OtherMuckPillarConvergence")).Field("summit").GetValue<Vector3>();
+            Assert.Null(GameObject.Find("Bob's Mommy Translucent Summit Beacon"));
+
+            OtherMuckRun.Run(12.5f);
+            Assert.All(beacons, beacon => Assert.Equal(summit, beacon.GetComponentInChildren<LineRenderer>().GetPosition(1)));
+            GameObject sky = GameObject.Find("Bob's Mommy Translucent Summit Beacon");
+            Assert.NotNull(sky);
+            Assert.Equal(1200, sky.GetComponentInChildren<ParticleSystem>().main.maxParticles);
+        }
+
+        [Fact]
+        public void TowerGateCountsDownThenOpensForANearbyPlayerAndClientsGetItsState()
+        {
+            OtherMuckRun.HostOnIsland();
+            Component gate = UnityEngine.Object.FindObjectsOfType<MonoBehaviour>().First(c => c.GetType().Name == "OtherMuckTowerGateInteractable");
+            Assert.Equal("The gate is locked.", ((Interactable)gate).GetName());
+            OtherMuckRun.CompleteAllPillars();
+            OtherMuckRun.Run(11f);
+            Assert.Equal("The gate is locked.", ((Interactable)gate).GetName());
+            OtherMuckRun.Run(1.5f);
+            Assert.Equal("Unlock gate.", ((Interactable)gate).GetName());
+
+            // The remote player asks from afar: refused; then from beside the gate: opened by the host.
+            int generation = (int)HarmonyLib.Traverse.Create(OtherMuckRun.Static("TheOtherMuck.OtherMuckTowerGateRuntime", "Owner")).Property("Generation").GetValue();
+            PlayerManager remote = GameManager.players[1];
+            remote.transform.position = gate.transform.position + Vector3.up * 60f;
+            OtherMuckRun.Envelope(201UL, 1, "muck.expansionpack.requests.server", "ServerHandlePackRequest", new[] { 17, 0, 1, generation });
+            Scene.Step();
+            Assert.Equal("Unlock gate.", ((Interactable)gate).GetName());
+            remote.transform.position = gate.GetComponent<Collider>().bounds.center + Vector3.right * 2f;
+            Quaternion closed = gate.transform.localRotation;
+            OtherMuckRun.SentEvents(201UL);
+            OtherMuckRun.Envelope(201UL, 1, "muck.expansionpack.requests.server", "ServerHandlePackRequest", new[] { 17, 0, 2, generation });
+            Scene.Step();
+            Assert.True(((Interactable)gate).IsStarted());
+            Assert.Equal(OtherMuckTowerGateState.Opening, OtherMuckRun.LastSnapshot(OtherMuckRun.SentEvents(201UL)).GateState);
+            OtherMuckRun.Run(2.6f);
+            Assert.Equal(OtherMuckTowerGateState.Open, OtherMuckRun.LastSnapshot(OtherMuckRun.SentEvents(201UL)).GateState);
+            Assert.True(Quaternion.Angle(closed, gate.transform.localRotation) > 45f);
         }
 
         private static System.Collections.Generic.IEnumerable<System.Collections.Generic.KeyValuePair<int, bool>> OtherMuckAncientPillarInteractable_Presentation() =>
