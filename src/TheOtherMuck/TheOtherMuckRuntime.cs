@@ -568,7 +568,7 @@ namespace TheOtherMuck {
             }
 
             Mob mob = MobManager.Instance.mobs[mobId];
-            if (mob == null || mob.mobType == null) {
+            if (mob == null || mob.mobType == null || mob.GetComponent<OtherMuckFinalArmyDarkMarker>() != null) {
                 return;
             }
 

@@ -22,7 +22,7 @@ namespace MuckExpansionPack.Tests
             Scene.Step();
             OtherMuckRun.SentEvents(201UL);
 
-            OtherMuckRun.Envelope(201UL, 1, "muck.expansionpack.requests.server", "ServerHandlePackRequest", new[] { (int)MuckPackNetworkRequest.RequestStateSnapshot, -1, 1 });
+            OtherMuckRun.Envelope(201UL, 1, "muck.expansionpack.requests.server", "ServerHandlePackRequest", new[] { (int)MuckPackNetworkRequest.RequestStateSnapshot, -1, OtherMuckRun.NextSequence() });
             Scene.Step();
             var sent = OtherMuckRun.SentEvents(201UL);
             Assert.Equal(TheOtherMuckState.OnOtherMuck, OtherMuckRun.LastSnapshot(sent).State);
@@ -51,9 +51,9 @@ namespace MuckExpansionPack.Tests
             string session = lobby.Id.Value + ":";
 
             int[] snapshot = new OtherMuckNetworkSnapshot(TheOtherMuckState.OnOtherMuck, 4, false, false, false, 0, 0, 0, 2, false, false, -1, -1, 0,
-                gateState: OtherMuckTowerGateState.Ready, gateGeneration: 7, milestoneElapsedMs: 12000, gateRevision: 3).ToInts();
+                gateState: OtherMuckTowerGateState.Ready, gateGeneration: 100000, milestoneElapsedMs: 12000, gateRevision: 3).ToInts();
             OtherMuckRun.Envelope(100UL, 0, Events, "ClientHandlePackEvent", new[] { (int)MuckPackNetworkEvent.ProgressionSnapshot, 0, -1 }.Concat(snapshot).ToArray(), string.Empty);
-            OtherMuckRun.Envelope(100UL, 0, Events, "ClientHandlePackEvent", new[] { (int)MuckPackNetworkEvent.StormTimeline, 0, -1 }, session + "7|1|1|0.4|0|0|0");
+            OtherMuckRun.Envelope(100UL, 0, Events, "ClientHandlePackEvent", new[] { (int)MuckPackNetworkEvent.StormTimeline, 0, -1 }, session + "100000|1|1|0.4|0|0|0");
             OtherMuckRun.Envelope(100UL, 0, Events, "ClientHandlePackEvent", new[] { (int)MuckPackNetworkEvent.OtherMuckPillarStarted, 1, 3 }, string.Empty);
             Scene.Step();
 

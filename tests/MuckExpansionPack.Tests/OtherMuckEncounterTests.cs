@@ -57,6 +57,10 @@ namespace MuckExpansionPack.Tests
         public static OtherMuckNetworkSnapshot LastSnapshot(System.Collections.Generic.IEnumerable<int[]> events) =>
             OtherMuckNetworkSnapshot.FromInts(events.Last(e => e[0] == (int)MuckPackNetworkEvent.ProgressionSnapshot).Skip(3).ToArray());
 
+        /// <summary>Remote request sequences only grow, across tests too (the host keeps the last one per SteamId).</summary>
+        private static int sequence = 1000;
+        public static int NextSequence() => ++sequence;
+
         public static void CompleteAllPillars()
         {
             for (int i = 0; i < 4; i++) TheOtherMuckRuntime.RegisterAncientPillarCompleted(TheOtherMuckRuntime.IslandCenter);
@@ -86,7 +90,10 @@ namespace MuckExpansionPack.Tests
             ItemManager items = game.AddComponent<ItemManager>();
             items.allScriptableItems = new[] { "Coin", "Red Gem", "Yellow Gem", "Green Gem", "Pink Gem", "Coal", "Dark Torch", "Adamantite Bar", "Obsidian Bar", "Anvil", "Furnace" }
                 .Select(name => { InventoryItem item = ScriptableObject.CreateInstance<InventoryItem>(); item.name = name; item.max = 999; return item; }).ToArray();
-            items.powerupsWhite = new[] { "Dumbbell", "Orange Juice" }.Select(name => { Powerup p = ScriptableObject.CreateInstance<Powerup>(); p.name = name; return p; }).ToArray();
+            Powerup[] Powerups(params string[] names) => names.Select(name => { Powerup p = ScriptableObject.CreateInstance<Powerup>(); p.name = name; return p; }).ToArray();
+            items.powerupsWhite = Powerups("Dumbbell");
+            items.powerupsBlue = Powerups("Orange Juice");
+            items.powerupsOrange = Powerups("Berserk");
             items.InitAllItems();
             string[] mobNames = { "Goblin", "Wolf", "Dave", "Golem", "Gronk", "Chief", "Bob" };
             MobSpawner.Instance.allMobs = mobNames.Select((name, id) =>
@@ -156,7 +163,7 @@ namespace MuckExpansionPack.Tests
             Scene.Step(60);
             string gemName = OtherMuckPillarRewardPolicy.GetGemName(GameManager.GetSeed(), TheOtherMuckRuntime.RunGeneration, 2);
             Assert.Single(ItemManager.Instance.list.Values, drop => drop != null && drop.name == gemName);
-            Assert.Single(ItemManager.Instance.list.Values, drop => drop != null && (drop.name == "Dumbbell" || drop.name == "Orange Juice"));
+            Assert.Single(ItemManager.Instance.list.Values, drop => drop != null && new[] { "Dumbbell", "Orange Juice", "Berserk" }.Contains(drop.name));
             Assert.Equal(1, TheOtherMuckRuntime.AncientPillarsCompleted);
             Assert.Contains(OtherMuckAncientPillarInteractable_Presentation(), entry => entry.Key == 2 && entry.Value);
         }
@@ -194,13 +201,13 @@ namespace MuckExpansionPack.Tests
             int generation = (int)HarmonyLib.Traverse.Create(OtherMuckRun.Static("TheOtherMuck.OtherMuckTowerGateRuntime", "Owner")).Property("Generation").GetValue();
             PlayerManager remote = GameManager.players[1];
             remote.transform.position = gate.transform.position + Vector3.up * 60f;
-            OtherMuckRun.Envelope(201UL, 1, "muck.expansionpack.requests.server", "ServerHandlePackRequest", new[] { 17, 0, 1, generation });
+            OtherMuckRun.Envelope(201UL, 1, "muck.expansionpack.requests.server", "ServerHandlePackRequest", new[] { 17, 0, OtherMuckRun.NextSequence(), generation });
             Scene.Step();
             Assert.Equal("Unlock gate.", ((Interactable)gate).GetName());
             remote.transform.position = gate.GetComponent<Collider>().bounds.center + Vector3.right * 2f;
             Quaternion closed = gate.transform.localRotation;
             OtherMuckRun.SentEvents(201UL);
-            OtherMuckRun.Envelope(201UL, 1, "muck.expansionpack.requests.server", "ServerHandlePackRequest", new[] { 17, 0, 2, generation });
+            OtherMuckRun.Envelope(201UL, 1, "muck.expansionpack.requests.server", "ServerHandlePackRequest", new[] { 17, 0, OtherMuckRun.NextSequence(), generation });
             Scene.Step();
             Assert.True(((Interactable)gate).IsStarted());
             Assert.Equal(OtherMuckTowerGateState.Opening, OtherMuckRun.LastSnapshot(OtherMuckRun.SentEvents(201UL)).GateState);
