@@ -1,0 +1,78 @@
+using System.Linq;
+using BepInEx.Logging;
+using Steamworks;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+namespace MuckExpansionPack.Tests
+{
+    [Collection(GameCollection.Name)]
+    public sealed class LobbySettingsTests
+    {
+        // Job 1: defaults, the lobby panel read into ApplySettings at start, the 28-int packet form.
+        [Fact]
+        public void HostPanelIsReadIntoTheRuntimeAndSentAsPacketInts()
+        {
+            LobbyKit.Host(1);
+            Assert.NotNull(LobbyKit.Panel());
+            Assert.Equal("241", LobbyKit.Shown("Island Size"));
+            Assert.Equal(MuckPackLobbyText.GetCustomModifierText(false), LobbyKit.Shown("Custom"));
+
+            LobbyKit.Type("Island Size", "400");
+            LobbyKit.Click("Custom");
+            LobbyKit.Type("Stamina Drain %", "80");
+            LobbyKit.Type("Revive Time (s)", "999");
+            LobbyKit.Type(MuckPackLobbyText.SeedLabel, "12345");
+            LobbyKit.Drain(201UL);
+            SteamLobby.Instance.StartGame();
+
+            MuckPackSettings applied = MuckPackRuntime.CurrentSettings;
+            Assert.Equal(400, applied.MapSettings.IslandSize);
+            Assert.True(applied.EnableCustomModifiers);
+            Assert.Equal(80, applied.StaminaDrainPercent);
+            Assert.Equal(300, applied.ReviveTimeSeconds);
+            LobbyKit.Sent sent = LobbyKit.Envelopes(201UL, 0).Last(e => e.Name == "ClientHandlePackSettings");
+            Assert.Equal(32, sent.Ints.Length);
+            Assert.Equal(applied.ToPacketInts(), sent.Ints.Take(MuckPackSettings.PacketIntCount).ToArray());
+            Assert.Equal(12345, sent.Ints[31]);
+            Assert.Equal("12345", sent.Strings[0]);
+            Scene.Step();
+            Assert.Equal(12345, GameManager.gameSettings.Seed);
+        }
+
+        // Job 2: a joined client shows and applies the host's values read-only; a different seed at start is reported.
+        [Fact]
+        public void ClientAppliesHostSettingsAndChecksTheSeed()
+        {
+            LobbyKit.Join();
+            MuckPackSettings host = MuckPackSettings.Create(PackGameMode.Classic, PackDifficultySet.Rebalanced, true, true, PackMultiplayerScaling.Disabled, PackNightSpawning.Vanilla, 4, true, 301, 0, 0, 0, 0, 0, 0, 0, 100, 150, 100, 100, 100, 100, 70);
+            int[] ints = host.ToPacketInts().Concat(new[] { (int)GameSettings.Difficulty.Gamer, 0, 0, 777 }).ToArray();
+            SteamNetworking.SendP2PPacketFrom(LobbyKit.HostId, 201UL, LobbyKit.Envelope(LobbyKit.ToClient, "muck.expansionpack.settings.client", "ClientHandlePackSettings", ints, "777"), 0);
+            Scene.Step();
+
+            Assert.Equal(301, MuckPackRuntime.CurrentSettings.MapSettings.IslandSize);
+            Assert.Equal(140, MuckPackRuntime.CurrentSettings.MapSettings.ShrineCount);
+            Assert.Equal(70, MuckPackRuntime.CurrentSettings.StaminaDrainPercent);
+            Assert.Equal(301, MapGenerator.mapChunkSize);
+            Assert.Equal("301", LobbyKit.Shown("Island Size"));
+            Assert.Equal("Gamer", LobbyKit.Shown(MuckPackLobbyText.DifficultyLabel));
+            Assert.Equal("777", LobbyKit.Shown(MuckPackLobbyText.SeedLabel));
+            Assert.False(LobbyKit.Control("Island Size").GetComponent<Selectable>().interactable);
+
+            using (var start = new Packet(2))
+            {
+                foreach (int value in new[] { 0, 778, 0, 0, 2, 0, 1, 0 })
+                {
+                    start.Write(value);
+                }
+
+                start.WriteLength();
+                SteamNetworking.SendP2PPacketFrom(LobbyKit.HostId, 201UL, start.ToArray(), 0);
+            }
+
+            Scene.Step();
+            Assert.Contains(ManualLogSource.Lines, line => line.Contains("Host seed mismatch. Expected 777 but vanilla start packet supplied 778."));
+        }
+    }
+}
