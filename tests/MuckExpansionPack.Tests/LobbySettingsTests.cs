@@ -74,5 +74,34 @@ namespace MuckExpansionPack.Tests
             Scene.Step();
             Assert.Contains(ManualLogSource.Lines, line => line.Contains("Host seed mismatch. Expected 777 but vanilla start packet supplied 778."));
         }
+
+        // Job 3: Host creates one owned lobby (callbacks suppressed for it) and reuses it on a second Host press.
+        [Fact]
+        public void HostCreatesAndReusesItsLobby()
+        {
+            LobbyKit.Host(1);
+            SteamManager manager = SteamManager.Instance;
+            Steamworks.Data.Lobby lobby = manager.currentLobby;
+            Assert.Equal(LobbyKit.HostId, lobby.Owner.Id.Value);
+            Assert.Equal(LobbyKit.HostId, manager.lobbyOwnerSteamId.Value);
+            Assert.Equal(lobby.Id, ((Steamworks.Data.Lobby)HarmonyLib.AccessTools.Field(typeof(SteamManager), "hostedMultiplayerLobby").GetValue(manager)).Id);
+            Assert.True(LobbyVisuals.Instance.menuUi.lobbyUi.activeSelf);
+            Assert.True(LocalClient.serverOwner);
+
+            // Steam's callbacks for the owned lobby change nothing: the joined client stays in it.
+            HarmonyLib.AccessTools.Method(typeof(SteamManager), "OnLobbyCreatedCallback").Invoke(manager, new object[] { Result.OK, lobby });
+            HarmonyLib.AccessTools.Method(typeof(SteamManager), "OnLobbyEnteredCallback").Invoke(manager, new object[] { lobby });
+            Assert.True(SteamLobby.steamIdToClientId.ContainsKey(201UL));
+
+            manager.StartLobby();
+            Assert.Equal(lobby.Id, manager.currentLobby.Id);
+            Assert.True(SteamLobby.steamIdToClientId.ContainsKey(201UL));
+            Assert.Contains(ManualLogSource.Lines, line => line.Contains("Reused retained Steam lobby instead of creating a new lobby."));
+
+            // Entering another player's lobby still goes the vanilla way.
+            Steamworks.Data.Lobby other = Steamworks.Data.Lobby.Create(300UL, 8);
+            HarmonyLib.AccessTools.Method(typeof(SteamManager), "OnLobbyEnteredCallback").Invoke(manager, new object[] { other });
+            Assert.Equal(other.Id, manager.currentLobby.Id);
+        }
     }
 }
