@@ -986,6 +986,14 @@ public class LobbyVisuals : MonoBehaviour
         {
             menuUi.JoinLobby();
         }
+        // The lobby shows the players already in it.
+        foreach (ulong member in SteamLobby.steamIdToClientId.OrderBy(pair => pair.Value).Select(pair => pair.Key).ToArray())
+        {
+            if (!lobbyPlayerNames.Any(name => name != null && name.gameObject.activeSelf && name.steamId.Value == member))
+            {
+                SpawnLobbyPlayer(new Friend(member));
+            }
+        }
     }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
