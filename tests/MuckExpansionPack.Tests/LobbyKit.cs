@@ -46,6 +46,9 @@ namespace MuckExpansionPack.Tests
                 visuals.lobbyPlayers[i] = new GameObject("LobbyPlayer" + i);
                 visuals.lobbyPlayers[i].transform.SetParent(menu.transform);
                 visuals.lobbyPlayers[i].transform.position = new Vector3(i * 3f, 0f, 0f);
+                var body = new GameObject("Body");
+                body.transform.SetParent(visuals.lobbyPlayers[i].transform, false);
+                body.AddComponent<MeshRenderer>().materials = new[] { new Material(Shader.Find("Standard")) { name = "Skin" }, new Material(Shader.Find("Standard")) { name = "Eye" } };
                 visuals.lobbyPlayers[i].SetActive(false);
                 visuals.playerNames[i] = new GameObject("Name" + i).AddComponent<TextMeshProUGUI>();
                 visuals.playerNames[i].transform.SetParent(menu.transform);
