@@ -14,6 +14,7 @@ namespace MuckExpansionPack.Tests
         [Fact]
         public void HostPanelIsReadIntoTheRuntimeAndSentAsPacketInts()
         {
+            MuckPackRuntime.ApplySettings(MuckPackSettings.CreateDefault(true), "config");
             LobbyKit.Host(1);
             Assert.NotNull(LobbyKit.Panel());
             Assert.Equal("241", LobbyKit.Shown("Island Size"));

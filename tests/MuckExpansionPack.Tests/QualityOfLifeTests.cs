@@ -1,0 +1,116 @@
+using System.Linq;
+using TMPro;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+using Xunit;
+
+namespace MuckExpansionPack.Tests
+{
+    [Collection(GameCollection.Name)]
+    public sealed class QualityOfLifeTests
+    {
+        private static InventoryItem Item(string name, InventoryItem.ItemType type = InventoryItem.ItemType.Item)
+        {
+            InventoryItem item = ScriptableObject.CreateInstance<InventoryItem>();
+            item.name = name;
+            item.type = type;
+            item.stackable = true;
+            item.max = 69;
+            return item;
+        }
+
+        private static InventoryCell[] Cells(Transform parent, int count, InventoryCell.CellType type)
+        {
+            return Enumerable.Range(0, count).Select(i =>
+            {
+                var cell = new GameObject(parent.name + i).AddComponent<InventoryCell>();
+                cell.transform.SetParent(parent);
+                cell.cellType = type;
+                cell.cellId = i;
+                return cell;
+            }).ToArray();
+        }
+
+        /// <summary>A local player in a match: items, inventory (2 hotbar + 2 bag cells), status, movement, hotbar.</summary>
+        private static ItemManager LocalPlayer(params InventoryItem[] content)
+        {
+            Scene.Clear();
+            var items = new GameObject("ItemManager").AddComponent<ItemManager>();
+            items.allScriptableItems = content;
+            items.InitAllItems();
+            var ui = new GameObject("InventoryUI").AddComponent<InventoryUI>();
+            ui.inventoryParent = new GameObject("Bag").transform;
+            ui.hotkeysTransform = new GameObject("Hotkeys").transform;
+            Cells(ui.inventoryParent, 2, InventoryCell.CellType.Inventory);
+            ui.hotkeyCells = Cells(ui.hotkeysTransform, 2, InventoryCell.CellType.Inventory);
+            ui.FillCellList();
+            ui.allCells = ui.cells.ToArray();
+            var player = new GameObject("Player");
+            player.AddComponent<PlayerStatus>();
+            player.AddComponent<PlayerMovement>();
+            player.AddComponent<UseInventory>();
+            new GameObject("Hotbar").AddComponent<Hotbar>();
+            new GameObject("OtherInput").AddComponent<OtherInput>();
+            new GameObject("StatusMessage").AddComponent<StatusMessage>().text = new GameObject("StatusText").AddComponent<TextMeshProUGUI>();
+            return items;
+        }
+
+        // Job 11: pickups go to the hotbar first, shift-click puts a stack into the open chest, and items are kept on death.
+        [Fact]
+        public void InventoryPicksUpToHotbarDepositsAndKeepsItemsOnDeath()
+        {
+            MuckPackRuntime.ApplySettings(MuckPackSettings.CreateDefault(true), "config");
+            ItemManager items = LocalPlayer(Item("Wood"), Item("Rock"));
+            InventoryUI ui = InventoryUI.Instance;
+            ui.AddItemToInventory(Item("Wood").Also(i => { i.id = 0; i.amount = 5; }));
+            ui.AddItemToInventory(Item("Rock").Also(i => { i.id = 1; i.amount = 40; }));
+            Assert.Equal("Wood", ui.hotkeyCells[0].currentItem.name);
+            Assert.Equal("Rock", ui.hotkeyCells[1].currentItem.name);
+
+            var chestObject = new GameObject("Chest");
+            Chest chest = chestObject.AddComponent<Chest>();
+            chest.cells = new InventoryItem[2];
+            chest.locked = new bool[2];
+            chest.id = 3;
+            var chestUi = new GameObject("ChestUI").AddComponent<ChestUI>();
+            chestUi.cells = Cells(chestUi.transform, 2, InventoryCell.CellType.Chest);
+            chestUi.cells[0].currentItem = Item("Rock").Also(i => { i.id = 1; i.amount = 60; });
+            OtherInput.Instance.craftingState = OtherInput.CraftingState.Chest;
+            OtherInput.Instance.currentChest = chest;
+            OtherInput.Instance.chest = chestUi;
+            LocalClient local = new GameObject("LocalClient").AddComponent<LocalClient>();
+            local.serverHost = 555UL;
+            LobbyKit.Drain(555UL);
+            Input.SetKey(KeyCode.LeftShift, true);
+            try
+            {
+                ui.hotkeyCells[1].OnPointerDown(new PointerEventData(null) { button = PointerEventData.InputButton.Left });
+            }
+            finally
+            {
+                Input.SetKey(KeyCode.LeftShift, false);
+            }
+
+            Assert.Null(ui.hotkeyCells[1].currentItem);
+            Assert.Equal(69, chestUi.cells[0].currentItem.amount);
+            Assert.Equal(31, chestUi.cells[1].currentItem.amount);
+            Assert.Equal(31, chest.cells[1].amount);
+            Assert.Equal(2, Enumerable.Range(0, 5).Select(_ => Steamworks.SteamNetworking.ReadP2PPacketSentTo(555UL, 1)).Count(p => p.HasValue));
+
+            PlayerStatus.Instance.armor[0] = Item("Helmet");
+            PlayerStatus.Instance.DealDamage(500);
+            Assert.Equal("Wood", ui.hotkeyCells[0].currentItem.name);
+            Assert.Equal("Helmet", PlayerStatus.Instance.armor[0].name);
+        }
+    }
+
+    internal static class Fluent
+    {
+        public static T Also<T>(this T value, System.Action<T> change)
+        {
+            change(value);
+            return value;
+        }
+    }
+}
