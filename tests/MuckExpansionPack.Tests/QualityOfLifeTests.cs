@@ -35,7 +35,6 @@ namespace MuckExpansionPack.Tests
         /// <summary>A local player in a match: items, inventory (2 hotbar + 2 bag cells), status, movement, hotbar.</summary>
         private static ItemManager LocalPlayer(params InventoryItem[] content)
         {
-            Scene.Clear();
             var items = new GameObject("ItemManager").AddComponent<ItemManager>();
             items.allScriptableItems = content;
             items.InitAllItems();
@@ -61,6 +60,7 @@ namespace MuckExpansionPack.Tests
         public void InventoryPicksUpToHotbarDepositsAndKeepsItemsOnDeath()
         {
             MuckPackRuntime.ApplySettings(MuckPackSettings.CreateDefault(true), "config");
+            Scene.Clear();
             ItemManager items = LocalPlayer(Item("Wood"), Item("Rock"));
             InventoryUI ui = InventoryUI.Instance;
             ui.AddItemToInventory(Item("Wood").Also(i => { i.id = 0; i.amount = 5; }));
@@ -102,6 +102,48 @@ namespace MuckExpansionPack.Tests
             PlayerStatus.Instance.DealDamage(500);
             Assert.Equal("Wood", ui.hotkeyCells[0].currentItem.name);
             Assert.Equal("Helmet", PlayerStatus.Instance.armor[0].name);
+        }
+
+        // Job 11: with custom modifiers the stamina and revive settings apply; torches burn brighter once however often items load; custom stations are active when built.
+        [Fact]
+        public void CustomModifiersTorchesAndStationsApply()
+        {
+            MuckPackRuntime.ApplySettings(MuckPackSettings.Create(PackGameMode.Classic, PackDifficultySet.Rebalanced, true, true, PackMultiplayerScaling.Vanilla, PackNightSpawning.Vanilla, 0, false, 241, 0, 0, 0, 0, 0, 0, 0, 100, 100, 100, 100, 100, 100, 50, 200, 50, 25), "host lobby");
+            Scene.Clear();
+            var torchPrefab = new GameObject("TorchPrefab");
+            Light flame = new GameObject("Flame").AddComponent<Light>();
+            flame.transform.SetParent(torchPrefab.transform);
+            flame.range = 8f;
+            flame.intensity = 2f;
+            var stationPrefab = new GameObject("DarkAnvilPrefab");
+            stationPrefab.SetActive(false);
+            ItemManager items = LocalPlayer(Item("Torch").Also(i => i.prefab = torchPrefab), Item("Dark Anvil").Also(i => i.prefab = stationPrefab));
+            items.InitAllItems();
+            Assert.Equal(14f, flame.range, 3);
+            Assert.Equal(2.5f, flame.intensity, 3);
+
+            new GameObject("ResourceManager").AddComponent<ResourceManager>();
+            BuildManager builder = new GameObject("BuildManager").AddComponent<BuildManager>();
+            GameObject station = builder.BuildItem(items.GetItemByName("Dark Anvil").id, 1, Vector3.zero);
+            Assert.True(station.activeSelf);
+
+            PlayerStatus status = PlayerStatus.Instance;
+            PlayerMovement.Instance.transform.position = new Vector3(0f, -1f, 0f);
+            Scene.Step(60);
+            Assert.Equal(94f, status.stamina, 1);
+            PlayerMovement.Instance.transform.position = Vector3.zero;
+            PlayerMovement.Instance.grounded = true;
+            status.stamina = 10f;
+            Scene.Step(60);
+            Assert.Equal(40f, status.stamina, 1);
+
+            GraveInteract grave = new GameObject("Grave").AddComponent<GraveInteract>();
+            grave.SetTime(30f);
+            Assert.Equal(25f, grave.timeLeft);
+
+            MuckPackRuntime.ApplySettings(MuckPackSettings.CreateDefault(true), "config");
+            grave.SetTime(30f);
+            Assert.Equal(30f, grave.timeLeft);
         }
     }
 

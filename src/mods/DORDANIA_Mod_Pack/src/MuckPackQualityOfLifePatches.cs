@@ -22,6 +22,7 @@ namespace MuckExpansionPack
         private const float TorchIntensityMultiplier = 1.25f;
         private static int lastBowHintItemId = -1;
         private static float bowHintVisibleUntil;
+        private static readonly HashSet<GameObject> ImprovedTorchPrefabs = new HashSet<GameObject>();
 
         [HarmonyPatch(typeof(InventoryUI), "FillCellList")]
         [HarmonyPrefix]
@@ -365,6 +366,12 @@ namespace MuckExpansionPack
 
             foreach (var item in __instance.allScriptableItems)
             {
+                // Items load again for every game; a prefab's lights are improved once.
+                if (item != null && item.prefab != null && !ImprovedTorchPrefabs.Add(item.prefab))
+                {
+                    continue;
+                }
+
                 ImproveTorchLights(item != null ? item.prefab : null, item != null ? item.name : null);
             }
         }
