@@ -145,6 +145,47 @@ namespace MuckExpansionPack.Tests
             grave.SetTime(30f);
             Assert.Equal(30f, grave.timeLeft);
         }
+
+        // Job 11: a held bow zooms on right click with a 5 s "Right click to aim" hint; dead players' map markers are greyed until they respawn.
+        [Fact]
+        public void BowZoomsWithHintAndDeadPlayersAreGreyedOnTheMap()
+        {
+            Scene.Clear();
+            LocalPlayer(Item("Bow", InventoryItem.ItemType.Bow));
+            InventoryUI.Instance.gameObject.SetActive(false);
+            InventoryUI.Instance.hotkeyCells[0].ForceAddItem(ItemManager.Instance.allItems[0], 1);
+            Hotbar.Instance.UpdateHotbar();
+            var cameraRig = new GameObject("Camera").AddComponent<MoveCamera>();
+            cameraRig.mainCam = cameraRig.gameObject.AddComponent<Camera>();
+            cameraRig.mainCam.fieldOfView = 90f;
+            new GameObject("CurrentSettings").AddComponent<CurrentSettings>().fov = 90f;
+            GameManager game = new GameObject("GameManager").AddComponent<GameManager>();
+            GameManager.state = GameManager.GameState.Game;
+            InputManager.rightClick = KeyCode.Mouse1;
+            Scene.Step();
+            GameObject hint = Object.FindObjectsOfType<GameObject>(true).Single(g => g.name == "Muck Expansion Bow Aim Hint");
+            Assert.True(hint.activeSelf);
+            Assert.Equal("Right click to aim", hint.GetComponentInChildren<TextMeshProUGUI>(true).text);
+            Input.SetKey(KeyCode.Mouse1, true);
+            Scene.Step(120);
+            Assert.Equal(61.2f, cameraRig.mainCam.fieldOfView, 1);
+            Input.SetKey(KeyCode.Mouse1, false);
+            Scene.Step(240);
+            Assert.Equal(90f, cameraRig.mainCam.fieldOfView, 1);
+            Assert.False(hint.activeSelf);
+
+            var map = new GameObject("Map").AddComponent<Map>();
+            var marker = new GameObject("Marker", typeof(RectTransform), typeof(RawImage));
+            new GameObject("Name", typeof(RectTransform), typeof(TextMeshProUGUI)).transform.SetParent(marker.transform);
+            marker.GetComponentInChildren<TextMeshProUGUI>().text = "Bob";
+            map.mapMarkers.Add(new Map.MapMarker { type = Map.MarkerType.Player, marker = marker });
+            game.SpawnPlayer(1, "Bob");
+            game.KillPlayer(1);
+            Assert.Equal(new Color(0.5f, 0.5f, 0.5f, 0.5f), marker.GetComponent<RawImage>().color);
+            game.RespawnPlayer(1);
+            Assert.Equal(Color.white, marker.GetComponent<RawImage>().color);
+            GameManager.state = 0;
+        }
     }
 
     internal static class Fluent
