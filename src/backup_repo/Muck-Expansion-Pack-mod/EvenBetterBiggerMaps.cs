@@ -124,6 +124,8 @@ namespace MuckExpansionPack
         {
             if (!IsEnabled())
             {
+                // The map size is static: a big map of an earlier game must not carry over.
+                MapGenerator.mapChunkSize = EvenBetterBiggerMapsPolicy.VanillaIslandSize;
                 return;
             }
 
@@ -256,7 +258,7 @@ namespace MuckExpansionPack
             float topLeftX = (width - 1) / -2f;
             float topLeftZ = (height - 1) / 2f;
             int meshSimplificationIncrement = levelOfDetail == 0 ? 1 : levelOfDetail * 2;
-            int verticesPerLine = (int)Math.Ceiling((double)(width - 1) / meshSimplificationIncrement + 1);
+            int verticesPerLine = (width - 1) / meshSimplificationIncrement + 1;
             MeshData meshData = new MeshData(verticesPerLine, verticesPerLine);
             int vertexIndex = 0;
 
@@ -267,7 +269,7 @@ namespace MuckExpansionPack
                     meshData.vertices[vertexIndex] = new Vector3(topLeftX + x, heightCurve.Evaluate(heightMap[x, y]) * heightMultiplier, topLeftZ - y);
                     meshData.uvs[vertexIndex] = new Vector2(x / (float)width, y / (float)height);
 
-                    if (x < width - 1 && y < height - 1)
+                    if (x + meshSimplificationIncrement < width && y + meshSimplificationIncrement < height)
                     {
                         meshData.AddTriangle(vertexIndex, vertexIndex + verticesPerLine + 1, vertexIndex + verticesPerLine);
                         meshData.AddTriangle(vertexIndex + verticesPerLine + 1, vertexIndex, vertexIndex + 1);
