@@ -20,9 +20,16 @@ namespace MuckExpansionPack.Tests
             Assert.Equal("241", LobbyKit.Shown("Island Size"));
             Assert.Equal(MuckPackLobbyText.GetCustomModifierText(false), LobbyKit.Shown("Custom"));
 
+            Assert.False(LobbyKit.Control("Stamina Drain %").transform.parent.gameObject.activeSelf);
+            LobbyKit.Drain(201UL);
             LobbyKit.Type("Island Size", "400");
+            LobbyKit.Sent live = LobbyKit.Envelopes(201UL, 0).Single(e => e.Name == "ClientHandlePackSettings");
+            Assert.Equal(400, live.Ints[9]);
+            Assert.Equal(int.MinValue, live.Ints[31]);
             LobbyKit.Click("Custom");
+            Assert.True(LobbyKit.Control("Stamina Drain %").transform.parent.gameObject.activeSelf);
             LobbyKit.Type("Stamina Drain %", "80");
+            LobbyKit.Type("Jump Stamina %", "lots");
             LobbyKit.Type("Revive Time (s)", "999");
             LobbyKit.Type(MuckPackLobbyText.SeedLabel, "12345");
             LobbyKit.Drain(201UL);
@@ -32,6 +39,7 @@ namespace MuckExpansionPack.Tests
             Assert.Equal(400, applied.MapSettings.IslandSize);
             Assert.True(applied.EnableCustomModifiers);
             Assert.Equal(80, applied.StaminaDrainPercent);
+            Assert.Equal(50, applied.JumpStaminaCostPercent);
             Assert.Equal(300, applied.ReviveTimeSeconds);
             LobbyKit.Sent sent = LobbyKit.Envelopes(201UL, 0).Last(e => e.Name == "ClientHandlePackSettings");
             Assert.Equal(32, sent.Ints.Length);
