@@ -19,7 +19,7 @@ namespace MuckExpansionPack.Tests
         [Fact]
         public void BigMapSettingsShapeTheWorldAndAreUndoneWhenOff()
         {
-            MuckPackRuntime.ApplySettings(MuckPackSettings.CreateDefault(true), "config");
+            LobbyKit.RestoreDefaults();
             LobbyKit.Host(0);
             LobbyKit.Type("Island Size", "250");
             LobbyKit.Type("Houses", "12");
@@ -66,6 +66,7 @@ namespace MuckExpansionPack.Tests
             Scene.Step();
             Assert.False(MuckPackRuntime.CurrentSettings.MapSettings.Enabled);
             Assert.Equal(241, MapGenerator.mapChunkSize);
+            LobbyKit.RestoreDefaults();
         }
     }
 }

@@ -102,6 +102,13 @@ namespace MuckExpansionPack.Tests
             Scene.Step();
         }
 
+        /// <summary>Puts the pack settings and the static map size back as the plugin starts them, for the tests that follow.</summary>
+        public static void RestoreDefaults()
+        {
+            MuckPackRuntime.ApplySettings(MuckPackSettings.CreateDefault(true), "config");
+            MapGenerator.mapChunkSize = EvenBetterBiggerMapsPolicy.VanillaIslandSize;
+        }
+
         public static void Drain(params ulong[] ids)
         {
             foreach (ulong id in ids)

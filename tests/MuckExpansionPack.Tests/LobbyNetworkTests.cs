@@ -93,6 +93,7 @@ namespace MuckExpansionPack.Tests
             Assert.Contains(ManualLogSource.Lines, line => line.Contains("Rejected DalteTra packet from Steam ID 201: wrong network channel."));
             Assert.Empty(LobbyKit.Envelopes(302UL, 0));
             Assert.DoesNotContain(LobbyKit.Envelopes(201UL, 0), e => e.Name == "result");
+            LobbyKit.RestoreDefaults();
         }
     }
 }

@@ -14,7 +14,7 @@ namespace MuckExpansionPack.Tests
         [Fact]
         public void HostPanelIsReadIntoTheRuntimeAndSentAsPacketInts()
         {
-            MuckPackRuntime.ApplySettings(MuckPackSettings.CreateDefault(true), "config");
+            LobbyKit.RestoreDefaults();
             LobbyKit.Host(1);
             Assert.NotNull(LobbyKit.Panel());
             Assert.Equal("241", LobbyKit.Shown("Island Size"));
@@ -48,6 +48,7 @@ namespace MuckExpansionPack.Tests
             Assert.Equal("12345", sent.Strings[0]);
             Scene.Step();
             Assert.Equal(12345, GameManager.gameSettings.Seed);
+            LobbyKit.RestoreDefaults();
         }
 
         // Job 2: a joined client shows and applies the host's values read-only; a different seed at start is reported.
@@ -82,6 +83,7 @@ namespace MuckExpansionPack.Tests
 
             Scene.Step();
             Assert.Contains(ManualLogSource.Lines, line => line.Contains("Host seed mismatch. Expected 777 but vanilla start packet supplied 778."));
+            LobbyKit.RestoreDefaults();
         }
 
         // Job 3: Host creates one owned lobby (callbacks suppressed for it) and reuses it on a second Host press.

@@ -59,7 +59,7 @@ namespace MuckExpansionPack.Tests
         [Fact]
         public void InventoryPicksUpToHotbarDepositsAndKeepsItemsOnDeath()
         {
-            MuckPackRuntime.ApplySettings(MuckPackSettings.CreateDefault(true), "config");
+            LobbyKit.RestoreDefaults();
             Scene.Clear();
             ItemManager items = LocalPlayer(Item("Wood"), Item("Rock"));
             InventoryUI ui = InventoryUI.Instance;
@@ -141,7 +141,7 @@ namespace MuckExpansionPack.Tests
             grave.SetTime(30f);
             Assert.Equal(25f, grave.timeLeft);
 
-            MuckPackRuntime.ApplySettings(MuckPackSettings.CreateDefault(true), "config");
+            LobbyKit.RestoreDefaults();
             grave.SetTime(30f);
             Assert.Equal(30f, grave.timeLeft);
         }
