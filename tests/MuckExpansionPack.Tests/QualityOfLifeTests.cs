@@ -188,7 +188,7 @@ namespace MuckExpansionPack.Tests
         }
     }
 
-    internal static class Fluent
+    internal static class QualityOfLifeFluent
     {
         public static T Also<T>(this T value, System.Action<T> change)
         {
