@@ -1,0 +1,199 @@
+using System.Linq;
+using TMPro;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+using Xunit;
+
+namespace MuckExpansionPack.Tests
+{
+    [Collection(GameCollection.Name)]
+    public sealed class QualityOfLifeTests
+    {
+        private static InventoryItem Item(string name, InventoryItem.ItemType type = InventoryItem.ItemType.Item)
+        {
+            InventoryItem item = ScriptableObject.CreateInstance<InventoryItem>();
+            item.name = name;
+            item.type = type;
+            item.stackable = true;
+            item.max = 69;
+            return item;
+        }
+
+        private static InventoryCell[] Cells(Transform parent, int count, InventoryCell.CellType type)
+        {
+            return Enumerable.Range(0, count).Select(i =>
+            {
+                var cell = new GameObject(parent.name + i).AddComponent<InventoryCell>();
+                cell.transform.SetParent(parent);
+                cell.cellType = type;
+                cell.cellId = i;
+                return cell;
+            }).ToArray();
+        }
+
+        /// <summary>A local player in a match: items, inventory (2 hotbar + 2 bag cells), status, movement, hotbar.</summary>
+        private static ItemManager LocalPlayer(params InventoryItem[] content)
+        {
+            var items = new GameObject("ItemManager").AddComponent<ItemManager>();
+            items.allScriptableItems = content;
+            items.InitAllItems();
+            var ui = new GameObject("InventoryUI").AddComponent<InventoryUI>();
+            ui.inventoryParent = new GameObject("Bag").transform;
+            ui.hotkeysTransform = new GameObject("Hotkeys").transform;
+            Cells(ui.inventoryParent, 2, InventoryCell.CellType.Inventory);
+            ui.hotkeyCells = Cells(ui.hotkeysTransform, 2, InventoryCell.CellType.Inventory);
+            ui.FillCellList();
+            ui.allCells = ui.cells.ToArray();
+            var player = new GameObject("Player");
+            player.AddComponent<PlayerStatus>();
+            player.AddComponent<PlayerMovement>();
+            player.AddComponent<UseInventory>();
+            new GameObject("Hotbar").AddComponent<Hotbar>();
+            new GameObject("OtherInput").AddComponent<OtherInput>();
+            new GameObject("StatusMessage").AddComponent<StatusMessage>().text = new GameObject("StatusText").AddComponent<TextMeshProUGUI>();
+            return items;
+        }
+
+        // Job 11: pickups go to the hotbar first, shift-click puts a stack into the open chest, and items are kept on death.
+        [Fact]
+        public void InventoryPicksUpToHotbarDepositsAndKeepsItemsOnDeath()
+        {
+            LobbyKit.RestoreDefaults();
+            Scene.Clear();
+            ItemManager items = LocalPlayer(Item("Wood"), Item("Rock"));
+            InventoryUI ui = InventoryUI.Instance;
+            ui.AddItemToInventory(Item("Wood").Also(i => { i.id = 0; i.amount = 5; }));
+            ui.AddItemToInventory(Item("Rock").Also(i => { i.id = 1; i.amount = 40; }));
+            Assert.Equal("Wood", ui.hotkeyCells[0].currentItem.name);
+            Assert.Equal("Rock", ui.hotkeyCells[1].currentItem.name);
+
+            var chestObject = new GameObject("Chest");
+            Chest chest = chestObject.AddComponent<Chest>();
+            chest.cells = new InventoryItem[2];
+            chest.locked = new bool[2];
+            chest.id = 3;
+            var chestUi = new GameObject("ChestUI").AddComponent<ChestUI>();
+            chestUi.cells = Cells(chestUi.transform, 2, InventoryCell.CellType.Chest);
+            chestUi.cells[0].currentItem = Item("Rock").Also(i => { i.id = 1; i.amount = 60; });
+            OtherInput.Instance.craftingState = OtherInput.CraftingState.Chest;
+            OtherInput.Instance.currentChest = chest;
+            OtherInput.Instance.chest = chestUi;
+            LocalClient local = new GameObject("LocalClient").AddComponent<LocalClient>();
+            local.serverHost = 555UL;
+            LobbyKit.Drain(555UL);
+            Input.SetKey(KeyCode.LeftShift, true);
+            try
+            {
+                ui.hotkeyCells[1].OnPointerDown(new PointerEventData(null) { button = PointerEventData.InputButton.Left });
+            }
+            finally
+            {
+                Input.SetKey(KeyCode.LeftShift, false);
+            }
+
+            Assert.Null(ui.hotkeyCells[1].currentItem);
+            Assert.Equal(69, chestUi.cells[0].currentItem.amount);
+            Assert.Equal(31, chestUi.cells[1].currentItem.amount);
+            Assert.Equal(31, chest.cells[1].amount);
+            Assert.Equal(2, Enumerable.Range(0, 5).Select(_ => Steamworks.SteamNetworking.ReadP2PPacketSentTo(555UL, 1)).Count(p => p.HasValue));
+
+            PlayerStatus.Instance.armor[0] = Item("Helmet");
+            PlayerStatus.Instance.DealDamage(500);
+            Assert.Equal("Wood", ui.hotkeyCells[0].currentItem.name);
+            Assert.Equal("Helmet", PlayerStatus.Instance.armor[0].name);
+        }
+
+        // Job 11: with custom modifiers the stamina and revive settings apply; torches burn brighter once however often items load; custom stations are active when built.
+        [Fact]
+        public void CustomModifiersTorchesAndStationsApply()
+        {
+            MuckPackRuntime.ApplySettings(MuckPackSettings.Create(PackGameMode.Classic, PackDifficultySet.Rebalanced, true, true, PackMultiplayerScaling.Vanilla, PackNightSpawning.Vanilla, 0, false, 241, 0, 0, 0, 0, 0, 0, 0, 100, 100, 100, 100, 100, 100, 50, 200, 50, 25), "host lobby");
+            Scene.Clear();
+            var torchPrefab = new GameObject("TorchPrefab");
+            Light flame = new GameObject("Flame").AddComponent<Light>();
+            flame.transform.SetParent(torchPrefab.transform);
+            flame.range = 8f;
+            flame.intensity = 2f;
+            var stationPrefab = new GameObject("DarkAnvilPrefab");
+            stationPrefab.SetActive(false);
+            ItemManager items = LocalPlayer(Item("Torch").Also(i => i.prefab = torchPrefab), Item("Dark Anvil").Also(i => i.prefab = stationPrefab));
+            items.InitAllItems();
+            Assert.Equal(14f, flame.range, 3);
+            Assert.Equal(2.5f, flame.intensity, 3);
+
+            new GameObject("ResourceManager").AddComponent<ResourceManager>();
+            BuildManager builder = new GameObject("BuildManager").AddComponent<BuildManager>();
+            GameObject station = builder.BuildItem(items.GetItemByName("Dark Anvil").id, 1, Vector3.zero);
+            Assert.True(station.activeSelf);
+
+            PlayerStatus status = PlayerStatus.Instance;
+            PlayerMovement.Instance.transform.position = new Vector3(0f, -1f, 0f);
+            Scene.Step(60);
+            Assert.Equal(94f, status.stamina, 1);
+            PlayerMovement.Instance.transform.position = Vector3.zero;
+            PlayerMovement.Instance.grounded = true;
+            status.stamina = 10f;
+            Scene.Step(60);
+            Assert.Equal(40f, status.stamina, 1);
+
+            GraveInteract grave = new GameObject("Grave").AddComponent<GraveInteract>();
+            grave.SetTime(30f);
+            Assert.Equal(25f, grave.timeLeft);
+
+            LobbyKit.RestoreDefaults();
+            grave.SetTime(30f);
+            Assert.Equal(30f, grave.timeLeft);
+        }
+
+        // Job 11: a held bow zooms on right click with a 5 s "Right click to aim" hint; dead players' map markers are greyed until they respawn.
+        [Fact]
+        public void BowZoomsWithHintAndDeadPlayersAreGreyedOnTheMap()
+        {
+            Scene.Clear();
+            LocalPlayer(Item("Bow", InventoryItem.ItemType.Bow));
+            InventoryUI.Instance.gameObject.SetActive(false);
+            InventoryUI.Instance.hotkeyCells[0].ForceAddItem(ItemManager.Instance.allItems[0], 1);
+            Hotbar.Instance.UpdateHotbar();
+            var cameraRig = new GameObject("Camera").AddComponent<MoveCamera>();
+            cameraRig.mainCam = cameraRig.gameObject.AddComponent<Camera>();
+            cameraRig.mainCam.fieldOfView = 90f;
+            new GameObject("CurrentSettings").AddComponent<CurrentSettings>().fov = 90f;
+            GameManager game = new GameObject("GameManager").AddComponent<GameManager>();
+            GameManager.state = GameManager.GameState.Game;
+            InputManager.rightClick = KeyCode.Mouse1;
+            Scene.Step();
+            GameObject hint = Object.FindObjectsOfType<GameObject>(true).Single(g => g.name == "Muck Expansion Bow Aim Hint");
+            Assert.True(hint.activeSelf);
+            Assert.Equal("Right click to aim", hint.GetComponentInChildren<TextMeshProUGUI>(true).text);
+            Input.SetKey(KeyCode.Mouse1, true);
+            Scene.Step(120);
+            Assert.Equal(61.2f, cameraRig.mainCam.fieldOfView, 1);
+            Input.SetKey(KeyCode.Mouse1, false);
+            Scene.Step(240);
+            Assert.Equal(90f, cameraRig.mainCam.fieldOfView, 1);
+            Assert.False(hint.activeSelf);
+
+            var map = new GameObject("Map").AddComponent<Map>();
+            var marker = new GameObject("Marker", typeof(RectTransform), typeof(RawImage));
+            new GameObject("Name", typeof(RectTransform), typeof(TextMeshProUGUI)).transform.SetParent(marker.transform);
+            marker.GetComponentInChildren<TextMeshProUGUI>().text = "Bob";
+            map.mapMarkers.Add(new Map.MapMarker { type = Map.MarkerType.Player, marker = marker });
+            game.SpawnPlayer(1, "Bob");
+            game.KillPlayer(1);
+            Assert.Equal(new Color(0.5f, 0.5f, 0.5f, 0.5f), marker.GetComponent<RawImage>().color);
+            game.RespawnPlayer(1);
+            Assert.Equal(Color.white, marker.GetComponent<RawImage>().color);
+            GameManager.state = 0;
+        }
+    }
+
+    internal static class QualityOfLifeFluent
+    {
+        public static T Also<T>(this T value, System.Action<T> change)
+        {
+            change(value);
+            return value;
+        }
+    }
+}
