@@ -368,7 +368,7 @@ namespace MuckExpansionPack
             if (LocalClient.serverOwner)
             {
                 if (ImpactSequences.TryAccept(steamId, localImpactSequence))
-                    BroadcastShieldImpact(playerId, steamId, localImpactSequence, kind);
+                    BroadcastShieldImpact(playerId, steamId, NextImpactSequence(steamId), kind);
             }
             else
             {
@@ -402,8 +402,7 @@ namespace MuckExpansionPack
             if (!LocalClient.serverOwner || result == null ||
                 !MuckPackShieldFeedbackPolicy.ShouldSynchronizeImpact(result.Kind) ||
                 !TryResolveServerIdentity(playerId, out ulong steamId)) return;
-            long sequence = AuthoritativeImpactSequences.TryGetValue(steamId, out long previous) ? previous + 1L : 1L;
-            AuthoritativeImpactSequences[steamId] = sequence;
+            long sequence = NextImpactSequence(steamId);
             if (States.TryGetValue(steamId, out Entry entry) && result.Kind == MuckPackShieldImpactKind.Parry)
             {
                 States[steamId] = new Entry(entry.PlayerId, entry.Sequence, entry.State, float.NegativeInfinity);
@@ -422,7 +421,16 @@ namespace MuckExpansionPack
                         Mathf.RoundToInt(result.StaminaCost * 1000f), checked((int)sequence) }
                 });
             }
-            if (ImpactSequences.TryAccept(steamId, sequence)) BroadcastShieldImpact(playerId, steamId, sequence, result.Kind);
+            BroadcastShieldImpact(playerId, steamId, sequence, result.Kind);
+        }
+
+        // The host numbers every relayed impact of a player on one counter; ImpactSequences only
+        // orders what that player's own client reports (on the host) or what the host relays (on clients).
+        private static long NextImpactSequence(ulong steamId)
+        {
+            long sequence = AuthoritativeImpactSequences.TryGetValue(steamId, out long previous) ? previous + 1L : 1L;
+            AuthoritativeImpactSequences[steamId] = sequence;
+            return sequence;
         }
 
         public static void Cleanup()
@@ -520,7 +528,7 @@ namespace MuckExpansionPack
             MuckPackShieldImpactKind kind = (MuckPackShieldImpactKind)packet.ReadInt();
             if (!MuckPackShieldFeedbackPolicy.ShouldSynchronizeImpact(kind) || !ImpactSequences.TryAccept(steamId, sequence)) return;
             MuckPackOffhandRuntime.PlayRemoteShieldImpact(fromClient, kind);
-            BroadcastShieldImpact(fromClient, steamId, sequence, kind);
+            BroadcastShieldImpact(fromClient, steamId, NextImpactSequence(steamId), kind);
         }
 
         private static void HandleShieldImpact(Packet packet)
@@ -528,7 +536,7 @@ namespace MuckExpansionPack
             int playerId = packet.ReadInt();
             long sequence = packet.ReadInt();
             MuckPackShieldImpactKind kind = (MuckPackShieldImpactKind)packet.ReadInt();
-            if (!ulong.TryParse(packet.ReadString(), out ulong steamId) ||
+            if (LocalClient.serverOwner || !ulong.TryParse(packet.ReadString(), out ulong steamId) ||
                 !MuckPackShieldFeedbackPolicy.ShouldSynchronizeImpact(kind) ||
                 !ImpactSequences.TryAccept(steamId, sequence)) return;
             int localId = LocalClient.instance != null ? LocalClient.instance.myId : -1;
