@@ -62,13 +62,18 @@ public class PlayerStatus : MonoBehaviour
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void DealDamage(int damage, int damageType = 0, bool ignoreProtection = false)
     {
-        Damage(Mathf.RoundToInt(hp + shield) - damage, damageType, ignoreProtection);
+        LoseHp(damage);
     }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void Damage(int newHp, int damageType = 0, bool ignoreProtection = false)
     {
-        float damage = hp + shield - newHp;
+        LoseHp(hp + shield - newHp);
+    }
+
+    // A hit dealt here and a new hp set by the host are two ways in; the shield takes the loss first.
+    private void LoseHp(float damage)
+    {
         float absorbed = Mathf.Min(shield, damage);
         shield -= absorbed;
         hp -= damage - absorbed;
@@ -161,9 +166,18 @@ public class PlayerMovement : MonoBehaviour
         return transform.position.y < 0f;
     }
 
+    private void FixedUpdate()
+    {
+        Movement();
+    }
+
+    // Walks along the movement axes (relative to orientation when set) at the walking speed.
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void Movement()
     {
+        Vector3 input = Vector3.ClampMagnitude(new Vector3(Input.GetAxisRaw("Horizontal"), 0f, Input.GetAxisRaw("Vertical")), 1f);
+        Transform basis = orientation != null ? orientation : transform;
+        transform.position += (basis.right * input.x + basis.forward * input.z) * maxWalkSpeed * Time.fixedDeltaTime;
     }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
