@@ -1,7 +1,8 @@
 // Stand-in for the Unity engine's physics (Physics, colliders, Rigidbody, Collision, RaycastHit,
-// LayerMask), written from how the mod calls them. There is no physics world: every query returns
-// no hit (false / empty), colliders keep their shape and report bounds from it, a Rigidbody keeps its
-// velocity without moving anything. Not Unity's code.
+// LayerMask), written from how the mod calls them. There is no physics world: ray and sphere casts
+// are plain queries against the world bounds of the colliders in the scene, other queries return no
+// hit, colliders keep their shape and report bounds from it, a Rigidbody keeps its velocity without
+// moving anything. Not Unity's code.
 using System;
 
 namespace UnityEngine
@@ -12,12 +13,54 @@ namespace UnityEngine
     {
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
-            hitInfo = default;
-            return false;
+            RaycastHit[] hits = RaycastAll(origin, direction, maxDistance, layerMask, queryTriggerInteraction);
+            hitInfo = hits.Length > 0 ? hits[0] : default;
+            return hits.Length > 0;
         }
 
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask = ~0, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => new RaycastHit[0];
-        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance, int layerMask) => new RaycastHit[0];
+        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask = ~0, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Cast(origin, direction, 0f, maxDistance, layerMask, queryTriggerInteraction != QueryTriggerInteraction.Ignore);
+        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance, int layerMask) => Cast(origin, direction, radius, maxDistance, layerMask, true);
+
+        // A query, not a simulation: the ray (widened by radius) against the world bounds of every enabled collider in the mask, nearest first.
+        private static RaycastHit[] Cast(Vector3 origin, Vector3 direction, float radius, float maxDistance, int layerMask, bool triggers)
+        {
+            Vector3 dir = direction.normalized;
+            var hits = new System.Collections.Generic.List<RaycastHit>();
+            foreach (Collider collider in Object.FindObjectsOfType<Collider>())
+            {
+                if (!collider.enabled || (collider.isTrigger && !triggers) || (layerMask & (1 << collider.gameObject.layer)) == 0) continue;
+                Bounds bounds = collider.bounds;
+                bounds.Expand(radius * 2f);
+                if (Intersect(bounds, origin, dir, out float distance, out Vector3 normal) && distance <= maxDistance)
+                    hits.Add(new RaycastHit { point = origin + dir * distance, normal = normal, distance = distance, collider = collider });
+            }
+            hits.Sort((a, b) => a.distance.CompareTo(b.distance));
+            return hits.ToArray();
+        }
+
+        // Slab test; a ray starting inside hits at distance 0.
+        internal static bool Intersect(Bounds bounds, Vector3 origin, Vector3 dir, out float distance, out Vector3 normal)
+        {
+            float near = 0f, far = float.PositiveInfinity;
+            normal = -dir;
+            distance = 0f;
+            for (int axis = 0; axis < 3; axis++)
+            {
+                if (Mathf.Abs(dir[axis]) < 1e-8f)
+                {
+                    if (origin[axis] < bounds.min[axis] || origin[axis] > bounds.max[axis]) return false;
+                    continue;
+                }
+                float enter = (bounds.min[axis] - origin[axis]) / dir[axis], exit = (bounds.max[axis] - origin[axis]) / dir[axis];
+                float side = -1f;
+                if (enter > exit) { (enter, exit) = (exit, enter); side = 1f; }
+                if (enter > near) { near = enter; normal = Vector3.zero; normal[axis] = side; }
+                far = Mathf.Min(far, exit);
+                if (near > far) return false;
+            }
+            distance = near;
+            return true;
+        }
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask) => new Collider[0];
         public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => new Collider[0];
         public static bool CheckSphere(Vector3 position, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => false;
@@ -64,7 +107,9 @@ namespace UnityEngine
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
         {
             hitInfo = default;
-            return false;
+            if (!enabled || !Physics.Intersect(bounds, ray.origin, ray.direction.normalized, out float distance, out Vector3 normal) || distance > maxDistance) return false;
+            hitInfo = new RaycastHit { point = ray.GetPoint(distance), normal = normal, distance = distance, collider = this };
+            return true;
         }
     }
 
