@@ -34,8 +34,10 @@ namespace MuckExpansionPack.Tests
             net.AddComponent<ResourceManager>();
             net.AddComponent<World>().water = new GameObject("Water").transform;
             ItemManager items = net.AddComponent<ItemManager>();
-            items.allScriptableItems = new[] { "Coin", "Apple", "Coal", "Blue Gem", "Anvil", "Rock" }.Select(n => Item(n)).ToArray();
+            items.allScriptableItems = new[] { "Coin", "Apple", "Coal", "Blue Gem", "Anvil", "Rock", "Red Gem", "Yellow Gem", "Green Gem", "Pink Gem", "Iron Helmet" }.Select(n => Item(n)).ToArray();
             items.allScriptableItems[1].tag = InventoryItem.ItemTag.Food;
+            items.allScriptableItems[10].type = InventoryItem.ItemType.Armor;
+            items.allScriptableItems[10].tag = InventoryItem.ItemTag.ArmorHelmet;
             items.InitAllItems();
             new GameObject("GameManager").AddComponent<GameManager>();
             GameObject boat = new GameObject("Boat");

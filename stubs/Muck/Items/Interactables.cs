@@ -386,6 +386,10 @@ public class Map : MonoBehaviour
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void Update()
     {
+        if (active)
+        {
+            ShowPlayers();
+        }
     }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -397,11 +401,26 @@ public class Map : MonoBehaviour
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void ShowPlayers()
     {
+        if (playerIcon != null && PlayerMovement.Instance != null)
+        {
+            playerIcon.localPosition = WorldPositionToMap(PlayerMovement.Instance.transform.position);
+        }
     }
 
     public MapMarker AddMarker(Transform worldObject, MarkerType type, Texture2D icon, Color color, string text, float scale)
     {
         MapMarker marker = new MapMarker { worldObject = worldObject, type = type, marker = new GameObject(text) };
+        if (map != null)
+        {
+            marker.marker.transform.SetParent(map, false);
+        }
+        RawImage image = marker.marker.AddComponent<RawImage>();
+        image.texture = icon;
+        image.color = color;
+        marker.marker.transform.localScale = Vector3.one * scale;
+        TMPro.TextMeshProUGUI label = new GameObject("Text").AddComponent<TMPro.TextMeshProUGUI>();
+        label.transform.SetParent(marker.marker.transform, false);
+        label.text = text;
         mapMarkers.Add(marker);
         return marker;
     }

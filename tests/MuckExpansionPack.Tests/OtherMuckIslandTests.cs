@@ -1,0 +1,87 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using Steamworks;
+using Steamworks.Data;
+using TheOtherMuck;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+using Run = MuckExpansionPack.Tests.OtherMuckRunTests;
+
+namespace MuckExpansionPack.Tests
+{
+    [Collection(GameCollection.Name)]
+    public sealed class OtherMuckIslandTests
+    {
+        /// <summary>The host's own player moves and sees through PlayerMovement, as in the game.</summary>
+        private static PlayerMovement AddLocalMovement()
+        {
+            PlayerMovement movement = GameManager.players[0].gameObject.AddComponent<PlayerMovement>();
+            movement.orientation = new GameObject("Orientation").transform;
+            movement.orientation.SetParent(movement.transform, false);
+            return movement;
+        }
+
+        private static Map AddMap()
+        {
+            GameObject ui = new GameObject("Map UI");
+            Map map = ui.AddComponent<Map>();
+            map.map = new GameObject("Map", typeof(RectTransform)).GetComponent<RectTransform>();
+            map.map.SetParent(ui.transform, false);
+            map.map.sizeDelta = new Vector2(400f, 400f);
+            map.mapRender = new GameObject("Render").AddComponent<RawImage>();
+            map.mapRender.transform.SetParent(map.map, false);
+            map.playerIcon = new GameObject("Player Icon").transform;
+            map.playerIcon.SetParent(map.map, false);
+            return map;
+        }
+
+        [Fact]
+        public void IslandMapShowsItsTexturePlayerAndPillars()
+        {
+            PlayerMovement movement = null;
+            Map map = null;
+            Run.ArriveOnOtherMuck(0, () =>
+            {
+                movement = AddLocalMovement();
+                map = AddMap();
+                Run.AddMobs("Goblin")[0].behaviour = MobType.MobBehaviour.Aggressive;
+            });
+            Vector3 center = TheOtherMuckRuntime.IslandCenter;
+            Texture before = map.mapRender.texture;
+
+            map.ToggleMap();
+            movement.transform.position = center + new Vector3(40f, 10f, -20f);
+            movement.orientation.rotation = Quaternion.Euler(0f, 90f, 0f);
+            Scene.Step();
+
+            Assert.Equal("The Other Muck Map Texture", map.mapRender.texture.name);
+            Assert.Same(map.mapRender.texture, map.mapRender.material.mainTexture);
+            float ratio = 400f / TheOtherMuckPlacementPolicy.TerrainSize;
+            Assert.Equal(40f * ratio, map.playerIcon.localPosition.x, 3);
+            Assert.Equal(-20f * ratio, map.playerIcon.localPosition.y, 3);
+            Assert.Equal(270f, map.playerIcon.localRotation.eulerAngles.z, 1);
+            Assert.Equal(new Vector3(-10f * ratio, 30f * ratio, 0f), map.WorldPositionToMap(center + new Vector3(-10f, 5f, 30f)));
+            Assert.Empty(map.mapMarkers);
+
+            // The first pillar's encounter is won: every pillar shows on the map, the first one marked completed.
+            Component[] pillars = Object.FindObjectsOfType<MonoBehaviour>().Where(b => b.GetType().Name == "OtherMuckAncientPillarInteractable").OrderBy(b => b.transform.position.x).ToArray();
+            Assert.Equal(4, pillars.Length);
+            ((Interactable)pillars[0]).Interact();
+            Assert.NotEmpty(MobManager.Instance.mobs);
+            foreach (Mob mob in MobManager.Instance.mobs.Values.ToArray())
+            {
+                mob.hitable.Hit(100000, 1f, 0, mob.transform.position, 0);
+            }
+            FrameLoop.Run(1f, 0.25f);
+            Assert.Equal(1, TheOtherMuckRuntime.AncientPillarsCompleted);
+            Assert.Equal(4, map.mapMarkers.Count);
+            Assert.All(map.mapMarkers, m => Assert.True(m.marker.activeSelf));
+            Map.MapMarker first = map.mapMarkers.Single(m => m.marker.GetComponentInChildren<TextMeshProUGUI>().text.EndsWith("(completed)"));
+            Assert.Equal(Color.gray, first.marker.GetComponent<RawImage>().color);
+            Assert.Equal(pillars[0].transform.position, first.worldObject.position);
+        }
+    }
+}
