@@ -83,5 +83,52 @@ namespace MuckExpansionPack.Tests
             Assert.Equal(Color.gray, first.marker.GetComponent<RawImage>().color);
             Assert.Equal(pillars[0].transform.position, first.worldObject.position);
         }
+    
+        private static string BannerText()
+        {
+            Canvas banner = Object.FindObjectsOfType<Canvas>().SingleOrDefault(c => c.gameObject.name == "The Other Muck Ending Banner");
+            return banner == null ? null : banner.GetComponentInChildren<TextMeshProUGUI>().text;
+        }
+
+        [Fact]
+        public void CentreBannerIsMirroredToClients()
+        {
+            const string text = "Bob has been defeated but a greater threat to Muck remains.";
+            Run.StartHostGame(1);
+            GameObject bob = new GameObject("Bob");
+            bob.AddComponent<Dragon>();
+            Object.Destroy(bob);
+            while (SteamNetworking.ReadP2PPacketSentTo(201UL, 0).HasValue) { }
+            FrameLoop.Run(15.2f, 0.1f);
+            Assert.Equal(text, BannerText());
+            List<byte[]> sent = new List<byte[]>();
+            for (P2Packet? packet = SteamNetworking.ReadP2PPacketSentTo(201UL, 0); packet.HasValue; packet = SteamNetworking.ReadP2PPacketSentTo(201UL, 0))
+            {
+                sent.Add(packet.Value.Data);
+            }
+            Assert.Contains(sent, data => Encoding.UTF8.GetString(data).Contains(text));
+
+            // The same packets reach a joined client, which shows the banner for the host's duration.
+            Scene.Clear();
+            Scene.Step();
+            SteamClient.SteamId = 201UL;
+            SteamClient.Name = "P1";
+            GameObject net = new GameObject("Net");
+            net.AddComponent<SteamManager>();
+            net.AddComponent<SteamLobby>();
+            net.AddComponent<LocalClient>();
+            net.AddComponent<SteamPacketManager>();
+            SteamLobby.Instance.StartLobby(100UL, Lobby.Create(100UL, 8));
+            Assert.Null(BannerText());
+            sent.ForEach(data => SteamNetworking.SendP2PPacketFrom(100UL, 201UL, data, 0));
+            Scene.Step();
+            Assert.Equal(text, BannerText());
+            FrameLoop.Run(6.8f, 0.1f);
+            Assert.Equal(text, BannerText());
+            FrameLoop.Run(0.4f, 0.1f);
+            Assert.Null(BannerText());
+            SteamClient.SteamId = 100UL;
+            LocalClient.serverOwner = true;
+        }
     }
 }
