@@ -116,7 +116,7 @@ namespace TheOtherMuck
         private static void RestoreIslandGrave(int deadPlayerId, Vector3 gravePos)
         {
             if (!OtherMuckGravePolicy.ShouldRestore(LocalClient.serverOwner, GameManager.instance != null && ResourceManager.Instance != null,
-                    GameManager.instance != null && GameManager.instance.boatLeft, GameManager.gameSettings == null || GameManager.gameSettings.gameMode == GameSettings.GameMode.Coop,
+                    GameManager.instance != null && GameManager.instance.boatLeft, GameManager.gameSettings != null && GameManager.gameSettings.gameMode != GameSettings.GameMode.Coop,
                     TheOtherMuckRuntime.IsPositionOnOtherMuck(gravePos))) return;
             if (graveGeneration != TheOtherMuckRuntime.RunGeneration)
             {

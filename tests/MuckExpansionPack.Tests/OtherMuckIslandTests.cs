@@ -130,5 +130,66 @@ namespace MuckExpansionPack.Tests
             SteamClient.SteamId = 100UL;
             LocalClient.serverOwner = true;
         }
+    
+        private static List<Packet> SentTo(ulong steamId, int packetId)
+        {
+            List<Packet> found = new List<Packet>();
+            for (P2Packet? sent = SteamNetworking.ReadP2PPacketSentTo(steamId, 0); sent.HasValue; sent = SteamNetworking.ReadP2PPacketSentTo(steamId, 0))
+            {
+                Packet packet = new Packet(sent.Value.Data);
+                packet.ReadInt();
+                if (packet.ReadInt() == packetId)
+                {
+                    found.Add(packet);
+                }
+            }
+            return found;
+        }
+
+        [Fact]
+        public void IslandGravesAreRestoredOncePerDeathAndLabelledWithHeight()
+        {
+            PlayerMovement movement = null;
+            Run.ArriveOnOtherMuck(1, () => movement = AddLocalMovement());
+            Vector3 center = TheOtherMuckRuntime.IslandCenter;
+            PlayerManager remote = GameManager.players[1];
+            remote.transform.position = center + new Vector3(12f, 30f, -8f);
+            SentTo(201UL, 53);
+
+            // The remote player dies on the island: the host sends the island grave once until they are revived.
+            Vector3 grave = GameManager.instance.GetGravePosition(1);
+            Assert.Equal(remote.transform.position.x, grave.x);
+            Assert.Equal(remote.transform.position.z, grave.z);
+            Assert.True(grave.y <= remote.transform.position.y);
+            ServerSend.PlayerDied(1, grave);
+            Packet spawn = Assert.Single(SentTo(201UL, 53));
+            Assert.Equal(1, spawn.ReadInt());
+            spawn.ReadInt();
+            Assert.Equal(grave, spawn.ReadVector3());
+            ServerSend.PlayerDied(1, grave);
+            Assert.Empty(SentTo(201UL, 53));
+            ServerSend.RevivePlayer(1);
+            ServerSend.PlayerDied(1, grave);
+            Assert.Single(SentTo(201UL, 53));
+            // A death off the island keeps the game's own grave.
+            ServerSend.PlayerDied(0, Vector3.zero);
+            Assert.Empty(SentTo(201UL, 53));
+
+            // The host sees the grave's ping with the time left and how far above it lies.
+            movement.playerCam = new GameObject("Camera").transform;
+            movement.transform.position = grave + Vector3.down * 20f;
+            movement.playerCam.position = movement.transform.position;
+            GameObject root = new GameObject("Grave");
+            root.transform.position = grave;
+            GraveInteract interact = root.AddComponent<GraveInteract>();
+            interact.username = "P1";
+            interact.SetTime(12.7f);
+            GravePing ping = new GameObject("Ping").AddComponent<GravePing>();
+            ping.transform.SetParent(root.transform, false);
+            ping.pingText = new GameObject("Text").AddComponent<TextMeshProUGUI>();
+            new GameObject("Icon").transform.SetParent(ping.transform, false);
+            Scene.Step();
+            Assert.Equal("Revive P1 (12) · 20m above you", ping.pingText.text);
+        }
     }
 }
