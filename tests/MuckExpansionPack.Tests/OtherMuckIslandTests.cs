@@ -191,5 +191,57 @@ namespace MuckExpansionPack.Tests
             Scene.Step();
             Assert.Equal("Revive P1 (12) · 20m above you", ping.pingText.text);
         }
+    
+        [Fact]
+        public void MuckshroomPatchesAndTheirPickupRules()
+        {
+            InventoryUI inventory = null;
+            Run.ArriveOnOtherMuck(1, () =>
+            {
+                inventory = GameManager.players[0].gameObject.AddComponent<InventoryUI>();
+                inventory.cells.Add(new GameObject("Cell").AddComponent<InventoryCell>());
+            });
+            InventoryItem muckshroom = ItemManager.Instance.GetItemByName("Muckshroom");
+            Assert.Equal(InventoryItem.ItemType.Consumable, muckshroom.type);
+            Assert.Equal(50f, muckshroom.heal);
+            PickupInteract[] pickups = Object.FindObjectsOfType<PickupInteract>().Where(p => p.item == muckshroom).ToArray();
+            Assert.True(pickups.Length >= 3);
+            Assert.All(pickups, p => Assert.Same(p.gameObject, ResourceManager.Instance.list[p.GetId()]));
+            Assert.All(pickups, p => Assert.True((p.transform.position - TheOtherMuckRuntime.IslandCenter).magnitude < TheOtherMuckPlacementPolicy.TerrainSize / 2f));
+            Assert.Contains(Object.FindObjectsOfType<Light>(), l => l.gameObject.name == "Muckshroom Patch Light");
+
+            // A full inventory refuses the pickup; with room it is taken.
+            inventory.cells[0].ForceAddItem(ItemManager.Instance.GetItemByName("Rock"), 1);
+            pickups[0].Interact();
+            Assert.NotNull(pickups[0]);
+            Scene.Step();
+            Assert.NotNull(pickups[0]);
+            inventory.cells[0].currentItem = null;
+            pickups[0].Interact();
+            Assert.Same(muckshroom.name, inventory.cells[0].currentItem.name);
+
+            // The host grants a client's pickup only to a living player within reach.
+            PickupInteract target = pickups[1];
+            PlayerManager remote = GameManager.players[1];
+            System.Func<int> requestPickup = () =>
+            {
+                SentTo(201UL, 13);
+                using (Packet packet = new Packet(6))
+                {
+                    packet.Write(target.GetId());
+                    packet.WriteLength();
+                    SteamNetworking.SendP2PPacketFrom(201UL, 100UL, packet.ToArray(), 1);
+                }
+                Scene.Step();
+                return SentTo(201UL, 13).Count;
+            };
+            remote.transform.position = target.transform.position + new Vector3(10f, 0f, 0f);
+            Assert.Equal(0, requestPickup());
+            remote.transform.position = target.transform.position + new Vector3(4f, 0f, 0f);
+            remote.dead = true;
+            Assert.Equal(0, requestPickup());
+            remote.dead = false;
+            Assert.Equal(1, requestPickup());
+        }
     }
 }

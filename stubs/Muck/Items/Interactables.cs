@@ -103,6 +103,7 @@ public class PickupInteract : MonoBehaviour, Interactable, SharedObject
 
     public void ServerExecute(int fromClient)
     {
+        ServerSend.PickupInteract(fromClient, id);
     }
 
     public void RemoveObject()
