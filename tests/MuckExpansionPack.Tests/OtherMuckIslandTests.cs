@@ -243,5 +243,36 @@ namespace MuckExpansionPack.Tests
             remote.dead = false;
             Assert.Equal(1, requestPickup());
         }
+    
+        [Fact]
+        public void ScubaGearStopsTheUnderwaterDrainAndShowsTheMask()
+        {
+            Run.StartHostGame(0);
+            PlayerMovement movement = AddLocalMovement();
+            PlayerStatus status = movement.gameObject.AddComponent<PlayerStatus>();
+            InventoryItem scuba = ItemManager.Instance.GetItemByName("Scuba Gear");
+            Assert.Equal(InventoryItem.ItemTag.ArmorHelmet, scuba.tag);
+            Assert.Equal(new[] { "Black Lung", "Obsidian Bar" }, scuba.requirements.Select(r => r.item.name));
+            System.Func<float> mask = () => Object.FindObjectsOfType<CanvasGroup>().Single(g => g.gameObject.name == "The Other Muck Scuba Mask Overlay").alpha;
+
+            // Underwater without the mask: stamina drains, no mask.
+            movement.transform.position = new Vector3(0f, -5f, 0f);
+            status.stamina = 50f;
+            Scene.Step(60);
+            Assert.Equal(40f, status.stamina, 1);
+            Assert.Equal(0f, mask());
+
+            // With the mask: no drain (it refills as on land) and the mask fades in.
+            status.UpdateArmor(0, scuba.id);
+            Scene.Step(60);
+            Assert.Equal(50f, status.stamina, 1);
+            Assert.Equal(1f, mask());
+
+            // Out of the water, swimming: no refill and the mask fades out.
+            movement.transform.position = new Vector3(0f, 2f, 0f);
+            Scene.Step(60);
+            Assert.Equal(50f, status.stamina, 1);
+            Assert.Equal(0f, mask());
+        }
     }
 }
