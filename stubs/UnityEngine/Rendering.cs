@@ -77,14 +77,36 @@ namespace UnityEngine
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public int sortingOrder { get; set; }
 
-        // The stand-in shares one material list: material and sharedMaterial are the same object.
+        private Material instancedMaterial;
+        private Renderer instancedBy;
+
         public Material sharedMaterial
         {
             get => sharedMaterialsValue.Length > 0 ? sharedMaterialsValue[0] : null;
             set => sharedMaterialsValue = new[] { value };
         }
 
-        public Material material { get => sharedMaterial; set => sharedMaterial = value; }
+        /// <summary>As in the engine, the first read gives this renderer its own copy of the shared material (a clone makes its own).</summary>
+        public Material material
+        {
+            get
+            {
+                Material shared = sharedMaterial;
+                if (shared != null && (instancedBy != this || !ReferenceEquals(shared, instancedMaterial)))
+                {
+                    instancedMaterial = new Material(shared);
+                    instancedBy = this;
+                    sharedMaterial = instancedMaterial;
+                }
+                return sharedMaterial;
+            }
+            set
+            {
+                sharedMaterial = value;
+                instancedMaterial = value;
+                instancedBy = this;
+            }
+        }
         public Material[] sharedMaterials { get => (Material[])sharedMaterialsValue.Clone(); set => sharedMaterialsValue = (Material[])value.Clone(); }
         public Material[] materials { get => sharedMaterials; set => sharedMaterials = value; }
 

@@ -274,5 +274,49 @@ namespace MuckExpansionPack.Tests
             Assert.Equal(50f, status.stamina, 1);
             Assert.Equal(0f, mask());
         }
+    
+        [Fact]
+        public void CoalAndObsidianNodesOnTheIsland()
+        {
+            Material stone = null;
+            Run.ArriveOnOtherMuck(0, () =>
+            {
+                ResourceGenerator rocks = Object.FindObjectsOfType<ResourceGenerator>().Single();
+                stone = new Material(Shader.Find("Standard")) { color = Color.white };
+                rocks.resourcePrefabs[0].prefab.AddComponent<MeshRenderer>().sharedMaterial = stone;
+                GameObject obamium = new GameObject("Obamium Rock");
+                HitableResource ore = obamium.AddComponent<HitableResource>();
+                ore.dropItem = ScriptableObject.CreateInstance<InventoryItem>();
+                ore.dropItem.name = "Obamium ore";
+                ore.maxHp = ore.hp = 300;
+                obamium.SetActive(false);
+                rocks.resourcePrefabs = rocks.resourcePrefabs.Concat(new[] { new StructureSpawner.WeightedSpawn { prefab = obamium, weight = 0.01f } }).ToArray();
+            });
+            Scene.Step();
+            HitableResource[] island = Object.FindObjectsOfType<HitableResource>().Where(r => r.dropItem != null && (r.transform.position - TheOtherMuckRuntime.IslandCenter).magnitude < 300f).ToArray();
+            HitableResource[] obsidian = island.Where(r => r.dropItem.name == "Obsidian Ore").ToArray();
+            HitableResource[] coal = island.Where(r => r.dropItem.name == "Coal").ToArray();
+            Assert.NotEmpty(obsidian);
+            Assert.NotEmpty(coal);
+
+            Assert.All(obsidian, r =>
+            {
+                Assert.Equal(5, r.minTier);
+                Assert.Equal(525, r.maxHp);
+                Assert.Equal(525, r.hp);
+                Material material = r.GetComponent<Renderer>().sharedMaterial;
+                Assert.Equal(MoreMod.MoreObsidianVisualProfile.Tint, material.color);
+                Assert.NotNull(r.GetComponents<MonoBehaviour>().FirstOrDefault(b => b.GetType().Name == "OtherMuckRubberShimmer"));
+                Color shimmer = MoreMod.MoreObsidianVisualProfile.Emission(Time.time, false);
+                Assert.Equal(shimmer.b, material.GetColor("_EmissionColor").b, 5);
+            });
+            Assert.All(coal, r =>
+            {
+                // Coal black, then the island's basalt tint that every rock but Obsidian takes.
+                Assert.Equal(Color.Lerp(new Color(0.005f, 0.005f, 0.006f, 1f), new Color(0.12f, 0.07f, 0.055f, 1f), 0.45f), r.GetComponent<Renderer>().sharedMaterial.color);
+                Assert.Null(r.GetComponents<MonoBehaviour>().FirstOrDefault(b => b.GetType().Name == "OtherMuckRubberShimmer"));
+            });
+            Assert.Equal(Color.white, stone.color);
+        }
     }
 }
