@@ -81,7 +81,29 @@ namespace UnityEngine
         private static Object CloneObject(Object original, Transform parent)
         {
             if (original == null) throw new ArgumentException("The Object you want to instantiate is null.");
-            if (original is GameObject go) return go.CloneHierarchy(parent).ApplyCloneName(go.name);
+            if (original is GameObject go)
+            {
+                // As in the engine, references inside the cloned hierarchy point at the clone's own objects before it wakes.
+                var map = new Dictionary<Object, Object>();
+                var woken = new List<Component>();
+                GameObject clone = go.CloneHierarchy(parent, map, woken);
+                foreach (Object clonedObject in map.Values)
+                {
+                    if (!(clonedObject is MonoBehaviour component)) continue;
+                    for (Type type = component.GetType(); type != null && type != typeof(MonoBehaviour); type = type.BaseType)
+                    {
+                        foreach (System.Reflection.FieldInfo field in type.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly))
+                        {
+                            if (typeof(Object).IsAssignableFrom(field.FieldType) && field.GetValue(component) is Object target && map.TryGetValue(target, out Object mapped) && field.FieldType.IsInstanceOfType(mapped))
+                            {
+                                field.SetValue(component, mapped);
+                            }
+                        }
+                    }
+                }
+                foreach (Component component in woken) component.Wake();
+                return clone.ApplyCloneName(go.name);
+            }
             if (original is Component c) return ((GameObject)CloneObject(c.gameObject, parent)).GetComponent(c.GetType());
             Object copy = original.CloneAsset();
             copy.name = original.name + "(Clone)";
@@ -293,7 +315,7 @@ namespace UnityEngine
             return this;
         }
 
-        internal GameObject CloneHierarchy(Transform parent)
+        internal GameObject CloneHierarchy(Transform parent, Dictionary<Object, Object> cloned, List<Component> woken)
         {
             var copy = new GameObject(name);
             copy.layer = layer;
@@ -310,9 +332,12 @@ namespace UnityEngine
                 clone.Attach(copy);
                 copy.components.Add(clone);
                 map[c] = clone;
+                cloned[c] = clone;
             }
-            foreach (Transform child in transform.children.ToArray()) child.gameObject.CloneHierarchy(copy.transform);
-            if (copy.activeInHierarchy) foreach (Component clone in map.Values) clone.Wake();
+            cloned[this] = copy;
+            cloned[transform] = copy.transform;
+            foreach (Transform child in transform.children.ToArray()) child.gameObject.CloneHierarchy(copy.transform, cloned, woken);
+            if (copy.activeInHierarchy) woken.AddRange(map.Values);
             return copy;
         }
 
