@@ -318,5 +318,57 @@ namespace MuckExpansionPack.Tests
             });
             Assert.Equal(Color.white, stone.color);
         }
+    
+        [Fact]
+        public void OtherMuckTraderStockPanelAndEnragedCombat()
+        {
+            TraderUI panel = null;
+            MobHpBar bar = null;
+            Run.ArriveOnOtherMuck(0, () =>
+            {
+                MobType woodman = Run.AddMobs("Goblin", "Woodman")[1];
+                GameObject mobs = MobSpawner.Instance.gameObject;
+                mobs.AddComponent<MobZoneManager>();
+                mobs.AddComponent<WoodmanTrades>();
+                bar = mobs.AddComponent<MobHpBar>();
+                GameObject interact = new GameObject("Interact");
+                interact.transform.SetParent(woodman.mobPrefab.transform, false);
+                woodman.mobPrefab.AddComponent<WoodmanBehaviour>().interactObject = interact;
+                panel = new GameObject("Trader UI").AddComponent<TraderUI>();
+                panel.root = new GameObject("Root");
+                panel.root.transform.SetParent(panel.transform);
+                panel.listParent = new GameObject("List").transform;
+                panel.listParent.SetParent(panel.root.transform);
+                panel.tradePrefab = new GameObject("Trade Row");
+                panel.tradePrefab.transform.SetParent(panel.transform);
+                panel.tradePrefab.AddComponent<TradeUi>();
+            });
+            Mob trader = MobManager.Instance.mobs.Values.Single(m => m.mobType.name == "Woodman");
+            Assert.True(TheOtherMuckRuntime.IsOtherMuckTraderMobId(trader.id));
+            TraderInteract shop = trader.GetComponent<WoodmanBehaviour>().interactObject.GetComponent<TraderInteract>();
+            Assert.NotNull(shop);
+            Assert.Same(trader.transform, shop.transform.parent);
+
+            // The stock is the seeded sale list, resolved to the items there are; the panel lists it (the pack's ability offers follow).
+            string[] expected = OtherMuckTraderPolicy.BuildInventory(GameManager.GetSeed()).SaleOffers
+                .Select(o => o.CandidateNames.FirstOrDefault(n => ItemManager.Instance.GetItemByName(n) != null))
+                .Where(n => n != null).ToArray();
+            Assert.NotEmpty(expected);
+            shop.Interact();
+            Assert.True(panel.root.activeSelf);
+            TradeUi[] rows = panel.listParent.GetComponentsInChildren<TradeUi>(true);
+            Assert.Equal(expected, rows.Take(expected.Length).Select(r => ((WoodmanTrades.Trade)typeof(TradeUi).GetField("trade", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(r)).item.name));
+
+            // Its health bar stays hidden until a hit enrages it; then it grows to 2.25 times its size.
+            System.Reflection.FieldInfo shown = typeof(MobHpBar).GetField("currentMob", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+            bar.SetMob(trader.gameObject);
+            Assert.Null(shown.GetValue(bar));
+            Vector3 size = trader.transform.localScale;
+            trader.hitable.Hit(10, 1f, 0, trader.transform.position, 0);
+            Scene.Step(30);
+            Assert.Equal(size * 2.25f, trader.transform.localScale);
+            bar.SetMob(trader.gameObject);
+            Assert.Same(trader.gameObject, shown.GetValue(bar));
+        }
     }
 }
