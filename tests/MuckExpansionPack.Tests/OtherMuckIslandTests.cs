@@ -370,5 +370,43 @@ namespace MuckExpansionPack.Tests
             bar.SetMob(trader.gameObject);
             Assert.Same(trader.gameObject, shown.GetValue(bar));
         }
+    
+        [Fact]
+        public void ContinuingTheSavedRunResumesOnTheIsland()
+        {
+            Run.StartHostGame(0);
+            GameObject bob = new GameObject("Bob");
+            bob.AddComponent<Dragon>();
+            Object.Destroy(bob);
+            Scene.Step();
+
+            // A new session: the host picks the saved run and starts it again.
+            Run.StartHostGame(0);
+            Run.AddFirstIslandContent();
+            PlayerMovement movement = AddLocalMovement();
+            GameObject local = movement.gameObject;
+            local.AddComponent<PlayerStatus>();
+            InventoryUI inventory = local.AddComponent<InventoryUI>();
+            inventory.cells.Add(new GameObject("Cell").AddComponent<InventoryCell>());
+            local.AddComponent<Hotbar>();
+            local.AddComponent<UseInventory>();
+            local.AddComponent<PowerupInventory>();
+            local.AddComponent<PowerupUI>();
+            // The host picks the save Bob's defeat wrote from the save list, as the checkpoint menu does.
+            System.Type checkpoints = typeof(MuckPackRuntime).Assembly.GetTypes().Single(t => t.Name == "MuckPackCheckpointRuntime");
+            object save = ((System.Collections.IEnumerable)checkpoints.GetMethod("GetAvailableSaves").Invoke(null, null)).Cast<object>().First();
+            object[] args = { save, null };
+            Assert.True((bool)checkpoints.GetMethod("TryArmContinueSave").Invoke(null, args), (string)args[1]);
+            BepInEx.Logging.ManualLogSource.Lines.Clear();
+            SteamLobby.Instance.StartGame();
+            Scene.Step();
+            FrameLoop.Run(20f, 0.1f);
+
+            Assert.Equal(TheOtherMuckState.OnOtherMuck, TheOtherMuckRuntime.State);
+            Assert.Contains(BepInEx.Logging.ManualLogSource.Lines, l => l.Contains("Checkpoint restore completed successfully."));
+            Vector3 flat = movement.transform.position - TheOtherMuckRuntime.IslandCenter;
+            flat.y = 0f;
+            Assert.True(flat.magnitude < TheOtherMuckPlacementPolicy.TerrainSize / 2f, movement.transform.position.ToString());
+        }
     }
 }
