@@ -95,6 +95,24 @@ namespace MuckExpansionPack.Tests
         }
 
         private static bool MuckPackLobbyUi_IsHost() => (bool)AccessTools.Method(AccessTools.TypeByName("MuckExpansionPack.MuckPackLobbyUi"), "IsLobbyHost").Invoke(null, null);
+        // A client joined to the host's lobby, with the slot id the host's Welcome gives it.
+        private static void JoinedClient(int myId)
+        {
+            SteamClient.SteamId = ClientId; SteamClient.Name = "Client";
+            var net = new GameObject("Net");
+            net.AddComponent<SteamManager>(); net.AddComponent<SteamLobby>(); net.AddComponent<LocalClient>(); net.AddComponent<SteamPacketManager>();
+            Lobby lobby = Lobby.Create(HostId, 8);
+            SteamManager.Instance.currentLobby = lobby;
+            SteamLobby.Instance.StartLobby(HostId, lobby);
+            LocalClient.instance.myId = myId;
+        }
+
+        private static void HostEvent(int code, int target, string payload)
+        {
+            Send(HostId, 0, "muck.expansionpack.checkpoint.client", "ClientHandleCheckpointEvent", new[] { code, target }, payload);
+            Scene.Step();
+        }
+
         private static MuckPackCheckpointSave Load(string path) => MuckPackCheckpointSerializer.Deserialize(File.ReadAllText(path));
 
         [Fact]
@@ -126,6 +144,43 @@ namespace MuckExpansionPack.Tests
             Assert.Equal(42f, saved.Players[1].Hp);
             Assert.True(MuckPackCheckpointRecoveryPolicy.HasValidIntegrity(saved, MuckPackHandshakePolicy.GetItemCatalogFingerprint()));
             Assert.Contains(Received(ClientId), e => e.Ints[0] == 5);
+        }
+    
+
+        [Fact]
+        public void ALateHandshakeReceivesTheRecoveryCopyWhichTheClientValidatesAndStores()
+        {
+            Fresh();
+            Host(false);
+            SteamLobby.Instance.StartGame();
+            Scene.Step();
+            UnityEngine.Object.Destroy(new GameObject("Bob").AddComponent<Dragon>().gameObject);
+            Scene.Step();
+            SteamLobby.Instance.AddPlayerToLobby(new Friend(ClientId));
+            Scene.Step();
+            Assert.DoesNotContain(Received(ClientId), e => e.Name == "ClientHandleCheckpointEvent" && e.Ints[0] == 5);
+
+            MuckPackHandshakeDescriptor d = MuckPackHandshakePolicy.Create("0.1.88");
+            Send(ClientId, 1, "daltetra.handshake", "hello", new[] { d.ProtocolVersion, d.CheckpointVersion }, d.PluginVersion, d.ItemCatalogFingerprint);
+            Scene.Step();
+            var copy = Received(ClientId).Single(e => e.Name == "ClientHandleCheckpointEvent" && e.Ints[0] == 5);
+            Assert.Equal(1, copy.Ints[1]);
+            string id = MuckPackCheckpointSerializer.Deserialize(copy.Strings[0]).CheckpointId;
+
+            string dir = Fresh();
+            JoinedClient(1);
+            MuckPackCheckpointSave tampered = MuckPackCheckpointSerializer.Deserialize(copy.Strings[0]);
+            tampered.Seed++;
+            HostEvent(5, 1, MuckPackCheckpointSerializer.Serialize(tampered));
+            Assert.False(Directory.Exists(Path.Combine(dir, "received")) && Directory.GetFiles(Path.Combine(dir, "received")).Length > 0);
+
+            HostEvent(5, 1, copy.Strings[0]);
+            string[] stored = Directory.GetFiles(Path.Combine(dir, "received"));
+            Assert.Equal(new[] { "recovery-" + id + ".json" }, stored.Select(Path.GetFileName));
+            Assert.Equal(copy.Strings[0], File.ReadAllText(stored[0]));
+            var ack = Received(HostId, 1).Single(e => e.Name == "ServerHandleCheckpointRequest");
+            Assert.Equal(new[] { 4 }, ack.Ints);
+            Assert.Equal(id + "|1", ack.Strings[0]);
         }
     }
 }
