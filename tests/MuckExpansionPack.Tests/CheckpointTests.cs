@@ -18,8 +18,16 @@ namespace MuckExpansionPack.Tests
         private const ulong HostId = 100UL, ClientId = 201UL;
         private static readonly Type Runtime = AccessTools.TypeByName("MuckExpansionPack.MuckPackCheckpointRuntime");
 
+        private static BepInEx.BaseUnityPlugin plugin;
+
+        public CheckpointTests(PluginHost host)
+        {
+            plugin = host.Plugin;
+        }
+
         private static string Fresh()
         {
+            plugin.StopAllCoroutines();
             Scene.Clear();
             Scene.Step();
             Paths.ConfigPath = Path.Combine(Path.GetTempPath(), "muck-check8-" + Guid.NewGuid().ToString("N"));
@@ -35,7 +43,6 @@ namespace MuckExpansionPack.Tests
             SteamClient.SteamId = HostId; SteamClient.Name = "Host";
             var net = new GameObject("Net");
             net.AddComponent<SteamManager>(); net.AddComponent<SteamLobby>(); net.AddComponent<LocalClient>(); net.AddComponent<SteamPacketManager>();
-            new GameObject("GameManager").AddComponent<GameManager>();
             Menu = new GameObject("Menu").AddComponent<MenuUI>();
             Menu.mainUi = new GameObject("MainUi"); Menu.mainUi.transform.SetParent(Menu.transform);
             Menu.lobbyUi = new GameObject("LobbyUi"); Menu.lobbyUi.transform.SetParent(Menu.transform); Menu.lobbyUi.SetActive(false);
@@ -47,6 +54,7 @@ namespace MuckExpansionPack.Tests
             lobby.transform.SetParent(Menu.lobbyUi.transform);
             lobby.startButton = new GameObject("StartButton", typeof(RectTransform), typeof(UnityEngine.UI.Button));
             lobby.startButton.transform.SetParent(row.transform);
+            new GameObject("Label", typeof(RectTransform), typeof(TMPro.TextMeshProUGUI)).transform.SetParent(lobby.startButton.transform);
             Scene.Step();
             Menu.StartLobby();
             foreach (ulong remote in remotes)
@@ -60,6 +68,15 @@ namespace MuckExpansionPack.Tests
             }
             Scene.Step();
             foreach (ulong remote in remotes) Received(remote);
+        }
+
+        // The lobby's Start: the game scene (with its GameManager) loads and the start packet arrives.
+        private static void StartGame()
+        {
+            new GameObject("GameManager").AddComponent<GameManager>();
+            Scene.Step();
+            SteamLobby.Instance.StartGame();
+            Scene.Step();
         }
 
         // Sends a pack transport envelope as the remote would (channel 1 = to the host, 0 = to a client).
@@ -113,6 +130,20 @@ namespace MuckExpansionPack.Tests
             Scene.Step();
         }
 
+        private static GameObject Find(string name) => UnityEngine.Object.FindObjectsOfType<GameObject>(true).LastOrDefault(go => go.name == name && go.activeInHierarchy);
+        private static void Click(string name) { Find(name).GetComponent<UnityEngine.UI.Button>().OnSubmit(null); Scene.Step(); }
+        private static string Label(string name) => Find(name).GetComponentInChildren<TMPro.TextMeshProUGUI>(true).text;
+        private static object Session => AccessTools.Property(Runtime, "SessionState").GetValue(null);
+
+        private static MuckPackCheckpointSave WriteSave(string path, string name, int seed)
+        {
+            var save = new MuckPackCheckpointSave { DisplayName = name, Seed = seed, CreatedUtc = DateTime.UtcNow.ToString("o") };
+            save.Players.Add(new MuckPackPlayerCheckpoint { SteamId = HostId.ToString(), Username = "Host" });
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, MuckPackCheckpointSerializer.Serialize(save));
+            return save;
+        }
+
         private static MuckPackCheckpointSave Load(string path) => MuckPackCheckpointSerializer.Deserialize(File.ReadAllText(path));
 
         [Fact]
@@ -120,8 +151,7 @@ namespace MuckExpansionPack.Tests
         {
             string dir = Fresh();
             Host(true, ClientId);
-            SteamLobby.Instance.StartGame();
-            Scene.Step();
+            StartGame();
             GameManager.instance.currentDay = 5;
             Received(ClientId);
 
@@ -152,8 +182,7 @@ namespace MuckExpansionPack.Tests
         {
             Fresh();
             Host(false);
-            SteamLobby.Instance.StartGame();
-            Scene.Step();
+            StartGame();
             UnityEngine.Object.Destroy(new GameObject("Bob").AddComponent<Dragon>().gameObject);
             Scene.Step();
             SteamLobby.Instance.AddPlayerToLobby(new Friend(ClientId));
@@ -181,6 +210,99 @@ namespace MuckExpansionPack.Tests
             var ack = Received(HostId, 1).Single(e => e.Name == "ServerHandleCheckpointRequest");
             Assert.Equal(new[] { 4 }, ack.Ints);
             Assert.Equal(id + "|1", ack.Strings[0]);
+        }
+    
+
+        [Fact]
+        public void ASecondMenuItemManagerRebindsToThePersistentOneInsteadOfReinitialising()
+        {
+            Fresh();
+            var network = new GameObject("NetworkController").AddComponent<NetworkController>();
+            ItemManager persistent = new GameObject("ItemManager").AddComponent<ItemManager>();
+            persistent.transform.SetParent(network.transform);
+            var rock = ScriptableObject.CreateInstance<InventoryItem>(); rock.name = "Rock";
+            persistent.allScriptableItems = new[] { rock };
+            persistent.InitAllItems();
+            int count = persistent.allItems.Count;
+
+            ItemManager duplicate = new GameObject("MenuItemManager").AddComponent<ItemManager>();
+            duplicate.allScriptableItems = new[] { rock };
+            duplicate.InitAllItems();
+
+            Assert.Same(persistent, ItemManager.Instance);
+            Assert.Empty(duplicate.allItems);
+            Assert.Equal(count, persistent.allItems.Count);
+        }
+    
+
+        [Fact]
+        public void TheSavePickerListsSlotsAndReceivedCopiesRenamesDeletesAndArmsTheChosenSave()
+        {
+            string dir = Fresh();
+            WriteSave(Path.Combine(dir, "checkpoint-slot-1.json"), "Alpha", 11);
+            WriteSave(Path.Combine(dir, "checkpoint-slot-3.json"), "Gamma", 33);
+            MuckPackCheckpointSave foreign = WriteSave(Path.Combine(dir, "x.json"), "Far", 44);
+            MuckPackCheckpointRecoveryPolicy.FinalizeForDistribution(foreign, "300", "Far Host", MuckPackHandshakePolicy.GetItemCatalogFingerprint(), 1, null);
+            Directory.CreateDirectory(Path.Combine(dir, "received"));
+            File.WriteAllText(Path.Combine(dir, "received", "recovery-" + foreign.CheckpointId + ".json"), MuckPackCheckpointSerializer.Serialize(foreign));
+            Host(false);
+
+            Assert.Equal("Continue Mucking", Label("MuckExpansionPack_ContinueMode"));
+            Click("MuckExpansionPack_ContinueMode");
+            Assert.Equal("CONTINUE FROM CHECKPOINT", Find("MuckExpansionPack_CheckpointSlots").transform.Find("Title").GetComponent<TMPro.TextMeshProUGUI>().text);
+            Assert.StartsWith("Alpha\nSlot 1", Label("CheckpointSlot1"));
+            Assert.Equal("Slot 2  -  Empty", Label("CheckpointSlot2"));
+            Assert.False(Find("CheckpointSlot2").GetComponent<UnityEngine.UI.Button>().interactable);
+            Assert.Null(Find("RenameSlot2"));
+            Assert.Equal("Received (1)", Label("ReceivedCheckpoints"));
+
+            Click("DeleteSlot3");
+            Assert.False(File.Exists(Path.Combine(dir, "checkpoint-slot-3.json")));
+            Assert.Equal("Slot 3  -  Empty", Label("CheckpointSlot3"));
+
+            Click("RenameSlot1");
+            Find("CheckpointNameInput").GetComponent<TMPro.TMP_InputField>().text = "  Renamed ";
+            Click("SaveRename");
+            Assert.Equal("Renamed", Load(Path.Combine(dir, "checkpoint-slot-1.json")).DisplayName);
+
+            Click("ReceivedCheckpoints");
+            Assert.StartsWith("Far\nReceived from Far Host", Label("ReceivedCheckpoint0"));
+            Click("BackFromReceived");
+
+            Click("CheckpointSlot1");
+            Assert.Null(Find("MuckExpansionPack_CheckpointSlots"));
+            Assert.Equal("ContinueReady", Session.ToString());
+            Assert.Equal("Start Game", LobbySettings.Instance.startButton.GetComponentInChildren<TMPro.TextMeshProUGUI>(true).text);
+        }
+    
+
+        [Fact]
+        public void StartWaitsForEveryClientToAcknowledgeTheChosenSaveWhoseSettingsTheRunTakes()
+        {
+            string dir = Fresh();
+            MuckPackCheckpointSave save = WriteSave(Path.Combine(dir, "checkpoint-slot-1.json"), "Alpha", 1234);
+            save.VanillaDifficulty = 2;
+            File.WriteAllText(Path.Combine(dir, "checkpoint-slot-1.json"), MuckPackCheckpointSerializer.Serialize(save));
+            Host(true, ClientId);
+            Click("MuckExpansionPack_ContinueMode");
+            Click("CheckpointSlot1");
+            var mode = Received(ClientId).Last(e => e.Name == "ClientHandleCheckpointEvent" && e.Ints[0] == 2);
+            Assert.StartsWith("1|1|Alpha", mode.Strings[0]);
+
+            new GameObject("GameManager").AddComponent<GameManager>();
+            GameManager.gameSettings = null;
+            SteamLobby.Instance.StartGame();
+            Scene.Step();
+            Assert.Null(GameManager.gameSettings);
+            Assert.Equal("ContinueReady", Session.ToString());
+
+            Send(ClientId, 1, "muck.expansionpack.checkpoint.server", "ServerHandleCheckpointRequest", new[] { 3 }, "1");
+            Scene.Step();
+            SteamLobby.Instance.StartGame();
+            Scene.Step();
+            Assert.Equal(1234, GameManager.gameSettings.Seed);
+            Assert.Equal(GameSettings.Difficulty.Gamer, GameManager.gameSettings.difficulty);
+            Assert.Equal("Restoring", Session.ToString());
         }
     }
 }
