@@ -304,5 +304,29 @@ namespace MuckExpansionPack.Tests
             Assert.Equal(GameSettings.Difficulty.Gamer, GameManager.gameSettings.difficulty);
             Assert.Equal("Restoring", Session.ToString());
         }
+    
+
+        [Fact]
+        public void BackFromTheSavePickerReturnsToTheChooserAndOnlyBackFromTheChooserLeavesTheLobby()
+        {
+            string dir = Fresh();
+            WriteSave(Path.Combine(dir, "checkpoint-slot-1.json"), "Alpha", 1);
+            Host(false);
+            Click("MuckExpansionPack_ContinueMode");
+            Assert.NotNull(Find("MuckExpansionPack_CheckpointSlots"));
+
+            Menu.LeaveLobby();
+            Scene.Step(4);
+            Assert.Null(Find("MuckExpansionPack_CheckpointSlots"));
+            Assert.True(Menu.lobbyUi.activeSelf);
+            Assert.NotEqual(0UL, SteamManager.Instance.currentLobby.Id.Value);
+            Assert.True(Find("MuckExpansionPack_ContinueMode").activeSelf);
+
+            Menu.LeaveLobby();
+            Scene.Step();
+            Assert.Equal(0UL, SteamManager.Instance.currentLobby.Id.Value);
+            Assert.True(Menu.mainUi.activeSelf);
+            Assert.False(Menu.lobbyUi.activeSelf);
+        }
     }
 }

@@ -1014,6 +1014,19 @@ public class LobbyVisuals : MonoBehaviour
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void CloseLobby()
     {
+        // Closing the lobby leaves the Steam lobby still held and shows the main menu again.
+        if (SteamManager.Instance != null && SteamManager.Instance.currentLobby.Id.Value != 0)
+        {
+            SteamManager.Instance.leaveLobby();
+        }
+        if (menuUi != null && menuUi.lobbyUi != null)
+        {
+            menuUi.lobbyUi.SetActive(false);
+        }
+        if (menuUi != null && menuUi.mainUi != null)
+        {
+            menuUi.mainUi.SetActive(true);
+        }
         for (int i = 0; i < lobbyPlayers.Length; i++)
         {
             if (lobbyPlayers[i] != null)
