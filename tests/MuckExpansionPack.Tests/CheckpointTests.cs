@@ -15,17 +15,17 @@ namespace MuckExpansionPack.Tests
     [Collection(GameCollection.Name)]
     public sealed class CheckpointTests
     {
-        private const ulong HostId = 100UL, ClientId = 201UL;
+        internal const ulong HostId = 100UL, ClientId = 201UL;
         private static readonly Type Runtime = AccessTools.TypeByName("MuckExpansionPack.MuckPackCheckpointRuntime");
 
-        private static BepInEx.BaseUnityPlugin plugin;
+        internal static BepInEx.BaseUnityPlugin plugin;
 
         public CheckpointTests(PluginHost host)
         {
             plugin = host.Plugin;
         }
 
-        private static string Fresh()
+        internal static string Fresh()
         {
             plugin.StopAllCoroutines();
             Scene.Clear();
@@ -38,7 +38,7 @@ namespace MuckExpansionPack.Tests
         // A host with its own lobby, one GameManager, and the given remote players (handshaken when asked).
         private static MenuUI Menu;
 
-        private static void Host(bool handshake, params ulong[] remotes)
+        internal static void Host(bool handshake, params ulong[] remotes)
         {
             SteamClient.SteamId = HostId; SteamClient.Name = "Host";
             var net = new GameObject("Net");
@@ -71,7 +71,7 @@ namespace MuckExpansionPack.Tests
         }
 
         // The lobby's Start: the game scene (with its GameManager) loads and the start packet arrives.
-        private static void StartGame()
+        internal static void StartGame()
         {
             new GameObject("GameManager").AddComponent<GameManager>();
             Scene.Step();
@@ -80,7 +80,7 @@ namespace MuckExpansionPack.Tests
         }
 
         // Sends a pack transport envelope as the remote would (channel 1 = to the host, 0 = to a client).
-        private static void Send(ulong from, int channel, string session, string name, int[] ints, params string[] strings)
+        internal static void Send(ulong from, int channel, string session, string name, int[] ints, params string[] strings)
         {
             using (var p = new Packet(channel == 1 ? 1950102 : 1950101))
             {
@@ -93,7 +93,7 @@ namespace MuckExpansionPack.Tests
         }
 
         // The pack envelopes sent to a remote: (packet name, ints, strings).
-        private static List<(string Name, int[] Ints, string[] Strings)> Received(ulong to, int channel = 0)
+        internal static List<(string Name, int[] Ints, string[] Strings)> Received(ulong to, int channel = 0)
         {
             var result = new List<(string, int[], string[])>();
             for (P2Packet? raw = SteamNetworking.ReadP2PPacketSentTo(new SteamId { Value = to }, channel); raw.HasValue; raw = SteamNetworking.ReadP2PPacketSentTo(new SteamId { Value = to }, channel))
@@ -130,9 +130,9 @@ namespace MuckExpansionPack.Tests
             Scene.Step();
         }
 
-        private static GameObject Find(string name) => UnityEngine.Object.FindObjectsOfType<GameObject>(true).LastOrDefault(go => go.name == name && go.activeInHierarchy);
-        private static void Click(string name) { Find(name).GetComponent<UnityEngine.UI.Button>().OnSubmit(null); Scene.Step(); }
-        private static string Label(string name) => Find(name).GetComponentInChildren<TMPro.TextMeshProUGUI>(true).text;
+        internal static GameObject Find(string name) => UnityEngine.Object.FindObjectsOfType<GameObject>(true).LastOrDefault(go => go.name == name && go.activeInHierarchy);
+        internal static void Click(string name) { Find(name).GetComponent<UnityEngine.UI.Button>().OnSubmit(null); Scene.Step(); }
+        internal static string Label(string name) => Find(name).GetComponentInChildren<TMPro.TextMeshProUGUI>(true).text;
         private static object Session => AccessTools.Property(Runtime, "SessionState").GetValue(null);
 
         private static MuckPackCheckpointSave WriteSave(string path, string name, int seed)
