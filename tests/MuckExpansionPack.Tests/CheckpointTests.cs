@@ -92,6 +92,15 @@ namespace MuckExpansionPack.Tests
             }
         }
 
+        // The ids of every packet sent to a remote on the client channel (the game's start packet is 2).
+        private static List<int> RawIds(ulong to)
+        {
+            var ids = new List<int>();
+            for (P2Packet? raw = SteamNetworking.ReadP2PPacketSentTo(new SteamId { Value = to }, 0); raw.HasValue; raw = SteamNetworking.ReadP2PPacketSentTo(new SteamId { Value = to }, 0))
+                using (var p = new Packet(raw.Value.Data)) { p.ReadInt(); ids.Add(p.ReadInt()); }
+            return ids;
+        }
+
         // The pack envelopes sent to a remote: (packet name, ints, strings).
         internal static List<(string Name, int[] Ints, string[] Strings)> Received(ulong to, int channel = 0)
         {
@@ -327,6 +336,49 @@ namespace MuckExpansionPack.Tests
             Assert.Equal(0UL, SteamManager.Instance.currentLobby.Id.Value);
             Assert.True(Menu.mainUi.activeSelf);
             Assert.False(Menu.lobbyUi.activeSelf);
+        }
+    
+
+        [Fact]
+        public void GameOverOnTheOtherMuckOffersContinueFromCheckpointAndRegroupsTheLobby()
+        {
+            string dir = Fresh();
+            Host(true, ClientId);
+            StartGame();
+            UnityEngine.Object.Destroy(new GameObject("Bob").AddComponent<Dragon>().gameObject);
+            Scene.Step();
+            var world = new GameObject("World");
+            world.AddComponent<ResourceManager>(); world.AddComponent<World>(); world.AddComponent<GameLoop>();
+            world.AddComponent<MobManager>(); world.AddComponent<MobSpawner>(); world.AddComponent<MobZoneManager>();
+            Scene.Step();
+            TheOtherMuck.TheOtherMuckRuntime.BeginVoyage();
+            for (int i = 0; i < 3000 && !TheOtherMuck.OtherMuckProgressionState.HasEnteredOtherMuck; i++) Scene.Step();
+            Assert.True(TheOtherMuck.OtherMuckProgressionState.HasEnteredOtherMuck);
+            int seed = Load(Path.Combine(dir, "checkpoint-slot-1.json")).Seed;
+            GameManager.instance.gameoverUi = new GameObject("GameoverUI").AddComponent<GameoverUI>().gameObject;
+            Received(ClientId);
+
+            GameManager.instance.GameOver(-2, 0f);
+            Scene.Step(2);
+            Assert.Equal("Checkpoint ready", GameManager.instance.gameoverUi.transform.Find("CheckpointStatus").GetComponent<TMPro.TextMeshProUGUI>().text);
+            Click("ContinueFromCheckpointGameOver");
+            var events = Received(ClientId).Where(e => e.Name == "ClientHandleCheckpointEvent").ToList();
+            string revision = events.Last(e => e.Ints[0] == 2).Strings[0].Split('|')[1];
+            string generation = events.Single(e => e.Ints[0] == 6).Strings[0];
+            Assert.Contains(events, e => e.Ints[0] == 4 && e.Strings[0] == generation);
+
+            UnityEngine.Object.Destroy(GameManager.instance.gameObject);
+            Scene.Step();
+            Menu.Start();
+            Scene.Step();
+            Assert.NotNull(Find("MuckExpansionPack_AutomaticCheckpointRestart"));
+            Send(ClientId, 1, "muck.expansionpack.checkpoint.server", "ServerHandleCheckpointRequest", new[] { 3 }, revision);
+            Send(ClientId, 1, "muck.expansionpack.checkpoint.server", "ServerHandleCheckpointRequest", new[] { 5 }, generation);
+            Assert.DoesNotContain(2, RawIds(ClientId));
+            Scene.Step(3);
+            Assert.Contains(2, RawIds(ClientId));
+            Assert.Equal(seed, GameManager.gameSettings.Seed);
+            Assert.Equal("Starting", Session.ToString());
         }
     }
 }
