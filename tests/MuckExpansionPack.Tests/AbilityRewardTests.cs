@@ -96,5 +96,66 @@ namespace MuckExpansionPack.Tests
             Scene.Step(2);
             Assert.True(boss.bossName.enabled);
         }
+    
+
+        private static Powerup Power(string name)
+        {
+            var powerup = ScriptableObject.CreateInstance<Powerup>();
+            powerup.name = name;
+            return powerup;
+        }
+
+        // The remote player presses E on a chest: the game's interact packet reaches the host.
+        private static void OpenChest(LootContainerInteract chest)
+        {
+            using (var p = new Packet(6))
+            {
+                p.Write(chest.GetId());
+                p.WriteLength();
+                Steamworks.SteamNetworking.SendP2PPacketFrom(ClientId, HostId, p.ToArray(), 1);
+            }
+            Scene.Step();
+        }
+
+        [Fact]
+        public void AChoiceChestOffersTwoPowerupsOfOneTierAndTheHostResolvesTheClickOrTheTimeout()
+        {
+            Fresh();
+            Host(true, ClientId);
+            StartGame();
+            ItemManager items = new GameObject("ItemManager").AddComponent<ItemManager>();
+            items.allScriptableItems = new[] { Item("Coin") };
+            items.powerupsWhite = new[] { Power("Dumbbell"), Power("Jetpack") };
+            items.powerupsBlue = new[] { Power("Blue Pill"), Power("Red Pill") };
+            items.powerupsOrange = new[] { Power("Orange Juice"), Power("Bulldozer") };
+            items.InitAllItems();
+            Player remote = Server.clients[1].player;
+            remote.powerups = new int[items.allPowerups.Count];
+            LootContainerInteract chest = new GameObject("Chest").AddComponent<LootContainerInteract>();
+            chest.SetId(77); chest.white = 0f; chest.blue = 1f; chest.gold = 0f;
+            Received(ClientId);
+
+            OpenChest(chest);
+            var offer = Received(ClientId).Single(e => e.Name == "ClientHandlePowerupReward");
+            Assert.Equal(19, offer.Ints[0]);
+            Assert.Equal(new[] { 2, 3 }, new[] { offer.Ints[2], offer.Ints[3] }.OrderBy(i => i));
+            Assert.InRange(offer.Ints[4], 19950, 20000);
+            OpenChest(chest);
+            Assert.DoesNotContain(Received(ClientId), e => e.Name == "ClientHandlePowerupReward");
+
+            Send(ClientId, 1, "muck.expansionpack.powerup-rewards.server", "ServerHandlePowerupChoice", new[] { 15, offer.Ints[1], 1, 1 });
+            Scene.Step();
+            var confirmed = Received(ClientId).Single(e => e.Name == "ClientHandlePowerupReward");
+            Assert.Equal(new[] { 20, offer.Ints[1], offer.Ints[3] }, confirmed.Ints.Take(3));
+            Assert.Equal(1, remote.powerups[offer.Ints[3]]);
+
+            OpenChest(chest);
+            var second = Received(ClientId).Single(e => e.Name == "ClientHandlePowerupReward");
+            FrameLoop.Run(20.5f);
+            var timedOut = Received(ClientId).Single(e => e.Name == "ClientHandlePowerupReward");
+            Assert.Equal(20, timedOut.Ints[0]);
+            Assert.Equal(second.Ints[1], timedOut.Ints[1]);
+            Assert.Equal(2, remote.powerups.Skip(2).Take(2).Sum());
+        }
     }
 }
