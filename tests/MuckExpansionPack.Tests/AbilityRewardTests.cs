@@ -157,5 +157,26 @@ namespace MuckExpansionPack.Tests
             Assert.Equal(second.Ints[1], timedOut.Ints[1]);
             Assert.Equal(2, remote.powerups.Skip(2).Take(2).Sum());
         }
+    
+
+        [Fact]
+        public void PickingUpAPowerupShowsAnAcquisitionToastWithTheQuantityChange()
+        {
+            Fresh();
+            ItemManager items = new GameObject("ItemManager").AddComponent<ItemManager>();
+            items.allScriptableItems = new[] { Item("Coin") };
+            items.powerupsWhite = new[] { Power("Dumbbell"), Power("Jetpack") };
+            items.InitAllItems();
+            PowerupInventory inventory = new GameObject("Player").AddComponent<PowerupInventory>();
+
+            inventory.AddPowerup(1);
+            inventory.AddPowerup(1);
+            Scene.Step();
+            GameObject toast = Find("Powerup Acquired");
+            Assert.Equal("Qty 0  →  1", toast.transform.Find("Quantity").GetComponent<TMPro.TextMeshProUGUI>().text);
+
+            for (int i = 0; i < 1200 && Find("Powerup Acquired") == toast; i++) Scene.Step();
+            Assert.Equal("Qty 1  →  2", Find("Powerup Acquired").transform.Find("Quantity").GetComponent<TMPro.TextMeshProUGUI>().text);
+        }
     }
 }
