@@ -166,7 +166,7 @@ namespace MuckExpansionPack {
                 return false;
             }
             if (!MuckPackCheckpointFlowPolicy.CanSelectCheckpoint(sessionState, LocalClient.serverOwner,
-                GameManager.instance != null && GameManager.state == GameManager.GameState.Game))
+                GameManager.instance != null && GameManager.state == GameManager.GameState.GameOver))
             {
                 problem = "A checkpoint cannot be selected while the current run is starting or restoring.";
                 return false;

@@ -380,5 +380,72 @@ namespace MuckExpansionPack.Tests
             Assert.Equal(seed, GameManager.gameSettings.Seed);
             Assert.Equal("Starting", Session.ToString());
         }
+    
+
+        [Fact]
+        public void StartingTheChosenSaveRestoresLoadoutsPowerupsAndTheDayMatchedBySteamIdThenName()
+        {
+            string dir = Fresh();
+            var network = new GameObject("NetworkController").AddComponent<NetworkController>();
+            ItemManager items = new GameObject("ItemManager").AddComponent<ItemManager>();
+            items.transform.SetParent(network.transform);
+            var rock = ScriptableObject.CreateInstance<InventoryItem>(); rock.name = "Rock";
+            var coin = ScriptableObject.CreateInstance<InventoryItem>(); coin.name = "Coin";
+            items.allScriptableItems = new[] { coin, rock };
+            var dumbbell = ScriptableObject.CreateInstance<Powerup>(); dumbbell.name = "Dumbbell";
+            var jetpack = ScriptableObject.CreateInstance<Powerup>(); jetpack.name = "Jetpack";
+            items.powerupsWhite = new[] { dumbbell, jetpack };
+            items.InitAllItems();
+            MuckPackCheckpointSave save = WriteSave(Path.Combine(dir, "checkpoint-slot-1.json"), "Alpha", 5);
+            save.VanillaDay = 7;
+            save.Players[0].Hp = 50f;
+            save.Players[0].Slots.Add(new MuckPackSlotCheckpoint { Area = "hotbar", Index = 0, ItemName = "Rock", Amount = 5 });
+            save.Players[0].Powerups.Add(new MuckPackPowerupCheckpoint { Name = "Dumbbell", Amount = 2 });
+            save.Players.Add(new MuckPackPlayerCheckpoint { SteamId = "999", Username = ClientId.ToString() });
+            save.Players[1].Powerups.Add(new MuckPackPowerupCheckpoint { Name = "Jetpack", Amount = 3 });
+            File.WriteAllText(Path.Combine(dir, "checkpoint-slot-1.json"), MuckPackCheckpointSerializer.Serialize(save));
+            Host(true, ClientId);
+            Click("MuckExpansionPack_ContinueMode");
+            Click("CheckpointSlot1");
+            Send(ClientId, 1, "muck.expansionpack.checkpoint.server", "ServerHandleCheckpointRequest", new[] { 3 }, "1");
+            Scene.Step();
+
+            StartGame();
+            var world = new GameObject("World");
+            world.AddComponent<ResourceManager>(); world.AddComponent<World>(); world.AddComponent<GameLoop>();
+            world.AddComponent<MobManager>(); world.AddComponent<MobSpawner>(); world.AddComponent<MobZoneManager>();
+            var player = new GameObject("LocalPlayer");
+            player.AddComponent<PlayerMovement>(); PlayerStatus status = player.AddComponent<PlayerStatus>();
+            InventoryUI inventory = player.AddComponent<InventoryUI>();
+            inventory.hotkeyCells = new[] { new GameObject("Hotkey0").AddComponent<InventoryCell>() };
+            inventory.cells.Add(inventory.hotkeyCells[0]);
+            player.AddComponent<Hotbar>(); player.AddComponent<UseInventory>(); player.AddComponent<PowerupInventory>(); player.AddComponent<PowerupUI>();
+            for (int i = 0; i < 600 && Session.ToString() == "Restoring"; i++) Scene.Step();
+
+            for (int i = 0; i < 2400 && !BepInEx.Logging.ManualLogSource.Lines.Any(l => l.Contains("Checkpoint restore completed") || l.Contains("Checkpoint restore failed")); i++) Scene.Step();
+            Assert.Contains(BepInEx.Logging.ManualLogSource.Lines, l => l.EndsWith("Checkpoint restore completed successfully."));
+            Assert.Equal("Active", Session.ToString());
+            Assert.Equal("Rock", inventory.hotkeyCells[0].currentItem.name);
+            Assert.Equal(5, inventory.hotkeyCells[0].currentItem.amount);
+            Assert.Equal(2, ((int[])AccessTools.Field(typeof(PowerupInventory), "powerups").GetValue(PowerupInventory.Instance))[0]);
+            Assert.Equal(7, GameManager.instance.currentDay);
+            Assert.Equal(50f, status.hp);
+
+            Received(ClientId);
+            Send(ClientId, 1, "muck.expansionpack.checkpoint.server", "ServerHandleCheckpointRequest", new[] { 2 }, "");
+            Scene.Step();
+            var restore = Received(ClientId).Single(e => e.Name == "ClientHandleCheckpointEvent" && e.Ints[0] == 3);
+            Assert.Equal(1, restore.Ints[1]);
+            MuckPackPlayerCheckpoint sent = MuckPackCheckpointSerializer.Deserialize(restore.Strings[0]).Players.Single();
+            Assert.Equal("Jetpack", sent.Powerups.Single().Name);
+            Assert.Equal(new[] { 0, 3 }, Server.clients[1].player.powerups);
+
+            // The restored run can itself end in game over and continue from its checkpoint.
+            GameManager.instance.gameoverUi = new GameObject("GameoverUI").AddComponent<GameoverUI>().gameObject;
+            GameManager.instance.GameOver(-2, 0f);
+            Scene.Step(2);
+            Click("ContinueFromCheckpointGameOver");
+            Assert.Contains(Received(ClientId), e => e.Name == "ClientHandleCheckpointEvent" && e.Ints[0] == 4);
+        }
     }
 }
