@@ -109,7 +109,8 @@ namespace MuckExpansionPack
                     MuckPackCheckpointRuntime.GameOverContext)) { return; }
 
             Transform parent = gameover.transform;
-            if (parent.Find("ContinueFromCheckpointGameOver") != null) { return; }
+            if (parent.Find("ContinueFromCheckpointGameOver") != null ||
+                parent.Find("CheckpointStatus") != null) { return; }
 
             string status = LocalClient.serverOwner
                 ? "Checkpoint ready"

@@ -447,5 +447,36 @@ namespace MuckExpansionPack.Tests
             Click("ContinueFromCheckpointGameOver");
             Assert.Contains(Received(ClientId), e => e.Name == "ClientHandleCheckpointEvent" && e.Ints[0] == 4);
         }
+    
+
+        [Fact]
+        public void AClientsGameOverScreenShowsOneWaitingLabelAndNoContinueButton()
+        {
+            Fresh();
+            JoinedClient(1);
+            new GameObject("GameManager").AddComponent<GameManager>();
+            var world = new GameObject("World");
+            world.AddComponent<ResourceManager>(); world.AddComponent<World>(); world.AddComponent<GameLoop>();
+            world.AddComponent<MobManager>(); world.AddComponent<MobSpawner>(); world.AddComponent<MobZoneManager>();
+            Scene.Step();
+            GameManager.gameSettings = new GameSettings(5, 0, 0, 1, 0, 1);
+            HostEvent(1, -1, "1");
+            var save = new MuckPackCheckpointSave { Seed = 5 };
+            MuckPackCheckpointRecoveryPolicy.FinalizeForDistribution(save, HostId.ToString(), "Host", MuckPackHandshakePolicy.GetItemCatalogFingerprint(), 1, null);
+            HostEvent(5, 1, MuckPackCheckpointSerializer.Serialize(save));
+            TheOtherMuck.TheOtherMuckRuntime.BeginVoyageFromNetwork();
+            for (int i = 0; i < 3000 && !TheOtherMuck.OtherMuckProgressionState.HasEnteredOtherMuck; i++) Scene.Step();
+            var gameover = new GameObject("GameoverUI");
+            gameover.SetActive(false);
+            gameover.AddComponent<GameoverUI>();
+            GameManager.instance.gameoverUi = gameover;
+
+            GameManager.instance.GameOver(-2, 0f);
+            Scene.Step(2);
+
+            Transform[] labels = gameover.transform.Cast<Transform>().Where(t => t.name == "CheckpointStatus").ToArray();
+            Assert.Equal("Waiting for the host to choose...", Assert.Single(labels).GetComponent<TMPro.TextMeshProUGUI>().text);
+            Assert.Null(gameover.transform.Find("ContinueFromCheckpointGameOver"));
+        }
     }
 }
