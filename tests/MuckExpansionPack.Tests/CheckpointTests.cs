@@ -478,5 +478,38 @@ namespace MuckExpansionPack.Tests
             Assert.Equal("Waiting for the host to choose...", Assert.Single(labels).GetComponent<TMPro.TextMeshProUGUI>().text);
             Assert.Null(gameover.transform.Find("ContinueFromCheckpointGameOver"));
         }
+    
+
+        [Fact]
+        public void WithEverySlotFullTheNewCheckpointWaitsAndTheMenuAsksWhichSaveToReplace()
+        {
+            string dir = Fresh();
+            for (int slot = 1; slot <= 6; slot++) WriteSave(Path.Combine(dir, "checkpoint-slot-" + slot + ".json"), "Old" + slot, slot);
+            Host(false);
+            StartGame();
+            UnityEngine.Object.Destroy(new GameObject("Bob").AddComponent<Dragon>().gameObject);
+            Scene.Step();
+            int seed = Load(Path.Combine(dir, "pending-checkpoint.json")).Seed;
+            Assert.Equal(4, Load(Path.Combine(dir, "checkpoint-slot-4.json")).Seed);
+
+            GameManager.instance.GameOver(-2, 0f);
+            Scene.Step();
+            GameManager.instance.ReturnToMenu();
+            // The menu scene loads: no GameManager, the main menu showing.
+            UnityEngine.Object.Destroy(GameManager.instance.gameObject);
+            Menu.lobbyUi.SetActive(false); Menu.mainUi.SetActive(true);
+            Scene.Step();
+            Menu.Start();
+            Scene.Step();
+            Assert.Equal("CHOOSE A SAVE TO REPLACE", Find("MuckExpansionPack_CheckpointSlots").transform.Find("Title").GetComponent<TMPro.TextMeshProUGUI>().text);
+            Assert.Null(Find("CloseSlots"));
+            Assert.StartsWith("Replace with new checkpoint\nOld4", Label("CheckpointSlot4"));
+
+            Click("CheckpointSlot4");
+            Assert.False(File.Exists(Path.Combine(dir, "pending-checkpoint.json")));
+            Assert.Equal(seed, Load(Path.Combine(dir, "checkpoint-slot-4.json")).Seed);
+            Assert.Equal("ContinueReady", Session.ToString());
+            Assert.True(Menu.lobbyUi.activeSelf);
+        }
     }
 }
