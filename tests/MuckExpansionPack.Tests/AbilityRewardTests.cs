@@ -8,12 +8,16 @@ namespace MuckExpansionPack.Tests
 {
     /// <summary>Team abilities at the Trader, powerup choice chests, powerup toasts and the boss bar.</summary>
     [Collection(GameCollection.Name)]
-    public sealed class AbilityRewardTests
+    public sealed class AbilityRewardTests : System.IDisposable
     {
+        private readonly string fixtureConfigPath = BepInEx.Paths.ConfigPath;
+
         public AbilityRewardTests(PluginHost host)
         {
             plugin = host.Plugin;
         }
+
+        public void Dispose() => BepInEx.Paths.ConfigPath = fixtureConfigPath;
 
         private static InventoryItem Item(string name)
         {

@@ -13,17 +13,22 @@ namespace MuckExpansionPack.Tests
 {
     /// <summary>Phase-two checkpoints, recovery copies, the save picker and the continued run, driven through the host.</summary>
     [Collection(GameCollection.Name)]
-    public sealed class CheckpointTests
+    public sealed class CheckpointTests : IDisposable
     {
         internal const ulong HostId = 100UL, ClientId = 201UL;
         private static readonly Type Runtime = AccessTools.TypeByName("MuckExpansionPack.MuckPackCheckpointRuntime");
 
         internal static BepInEx.BaseUnityPlugin plugin;
 
+        private readonly string fixtureConfigPath = Paths.ConfigPath;
+
         public CheckpointTests(PluginHost host)
         {
             plugin = host.Plugin;
         }
+
+        // Each test writes its saves into a folder of its own; the fixture's folder comes back after it.
+        public void Dispose() => Paths.ConfigPath = fixtureConfigPath;
 
         internal static string Fresh()
         {
@@ -35,7 +40,7 @@ namespace MuckExpansionPack.Tests
             return Path.Combine(Paths.ConfigPath, "MuckExpansionPack", "checkpoints");
         }
 
-        // A host with its own lobby, one GameManager, and the given remote players (handshaken when asked).
+        // A host in the menu scene with its own lobby open and the given remote players (handshaken when asked).
         private static MenuUI Menu;
 
         internal static void Host(bool handshake, params ulong[] remotes)
@@ -420,10 +425,11 @@ namespace MuckExpansionPack.Tests
             inventory.hotkeyCells = new[] { new GameObject("Hotkey0").AddComponent<InventoryCell>() };
             inventory.cells.Add(inventory.hotkeyCells[0]);
             player.AddComponent<Hotbar>(); player.AddComponent<UseInventory>(); player.AddComponent<PowerupInventory>(); player.AddComponent<PowerupUI>();
+            List<string> log = BepInEx.Logging.ManualLogSource.Lines;
+            int logStart = log.Count;
             for (int i = 0; i < 600 && Session.ToString() == "Restoring"; i++) Scene.Step();
-
-            for (int i = 0; i < 2400 && !BepInEx.Logging.ManualLogSource.Lines.Any(l => l.Contains("Checkpoint restore completed") || l.Contains("Checkpoint restore failed")); i++) Scene.Step();
-            Assert.Contains(BepInEx.Logging.ManualLogSource.Lines, l => l.EndsWith("Checkpoint restore completed successfully."));
+            for (int i = 0; i < 2400 && !log.Skip(logStart).Any(l => l.Contains("Checkpoint restore completed") || l.Contains("Checkpoint restore failed")); i++) Scene.Step();
+            Assert.Contains(log.Skip(logStart), l => l.EndsWith("Checkpoint restore completed successfully."));
             Assert.Equal("Active", Session.ToString());
             Assert.Equal("Rock", inventory.hotkeyCells[0].currentItem.name);
             Assert.Equal(5, inventory.hotkeyCells[0].currentItem.amount);
