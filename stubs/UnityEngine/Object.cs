@@ -159,7 +159,9 @@ namespace UnityEngine
         public bool isStatic { get; set; }
         public bool activeSelf => activeSelfValue;
         public bool activeInHierarchy => !destroyed && activeSelfValue && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-        public SceneManagement.Scene scene => SceneManagement.SceneManager.GetActiveScene();
+        /// <summary>Stand-in only: marks a root as a prefab asset (a test's content), which belongs to no scene; its clones do.</summary>
+        public bool isPrefabAsset { get; set; }
+        public SceneManagement.Scene scene => transform.root.gameObject.isPrefabAsset ? default : SceneManagement.SceneManager.GetActiveScene();
         public bool CompareTag(string value) => tag == value;
 
         public void SetActive(bool value)
@@ -273,7 +275,7 @@ namespace UnityEngine
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
             var go = new GameObject(type.ToString());
-            go.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = type.ToString() };
+            go.AddComponent<MeshFilter>().sharedMesh = PrimitiveMesh(type);
             go.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
             switch (type)
             {
@@ -285,6 +287,28 @@ namespace UnityEngine
                 default: go.AddComponent<BoxCollider>(); break;
             }
             return go;
+        }
+
+        // The primitive's extents as a box of six outward faces (a cube is exact; round shapes keep their bounds).
+        private static Mesh PrimitiveMesh(PrimitiveType type)
+        {
+            Vector3 size = type == PrimitiveType.Cylinder || type == PrimitiveType.Capsule ? new Vector3(1f, 2f, 1f)
+                : type == PrimitiveType.Plane ? new Vector3(10f, 0f, 10f) : type == PrimitiveType.Quad ? new Vector3(1f, 1f, 0f) : Vector3.one;
+            var vertices = new List<Vector3>();
+            var triangles = new List<int>();
+            foreach (Vector3 n in new[] { Vector3.right, Vector3.left, Vector3.up, Vector3.down, Vector3.forward, Vector3.back })
+            {
+                Vector3 u = n.x != 0f ? Vector3.forward : Vector3.right, v = Vector3.Cross(n, u);
+                int start = vertices.Count;
+                foreach (Vector2 corner in new[] { new Vector2(-1f, -1f), new Vector2(-1f, 1f), new Vector2(1f, 1f), new Vector2(1f, -1f) })
+                    vertices.Add(Vector3.Scale(n + u * corner.x + v * corner.y, size * 0.5f));
+                bool outward = Vector3.Dot(Vector3.Cross(u * 0f + v * 2f, u * 2f + v * 2f), n) > 0f;
+                triangles.AddRange(outward ? new[] { start, start + 1, start + 2, start, start + 2, start + 3 } : new[] { start, start + 2, start + 1, start, start + 3, start + 2 });
+            }
+            var mesh = new Mesh { name = type.ToString(), vertices = vertices.ToArray() };
+            mesh.triangles = triangles.ToArray();
+            mesh.RecalculateNormals();
+            return mesh;
         }
 
         internal GameObject ApplyCloneName(string original)

@@ -198,7 +198,8 @@ public class Player
     public bool dead;
     public int currentHp = 100;
     public int totalArmor;
-    public int[] powerups = new int[0];
+    // A player's count of each powerup, one slot per powerup in the item tables when the player is made.
+    public int[] powerups = new int[ItemManager.Instance != null && ItemManager.Instance.allPowerups != null ? ItemManager.Instance.allPowerups.Count : 0];
     public int[] armor = { -1, -1, -1, -1 };
     public Dictionary<string, int> stats = new Dictionary<string, int>();
     public Vector3 pos;
