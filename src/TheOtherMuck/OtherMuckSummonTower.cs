@@ -44,8 +44,8 @@ namespace TheOtherMuck
             Part(root, PrimitiveType.Cube, "Tower Summit", new Vector3(0f, SummitHeight - 0.5f, 0f), new Vector3(32f, 1f, 32f), stone);
             CreateRamp(root, stone);
             Part(root, PrimitiveType.Cube, "Tower Gate Floor", new Vector3(16f, 2f, -7f), new Vector3(8f, 4f, 14f), stone);
-            Part(root, PrimitiveType.Cube, "Tunnel - inner solid wall", new Vector3(11.5f, 8f, -7f), new Vector3(1f, 8f, 14f), stone);
-            Part(root, PrimitiveType.Cube, "Tunnel - outer solid wall", new Vector3(20.5f, 8f, -7f), new Vector3(1f, 8f, 14f), stone);
+            Part(root, PrimitiveType.Cube, "Tunnel - inner solid wall", new Vector3(11.5f, 8f, -7f), new Vector3(1f, 8f, 18f), stone);
+            Part(root, PrimitiveType.Cube, "Tunnel - outer solid wall", new Vector3(20.5f, 8f, -7f), new Vector3(1f, 8f, 18f), stone);
             Part(root, PrimitiveType.Cube, "Tunnel Roof", new Vector3(16f, 12.5f, -7f), new Vector3(10f, 1f, 14f), stone);
             Part(root, PrimitiveType.Cube, "Cube", new Vector3(16f, 0f, -22f), new Vector3(8f, 2f, 16f), stone);
             Flight(root, "Cube.006", new Vector3(16f, 1f, -30f), new Vector3(16f, 2.5f, -22f), stone);

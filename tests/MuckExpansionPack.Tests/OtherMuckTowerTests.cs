@@ -105,5 +105,42 @@ namespace MuckExpansionPack.Tests
             Assert.Equal(powerupsBefore + 1, Server.clients[1].player.powerups.Sum()); // Rebalanced (the lobby default): a powerup of the chest's tier for the opener
             Assert.False(ResourceManager.Instance.list.ContainsKey(chest.ResourceId));
         }
+
+        [Fact]
+        public void TowerTorchesLightTheStairsRampAndRoomsAndGlowingPlatformsCarryTheRearChests()
+        {
+            OtherMuckRun.HostOnIsland();
+            PowerupChests();
+            Transform lighting = GameObject.Find("Tower Decorative Lighting").transform;
+            int Count(string name) => lighting.GetComponentsInChildren<Transform>().Count(t => t.name == name);
+            Assert.Equal(2 * 3, Count("Stair Torch")); // read from the up-facing treads of both stair flights
+            Assert.Equal(18, Count("Ramp Torch"));
+            Assert.Equal(2, Count("Room Torch 0"));
+            Assert.Equal(2, Count("Room Torch 1"));
+
+            // Once the game's Dark Torch item (mesh, material) is found, every fixture shows it.
+            Mesh torchMesh = GameObject.CreatePrimitive(PrimitiveType.Cylinder).GetComponent<MeshFilter>().sharedMesh;
+            InventoryItem darkTorch = ItemManager.Instance.GetItemByName("Dark Torch");
+            darkTorch.mesh = torchMesh;
+            darkTorch.material = new Material(Shader.Find("Standard"));
+            float[] before = lighting.GetComponentsInChildren<Light>().Select(l => l.intensity).ToArray();
+            OtherMuckRun.Run(2.5f);
+            Assert.All(lighting.GetComponentsInChildren<MeshFilter>().Where(m => m.name == "Torch Visual"), m => Assert.Same(torchMesh, m.sharedMesh));
+            Assert.NotEqual(before, lighting.GetComponentsInChildren<Light>().Select(l => l.intensity).Take(before.Length).ToArray()); // flicker
+
+            // Gate Ready: the rear chests of each room stand on a glowing, solid, NavMesh-carving platform with four corner torches.
+            OtherMuckRun.CompleteAllPillars();
+            OtherMuckRun.Run(13f);
+            OtherMuckTowerRoomManifest manifest = LastManifest(201UL);
+            for (int room = 0; room < 2; room++)
+            {
+                GameObject platform = GameObject.Find("Shared Glowing Chest Platform Room " + room);
+                Assert.NotNull(platform.GetComponent<BoxCollider>());
+                Assert.True(platform.GetComponent<UnityEngine.AI.NavMeshObstacle>().carving);
+                Assert.Equal(manifest.Chests.First(c => c.Room == room).Y, platform.transform.position.y + platform.transform.localScale.y * 0.5f, 3);
+                Assert.All(manifest.Chests.Where(c => c.Room == room), c => Assert.True(platform.GetComponent<Collider>().bounds.Contains(new Vector3(c.X, platform.transform.position.y, c.Z))));
+                Assert.Equal(4, GameObject.Find("Platform Corner Torches Room " + room).transform.childCount);
+            }
+        }
     }
 }
