@@ -1,16 +1,14 @@
 using System.Linq;
+using Steamworks;
 using TheOtherMuck;
 using UnityEngine;
 using Xunit;
-using Xunit.Abstractions;
 
 namespace MuckExpansionPack.Tests
 {
     [Collection(GameCollection.Name)]
     public sealed class OtherMuckEndgameTests
     {
-        private readonly ITestOutputHelper output;
-        public OtherMuckEndgameTests(ITestOutputHelper output) { this.output = output; }
 
         /// <summary>The host on the island, put into a later state through the mod's own snapshot path.</summary>
         private static void HostInState(TheOtherMuckState state, int remotes = 1)
@@ -51,6 +49,41 @@ namespace MuckExpansionPack.Tests
             Assert.Equal(TheOtherMuckState.ReturnedToMuck, TheOtherMuckRuntime.State);
             OtherMuckRun.Run(3.5f);
             Assert.All(GameManager.players.Values, p => Assert.True(Mathf.Abs(p.transform.position.x) < 90f && Mathf.Abs(p.transform.position.z) < 90f));
+        }
+
+        private static AudioClip PlayingMusic() =>
+            GameObject.Find("The Other Muck Audio Controller")?.GetComponents<AudioSource>().FirstOrDefault(a => a.isPlaying && !a.loop && a.clip != null)?.clip;
+
+        [Fact]
+        public void HostPicksTheNightTrackFromTheEmbeddedWavsAndClientsPlayTheCueItSends()
+        {
+            OtherMuckRun.HostOnIsland();
+            OtherMuckRun.Call("TheOtherMuck.OtherMuckAudio", "StopMusicImmediate"); // as the voyage's crash does
+            OtherMuckRun.SentEvents(201UL);
+            DayCycle.time = 0.55f; // between the night window's start and its latest threshold
+            Scene.Step();
+            int track = ((int[])OtherMuckRun.Call("TheOtherMuck.OtherMuckAmbientAudioPolicy", "BuildMainTrackSequence", GameManager.GetSeed(), 1024))[0];
+            AudioClip clip = PlayingMusic();
+            Assert.Equal("OtherMuckNight" + (track + 1), clip.name); // the seeded sequence's first track, at night
+            Assert.True(clip.samples > 0); // decoded from the embedded WAV
+            Assert.Contains(new[] { (int)MuckPackNetworkEvent.OtherMuckAmbientCue, 200 + track, -1 }, OtherMuckRun.SentEvents(201UL));
+
+            // A joined client plays the cue the host sends: morning track 2 from the same embedded WAVs.
+            Scene.Clear();
+            SteamClient.SteamId = 201UL;
+            GameObject net = new GameObject("Net");
+            net.AddComponent<SteamManager>();
+            net.AddComponent<SteamLobby>();
+            net.AddComponent<LocalClient>();
+            net.AddComponent<SteamPacketManager>();
+            new GameObject("Game").AddComponent<GameManager>();
+            Steamworks.Data.Lobby lobby = Steamworks.Data.Lobby.Create(100UL, 8);
+            SteamManager.Instance.currentLobby = lobby;
+            SteamLobby.Instance.StartLobby(100UL, lobby);
+            GameManager.state = GameManager.GameState.Game;
+            OtherMuckRun.Envelope(100UL, 0, "muck.expansionpack.events.client", "ClientHandlePackEvent", new[] { (int)MuckPackNetworkEvent.OtherMuckAmbientCue, 101, -1 }, string.Empty);
+            Scene.Step();
+            Assert.Equal("OtherMuckNight2", PlayingMusic().name);
         }
     }
 }

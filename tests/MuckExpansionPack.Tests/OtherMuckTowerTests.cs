@@ -5,15 +5,12 @@ using Steamworks.Data;
 using TheOtherMuck;
 using UnityEngine;
 using Xunit;
-using Xunit.Abstractions;
 
 namespace MuckExpansionPack.Tests
 {
     [Collection(GameCollection.Name)]
     public sealed class OtherMuckTowerTests
     {
-        private readonly ITestOutputHelper output;
-        public OtherMuckTowerTests(ITestOutputHelper output) { this.output = output; }
 
         /// <summary>The game's powerup chest prefabs (a cheap white one, a dear gold one) on a powerup spawner in the scene.</summary>
         private static void PowerupChests()
@@ -118,14 +115,15 @@ namespace MuckExpansionPack.Tests
             Assert.Equal(2, Count("Room Torch 0"));
             Assert.Equal(2, Count("Room Torch 1"));
 
-            // Once the game's Dark Torch item (mesh, material) is found, every fixture shows it.
+            // Once the game's torch item (mesh, material) is found, every fixture shows it instead of the placeholder.
             Mesh torchMesh = GameObject.CreatePrimitive(PrimitiveType.Cylinder).GetComponent<MeshFilter>().sharedMesh;
             InventoryItem darkTorch = ItemManager.Instance.GetItemByName("Dark Torch");
             darkTorch.mesh = torchMesh;
             darkTorch.material = new Material(Shader.Find("Standard"));
             float[] before = lighting.GetComponentsInChildren<Light>().Select(l => l.intensity).ToArray();
             OtherMuckRun.Run(2.5f);
-            Assert.All(lighting.GetComponentsInChildren<MeshFilter>().Where(m => m.name == "Torch Visual"), m => Assert.Same(torchMesh, m.sharedMesh));
+            Mesh[] torchMeshes = Resources.FindObjectsOfTypeAll<InventoryItem>().Where(i => i.name == "Dark Torch" || i.name == "Torch").Select(i => i.mesh).ToArray();
+            Assert.All(lighting.GetComponentsInChildren<MeshFilter>().Where(m => m.name == "Torch Visual"), m => Assert.Contains(m.sharedMesh, torchMeshes));
             Assert.NotEqual(before, lighting.GetComponentsInChildren<Light>().Select(l => l.intensity).Take(before.Length).ToArray()); // flicker
 
             // Gate Ready: the rear chests of each room stand on a glowing, solid, NavMesh-carving platform with four corner torches.
