@@ -148,5 +148,55 @@ namespace MuckExpansionPack.Tests
             HostLobby.Received(HostLobby.Remote(2), seen);
             Assert.Equal(new[] { 1, 2, 1, 0, 400 }, seen.Single(e => e.Name == "dagger_cue").Ints);
         }
+
+        [Fact]
+        public void TheHostsOwnSwingsAlternateHandsAndEachStrikeHealsThroughLifesteal()
+        {
+            InventoryUI ui = OffhandTests.LocalPlayer(Dagger());
+            HostLobby.AddPowerups("Red Pill", "Dracula", "Blue Pill", "Crimson Dagger");
+            UseInventory use = WeaponRig(ui);
+            HostLobby.Start(1);
+            OffhandTests.Unlock("DualWield");
+            HitableMob mob = Mob(new Vector3(0f, 0f, 2f));
+            Player self = Server.clients[0].player;
+            self.powerups = new int[ItemManager.Instance.allPowerups.Count];
+            self.powerups[ItemManager.Instance.stringToPowerupId["Crimson Dagger"]] = 5;
+            // In play: the inventory panel closed, the cursor locked.
+            GameObject panel = new GameObject("Inventory");
+            InventoryUI inventory = panel.AddComponent<InventoryUI>();
+            inventory.cells = ui.cells;
+            inventory.leftHand = ui.leftHand;
+            panel.SetActive(false);
+            ui.gameObject.AddComponent<OtherInput>();
+            Cursor.lockState = CursorLockMode.Locked;
+
+            // A dagger in each hand: the left hand gets a mirrored copy of the weapon rig.
+            Hotbar.Instance.currentItem = ItemManager.Instance.GetItemByName("Steel Dagger");
+            ui.leftHand.ForceAddItem(ItemManager.Instance.GetItemByName("Steel Dagger"), 1);
+            Scene.Step();
+            Transform mirrored = MoveCamera.Instance.mainCam.transform.Find("MuckExpansionPack Offhand Visual/Mirrored Weapon Parent/Weapon Animator");
+            Animator leftAnimator = mirrored.GetComponent<Animator>();
+            Assert.NotNull(mirrored.Find("Weapon Render").GetComponent<MeshRenderer>());
+
+            // Two attacks, one cadence apart: the right hand leads, then the left; each strike lands on the mob and lifesteal heals.
+            PlayerStatus.Instance.hp = 50f;
+            float speed = 0.5f / (0.725f * 0.5f);
+            use.Use();
+            Assert.Equal(speed, use.animator.GetFloat("AttackSpeed"), 3);
+            Assert.Equal(0f, leftAnimator.GetFloat("AttackSpeed"));
+            Scene.Step(25);
+            int firstLost = 400 - mob.hp;
+            Assert.InRange(firstLost, 20, 120);
+            Assert.Equal(50f + (int)Math.Ceiling(firstLost * ((1 - Math.Pow(2.71828, -0.5)) * 0.5)), PlayerStatus.Instance.hp);
+            use.Use();
+            Assert.Equal(speed, leftAnimator.GetFloat("AttackSpeed"), 3);
+            Scene.Step(25);
+            Assert.InRange(400 - firstLost - mob.hp, 20, 120);
+
+            // The remote player is told of both swings, right hand then left.
+            List<HostLobby.Envelope> seen = new List<HostLobby.Envelope>();
+            HostLobby.Received(HostLobby.Remote(1), seen);
+            Assert.Equal(new[] { 0, 1 }, seen.Where(e => e.Name == "dagger_cue").Select(e => e.Ints[3]));
+        }
     }
 }
