@@ -233,7 +233,7 @@ namespace MuckExpansionPack
             if (effectsRoot != null) UnityEngine.Object.Destroy(effectsRoot);
             if (rimObject != null) UnityEngine.Object.Destroy(rimObject);
             if (blockClip != null) UnityEngine.Object.Destroy(blockClip);
-            if (parryClip != null) UnityEngine.Object.Destroy(parryClip);
+            // parryClip is the shared Perfect_Block.wav that OtherMuckAudio caches: only let go of it.
             if (guardBreakClip != null) UnityEngine.Object.Destroy(guardBreakClip);
             canvas = null;
             canvasGroup = null;

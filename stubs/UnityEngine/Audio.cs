@@ -1,7 +1,7 @@
 // Stand-in for the Unity engine's audio (AudioClip, AudioSource, AudioSettings, UnityEngine.Audio's
 // AudioMixerGroup), written from how the mod calls them. Nothing is heard: a clip keeps its samples, a
 // source keeps its settings and counts as playing from Play until Stop/Pause or, unless it loops, until
-// its clip's length has passed on the frame loop's clock. Not Unity's code.
+// its clip's length has passed on the frame loop's clock (a one-shot: until its clip's length has passed). Not Unity's code.
 using System;
 using UnityEngine.Audio;
 
@@ -38,6 +38,7 @@ namespace UnityEngine
     {
         private bool playing;
         private float startedAt;
+        private float oneShotsEndAt = float.NegativeInfinity;
 
         public AudioClip clip { get; set; }
         public AudioMixerGroup outputAudioMixerGroup { get; set; }
@@ -53,7 +54,7 @@ namespace UnityEngine
         public AudioRolloffMode rolloffMode { get; set; }
         public int timeSamples { get; set; }
 
-        public bool isPlaying => playing && clip != null && (loop || Time.time - startedAt < clip.length);
+        public bool isPlaying => (playing && clip != null && (loop || Time.time - startedAt < clip.length)) || Time.time < oneShotsEndAt;
 
         public void Play()
         {
@@ -62,11 +63,16 @@ namespace UnityEngine
         }
 
         public void PlayScheduled(double time) => Play();
-        public void Stop() { playing = false; timeSamples = 0; }
+        public void Stop() { playing = false; timeSamples = 0; oneShotsEndAt = float.NegativeInfinity; }
         public void Pause() => playing = false;
         public void UnPause() => playing = true;
-        public void PlayOneShot(AudioClip clip) { }
-        public void PlayOneShot(AudioClip clip, float volumeScale) { }
+        public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
+
+        // A one-shot plays its clip beside the source's own; the source counts as playing until it ends. A missing or destroyed clip plays nothing.
+        public void PlayOneShot(AudioClip clip, float volumeScale)
+        {
+            if (clip != null) oneShotsEndAt = Mathf.Max(oneShotsEndAt, Time.time + clip.length);
+        }
     }
 
     public static class AudioSettings
