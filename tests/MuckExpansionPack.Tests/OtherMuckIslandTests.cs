@@ -407,6 +407,8 @@ namespace MuckExpansionPack.Tests
             Vector3 flat = movement.transform.position - TheOtherMuckRuntime.IslandCenter;
             flat.y = 0f;
             Assert.True(flat.magnitude < TheOtherMuckPlacementPolicy.TerrainSize / 2f, movement.transform.position.ToString());
+            // Leaving the continued run, as a full lobby close does, so later tests start unarmed.
+            checkpoints.GetMethod("ResetSession").Invoke(null, null);
         }
     }
 }

@@ -1158,6 +1158,7 @@ public class GameManager : MonoBehaviour
     private void Awake()
     {
         instance = this;
+        players.Clear();
     }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
