@@ -97,7 +97,7 @@ namespace TheOtherMuck
             {
                 Vector3 offset = OtherMuckSummitPolicy.FlightOffset(state.FlightNode++);
                 Vector3 node = TheOtherMuckPlacementPolicy.GetSafePosition(TheOtherMuckRuntime.IslandCenter, TheOtherMuckRuntime.BossArenaPosition + new Vector3(offset.x, 0f, offset.z), offset.y);
-                bob.SetDestination(node); state.Destination = node; ServerSend.MobSetDestination(mob.GetId(), node);
+                bob.SetDestination(node); bob.desiredPos = node; state.Destination = node; ServerSend.MobSetDestination(mob.GetId(), node);
             }
             if (state.Phase == 2 && Time.time >= state.NextAttack)
             {
