@@ -88,7 +88,7 @@ namespace MuckExpansionPack.Tests
             game.AddComponent<ResourceManager>();
             game.AddComponent<World>();
             ItemManager items = game.AddComponent<ItemManager>();
-            items.allScriptableItems = new[] { "Coin", "Red Gem", "Yellow Gem", "Green Gem", "Pink Gem", "Coal", "Dark Torch", "Adamantite Bar", "Obsidian Bar", "Anvil", "Furnace" }
+            items.allScriptableItems = new[] { "Coin", "Red Gem", "Yellow Gem", "Green Gem", "Pink Gem", "Blue Gem", "Coal", "Dark Torch", "Adamantite Bar", "Obsidian Bar", "Anvil", "Furnace" }
                 .Select(name => { InventoryItem item = ScriptableObject.CreateInstance<InventoryItem>(); item.name = name; item.max = 999; return item; }).ToArray();
             Powerup[] Powerups(params string[] names) => names.Select(name => { Powerup p = ScriptableObject.CreateInstance<Powerup>(); p.name = name; return p; }).ToArray();
             items.powerupsWhite = Powerups("Dumbbell");
