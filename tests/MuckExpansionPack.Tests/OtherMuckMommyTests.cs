@@ -115,11 +115,13 @@ namespace MuckExpansionPack.Tests
             OtherMuckRun.Run(11.5f);
             Assert.DoesNotContain(MobManager.Instance.mobs.Values, m => m.name == "Bob's Mommy");
 
-            // Impact: the Mommy spawns, each player on the summit loses 10% of max HP and is launched off it.
+            // Impact: the Mommy spawns, each player on the summit loses 10% of max HP (never the last point) and is launched off it.
+            Server.clients[0].player.currentHp = 5;
             OtherMuckRun.Run(1f);
             Mob mommy = MobManager.Instance.mobs.Values.Single(m => m.name == "Bob's Mommy");
             Assert.Equal(1.5f, mommy.transform.localScale.x, 3);
             Assert.Equal(90, Server.clients[1].player.currentHp);
+            Assert.Equal(1, Server.clients[0].player.currentHp);
             string[] launch = PackEvents(201UL).Select(e => e.text.Split('|')).Single(p => p.Length == 13 && p[1] == "1");
             Assert.Equal("201", launch[2]);
             Assert.Equal(45f, float.Parse(launch[8], System.Globalization.CultureInfo.InvariantCulture), 3); // upward launch speed
@@ -190,6 +192,50 @@ namespace MuckExpansionPack.Tests
             Assert.Equal(hostBefore - (int)System.Math.Round(direct * 4f / 6f, System.MidpointRounding.AwayFromZero), Server.clients[0].player.currentHp);
             Assert.All(Object.FindObjectsOfType<ImpactDamage>().Where(d => !d.gameObject.isPrefabAsset), d => Assert.Equal(0, d.baseDamage)); // the splash deals nothing itself
             Assert.True(fireball == null);
+        }
+            [Fact]
+        public void AJoinedClientShowsTheHostsMeteorAndFollowsTheMommysLatestPhaseOnly()
+        {
+            Scene.Clear();
+            SteamClient.SteamId = 201UL;
+            SteamClient.Name = "Client";
+            GameObject net = new GameObject("Net");
+            net.AddComponent<SteamManager>();
+            net.AddComponent<SteamLobby>();
+            net.AddComponent<LocalClient>();
+            net.AddComponent<SteamPacketManager>();
+            GameObject game = new GameObject("Game");
+            game.AddComponent<GameManager>();
+            game.AddComponent<MobManager>();
+            MobType bob = ScriptableObject.CreateInstance<MobType>();
+            bob.name = "Bob";
+            bob.behaviour = MobType.MobBehaviour.GroundedDragon;
+            bob.boss = true;
+            bob.mobPrefab = new GameObject("Bob Prefab");
+            bob.mobPrefab.AddComponent<BobMob>();
+            game.AddComponent<MobSpawner>().allMobs = new[] { bob };
+            Lobby lobby = Lobby.Create(100UL, 8);
+            SteamManager.Instance.currentLobby = lobby;
+            SteamLobby.Instance.StartLobby(100UL, lobby);
+            GameManager.state = GameManager.GameState.Game;
+            TheOtherMuckRuntime.ResetForNewGame();
+            void Send(MuckPackNetworkEvent e, string payload, params int[] extra) =>
+                OtherMuckRun.Envelope(100UL, 0, "muck.expansionpack.events.client", "ClientHandlePackEvent", new[] { (int)e, 0, -1 }.Concat(extra).ToArray(), payload);
+            Send(MuckPackNetworkEvent.ProgressionSnapshot, string.Empty, new OtherMuckNetworkSnapshot(TheOtherMuckState.OtherBobSummoned, 15, false, false, false, 0, 0, 0, 2, false, false, -1, -1, 0,
+                gateState: OtherMuckTowerGateState.Open, gateGeneration: 100000, gateRevision: 4).ToInts());
+            Scene.Step();
+            MobSpawner.Instance.SpawnMob(7, bob.id, new Vector3(0f, 60f, 0f), 1f, 1f, Mob.BossType.Dragon, -1); // the host's spawn, as the client's game applies it
+            BobMob mommy = (BobMob)MobManager.Instance.mobs[7];
+            Assert.Equal("Bob's Mommy", mommy.name);
+
+            string session = lobby.Id.Value + ":";
+            Send(MuckPackNetworkEvent.SummitBlast, session + "100000|-1|0|-1|10|90|10|670|330|10|10|90|10");
+            Send(MuckPackNetworkEvent.MommyPhase, session + "100000|7|5|2|20|30|40|0|1|20|30|40");
+            Send(MuckPackNetworkEvent.MommyPhase, session + "100000|7|4|3|20|30|40|0|1|20|60|40"); // an older revision arriving late
+            Scene.Step(2);
+            Assert.Equal(new Vector3(10f, 90f, 10f), GameObject.Find("Other Muck Summit Fireball Effect").transform.position); // the meteor falls on the host's impact point
+            Assert.Equal(BobMob.DragonState.Grounded, mommy.state);
+            Assert.Equal(new Vector3(20f, 30f, 40f), mommy.transform.position); // held on the landing point
         }
     }
 }
