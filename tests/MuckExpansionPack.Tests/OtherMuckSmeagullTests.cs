@@ -82,5 +82,58 @@ namespace MuckExpansionPack.Tests
             Scene.Step();
             Assert.Null(GameObject.Find("Smeagull Support Spawn Controller"));
         }
+            [Fact]
+        public void AJoinedClientShowsTheHostsShieldSupportsAndBoulders()
+        {
+            Scene.Clear();
+            SteamClient.SteamId = 201UL;
+            SteamClient.Name = "Client";
+            GameObject net = new GameObject("Net");
+            net.AddComponent<SteamManager>();
+            net.AddComponent<SteamLobby>();
+            net.AddComponent<LocalClient>();
+            net.AddComponent<SteamPacketManager>();
+            GameObject game = new GameObject("Game");
+            game.AddComponent<GameManager>();
+            game.AddComponent<MobManager>();
+            MobType golem = ScriptableObject.CreateInstance<MobType>();
+            golem.name = "Golem";
+            golem.behaviour = MobType.MobBehaviour.Aggressive;
+            game.AddComponent<MobSpawner>().allMobs = new[] { golem };
+            Steamworks.Data.Lobby lobby = Steamworks.Data.Lobby.Create(100UL, 8);
+            SteamManager.Instance.currentLobby = lobby;
+            SteamLobby.Instance.StartLobby(100UL, lobby);
+            GameManager.state = GameManager.GameState.Game;
+            TheOtherMuckRuntime.ResetForNewGame();
+            PlayerStatus local = new GameObject("Local Player").AddComponent<PlayerStatus>();
+            local.transform.position = new Vector3(5f, 1f, 5f);
+            void Send(MuckPackNetworkEvent e, int value, string payload, params int[] extra) =>
+                OtherMuckRun.Envelope(100UL, 0, "muck.expansionpack.events.client", "ClientHandlePackEvent", new[] { (int)e, value, -1 }.Concat(extra).ToArray(), payload);
+
+            // The host's Smeagull (7) and one of its supporters (8), spawned as the client's game applies the host's spawns.
+            MobSpawner.Instance.SpawnMob(7, golem.id, Vector3.zero, 60f, 1f, Mob.BossType.Actual, -1);
+            MobSpawner.Instance.SpawnMob(8, golem.id, Vector3.right * 15f, 1f, 1f, Mob.BossType.None, -1);
+            Send(MuckPackNetworkEvent.ProgressionSnapshot, 0, string.Empty, new OtherMuckNetworkSnapshot(TheOtherMuckState.SmeagullSummoned, 15, false, true, true, 0, 0, 0, 2, true, false, 7, -1, 0,
+                smeagullShielded: true, smeagullWaveIndex: 1, gateState: OtherMuckTowerGateState.Open, gateGeneration: 100000).ToInts());
+            Send(MuckPackNetworkEvent.SmeagullSupportMobPresentation, 8, string.Empty);
+            Send(MuckPackNetworkEvent.SmeagullBoulderStrike, 0, "5|1|6|14|1.25");
+            Scene.Step();
+            Mob smeagull = MobManager.Instance.mobs[7];
+            Assert.Equal("Smeagull", smeagull.name);
+            Assert.True(Shielded);
+            Assert.NotNull(smeagull.transform.Find("Smeagull Support Barrier"));
+            Assert.Single(MobManager.Instance.mobs[8].GetComponents<MonoBehaviour>(), c => c.GetType().Name == "SmeagullSupportMobMarker");
+            Assert.NotNull(GameObject.Find("Boulder Impact Warning"));
+            OtherMuckRun.Run(1.3f);
+            Assert.Equal(100f - 14f, local.hp); // the boulder lands 1 m from the local player
+            Assert.Null(GameObject.Find("Boulder Impact Warning"));
+
+            // The host's wave is cleared: the shield drops on the client too.
+            Send(MuckPackNetworkEvent.ProgressionSnapshot, 0, string.Empty, new OtherMuckNetworkSnapshot(TheOtherMuckState.SmeagullSummoned, 15, false, true, true, 0, 0, 0, 2, true, false, 7, -1, 0,
+                smeagullShielded: false, smeagullWaveIndex: 1, gateState: OtherMuckTowerGateState.Open, gateGeneration: 100000).ToInts());
+            Scene.Step();
+            Assert.False(Shielded);
+            Assert.Null(smeagull.transform.Find("Smeagull Support Barrier"));
+        }
     }
 }
