@@ -102,9 +102,17 @@ namespace MuckExpansionPack.Tests
             Assert.Equal("Summon Bob's Mommy", orb.GetName());
             Vector3 side = OrbSide(orb);
             GameManager.players[0].transform.position = side;
-            GameManager.players[1].transform.position = side + Vector3.forward * 3f;
             PackEvents(201UL);
-            orb.Interact();
+
+            // The remote player asks from afar: refused; then from beside the orb: the host summons.
+            int generation = (int)HarmonyLib.Traverse.Create(OtherMuckRun.Static("TheOtherMuck.OtherMuckTowerGateRuntime", "Owner")).Property("Generation").GetValue();
+            void Ask() => OtherMuckRun.Envelope(201UL, 1, "muck.expansionpack.requests.server", "ServerHandlePackRequest", new[] { (int)MuckPackNetworkRequest.SummonBobsMommy, -1, OtherMuckRun.NextSequence(), generation });
+            GameManager.players[1].transform.position = side + Vector3.up * 40f;
+            Ask();
+            Scene.Step();
+            Assert.Equal(TheOtherMuckState.OnOtherMuck, TheOtherMuckRuntime.State);
+            GameManager.players[1].transform.position = side + Vector3.forward * 3f;
+            Ask();
             Scene.Step();
 
             // The meteor is on its way: clients are told where it comes from; nothing spawns before it lands.
