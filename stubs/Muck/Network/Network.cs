@@ -557,10 +557,9 @@ public class ServerHandle
         int hitEffect = packet.ReadInt();
         Vector3 pos = packet.ReadVector3();
         packet.ReadInt();
-        HitableMob mob = UnityEngine.Object.FindObjectsOfType<HitableMob>().FirstOrDefault(h => h.GetId() == mobId);
-        if (mob != null)
+        if (MobManager.Instance != null && MobManager.Instance.mobs.TryGetValue(mobId, out Mob mob) && mob != null)
         {
-            mob.Hit(damage, sharpness, hitEffect, pos, fromClient);
+            mob.hitable.Hit(damage, sharpness, hitEffect, pos, fromClient);
         }
     }
 
