@@ -141,6 +141,16 @@ public class DayCycle : MonoBehaviour
 
     public static float totalTime { get; private set; }
 
+    // The day clock: time is the fraction of the current day, totalTime the days passed; both advance with frames at the match's day length (seconds).
+    private void Update()
+    {
+        float dayLength = GameManager.gameSettings != null ? GameManager.gameSettings.DayLength() : 0f;
+        if (dayLength <= 0f) return;
+        float step = Time.deltaTime / dayLength;
+        totalTime += step;
+        time = (time + step) % 1f;
+    }
+
     public Color dayFog;
     public Color nightFog;
     public Color waterFog;
