@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine's physics (Physics, colliders, Rigidbody, Collision, RaycastHit,
 // LayerMask), written from how the mod calls them. There is no physics world: ray and sphere casts
-// are plain queries against the world bounds of the colliders in the scene, other queries return no
+// are plain queries against the world bounds of the colliders in the scene (a mesh collider's
+// triangles for a mesh collider), other queries return no
 // hit, colliders keep their shape and report bounds from it, a Rigidbody keeps its velocity without
 // moving anything. Not Unity's code.
 using System;
@@ -29,9 +30,7 @@ namespace UnityEngine
             foreach (Collider collider in Object.FindObjectsOfType<Collider>())
             {
                 if (!collider.enabled || (collider.isTrigger && !triggers) || (layerMask & (1 << collider.gameObject.layer)) == 0) continue;
-                Bounds bounds = collider.bounds;
-                bounds.Expand(radius * 2f);
-                if (Intersect(bounds, origin, dir, out float distance, out Vector3 normal) && distance <= maxDistance)
+                if (collider.Intersect(origin, dir, radius, out float distance, out Vector3 normal) && distance <= maxDistance)
                     hits.Add(new RaycastHit { point = origin + dir * distance, normal = normal, distance = distance, collider = collider });
             }
             hits.Sort((a, b) => a.distance.CompareTo(b.distance));
@@ -99,6 +98,14 @@ namespace UnityEngine
 
         internal virtual Bounds LocalBounds => new Bounds(Vector3.zero, Vector3.zero);
 
+        /// <summary>A ray (widened by radius) against the collider's shape: its world bounds.</summary>
+        internal virtual bool Intersect(Vector3 origin, Vector3 dir, float radius, out float distance, out Vector3 normal)
+        {
+            Bounds box = bounds;
+            box.Expand(radius * 2f);
+            return Physics.Intersect(box, origin, dir, out distance, out normal);
+        }
+
         /// <summary>World-space box around the collider's shape.</summary>
         public Bounds bounds => transform.TransformBounds(LocalBounds);
 
@@ -107,7 +114,7 @@ namespace UnityEngine
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
         {
             hitInfo = default;
-            if (!enabled || !Physics.Intersect(bounds, ray.origin, ray.direction.normalized, out float distance, out Vector3 normal) || distance > maxDistance) return false;
+            if (!enabled || !Intersect(ray.origin, ray.direction.normalized, 0f, out float distance, out Vector3 normal) || distance > maxDistance) return false;
             hitInfo = new RaycastHit { point = ray.GetPoint(distance), normal = normal, distance = distance, collider = this };
             return true;
         }
@@ -149,6 +156,31 @@ namespace UnityEngine
     {
         public Mesh sharedMesh { get; set; }
         internal override Bounds LocalBounds => sharedMesh != null ? sharedMesh.bounds : base.LocalBounds;
+
+        /// <summary>The ray against the mesh's triangles (either side), nearest first; the normal faces the ray.</summary>
+        internal override bool Intersect(Vector3 origin, Vector3 dir, float radius, out float distance, out Vector3 normal)
+        {
+            distance = float.PositiveInfinity;
+            normal = -dir;
+            if (sharedMesh == null || !base.Intersect(origin, dir, radius, out _, out _)) return false;
+            Matrix4x4 toWorld = transform.localToWorldMatrix, toLocal = toWorld.inverse;
+            Vector3 o = toLocal.MultiplyPoint3x4(origin), d = toLocal.MultiplyVector(dir); // local ray whose parameter is the world distance
+            Vector3[] v = sharedMesh.vertices;
+            int[] t = sharedMesh.triangles;
+            for (int i = 0; i + 2 < t.Length; i += 3)
+            {
+                Vector3 a = v[t[i]], e1 = v[t[i + 1]] - a, e2 = v[t[i + 2]] - a, p = Vector3.Cross(d, e2);
+                float det = Vector3.Dot(e1, p);
+                if (Mathf.Abs(det) < 1e-9f) continue;
+                Vector3 s = o - a, q = Vector3.Cross(s, e1);
+                float u = Vector3.Dot(s, p) / det, w = Vector3.Dot(d, q) / det, hit = Vector3.Dot(e2, q) / det;
+                if (u < 0f || w < 0f || u + w > 1f || hit < 0f || hit >= distance) continue;
+                distance = hit;
+                normal = Vector3.Cross(toWorld.MultiplyVector(e1), toWorld.MultiplyVector(e2)).normalized;
+                if (Vector3.Dot(normal, dir) > 0f) normal = -normal;
+            }
+            return distance < float.PositiveInfinity;
+        }
     }
 
     public class Rigidbody : Component

@@ -114,6 +114,7 @@ namespace MuckExpansionPack.Tests
             Assert.Equal(18, Count("Ramp Torch"));
             Assert.Equal(2, Count("Room Torch 0"));
             Assert.Equal(2, Count("Room Torch 1"));
+            Assert.Equal(8, Count("Tunnel Torch"));
 
             // Once the game's torch item (mesh, material) is found, every fixture shows it instead of the placeholder.
             Mesh torchMesh = GameObject.CreatePrimitive(PrimitiveType.Cylinder).GetComponent<MeshFilter>().sharedMesh;

@@ -1,0 +1,48 @@
+using System.Linq;
+using TheOtherMuck;
+using UnityEngine;
+using Xunit;
+
+namespace MuckExpansionPack.Tests
+{
+    [Collection(GameCollection.Name)]
+    public sealed class OtherMuckAmbushTests
+    {
+        private static bool Falling(Mob mob) => HarmonyLib.Traverse.Create(mob.GetComponents<MonoBehaviour>().Single(c => c.GetType().Name == "OtherMuckTowerAmbushMob")).Property("Falling").GetValue<bool>();
+
+        [Fact]
+        public void APlayerOnTheOpenTowersRampBringsAGroupOfGoblinsDroppingOntoItsSection()
+        {
+            OtherMuckRun.HostOnIsland();
+            MobType goblin = MobSpawner.Instance.allMobs.First(t => t.name == "Goblin");
+            goblin.behaviour = MobType.MobBehaviour.Enemy; // the game's goblin prefab walks on a NavMesh agent
+            goblin.mobPrefab.AddComponent<Mob>().agent = goblin.mobPrefab.AddComponent<UnityEngine.AI.NavMeshAgent>();
+
+            // The gate opens for the remote player beside it.
+            OtherMuckRun.CompleteAllPillars();
+            OtherMuckRun.Run(13f);
+            Component gate = Object.FindObjectsOfType<MonoBehaviour>().First(c => c.GetType().Name == "OtherMuckTowerGateInteractable");
+            PlayerManager remote = GameManager.players[1];
+            remote.transform.position = gate.GetComponent<Collider>().bounds.center + Vector3.right * 2f;
+            int generation = (int)HarmonyLib.Traverse.Create(OtherMuckRun.Static("TheOtherMuck.OtherMuckTowerGateRuntime", "Owner")).Property("Generation").GetValue();
+            OtherMuckRun.Envelope(201UL, 1, "muck.expansionpack.requests.server", "ServerHandlePackRequest", new[] { 17, 0, OtherMuckRun.NextSequence(), generation });
+            OtherMuckRun.Run(3f);
+            Assert.Equal(OtherMuckTowerGateState.Open, OtherMuckRun.LastSnapshot(OtherMuckRun.SentEvents(201UL)).GateState);
+            Assert.Empty(MobManager.Instance.mobs);
+
+            // On the ramp, at an ambush section: two goblins appear 24 m above its floor, fall and land on the ramp.
+            Component runtime = Object.FindObjectsOfType<MonoBehaviour>().First(c => c.GetType().Name == "OtherMuckTowerAmbushRuntime");
+            Vector3 section = HarmonyLib.Traverse.Create(runtime).Field("anchors").GetValue<Vector3[]>()[1];
+            remote.transform.position = section + Vector3.up;
+            OtherMuckRun.Run(0.3f);
+            Mob[] group = MobManager.Instance.mobs.Values.ToArray();
+            Assert.Equal(2, group.Length);
+            Assert.All(group, mob => Assert.Equal("Goblin", mob.mobType.name));
+            Assert.All(group, mob => Assert.True(Falling(mob) && mob.transform.position.y > section.y + 20f));
+            OtherMuckRun.Run(2.2f); // 24 m at g: 2.2 s
+            Assert.All(group, mob => Assert.False(Falling(mob)));
+            Assert.All(group, mob => Assert.InRange(mob.transform.position.y, section.y - 0.5f, section.y + 0.5f));
+            Assert.All(group, mob => Assert.True((mob.transform.position - section).magnitude < 5f, mob.transform.position + " vs " + section));
+        }
+    }
+}
