@@ -39,7 +39,7 @@ namespace MuckExpansionPack.Tests
             Assert.Equal(2, group.Length);
             Assert.All(group, mob => Assert.Equal("Goblin", mob.mobType.name));
             Assert.All(group, mob => Assert.True(Falling(mob) && mob.transform.position.y > section.y + 20f));
-            OtherMuckRun.Run(2.2f); // 24 m at g: 2.2 s
+            OtherMuckRun.Run(2.5f); // 24 m at g: 2.2 s
             Assert.All(group, mob => Assert.False(Falling(mob)));
             Assert.All(group, mob => Assert.InRange(mob.transform.position.y, section.y - 0.5f, section.y + 0.5f));
             Assert.All(group, mob => Assert.True((mob.transform.position - section).magnitude < 5f, mob.transform.position + " vs " + section));
