@@ -743,7 +743,7 @@ namespace TheOtherMuck
             {
                 if (target == null)
                 {
-                    target = ResolveTargetTransform(targetId);
+                    target = hasAcquiredTarget ? null : ResolveTargetTransform(targetId);
                     if (target != null)
                     {
                         hasAcquiredTarget = true;
