@@ -47,5 +47,41 @@ namespace MuckExpansionPack.Tests
             FrameLoop.Run(10f, 0.5f);
             Assert.Empty(Beacons());
         }
+        [Fact]
+        public void AnIslandShrineDropsTheIslandsPowerupBesideItAndTakesItsWholeStructureAway()
+        {
+            string[] names = { "Dumbbell", "Orange Juice", "Berserk" };
+            OtherMuckRunTests.ArriveOnOtherMuck(0, () =>
+            {
+                // The game's three powerup tiers, one powerup each.
+                Powerup[] powerups = names.Select(name => { Powerup p = ScriptableObject.CreateInstance<Powerup>(); p.name = name; return p; }).ToArray();
+                foreach (Powerup p in powerups) { p.id = ItemManager.Instance.allPowerups.Count; ItemManager.Instance.allPowerups[p.id] = p; }
+                ItemManager.Instance.powerupsWhite = new[] { powerups[0] };
+                ItemManager.Instance.powerupsBlue = new[] { powerups[1] };
+                ItemManager.Instance.powerupsOrange = new[] { powerups[2] };
+                // The game's combat shrine: a prefab asset whose interactable sits on a child.
+                GameObject shrinePrefab = new GameObject("Combat Shrine") { isPrefabAsset = true };
+                new GameObject("Shrine Interact").AddComponent<ShrineInteractable>().transform.SetParent(shrinePrefab.transform);
+                Object.FindObjectOfType<StructureSpawner>().structurePrefabs = new[] { new StructureSpawner.WeightedSpawn { prefab = shrinePrefab, weight = 1f } };
+            });
+            Transform island = GameObject.Find("The Other Muck Island").transform;
+            int Shrines() => Enumerable.Range(0, island.childCount).Count(i => island.GetChild(i).name == "Combat Shrine(Clone)");
+            Assert.Equal(5, Shrines());
+            ShrineInteractable shrine = island.GetComponentsInChildren<ShrineInteractable>().First();
+            int[] before = ItemManager.Instance.list.Keys.ToArray();
+
+            // The game drops the shrine's powerup once its wave is beaten, then removes the shrine.
+            shrine.DropPowerup();
+            GameObject reward = ItemManager.Instance.list.Where(pair => !before.Contains(pair.Key)).Select(pair => pair.Value).Single();
+            Assert.Contains(reward.name, names);
+            Vector3 offset = reward.transform.position - shrine.transform.position;
+            Assert.Equal(3f, offset.x, 3);
+            Assert.Equal(2f, offset.z, 3);
+            Assert.InRange(offset.y, 1f, 4f); // 2.5 m over the ground beside the shrine
+            shrine.RemoveObject();
+            Scene.Step();
+            Assert.Equal(4, Shrines()); // the whole structure, not only its interactable
+            Assert.True(shrine == null);
+        }
     }
 }
