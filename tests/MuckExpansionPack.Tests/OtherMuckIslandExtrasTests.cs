@@ -83,5 +83,39 @@ namespace MuckExpansionPack.Tests
             Assert.Equal(4, Shrines()); // the whole structure, not only its interactable
             Assert.True(shrine == null);
         }
+        [Fact]
+        public void TheLocalPlayersWindParticlesAreMadeWhiteAndKeptWhite()
+        {
+            Scene.Clear();
+            // The game's local player: its status holds the wind particles, tinted and textured.
+            GameObject player = new GameObject("Player");
+            player.SetActive(false);
+            GameObject wind = new GameObject("Wind");
+            wind.transform.SetParent(player.transform);
+            ParticleSystem particles = wind.AddComponent<ParticleSystem>();
+            ParticleSystem.MainModule main = particles.main;
+            main.startColor = new Color(0.4f, 0.1f, 0.1f, 0.6f);
+            ParticleSystem.ColorBySpeedModule bySpeed = particles.colorBySpeed;
+            bySpeed.color = new ParticleSystem.MinMaxGradient(Color.red, new Color(0.2f, 0.2f, 0.9f, 0.3f));
+            Texture2D streak = new Texture2D(4, 4);
+            ParticleSystemRenderer renderer = wind.GetComponent<ParticleSystemRenderer>();
+            renderer.material = new Material(Shader.Find("Standard")) { color = Color.gray, mainTexture = streak };
+            player.AddComponent<PlayerStatus>().windParticles = wind;
+            player.SetActive(true);
+            Scene.Step();
+
+            Assert.Equal(new Color(1f, 1f, 1f, 0.6f), particles.main.startColor.color);
+            Assert.Equal(new Color(1f, 1f, 1f, 1f), particles.colorBySpeed.color.colorMin);
+            Assert.Equal(new Color(1f, 1f, 1f, 0.3f), particles.colorBySpeed.color.colorMax);
+            Assert.Equal("Other Muck White Vanilla Wind Material", renderer.sharedMaterial.name);
+            Assert.Equal(Color.white, renderer.sharedMaterial.color);
+            Assert.Same(streak, renderer.sharedMaterial.mainTexture);
+            Assert.Equal(Color.white, renderer.trailMaterial.color);
+
+            // The game tints it again: white at the end of the frame.
+            main.startColor = Color.red;
+            Scene.Step();
+            Assert.Equal(Color.white, particles.main.startColor.color);
+        }
     }
 }
