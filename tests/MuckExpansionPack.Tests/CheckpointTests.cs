@@ -45,9 +45,7 @@ namespace MuckExpansionPack.Tests
 
         internal static void Host(bool handshake, params ulong[] remotes)
         {
-            SteamClient.SteamId = HostId; SteamClient.Name = "Host";
-            var net = new GameObject("Net");
-            net.AddComponent<SteamManager>(); net.AddComponent<SteamLobby>(); net.AddComponent<LocalClient>(); net.AddComponent<SteamPacketManager>();
+            GameObject net = Scene.Network(HostId, "Host");
             Menu = new GameObject("Menu").AddComponent<MenuUI>();
             Menu.mainUi = new GameObject("MainUi"); Menu.mainUi.transform.SetParent(Menu.transform);
             Menu.lobbyUi = new GameObject("LobbyUi"); Menu.lobbyUi.transform.SetParent(Menu.transform); Menu.lobbyUi.SetActive(false);
@@ -129,9 +127,7 @@ namespace MuckExpansionPack.Tests
         // A client joined to the host's lobby, with the slot id the host's Welcome gives it.
         private static void JoinedClient(int myId)
         {
-            SteamClient.SteamId = ClientId; SteamClient.Name = "Client";
-            var net = new GameObject("Net");
-            net.AddComponent<SteamManager>(); net.AddComponent<SteamLobby>(); net.AddComponent<LocalClient>(); net.AddComponent<SteamPacketManager>();
+            GameObject net = Scene.Network(ClientId, "Client");
             Lobby lobby = Lobby.Create(HostId, 8);
             SteamManager.Instance.currentLobby = lobby;
             SteamLobby.Instance.StartLobby(HostId, lobby);

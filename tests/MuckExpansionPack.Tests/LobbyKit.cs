@@ -21,14 +21,7 @@ namespace MuckExpansionPack.Tests
             Scene.Clear();
             Scene.Step();
             Drain(localId, HostId, 201UL, 202UL, 203UL);
-            SteamClient.SteamId = localId;
-            SteamClient.Name = name;
-            SteamClient.IsValid = true;
-            var net = new GameObject("NetworkController");
-            net.AddComponent<SteamManager>();
-            net.AddComponent<SteamLobby>();
-            net.AddComponent<LocalClient>();
-            net.AddComponent<SteamPacketManager>();
+            GameObject net = Scene.Network(localId, name);
             var menu = new GameObject("Menu");
             MenuUI menuUi = menu.AddComponent<MenuUI>();
             menuUi.mainUi = new GameObject("MainUi");

@@ -35,13 +35,7 @@ namespace MuckExpansionPack.Tests
         public void ClientAppliesTheHostsSnapshotStormAndPillarEvents()
         {
             Scene.Clear();
-            SteamClient.SteamId = 201UL;
-            SteamClient.Name = "Client";
-            GameObject net = new GameObject("Net");
-            net.AddComponent<SteamManager>();
-            net.AddComponent<SteamLobby>();
-            net.AddComponent<LocalClient>();
-            net.AddComponent<SteamPacketManager>();
+            GameObject net = Scene.Network(201UL, "Client");
             new GameObject("Game").AddComponent<GameManager>();
             Lobby lobby = Lobby.Create(100UL, 8);
             SteamManager.Instance.currentLobby = lobby;

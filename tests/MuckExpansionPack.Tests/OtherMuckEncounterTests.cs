@@ -74,13 +74,7 @@ namespace MuckExpansionPack.Tests
         public static void HostOnIsland(int remotes = 1)
         {
             Scene.Clear();
-            SteamClient.SteamId = 100UL;
-            SteamClient.Name = "Host";
-            GameObject net = new GameObject("Net");
-            net.AddComponent<SteamManager>();
-            net.AddComponent<SteamLobby>();
-            net.AddComponent<LocalClient>();
-            net.AddComponent<SteamPacketManager>();
+            GameObject net = Scene.Network(100UL, "Host");
             GameObject game = new GameObject("Game");
             game.AddComponent<GameManager>();
             game.AddComponent<MobManager>();

@@ -70,12 +70,7 @@ namespace MuckExpansionPack.Tests
 
             // A joined client plays the cue the host sends: morning track 2 from the same embedded WAVs.
             Scene.Clear();
-            SteamClient.SteamId = 201UL;
-            GameObject net = new GameObject("Net");
-            net.AddComponent<SteamManager>();
-            net.AddComponent<SteamLobby>();
-            net.AddComponent<LocalClient>();
-            net.AddComponent<SteamPacketManager>();
+            GameObject net = Scene.Network(201UL);
             new GameObject("Game").AddComponent<GameManager>();
             Steamworks.Data.Lobby lobby = Steamworks.Data.Lobby.Create(100UL, 8);
             SteamManager.Instance.currentLobby = lobby;

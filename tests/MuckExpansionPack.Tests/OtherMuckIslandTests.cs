@@ -111,13 +111,7 @@ namespace MuckExpansionPack.Tests
             // The same packets reach a joined client, which shows the banner for the host's duration.
             Scene.Clear();
             Scene.Step();
-            SteamClient.SteamId = 201UL;
-            SteamClient.Name = "P1";
-            GameObject net = new GameObject("Net");
-            net.AddComponent<SteamManager>();
-            net.AddComponent<SteamLobby>();
-            net.AddComponent<LocalClient>();
-            net.AddComponent<SteamPacketManager>();
+            GameObject net = Scene.Network(201UL, "P1");
             SteamLobby.Instance.StartLobby(100UL, Lobby.Create(100UL, 8));
             Assert.Null(BannerText());
             sent.ForEach(data => SteamNetworking.SendP2PPacketFrom(100UL, 201UL, data, 0));

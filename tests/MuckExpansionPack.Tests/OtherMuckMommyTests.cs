@@ -205,13 +205,7 @@ namespace MuckExpansionPack.Tests
         public void AJoinedClientShowsTheHostsMeteorAndFollowsTheMommysLatestPhaseOnly()
         {
             Scene.Clear();
-            SteamClient.SteamId = 201UL;
-            SteamClient.Name = "Client";
-            GameObject net = new GameObject("Net");
-            net.AddComponent<SteamManager>();
-            net.AddComponent<SteamLobby>();
-            net.AddComponent<LocalClient>();
-            net.AddComponent<SteamPacketManager>();
+            GameObject net = Scene.Network(201UL, "Client");
             GameObject game = new GameObject("Game");
             game.AddComponent<GameManager>();
             game.AddComponent<MobManager>();

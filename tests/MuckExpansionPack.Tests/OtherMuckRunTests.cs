@@ -24,13 +24,7 @@ namespace MuckExpansionPack.Tests
         internal static void StartHostGame(int remotes)
         {
             Scene.Clear();
-            SteamClient.SteamId = 100UL;
-            SteamClient.Name = "Host";
-            GameObject net = new GameObject("Net");
-            net.AddComponent<SteamManager>();
-            net.AddComponent<SteamLobby>();
-            net.AddComponent<LocalClient>();
-            net.AddComponent<SteamPacketManager>();
+            GameObject net = Scene.Network(100UL, "Host");
             net.AddComponent<ResourceManager>();
             net.AddComponent<World>().water = new GameObject("Water").transform;
             ItemManager items = net.AddComponent<ItemManager>();

@@ -78,12 +78,7 @@ namespace MuckExpansionPack.Tests
 
                 // A joined client shows the host's countdown and raises its sea from the host's samples.
                 Scene.Clear();
-                SteamClient.SteamId = 201UL;
-                GameObject net = new GameObject("Net");
-                net.AddComponent<SteamManager>();
-                net.AddComponent<SteamLobby>();
-                net.AddComponent<LocalClient>();
-                net.AddComponent<SteamPacketManager>();
+                GameObject net = Scene.Network(201UL);
                 new GameObject("Game").AddComponent<GameManager>();
                 new GameObject("World").AddComponent<World>().water = new GameObject("Water").transform;
                 Lobby lobby = Lobby.Create(100UL, 8);

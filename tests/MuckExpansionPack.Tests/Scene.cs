@@ -1,3 +1,4 @@
+using Steamworks;
 using UnityEngine;
 
 namespace MuckExpansionPack.Tests
@@ -14,6 +15,20 @@ namespace MuckExpansionPack.Tests
                     Object.Destroy(go);
                 }
             }
+        }
+
+        /// <summary>The game's network objects (Steam, lobby, client, packets) for the given local Steam user.</summary>
+        public static GameObject Network(ulong steamId, string name = "Player")
+        {
+            SteamClient.SteamId = steamId;
+            SteamClient.Name = name;
+            SteamClient.IsValid = true;
+            var net = new GameObject("Net");
+            net.AddComponent<SteamManager>();
+            net.AddComponent<SteamLobby>();
+            net.AddComponent<LocalClient>();
+            net.AddComponent<SteamPacketManager>();
+            return net;
         }
 
         public static void Step(int frames = 1)

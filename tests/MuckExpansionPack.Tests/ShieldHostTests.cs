@@ -22,13 +22,7 @@ namespace MuckExpansionPack.Tests
         // Call after the local player and items exist: the lobby, the match started, every remote handshaken.
         public static void Start(int remotes)
         {
-            SteamClient.SteamId = Host;
-            SteamClient.Name = "Host";
-            GameObject net = new GameObject("Network");
-            net.AddComponent<SteamManager>();
-            net.AddComponent<SteamLobby>();
-            net.AddComponent<LocalClient>();
-            net.AddComponent<SteamPacketManager>();
+            GameObject net = Scene.Network(Host, "Host");
             net.AddComponent<LobbyVisuals>();
             new GameObject("GameManager").AddComponent<GameManager>();
             // What entering the lobby does: the lobby starts, then opens.
