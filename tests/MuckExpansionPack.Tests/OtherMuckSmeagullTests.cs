@@ -82,7 +82,7 @@ namespace MuckExpansionPack.Tests
             Scene.Step();
             Assert.Null(GameObject.Find("Smeagull Support Spawn Controller"));
         }
-            [Fact]
+        [Fact]
         public void AJoinedClientShowsTheHostsShieldSupportsAndBoulders()
         {
             Scene.Clear();
