@@ -201,6 +201,7 @@ namespace MuckExpansionPack.Tests
             Assert.All(Object.FindObjectsOfType<ImpactDamage>().Where(d => !d.gameObject.isPrefabAsset), d => Assert.Equal(0, d.baseDamage)); // the splash deals nothing itself
             Assert.True(fireball == null);
         }
+
         [Fact]
         public void AJoinedClientShowsTheHostsMeteorAndFollowsTheMommysLatestPhaseOnly()
         {

@@ -82,6 +82,7 @@ namespace MuckExpansionPack.Tests
             Scene.Step();
             Assert.Null(GameObject.Find("Smeagull Support Spawn Controller"));
         }
+
         [Fact]
         public void AJoinedClientShowsTheHostsShieldSupportsAndBoulders()
         {
