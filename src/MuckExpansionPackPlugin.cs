@@ -49,6 +49,8 @@ namespace MuckExpansionPack
 
             MuckPackPowerupRewardPatches.ConfigureBridges();
             MuckPackMultiplayerPatches.ConfigureBridges();
+            OtherMuckTraderUiRuntime.PanelSpriteProvider = light => MuckPackPowerupRewardUiAssets.GetPanelSprite(light ? MuckPackPowerupPanelKind.ChoiceCard : MuckPackPowerupPanelKind.ChoiceRoot);
+            OtherMuckTraderUiRuntime.IsOfferUnlocked = name => MuckPackAbilityRuntime.IsUnlocked(MuckPackAbilityPolicy.ParseAbilityName(name));
             Logger.LogInfo("Muck Expansion Pack " + PluginVersion + " loaded.");
         }
 

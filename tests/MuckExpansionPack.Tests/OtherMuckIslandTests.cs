@@ -335,6 +335,7 @@ namespace MuckExpansionPack.Tests
                 panel.listParent.SetParent(panel.root.transform);
                 panel.tradePrefab = new GameObject("Trade Row");
                 panel.tradePrefab.transform.SetParent(panel.transform);
+                panel.tradePrefab.AddComponent<RectTransform>();
                 panel.tradePrefab.AddComponent<TradeUi>();
             });
             Mob trader = MobManager.Instance.mobs.Values.Single(m => m.mobType.name == "Woodman");
@@ -352,6 +353,8 @@ namespace MuckExpansionPack.Tests
             Assert.True(panel.root.activeSelf);
             TradeUi[] rows = panel.listParent.GetComponentsInChildren<TradeUi>(true);
             Assert.Equal(expected, rows.Take(expected.Length).Select(r => ((WoodmanTrades.Trade)typeof(TradeUi).GetField("trade", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(r)).item.name));
+            // Each row wears the pack's light panel texture, which the start hands to the trader panel.
+            Assert.All(rows, r => Assert.Equal("PowerupPanelLightTexture", r.GetComponent<UnityEngine.UI.Image>().sprite.texture.name));
 
             // Its health bar stays hidden until a hit enrages it; then it grows to 2.25 times its size.
             System.Reflection.FieldInfo shown = typeof(MobHpBar).GetField("currentMob", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
