@@ -395,6 +395,13 @@ public class UseInventory : MonoBehaviour
     public void SetWeapon(InventoryItem item)
     {
         currentItem = item;
+        if (item != null && renderTransform != null)
+        {
+            // The held weapon takes the item's own pose (the mod mirrors this for the left hand in MuckPackDualWieldState).
+            renderTransform.localPosition = item.positionOffset;
+            renderTransform.localRotation = Quaternion.Euler(item.rotationOffset);
+            renderTransform.localScale = Vector3.one * item.scale;
+        }
     }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
