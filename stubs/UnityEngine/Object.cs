@@ -49,7 +49,11 @@ namespace UnityEngine
 
         public static void DestroyImmediate(Object obj) => Destroy(obj);
         public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => Destroy(obj);
-        public static void DontDestroyOnLoad(Object target) { }
+        public static void DontDestroyOnLoad(Object target)
+        {
+            GameObject go = target as GameObject ?? (target as Component)?.gameObject;
+            if (go != null) go.transform.root.gameObject.keptOnLoad = true;
+        }
 
         public static T Instantiate<T>(T original) where T : Object => (T)CloneObject(original, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false);
@@ -183,6 +187,7 @@ namespace UnityEngine
         public bool activeInHierarchy => !destroyed && activeSelfValue && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         /// <summary>Stand-in only: marks a root as a prefab asset (a test's content), which belongs to no scene; its clones do.</summary>
         public bool isPrefabAsset { get; set; }
+        internal bool keptOnLoad;
         public SceneManagement.Scene scene => transform.root.gameObject.isPrefabAsset ? default : SceneManagement.SceneManager.GetActiveScene();
         public bool CompareTag(string value) => tag == value;
 
@@ -684,6 +689,7 @@ namespace UnityEngine
         public static void Step(float deltaTime = 1f / 60f)
         {
             Time.Advance(deltaTime);
+            SceneManagement.SceneManager.FinishLoading();
             MonoBehaviour[] live = behaviours.Where(b => b != null && b.isActiveAndEnabled).ToArray();
             foreach (MonoBehaviour b in live)
             {

@@ -45,20 +45,9 @@ namespace MuckExpansionPack.Tests
 
         internal static void Host(bool handshake, params ulong[] remotes)
         {
-            GameObject net = Scene.Network(HostId, "Host");
-            Menu = new GameObject("Menu").AddComponent<MenuUI>();
-            Menu.mainUi = new GameObject("MainUi"); Menu.mainUi.transform.SetParent(Menu.transform);
-            Menu.lobbyUi = new GameObject("LobbyUi"); Menu.lobbyUi.transform.SetParent(Menu.transform); Menu.lobbyUi.SetActive(false);
-            Menu.startBtn = new GameObject("HostButton", typeof(RectTransform), typeof(UnityEngine.UI.Button));
-            Menu.startBtn.transform.SetParent(Menu.mainUi.transform);
-            Menu.gameObject.AddComponent<LobbyVisuals>().menuUi = Menu;
-            var row = new GameObject("StartRow", typeof(RectTransform)); row.transform.SetParent(Menu.lobbyUi.transform);
-            LobbySettings lobby = new GameObject("LobbySettings").AddComponent<LobbySettings>();
-            lobby.transform.SetParent(Menu.lobbyUi.transform);
-            lobby.startButton = new GameObject("StartButton", typeof(RectTransform), typeof(UnityEngine.UI.Button));
-            lobby.startButton.transform.SetParent(row.transform);
-            new GameObject("Label", typeof(RectTransform), typeof(TMPro.TextMeshProUGUI)).transform.SetParent(lobby.startButton.transform);
-            Scene.Step();
+            SteamClient.SteamId = HostId; SteamClient.Name = "Host"; SteamClient.IsValid = true;
+            Scene.Load(0);
+            Menu = UnityEngine.Object.FindObjectOfType<MenuUI>();
             Menu.StartLobby();
             foreach (ulong remote in remotes)
             {
@@ -73,13 +62,11 @@ namespace MuckExpansionPack.Tests
             foreach (ulong remote in remotes) Received(remote);
         }
 
-        // The lobby's Start: the game scene (with its GameManager) loads and the start packet arrives.
+        // The lobby's Start: the start packet arrives and loads the game scene, whose GameManager starts.
         internal static void StartGame()
         {
-            new GameObject("GameManager").AddComponent<GameManager>();
-            Scene.Step();
             SteamLobby.Instance.StartGame();
-            Scene.Step();
+            Scene.Step(2);
         }
 
         // Sends a pack transport envelope as the remote would (channel 1 = to the host, 0 = to a client).

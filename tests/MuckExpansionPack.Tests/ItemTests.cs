@@ -113,7 +113,7 @@ namespace MuckExpansionPack.Tests
             movement.grounded = true;
             Wear(status, "Titanium");
             float setArmor = status.GetArmorRatio();
-            status.armor[0] = Make("Plain Helmet");
+            status.armor[0] = MuckScenes.Make("Plain Helmet");
             status.armor[0].armor = Get("Titanium Helmet").armor;
             Assert.Equal(setArmor - 0.10f, status.GetArmorRatio(), 3);
             Wear(status, "Titanium");
@@ -296,7 +296,7 @@ namespace MuckExpansionPack.Tests
         [Fact]
         public void PackItemsGetStableIdsInTheirRangeAndDuplicatesAreRemoved()
         {
-            Init(Make("Titanium Bar"), Make("Titanium Bar"));
+            Init(MuckScenes.Make("Titanium Bar"), MuckScenes.Make("Titanium Bar"));
             IReadOnlyList<string> names = MuckPackItemCatalog.GetPackItemNames();
             foreach (string name in names)
             {

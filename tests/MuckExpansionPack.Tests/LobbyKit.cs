@@ -15,47 +15,17 @@ namespace MuckExpansionPack.Tests
         public const int ToClient = 1950101;
         public const int ToServer = 1950102;
 
-        /// <summary>A new menu scene (network objects, lobby visuals with N slots, lobby settings, game manager) with the local user set.</summary>
+        /// <summary>A new menu scene, loaded as the game loads it, with the local user set.</summary>
         public static GameObject Menu(ulong localId, string name)
         {
             Scene.Clear();
             Scene.Step();
             Drain(localId, HostId, 201UL, 202UL, 203UL);
-            GameObject net = Scene.Network(localId, name);
-            var menu = new GameObject("Menu");
-            MenuUI menuUi = menu.AddComponent<MenuUI>();
-            menuUi.mainUi = new GameObject("MainUi");
-            menuUi.mainUi.transform.SetParent(menu.transform);
-            menuUi.lobbyUi = new GameObject("LobbyUi");
-            menuUi.lobbyUi.transform.SetParent(menu.transform);
-            menuUi.lobbyUi.SetActive(false);
-            LobbyVisuals visuals = menu.AddComponent<LobbyVisuals>();
-            visuals.menuUi = menuUi;
-            visuals.lobbyPlayers = new GameObject[4];
-            visuals.playerNames = new TextMeshProUGUI[4];
-            visuals.lobbyPlayerNames = new LobbyPlayerName[4];
-            for (int i = 0; i < 4; i++)
-            {
-                visuals.lobbyPlayers[i] = new GameObject("LobbyPlayer" + i);
-                visuals.lobbyPlayers[i].transform.SetParent(menu.transform);
-                visuals.lobbyPlayers[i].transform.position = new Vector3(i * 3f, 0f, 0f);
-                var body = new GameObject("Body");
-                body.transform.SetParent(visuals.lobbyPlayers[i].transform, false);
-                body.AddComponent<MeshRenderer>().materials = new[] { new Material(Shader.Find("Standard")) { name = "Skin" }, new Material(Shader.Find("Standard")) { name = "Eye" } };
-                visuals.lobbyPlayers[i].SetActive(false);
-                visuals.playerNames[i] = new GameObject("Name" + i).AddComponent<TextMeshProUGUI>();
-                visuals.playerNames[i].transform.SetParent(menu.transform);
-                visuals.lobbyPlayerNames[i] = new GameObject("Tag" + i).AddComponent<LobbyPlayerName>();
-                visuals.lobbyPlayerNames[i].transform.SetParent(menu.transform);
-            }
-
-            var settings = new GameObject("LobbySettings");
-            settings.transform.SetParent(menu.transform);
-            settings.AddComponent<LobbySettings>().startButton = new GameObject("StartButton");
-            new GameObject("GameManager").AddComponent<GameManager>();
-            new GameObject("StatusMessage").AddComponent<StatusMessage>().text = new GameObject("StatusText").AddComponent<TextMeshProUGUI>();
-            Scene.Step();
-            return menu;
+            SteamClient.SteamId = localId;
+            SteamClient.Name = name;
+            SteamClient.IsValid = true;
+            Scene.Load(0);
+            return GameObject.Find("Menu");
         }
 
         /// <summary>The local user (100) hosts through the game's Host button path; remotes 201.. join.</summary>

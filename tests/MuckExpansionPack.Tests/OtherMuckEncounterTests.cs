@@ -73,48 +73,9 @@ namespace MuckExpansionPack.Tests
 
         public static void HostOnIsland(int remotes = 1)
         {
-            Scene.Clear();
-            GameObject net = Scene.Network(100UL, "Host");
-            GameObject game = new GameObject("Game");
-            game.AddComponent<GameManager>();
-            game.AddComponent<MobManager>();
-            game.AddComponent<MobSpawner>();
-            game.AddComponent<ResourceManager>();
-            game.AddComponent<World>();
-            ItemManager items = game.AddComponent<ItemManager>();
-            items.allScriptableItems = new[] { "Coin", "Red Gem", "Yellow Gem", "Green Gem", "Pink Gem", "Blue Gem", "Coal", "Dark Torch", "Adamantite Bar", "Obsidian Bar", "Anvil", "Furnace" }
-                .Select(name => { InventoryItem item = ScriptableObject.CreateInstance<InventoryItem>(); item.name = name; item.max = 999; return item; }).ToArray();
-            Powerup[] Powerups(params string[] names) => names.Select(name => { Powerup p = ScriptableObject.CreateInstance<Powerup>(); p.name = name; return p; }).ToArray();
-            items.powerupsWhite = Powerups("Dumbbell");
-            items.powerupsBlue = Powerups("Orange Juice");
-            items.powerupsOrange = Powerups("Berserk");
-            items.InitAllItems();
-            string[] mobNames = { "Goblin", "Wolf", "Dave", "Golem", "Gronk", "Chief", "Bob" };
-            MobSpawner.Instance.allMobs = mobNames.Select((name, id) =>
-            {
-                MobType type = ScriptableObject.CreateInstance<MobType>();
-                type.name = name;
-                type.id = id;
-                type.boss = name == "Gronk" || name == "Chief" || name == "Bob";
-                type.behaviour = name == "Bob" ? MobType.MobBehaviour.GroundedDragon : MobType.MobBehaviour.Aggressive;
-                GameObject prefab = new GameObject(name + " Prefab");
-                if (name == "Bob") prefab.AddComponent<BobMob>();
-                prefab.AddComponent<HitableMob>().maxHp = 100;
-                type.mobPrefab = prefab;
-                return type;
-            }).ToArray();
-            SteamLobby.Instance.StartLobby(SteamClient.SteamId, SteamMatchmaking.CreateLobbyAsync(8).Result.Value);
-            MuckPackHandshakeDescriptor hello = MuckPackHandshakePolicy.Create("0.1.88");
-            for (int i = 0; i < remotes; i++)
-            {
-                SteamLobby.Instance.AddPlayerToLobby(new Friend(201UL + (ulong)i));
-                Envelope(201UL + (ulong)i, 1, "daltetra.handshake", "hello", new[] { hello.ProtocolVersion, hello.CheckpointVersion },
-                    hello.PluginVersion, hello.ItemCatalogFingerprint);
-            }
-            Scene.Step();
+            LobbyKit.Host(remotes);
             SteamLobby.Instance.StartGame();
-            Scene.Step();
-            TheOtherMuckRuntime.ResetForNewGame();
+            Scene.Step(2);
             Assert.True(TheOtherMuckRuntime.DebugBeginVoyageWithoutCheckpoint());
             TheOtherMuckRuntime.GenerateOtherMuckForVoyage();
             TheOtherMuckRuntime.TeleportPlayersToBoatCrashSite();

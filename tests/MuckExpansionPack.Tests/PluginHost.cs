@@ -14,6 +14,7 @@ namespace MuckExpansionPack.Tests
         {
             Paths.ConfigPath = Path.Combine(Path.GetTempPath(), "muck-pack-tests-" + Guid.NewGuid().ToString("N"));
             Plugin = MuckHost.StartPlugin();
+            MuckScenes.AddToBuild();
         }
 
         public BaseUnityPlugin Plugin { get; }

@@ -17,6 +17,13 @@ namespace MuckExpansionPack.Tests
             }
         }
 
+        /// <summary>Loads the scene of that build index (0 = the menu, 1 = the game) through the game's loader, as the next frame does.</summary>
+        public static void Load(int buildIndex)
+        {
+            UnityEngine.SceneManagement.SceneManager.LoadScene(buildIndex);
+            Step();
+        }
+
         /// <summary>The game's network objects (Steam, lobby, client, packets) for the given local Steam user.</summary>
         public static GameObject Network(ulong steamId, string name = "Player")
         {

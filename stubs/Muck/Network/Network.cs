@@ -12,6 +12,7 @@ using Steamworks.Data;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
+using UnityEngine.SceneManagement;
 
 // A byte buffer: little-endian numbers, strings as an int byte count followed by UTF-8.
 public class Packet : IDisposable
@@ -645,14 +646,8 @@ public class ClientHandle
         }
         LocalClient.instance.myId = myId;
         GameManager.gameSettings = new GameSettings(seed, gameMode, friendlyFire, difficulty, gameLength, multiplayer);
-        if (GameManager.instance != null)
-        {
-            GameManager.instance.StartGame();
-            foreach (KeyValuePair<int, string> player in roster)
-            {
-                GameManager.instance.SpawnPlayer(player.Key, player.Value);
-            }
-        }
+        GameManager.roster = roster;
+        SceneManager.LoadScene(GameManager.GameSceneName);
     }
 }
 
@@ -1143,6 +1138,9 @@ public class GameManager : MonoBehaviour
     public static GameSettings gameSettings;
     public static GameState state;
     public static Dictionary<int, PlayerManager> players = new Dictionary<int, PlayerManager>();
+    // The scene the start packet loads, and the players it names, spawned when that scene's GameManager starts.
+    public const string GameSceneName = "Game";
+    internal static List<KeyValuePair<int, string>> roster = new List<KeyValuePair<int, string>>();
 
     public LayerMask whatIsGround;
     public int currentDay;
@@ -1163,6 +1161,11 @@ public class GameManager : MonoBehaviour
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void Start()
     {
+        StartGame();
+        foreach (KeyValuePair<int, string> player in roster)
+        {
+            SpawnPlayer(player.Key, player.Value);
+        }
     }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -1174,11 +1177,13 @@ public class GameManager : MonoBehaviour
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void SpawnPlayer(int id, string username)
     {
-        var go = new GameObject("Player " + id);
+        bool local = LocalClient.instance != null && id == LocalClient.instance.myId;
+        // The local player is the scene's own player body; the others get a body of their own.
+        var go = local && PlayerMovement.Instance != null ? PlayerMovement.Instance.gameObject : new GameObject("Player " + id);
         PlayerManager player = go.AddComponent<PlayerManager>();
         player.id = id;
         player.username = username;
-        if (LocalClient.instance == null || id != LocalClient.instance.myId)
+        if (!local)
         {
             player.onlinePlayer = go.AddComponent<OnlinePlayer>();
         }
@@ -1256,14 +1261,8 @@ public class GameManager : MonoBehaviour
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void ReturnToMenu()
     {
-        foreach (PlayerManager player in players.Values)
-        {
-            if (player != null)
-            {
-                Destroy(player.gameObject);
-            }
-        }
         players.Clear();
+        SceneManager.LoadScene(0);
     }
 
     public static int GetSeed()
