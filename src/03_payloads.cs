@@ -529,6 +529,7 @@ namespace MuckExpansionPack {
 
         public static void BeginAutomaticRestartFromMenu()
         {
+            if (!automaticRestartPending) MuckPackCheckpointUi.HideAutomaticRestartOverlay(null);
             if (!automaticRestartPending || automaticRestartRoutineRunning || coroutineHost == null) return;
             automaticRestartRoutineRunning = true;
             coroutineHost.StartCoroutine(AutomaticRestartRoutine());
@@ -619,18 +620,15 @@ namespace MuckExpansionPack {
             automaticRestartPending = false;
             automaticRestartRoutineRunning = false;
             sessionState = MuckPackCheckpointSessionState.ContinueReady;
-            if (automaticRestartGeneration <= 0)
-            {
-                automaticRestartGeneration = 1;
-            }
+            automaticRestartGeneration++;
             menuRoute.Set(MuckPackCheckpointMenuRoute.RegroupExistingLobby);
 
             string message = string.IsNullOrWhiteSpace(reason)
                 ? "Checkpoint restore could not finish. The retained lobby is ready."
                 : reason;
+            SendClientEvent(EventRegroupLobby, -1, automaticRestartGeneration.ToString());
             SendClientEvent(EventAutomaticRestartFallback, -1,
                 automaticRestartGeneration + "|" + message);
-            SendClientEvent(EventRegroupLobby, -1, automaticRestartGeneration.ToString());
             MuckPackCheckpointUi.HideAutomaticRestartOverlay(message);
 
             if (GameManager.instance != null)

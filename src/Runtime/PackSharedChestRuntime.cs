@@ -44,7 +44,7 @@ namespace MuckExpansionPack
 				AcceptedMutation previous;
 				if (LastMutations.TryGetValue(key, out previous) && MuckPackSharedChestTransactionPolicy.IsStaleWithdrawalRequest(previous.ClientId, __0, previous.OldItemId, previous.OldAmount, oldItemId, oldAmount, newItemId, newAmount, Time.realtimeSinceStartup - previous.AcceptedAt))
 				{
-					int rollbackAmount = MuckPackSharedChestTransactionPolicy.GetWithdrawalRollbackAmount(previous.OldAmount, oldAmount);
+					int rollbackAmount = MuckPackSharedChestTransactionPolicy.GetWithdrawalRollbackAmount(previous.OldAmount, newAmount);
 					Session.SendPacketToClient(__0, RollbackPacket, new Data { ints = new int[] { chestId, cellId, previous.OldItemId, rollbackAmount, oldItemId, oldAmount } });
 					MuckPackRuntime.LogWarning("Rejected conflicting shared-chest withdrawal from client " + __0 + " at chest " + chestId + ", slot " + cellId + ".");
 					return false;

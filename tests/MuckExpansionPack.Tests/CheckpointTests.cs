@@ -380,6 +380,32 @@ namespace MuckExpansionPack.Tests
             Assert.Contains(2, RawIds(ClientId));
             Assert.Equal(seed, GameManager.gameSettings.Seed);
             Assert.Equal("Starting", Session.ToString());
+
+            // The client's restore fails on an unknown item: the host's menu loads again with its lobby usable.
+            Received(ClientId);
+            Send(ClientId, 1, "muck.expansionpack.checkpoint.server", "ServerHandleCheckpointRequest", new[] { 6 }, generation + "|Checkpoint restore preflight could not resolve item Lost.");
+            Scene.Step();
+            var fallback = Received(ClientId).Where(e => e.Name == "ClientHandleCheckpointEvent").ToList();
+            Menu.Start();
+            Scene.Step();
+            Assert.Null(Find("MuckExpansionPack_AutomaticCheckpointRestart"));
+            Assert.True(Menu.lobbyUi.activeSelf);
+
+            // The client, regrouped once for the restart, follows the fallback back into the lobby.
+            Fresh();
+            LobbyKit.Join();
+            MenuUI menu = LobbyVisuals.Instance.menuUi;
+            HostEvent(6, -1, generation);
+            HostEvent(4, -1, generation);
+            menu.Start();
+            Scene.Step();
+            foreach (var e in fallback) HostEvent(e.Ints[0], e.Ints[1], e.Strings[0]);
+            menu.lobbyUi.SetActive(false);
+            menu.Start();
+            Scene.Step();
+            Assert.True(menu.lobbyUi.activeSelf);
+            Assert.Null(Find("MuckExpansionPack_AutomaticCheckpointRestart"));
+            Assert.Equal("Checkpoint restore preflight could not resolve item Lost.", StatusMessage.Instance.text.text);
         }
     
 

@@ -14,6 +14,9 @@ namespace MuckExpansionPack.Tests
             chest.cells = cells;
             chest.locked = new bool[cells.Length];
             manager.AddChest(chest, id);
+            ItemManager items = new GameObject("ItemManager").AddComponent<ItemManager>();
+            items.allScriptableItems = new[] { Stack(0, 1) };
+            items.InitAllItems();
             return chest;
         }
 
@@ -39,39 +42,41 @@ namespace MuckExpansionPack.Tests
             }
         }
 
-        // Job 6: one chest open for several players; the second of two withdrawals of the same stack is refused and rolled back.
-        [Fact]
-        public void SecondStaleWithdrawalIsRolledBack()
+        // Job 6: one chest open for several players; the second of two withdrawals of the same stack is refused and rolled back by what that player took.
+        [Theory]
+        [InlineData(10, 0, 0, 10, 12, 2)] // both take the whole stack
+        [InlineData(20, 12, 15, 5, 9, 4)] // the first takes 8 of 20; the second, still seeing 20, takes 5
+        public void SecondStaleWithdrawalIsRolledBack(int stack, int firstLeaves, int secondLeaves, int rollbackAmount, int held, int kept)
         {
             LobbyKit.Host(2);
-            Chest chest = MakeChest(7, Stack(0, 10), null);
+            Chest chest = MakeChest(7, Stack(0, stack), null);
             new GameObject("OtherInput").AddComponent<OtherInput>().currentChest = chest;
             Assert.False(chest.IsUsed());
 
             LobbyKit.Drain(201UL, 202UL);
-            SendChestUpdate(201UL, 7, 0, -1, 0);
+            SendChestUpdate(201UL, 7, 0, firstLeaves > 0 ? 0 : -1, firstLeaves);
             Scene.Step();
-            Assert.Null(chest.cells[0]);
-            SendChestUpdate(202UL, 7, 0, -1, 0);
+            Assert.Equal(firstLeaves, chest.cells[0]?.amount ?? 0);
+            SendChestUpdate(202UL, 7, 0, secondLeaves > 0 ? 0 : -1, secondLeaves);
             Scene.Step();
             Assert.DoesNotContain(LobbyKit.Envelopes(201UL, 0), e => e.Name == "rollback_withdrawal");
             LobbyKit.Sent rollback = LobbyKit.Envelopes(202UL, 0).Single(e => e.Name == "rollback_withdrawal");
-            Assert.Equal(new[] { 7, 0, 0, 10, -1, 0 }, rollback.Ints);
-            Assert.Null(chest.cells[0]);
+            Assert.Equal(new[] { 7, 0, 0, rollbackAmount, firstLeaves > 0 ? 0 : -1, firstLeaves }, rollback.Ints);
+            Assert.Equal(firstLeaves, chest.cells[0]?.amount ?? 0);
 
-            // The losing client gives the double-claimed wood back and sees the host's slot.
+            // The losing client gives back what it took and sees the host's slot.
             LobbyKit.Join();
-            Chest local = MakeChest(7, Stack(0, 10), null);
+            Chest local = MakeChest(7, Stack(0, stack), null);
             local.locked[0] = true;
             InventoryUI inventory = new GameObject("InventoryUI").AddComponent<InventoryUI>();
             InventoryCell cell = new GameObject("Cell").AddComponent<InventoryCell>();
-            cell.currentItem = Stack(0, 12);
+            cell.currentItem = Stack(0, held);
             inventory.cells.Add(cell);
             Steamworks.SteamNetworking.SendP2PPacketFrom(LobbyKit.HostId, 201UL, LobbyKit.Envelope(LobbyKit.ToClient, "daltetra.shared_chest", "rollback_withdrawal", rollback.Ints), 0);
             Scene.Step();
-            Assert.Equal(2, cell.currentItem.amount);
+            Assert.Equal(kept, cell.currentItem.amount);
             Assert.False(local.locked[0]);
-            Assert.Null(local.cells[0]);
+            Assert.Equal(firstLeaves, local.cells[0]?.amount ?? 0);
             Assert.Equal("That shared chest slot was claimed by another player.", StatusMessage.Instance.text.text);
         }
     }
