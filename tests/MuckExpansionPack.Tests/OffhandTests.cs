@@ -3,6 +3,7 @@ using System.Linq;
 using System.Reflection;
 using Xunit;
 using UnityEngine;
+using UnityEngine.EventSystems;
 
 namespace MuckExpansionPack.Tests
 {
@@ -63,34 +64,35 @@ namespace MuckExpansionPack.Tests
             runtime.GetMethod("UnlockLocal").Invoke(null, new[] { Enum.Parse(kind, ability), (object)false });
         }
 
-        private static void PutInLeftHand(InventoryUI ui, string name)
+        // The player clicks the item held on the mouse onto the emptied left hand; a refused item stays on the mouse.
+        private static bool ClickIntoLeftHand(InventoryUI ui, string name)
         {
-            ui.leftHand.ForceAddItem(ItemManager.Instance.GetItemByName(name), 1);
+            ui.leftHand.RemoveItem();
+            ui.currentMouseItem = ItemManager.Instance.GetItemByName(name);
+            ui.leftHand.OnPointerDown(new PointerEventData(null) { button = PointerEventData.InputButton.Left });
             Scene.Step();
+            Assert.Equal(name, (ui.leftHand.currentItem ?? ui.currentMouseItem).name);
+            return ui.leftHand.currentItem != null;
         }
 
         [Fact]
         public void LeftHandTakesTorchShieldAndDaggerOnlyWithTheirAbilities()
         {
             InventoryUI ui = LocalPlayer(Item("Crimson Dagger", InventoryItem.ItemType.Sword));
-            InventoryItem torch = ItemManager.Instance.GetItemByName("Dark Torch");
-            InventoryItem shield = ItemManager.Instance.GetItemByName("Mithril Shield");
-            InventoryItem dagger = ItemManager.Instance.GetItemByName("Crimson Dagger");
-            InventoryItem sword = ItemManager.Instance.GetItemByName("Wood Sword");
 
-            Assert.True(ui.leftHand.IsItemCompatibleWithCell(torch));
-            Assert.False(ui.leftHand.IsItemCompatibleWithCell(shield));
-            Assert.False(ui.leftHand.IsItemCompatibleWithCell(dagger));
-            Assert.False(ui.leftHand.IsItemCompatibleWithCell(sword));
-            Assert.True(ui.cells[0].IsItemCompatibleWithCell(sword));
+            Assert.False(ClickIntoLeftHand(ui, "Wood Sword"));
+            ui.cells[0].OnPointerDown(new PointerEventData(null) { button = PointerEventData.InputButton.Left });
+            Assert.Equal("Wood Sword", ui.cells[0].currentItem.name);
+            Assert.False(ClickIntoLeftHand(ui, "Mithril Shield"));
+            Assert.False(ClickIntoLeftHand(ui, "Crimson Dagger"));
             Unlock("Shield");
             Unlock("DualWield");
-            Assert.True(ui.leftHand.IsItemCompatibleWithCell(shield));
-            Assert.True(ui.leftHand.IsItemCompatibleWithCell(dagger));
-            Assert.False(ui.leftHand.IsItemCompatibleWithCell(sword));
+            Assert.True(ClickIntoLeftHand(ui, "Mithril Shield"));
+            Assert.True(ClickIntoLeftHand(ui, "Crimson Dagger"));
+            Assert.False(ClickIntoLeftHand(ui, "Wood Sword"));
 
             // The torch in the left hand: a first-person model under the camera with the flame, a warm light and the player's accent light.
-            PutInLeftHand(ui, "Dark Torch");
+            Assert.True(ClickIntoLeftHand(ui, "Dark Torch"));
             Transform held = MoveCamera.Instance.mainCam.transform.Find("MuckExpansionPack Offhand Visual");
             Assert.NotNull(held);
             Assert.NotNull(held.Find("Dark Torch Held Flame"));
@@ -111,7 +113,7 @@ namespace MuckExpansionPack.Tests
         {
             InventoryUI ui = LocalPlayer();
             Unlock("Shield");
-            PutInLeftHand(ui, "Mithril Shield");
+            ClickIntoLeftHand(ui, "Mithril Shield");
             PlayerStatus status = PlayerStatus.Instance;
 
             // Not blocking: the hit goes through whole.

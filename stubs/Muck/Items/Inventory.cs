@@ -54,6 +54,10 @@ public class InventoryCell : MonoBehaviour, IPointerDownHandler, IPointerEnterHa
     public void OnPointerDown(PointerEventData eventData)
     {
         InventoryItem held = InventoryUI.Instance.currentMouseItem;
+        if (held != null && !IsItemCompatibleWithCell(held))
+        {
+            return;
+        }
         InventoryUI.Instance.currentMouseItem = currentItem;
         currentItem = held;
         UpdateCell();

@@ -191,6 +191,10 @@ public class TradeUi : MonoBehaviour
         item.Copy(trade.item, trade.amount);
         if (buy)
         {
+            if (InventoryUI.Instance.GetMoney() < trade.price)
+            {
+                return;
+            }
             InventoryUI.Instance.UseMoney(trade.price);
             InventoryUI.Instance.AddItemToInventory(item);
         }
