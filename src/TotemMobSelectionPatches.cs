@@ -34,7 +34,7 @@ namespace MuckExpansionPack
                    && !mob.boss
                    && !IsExcludedNormalBattleTotemName(mob.name)
                    && (mob.behaviour == MobType.MobBehaviour.Passive
-                       || mob.behaviour == MobType.MobBehaviour.Hostile);
+                       || mob.behaviour == MobType.MobBehaviour.Enemy);
         }
 
         private static bool IsExcludedNormalBattleTotemName(string mobName)

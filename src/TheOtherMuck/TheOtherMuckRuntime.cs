@@ -547,7 +547,7 @@ namespace TheOtherMuck {
                 if (mobType == null || mobType.boss) {
                     continue;
                 }
-                if (mobType.behaviour != MobType.MobBehaviour.AggressiveGround && mobType.behaviour != MobType.MobBehaviour.AggressiveAir) {
+                if (mobType.behaviour != MobType.MobBehaviour.Enemy && mobType.behaviour != MobType.MobBehaviour.Flying) {
                     continue;
                 }
                 string darkName = TheOtherMuckTuningPolicy.GetDarkVariantName(mobType.name);

@@ -24,7 +24,7 @@ namespace MuckExpansionPack.Tests
             goblinPrefab.AddComponent<HitableMob>().maxHp = 100;
             MobType goblin = ScriptableObject.CreateInstance<MobType>();
             goblin.name = "Goblin";
-            goblin.behaviour = MobType.MobBehaviour.Hostile;
+            goblin.behaviour = OtherMuckRun.Kind(goblin.name);
             goblin.mobPrefab = goblinPrefab;
             spawner.allMobs = new[] { goblin };
             GameManager.instance.whatIsGround = 1 << LayerMask.NameToLayer("Ground");

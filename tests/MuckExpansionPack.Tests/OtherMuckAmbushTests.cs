@@ -11,12 +11,12 @@ namespace MuckExpansionPack.Tests
         private static bool Falling(Mob mob) => HarmonyLib.Traverse.Create(mob.GetComponents<MonoBehaviour>().Single(c => c.GetType().Name == "OtherMuckTowerAmbushMob")).Property("Falling").GetValue<bool>();
 
         [Fact]
-        public void APlayerOnTheOpenTowersRampBringsAGroupOfGoblinsDroppingOntoItsSection()
+        public void APlayerOnTheOpenTowersRampBringsAGroupOfOneRampMobDroppingOntoItsSection()
         {
             OtherMuckRun.HostOnIsland();
-            MobType goblin = MobSpawner.Instance.allMobs.First(t => t.name == "Goblin");
-            goblin.behaviour = MobType.MobBehaviour.Enemy; // the game's goblin prefab walks on a NavMesh agent
-            goblin.mobPrefab.AddComponent<Mob>().agent = goblin.mobPrefab.AddComponent<UnityEngine.AI.NavMeshAgent>();
+            string[] ramp = { "Dave", "Goblin", "Wolf" };
+            foreach (MobType type in MobSpawner.Instance.allMobs.Where(t => ramp.Contains(t.name)))
+                type.mobPrefab.AddComponent<Mob>().agent = type.mobPrefab.AddComponent<UnityEngine.AI.NavMeshAgent>(); // the game's ground mob prefabs walk on a NavMesh agent
 
             // The gate opens for the remote player beside it.
             OtherMuckRun.CompleteAllPillars();
@@ -30,14 +30,15 @@ namespace MuckExpansionPack.Tests
             Assert.Equal(OtherMuckTowerGateState.Open, OtherMuckRun.LastSnapshot(OtherMuckRun.SentEvents(201UL)).GateState);
             Assert.Empty(MobManager.Instance.mobs);
 
-            // On the ramp, at an ambush section: two goblins appear 24 m above its floor, fall and land on the ramp.
+            // On the ramp, at an ambush section: two of one ramp mob (Dave, Goblin or Wolf) appear 24 m above its floor, fall and land on the ramp.
             Component runtime = Object.FindObjectsOfType<MonoBehaviour>().First(c => c.GetType().Name == "OtherMuckTowerAmbushRuntime");
             Vector3 section = HarmonyLib.Traverse.Create(runtime).Field("anchors").GetValue<Vector3[]>()[1];
             remote.transform.position = section + Vector3.up;
             OtherMuckRun.Run(0.3f);
             Mob[] group = MobManager.Instance.mobs.Values.ToArray();
             Assert.Equal(2, group.Length);
-            Assert.All(group, mob => Assert.Equal("Goblin", mob.mobType.name));
+            Assert.All(group, mob => Assert.Equal(group[0].mobType.name, mob.mobType.name));
+            Assert.Contains(group[0].mobType.name, ramp);
             Assert.All(group, mob => Assert.True(Falling(mob) && mob.transform.position.y > section.y + 20f));
             OtherMuckRun.Run(2.5f); // 24 m at g: 2.2 s
             Assert.All(group, mob => Assert.False(Falling(mob)));

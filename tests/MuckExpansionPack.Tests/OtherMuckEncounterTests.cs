@@ -61,6 +61,9 @@ namespace MuckExpansionPack.Tests
         private static int sequence = 1000;
         public static int NextSequence() => ++sequence;
 
+        /// <summary>The game's one set of mob kinds, one name a kind, as every part of the mod reads them: the Wyvern flies, the Cow is passive, Bob is the grounded dragon, the rest are hostile ground mobs.</summary>
+        public static MobType.MobBehaviour Kind(string name) => name == "Bob" ? MobType.MobBehaviour.GroundedDragon : name == "Wyvern" ? MobType.MobBehaviour.Flying : name == "Cow" ? MobType.MobBehaviour.Passive : MobType.MobBehaviour.Enemy;
+
         public static void CompleteAllPillars()
         {
             for (int i = 0; i < 4; i++) TheOtherMuckRuntime.RegisterAncientPillarCompleted(TheOtherMuckRuntime.IslandCenter);
@@ -89,14 +92,14 @@ namespace MuckExpansionPack.Tests
             items.powerupsBlue = Powerups("Orange Juice");
             items.powerupsOrange = Powerups("Berserk");
             items.InitAllItems();
-            string[] mobNames = { "Goblin", "Wolf", "Dave", "Golem", "Gronk", "Chief", "Bob" };
+            string[] mobNames = { "Goblin", "Wolf", "Dave", "Golem", "Gronk", "Chief", "Bob", "Wyvern", "Cow" };
             MobSpawner.Instance.allMobs = mobNames.Select((name, id) =>
             {
                 MobType type = ScriptableObject.CreateInstance<MobType>();
                 type.name = name;
                 type.id = id;
                 type.boss = name == "Gronk" || name == "Chief" || name == "Bob";
-                type.behaviour = name == "Bob" ? MobType.MobBehaviour.GroundedDragon : MobType.MobBehaviour.Aggressive;
+                type.behaviour = Kind(name);
                 GameObject prefab = new GameObject(name + " Prefab");
                 if (name == "Bob") prefab.AddComponent<BobMob>();
                 prefab.AddComponent<HitableMob>().maxHp = 100;

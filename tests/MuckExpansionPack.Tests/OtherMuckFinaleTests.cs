@@ -29,18 +29,23 @@ namespace MuckExpansionPack.Tests
             Assert.Empty(MobManager.Instance.mobs);
             OtherMuckRun.Run(1.5f);
             Assert.Equal(TheOtherMuckState.FinalArmyActive, TheOtherMuckRuntime.State);
+            int waves = TheOtherMuckTuningPolicy.GetFinalArmyWaveCount(GameManager.gameSettings.difficulty);
             Mob[] army = MobManager.Instance.mobs.Values.ToArray();
-            Assert.Equal("Bob's Army - Wave 1/" + TheOtherMuckTuningPolicy.GetFinalArmyWaveCount(GameManager.gameSettings.difficulty) + "\n" + army.Length + " / " + army.Length + " left", CounterText());
+            Assert.Equal("Bob's Army - Wave 1/" + waves + "\n" + army.Length + " / " + army.Length + " left", CounterText());
             Assert.All(army, mob => Assert.Single(mob.GetComponents<MonoBehaviour>(), c => c.GetType().Name == "OtherMuckFinalArmyDarkMarker"));
             Assert.All(army, mob => Assert.StartsWith("Dark ", mob.GetComponent<Hitable>().entityName));
 
             army[0].hitable.Hit(1000000, 1f, 0, army[0].transform.position, 0);
             Assert.EndsWith((army.Length - 1) + " / " + army.Length + " left", CounterText());
-            foreach (Mob mob in army.Skip(1)) mob.hitable.Hit(1000000, 1f, 0, mob.transform.position, 0);
-            OtherMuckRun.Run(9f);
-            Assert.Empty(MobManager.Instance.mobs);
-            OtherMuckRun.Run(1.5f);
-            Assert.StartsWith("Bob's Army - Wave 2/", CounterText());
+            // Each later wave comes once the one before is beaten (its late bosses, whom this game lacks, counted off), with all its mobs.
+            for (int wave = 2; wave <= waves; wave++)
+            {
+                foreach (Mob mob in MobManager.Instance.mobs.Values.ToArray()) mob.hitable.Hit(1000000, 1f, 0, mob.transform.position, 0);
+                OtherMuckRun.Run(9f);
+                Assert.Empty(MobManager.Instance.mobs);
+                for (int i = 0; i < 300 && !CounterText().StartsWith("Bob's Army - Wave " + wave + "/"); i++) FrameLoop.Step(0.1f);
+                Assert.Equal(TheOtherMuckTuningPolicy.GetFinalArmyWaveEnemyCount(GameManager.gameSettings.difficulty, wave - 1), MobManager.Instance.mobs.Count);
+            }
         }
 
         [Fact]

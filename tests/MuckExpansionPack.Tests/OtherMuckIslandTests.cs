@@ -47,7 +47,7 @@ namespace MuckExpansionPack.Tests
             {
                 movement = AddLocalMovement();
                 map = AddMap();
-                Run.AddMobs("Goblin")[0].behaviour = MobType.MobBehaviour.Aggressive;
+                Run.AddMobs("Goblin");
             });
             Vector3 center = TheOtherMuckRuntime.IslandCenter;
             Texture before = map.mapRender.texture;

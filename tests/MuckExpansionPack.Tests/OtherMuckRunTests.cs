@@ -158,7 +158,7 @@ namespace MuckExpansionPack.Tests
                 MobType type = ScriptableObject.CreateInstance<MobType>();
                 type.name = name;
                 type.id = i;
-                type.behaviour = MobType.MobBehaviour.AggressiveGround;
+                type.behaviour = OtherMuckRun.Kind(name);
                 type.mobPrefab = new GameObject(name);
                 type.mobPrefab.transform.SetParent(prefabs.transform);
                 type.mobPrefab.AddComponent<HitableMob>().maxHp = 100;

@@ -93,7 +93,7 @@ namespace MuckExpansionPack.Tests
             game.AddComponent<MobManager>();
             MobType golem = ScriptableObject.CreateInstance<MobType>();
             golem.name = "Golem";
-            golem.behaviour = MobType.MobBehaviour.Aggressive;
+            golem.behaviour = OtherMuckRun.Kind(golem.name);
             game.AddComponent<MobSpawner>().allMobs = new[] { golem };
             Steamworks.Data.Lobby lobby = Steamworks.Data.Lobby.Create(100UL, 8);
             SteamManager.Instance.currentLobby = lobby;

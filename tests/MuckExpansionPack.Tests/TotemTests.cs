@@ -7,11 +7,11 @@ namespace MuckExpansionPack.Tests
     [Collection(GameCollection.Name)]
     public sealed class TotemTests
     {
-        private static GameLoop.MobSpawn Spawn(string name, MobType.MobBehaviour behaviour, float weight, bool boss = false)
+        private static GameLoop.MobSpawn Spawn(string name, float weight, bool boss = false)
         {
             MobType mob = ScriptableObject.CreateInstance<MobType>();
             mob.name = name;
-            mob.behaviour = behaviour;
+            mob.behaviour = OtherMuckRun.Kind(name);
             mob.boss = boss;
             return new GameLoop.MobSpawn { mob = mob, currentWeight = weight, maxWeight = weight };
         }
@@ -21,10 +21,10 @@ namespace MuckExpansionPack.Tests
         {
             Scene.Clear();
             GameLoop loop = new GameObject("GameLoop").AddComponent<GameLoop>();
-            GameLoop.MobSpawn chunk = Spawn("Big Chunk", MobType.MobBehaviour.Hostile, 10f);
-            GameLoop.MobSpawn cow = Spawn("Cow", MobType.MobBehaviour.Passive, 0f);
-            GameLoop.MobSpawn goblin = Spawn("Goblin", MobType.MobBehaviour.Hostile, 0f);
-            loop.mobs = new[] { chunk, Spawn("Gronk", MobType.MobBehaviour.Hostile, 0f, true), cow, goblin };
+            GameLoop.MobSpawn chunk = Spawn("Big Chunk", 10f);
+            GameLoop.MobSpawn cow = Spawn("Cow", 0f);
+            GameLoop.MobSpawn goblin = Spawn("Goblin", 0f);
+            loop.mobs = new[] { chunk, Spawn("Gronk", 0f, true), cow, goblin };
 
             Assert.Same(chunk.mob, loop.SelectMobToSpawn(false));
             // Nothing valid has weight: the first valid mob at all.
@@ -33,8 +33,8 @@ namespace MuckExpansionPack.Tests
             goblin.currentWeight = 0.0001f;
             chunk.currentWeight = 1000f;
             Assert.Same(goblin.mob, loop.SelectMobToSpawn(true));
-            // A guardian with weight is swapped, an aggressive mob is not a normal totem mob either.
-            loop.mobs = new[] { Spawn("Guardian", MobType.MobBehaviour.Hostile, 5f), Spawn("Dragon", MobType.MobBehaviour.Aggressive, 0f), goblin };
+            // A guardian with weight is swapped, a flying mob is not a normal totem mob either.
+            loop.mobs = new[] { Spawn("Guardian", 5f), Spawn("Wyvern", 0f), goblin };
             Assert.Same(goblin.mob, loop.SelectMobToSpawn(true));
         }
     }

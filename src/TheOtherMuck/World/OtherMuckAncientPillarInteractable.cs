@@ -138,7 +138,7 @@ namespace TheOtherMuck
         }
         private static bool IsValidNormalMob(MobType mob)
         {
-            if (mob == null || mob.boss || (mob.behaviour != MobType.MobBehaviour.Aggressive && mob.behaviour != MobType.MobBehaviour.Defensive)) return false;
+            if (mob == null || mob.boss || (mob.behaviour != MobType.MobBehaviour.Enemy && mob.behaviour != MobType.MobBehaviour.Defensive)) return false;
             string n = mob.name ?? string.Empty;
             return n.IndexOf("Guardian", StringComparison.OrdinalIgnoreCase) < 0 && n.IndexOf("Chief", StringComparison.OrdinalIgnoreCase) < 0 && n.IndexOf("Gronk", StringComparison.OrdinalIgnoreCase) < 0 && n.IndexOf("Chunk", StringComparison.OrdinalIgnoreCase) < 0 && n.IndexOf("Bob", StringComparison.OrdinalIgnoreCase) < 0 && n.IndexOf("Trader", StringComparison.OrdinalIgnoreCase) < 0 && n.IndexOf("Villager", StringComparison.OrdinalIgnoreCase) < 0 && n.IndexOf("Woodman", StringComparison.OrdinalIgnoreCase) < 0 && n.IndexOf("Smith", StringComparison.OrdinalIgnoreCase) < 0 && n.IndexOf("Chef", StringComparison.OrdinalIgnoreCase) < 0 && n.IndexOf("Wildcard", StringComparison.OrdinalIgnoreCase) < 0 && n.IndexOf("Woodcutter", StringComparison.OrdinalIgnoreCase) < 0 && n.IndexOf("Archer", StringComparison.OrdinalIgnoreCase) < 0;
         }

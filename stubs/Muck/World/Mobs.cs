@@ -7,7 +7,7 @@ using UnityEngine.AI;
 
 public class MobType : ScriptableObject
 {
-    public enum MobBehaviour { invalid, Passive, Hostile, Enemy, Aggressive, Defensive, AggressiveGround, AggressiveAir, Flying, Boss, DragonBoss, GroundedDragon }
+    public enum MobBehaviour { invalid, Passive, Enemy, Defensive, Flying, GroundedDragon }
 
     public enum Weakness { Fire }
 
