@@ -80,17 +80,19 @@ public static class MuckScenes
         return names.Select(name => { Powerup powerup = ScriptableObject.CreateInstance<Powerup>(); powerup.name = name; return powerup; }).ToArray();
     }
 
-    /// <summary>The game's mobs: hostile ones on the ground, and Bob, the grounded dragon.</summary>
+    /// <summary>The game's one set of mob kinds, one name a kind, as every part of the mod reads them: the Wyvern flies, the Cow is passive, Bob is the grounded dragon, the rest are hostile ground mobs.</summary>
+    public static MobType.MobBehaviour Kind(string name) => name == "Bob" ? MobType.MobBehaviour.GroundedDragon : name == "Wyvern" ? MobType.MobBehaviour.Flying : name == "Cow" ? MobType.MobBehaviour.Passive : MobType.MobBehaviour.Enemy;
+
     public static MobType[] Mobs()
     {
-        string[] names = { "Goblin", "Wolf", "Dave", "Golem", "Gronk", "Chief", "Bob" };
+        string[] names = { "Goblin", "Wolf", "Dave", "Golem", "Gronk", "Chief", "Bob", "Wyvern", "Cow" };
         return names.Select((name, id) =>
         {
             MobType type = ScriptableObject.CreateInstance<MobType>();
             type.name = name;
             type.id = id;
             type.boss = name == "Gronk" || name == "Chief" || name == "Bob";
-            type.behaviour = name == "Bob" ? MobType.MobBehaviour.GroundedDragon : MobType.MobBehaviour.Enemy;
+            type.behaviour = Kind(name);
             type.mobPrefab = new GameObject(name + " Prefab") { isPrefabAsset = true };
             if (name == "Bob") type.mobPrefab.AddComponent<BobMob>();
             type.mobPrefab.AddComponent<HitableMob>().maxHp = 100;
