@@ -32,11 +32,9 @@ namespace MuckExpansionPack.Tests
         [Fact]
         public void DebugHotkeysActOnlyWhenTheDebugSwitchIsOn()
         {
-            Scene.Clear();
-            MuckScenes.LoadMenu();
-            SteamLobby.Instance.StartLobby(SteamClient.SteamId, Steamworks.Data.Lobby.Create(SteamClient.SteamId, 8));
-            MuckScenes.LoadGame();
-            TheOtherMuckRuntime.ResetForNewGame();
+            LobbyKit.Host(0);
+            SteamLobby.Instance.StartGame();
+            Scene.Step(2);
             ConfigEntry<bool> debugSwitch = host.Plugin.Config.Bind("Debug", "EnableDebugHotkeys", false, "");
             KeyCode[] all = { KeyCode.F3, KeyCode.F4, KeyCode.F5, KeyCode.F6, KeyCode.F7, KeyCode.F8, KeyCode.F9, KeyCode.F10, KeyCode.F11, KeyCode.F12 };
             try
@@ -62,6 +60,22 @@ namespace MuckExpansionPack.Tests
                 string[] lines = ManualLogSource.Lines.Skip(before).ToArray();
                 Assert.Contains(lines, line => line.EndsWith("Bob's Mommy summon shortcut ignored because state is BobDefeated."));
                 Assert.Contains(lines, line => line.Contains("Other Muck test start requires a Rebalanced host game, inactive expansion state"));
+
+                // The voyage takes the local player, one object with its PlayerManager, onto the island; after the fourth pillar the gate opens beside it.
+                Press(KeyCode.F6);
+                for (int i = 0; i < 6000 && TheOtherMuckRuntime.State != TheOtherMuckState.OnOtherMuck; i++) Scene.Step();
+                Assert.Same(PlayerMovement.Instance.gameObject, GameManager.players[0].gameObject);
+                Assert.InRange((PlayerMovement.Instance.transform.position - TheOtherMuckRuntime.IslandCenter).magnitude, 0f, TheOtherMuckPlacementPolicy.TerrainSize / 2f);
+                var gate = (Interactable)UnityEngine.Object.FindObjectsOfType<MonoBehaviour>().First(c => c.GetType().Name == "OtherMuckTowerGateInteractable");
+                OtherMuckRun.CompleteAllPillars();
+                OtherMuckRun.Run(12.5f);
+                Assert.Equal("Unlock gate.", gate.GetName());
+                PlayerMovement.Instance.transform.position = ((Component)gate).GetComponent<Collider>().bounds.center + Vector3.right * 2f;
+                gate.Interact();
+                OtherMuckRun.Run(3f);
+                Assert.Equal(OtherMuckTowerGateState.Open, ((OtherMuckTowerGateOwner)OtherMuckRun.Static("TheOtherMuck.OtherMuckTowerGateRuntime", "Owner")).State);
+                Press(KeyCode.F4);
+                Assert.Equal(TheOtherMuckState.OtherBobSummoned, TheOtherMuckRuntime.State);
             }
             finally
             {

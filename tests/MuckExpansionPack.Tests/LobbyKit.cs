@@ -65,6 +65,22 @@ namespace MuckExpansionPack.Tests
             Scene.Step();
         }
 
+        /// <summary>The joined client (201) gets the host's start packet, which names it player 1 after the host's 0: the game scene loads.</summary>
+        public static void JoinGame()
+        {
+            Join();
+            using (var packet = new Packet(2))
+            {
+                foreach (int value in new[] { 1, 1234, 0, 0, 1, 0, 1, 2, 0 }) packet.Write(value);
+                packet.Write("Host");
+                packet.Write(1);
+                packet.Write("Client");
+                packet.WriteLength();
+                SteamNetworking.SendP2PPacketFrom(HostId, 201UL, packet.ToArray(), 0);
+            }
+            Scene.Step(3);
+        }
+
         /// <summary>Puts the pack settings and the static map size back as the plugin starts them, for the tests that follow.</summary>
         public static void RestoreDefaults()
         {

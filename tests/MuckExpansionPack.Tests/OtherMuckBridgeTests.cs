@@ -34,15 +34,8 @@ namespace MuckExpansionPack.Tests
         [Fact]
         public void ClientAppliesTheHostsSnapshotStormAndPillarEvents()
         {
-            Scene.Clear();
-            GameObject net = Scene.Network(201UL, "Client");
-            new GameObject("Game").AddComponent<GameManager>();
-            Lobby lobby = Lobby.Create(100UL, 8);
-            SteamManager.Instance.currentLobby = lobby;
-            SteamLobby.Instance.StartLobby(100UL, lobby);
-            GameManager.state = GameManager.GameState.Game;
-            TheOtherMuckRuntime.ResetForNewGame();
-            string session = lobby.Id.Value + ":";
+            LobbyKit.JoinGame();
+            string session = SteamManager.Instance.currentLobby.Id.Value + ":";
 
             int[] snapshot = new OtherMuckNetworkSnapshot(TheOtherMuckState.OnOtherMuck, 4, false, false, false, 0, 0, 0, 2, false, false, -1, -1, 0,
                 gateState: OtherMuckTowerGateState.Ready, gateGeneration: 100000, milestoneElapsedMs: 12000, gateRevision: 3).ToInts();

@@ -69,13 +69,7 @@ namespace MuckExpansionPack.Tests
             Assert.Contains(new[] { (int)MuckPackNetworkEvent.OtherMuckAmbientCue, 200 + track, -1 }, OtherMuckRun.SentEvents(201UL));
 
             // A joined client plays the cue the host sends: morning track 2 from the same embedded WAVs.
-            Scene.Clear();
-            GameObject net = Scene.Network(201UL);
-            new GameObject("Game").AddComponent<GameManager>();
-            Steamworks.Data.Lobby lobby = Steamworks.Data.Lobby.Create(100UL, 8);
-            SteamManager.Instance.currentLobby = lobby;
-            SteamLobby.Instance.StartLobby(100UL, lobby);
-            GameManager.state = GameManager.GameState.Game;
+            LobbyKit.JoinGame();
             OtherMuckRun.Envelope(100UL, 0, "muck.expansionpack.events.client", "ClientHandlePackEvent", new[] { (int)MuckPackNetworkEvent.OtherMuckAmbientCue, 101, -1 }, string.Empty);
             Scene.Step();
             Assert.Equal("OtherMuckNight2", PlayingMusic().name);

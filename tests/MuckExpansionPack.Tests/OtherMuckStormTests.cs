@@ -76,15 +76,11 @@ namespace MuckExpansionPack.Tests
                 Assert.Equal("5", StormSamples(201UL).Last().Split('|')[2]);
                 Assert.Equal(TheOtherMuckState.SmeagullSummoned, TheOtherMuckRuntime.State);
 
-                // A joined client shows the host's countdown and raises its sea from the host's samples.
-                Scene.Clear();
-                GameObject net = Scene.Network(201UL);
-                new GameObject("Game").AddComponent<GameManager>();
-                new GameObject("World").AddComponent<World>().water = new GameObject("Water").transform;
-                Lobby lobby = Lobby.Create(100UL, 8);
-                SteamManager.Instance.currentLobby = lobby;
-                SteamLobby.Instance.StartLobby(100UL, lobby);
-                GameManager.state = GameManager.GameState.Game;
+                // A joined client, given the host's snapshot, shows the host's countdown and raises its sea from the host's samples.
+                int[] snapshot = TheOtherMuckRuntime.BuildNetworkSnapshot().ToInts();
+                LobbyKit.JoinGame();
+                Lobby lobby = SteamManager.Instance.currentLobby;
+                OtherMuckRun.Envelope(100UL, 0, "muck.expansionpack.events.client", "ClientHandlePackEvent", new[] { (int)MuckPackNetworkEvent.ProgressionSnapshot, 0, -1 }.Concat(snapshot).ToArray(), string.Empty);
                 void Sample(string payload) => OtherMuckRun.Envelope(100UL, 0, "muck.expansionpack.events.client", "ClientHandlePackEvent",
                     new[] { (int)MuckPackNetworkEvent.StormTimeline, 0, -1 }, lobby.Id.Value + ":" + payload);
                 Sample(countdown);

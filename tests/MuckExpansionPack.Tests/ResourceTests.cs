@@ -17,24 +17,6 @@ namespace MuckExpansionPack.Tests
     {
         private static readonly Assembly Mod = typeof(MuckPackRuntime).Assembly;
 
-        /// <summary>The base items the pack's registrars copy by name; the game's item table as the game fills it.</summary>
-        internal static ItemManager InitItems()
-        {
-            string[] names = { "Coal", "Apple", "Wolfskin Helmet", "Mithril bar", "Adamantite bar", "Obamium bar", "Iron bar", "Anvil", "Furnace", "Workbench", "Dark Oak Wood", "Wood", "Rock", "Red Gem", "Green Gem", "Pink Gem", "Yellow Gem", "Blue Gem", "Lightningball", "Fireball", "Adamantite Sword", "Adamantite Pickaxe", "Adamantite Axe", "Torch", "Coin" };
-            var manager = new GameObject("ItemManager").AddComponent<ItemManager>();
-            manager.allScriptableItems = names.Select(name =>
-            {
-                var item = ScriptableObject.CreateInstance<InventoryItem>();
-                item.name = name;
-                item.mesh = new Mesh { name = name + " base mesh" };
-                item.material = new Material(Shader.Find("Standard")) { name = name + " base material" };
-                if (name == "Apple") item.tag = InventoryItem.ItemTag.Food;
-                return item;
-            }).ToArray();
-            manager.InitAllItems();
-            return manager;
-        }
-
         private static byte[] Resource(string name)
         {
             using (Stream stream = Mod.GetManifestResourceStream(name))
@@ -75,8 +57,7 @@ namespace MuckExpansionPack.Tests
         [Fact]
         public void DrainToiletGlbReaderBuildsTheMuckshroomToiletAndObelisk()
         {
-            Scene.Clear();
-            ItemManager manager = InitItems();
+            ItemManager manager = ItemContent.Init();
             InventoryItem muckshroom = manager.GetItemByName("Muckshroom");
             Assert.Equal(("Drain Toilet Mesh 0", 3), (muckshroom.mesh.name, muckshroom.mesh.vertices.Length));
             Assert.Equal(1, muckshroom.sprite.texture.width);
@@ -99,8 +80,7 @@ namespace MuckExpansionPack.Tests
         [Fact]
         public void ShieldGlbReaderGivesEachShieldItsModel()
         {
-            Scene.Clear();
-            ItemManager manager = InitItems();
+            ItemManager manager = ItemContent.Init();
             foreach (string shield in new[] { "Mithril Shield", "Adamantite Shield", "Obamium Shield", "Rune Shield", "Dragon Shield" })
             {
                 InventoryItem item = manager.GetItemByName(shield);
@@ -113,8 +93,7 @@ namespace MuckExpansionPack.Tests
         [Fact]
         public void GemToolGlbReaderGivesEachGemToolItsModel()
         {
-            Scene.Clear();
-            ItemManager manager = InitItems();
+            ItemManager manager = ItemContent.Init();
             foreach (IxdeTia.GemToolDefinition definition in new[] { IxdeTia.GemToolDefinitions.RedSword, IxdeTia.GemToolDefinitions.GreenPickaxe, IxdeTia.GemToolDefinitions.PinkAxe })
             {
                 InventoryItem item = manager.GetItemByName(definition.ItemName);
