@@ -20,7 +20,7 @@ namespace MuckExpansionPack.Tests
         }
 
         // The local player's weapon rig under the first-person camera (animator with the game's clips and hitbox, weapon renderer) and its movement.
-        private static UseInventory WeaponRig(InventoryUI ui)
+        private static UseInventory WeaponRig()
         {
             Transform cam = MoveCamera.Instance.mainCam.transform;
             Transform parent = new GameObject("Weapon Parent").transform;
@@ -29,7 +29,7 @@ namespace MuckExpansionPack.Tests
             animated.transform.SetParent(parent, false);
             GameObject render = new GameObject("Weapon Render");
             render.transform.SetParent(animated.transform, false);
-            UseInventory use = ui.gameObject.AddComponent<UseInventory>();
+            UseInventory use = UseInventory.Instance;
             use.animator = animated.AddComponent<Animator>();
             use.animator.runtimeAnimatorController = Controller();
             use.hitBox = animated.AddComponent<HitBox>();
@@ -38,7 +38,7 @@ namespace MuckExpansionPack.Tests
             use.renderTransform = render.transform;
             use.meshFilter = render.AddComponent<MeshFilter>();
             use.meshRenderer = render.AddComponent<MeshRenderer>();
-            ui.gameObject.AddComponent<PlayerMovement>().playerCam = cam;
+            PlayerMovement.Instance.playerCam = cam;
             return use;
         }
 
@@ -53,7 +53,6 @@ namespace MuckExpansionPack.Tests
 
         private static HitableMob Mob(Vector3 position)
         {
-            MobManager manager = new GameObject("MobManager").AddComponent<MobManager>();
             GameObject go = new GameObject("Mob");
             go.transform.position = position;
             go.AddComponent<BoxCollider>();
@@ -64,7 +63,7 @@ namespace MuckExpansionPack.Tests
             hitable.mob = mob;
             mob.id = 7;
             mob.hitable = hitable;
-            manager.mobs[7] = mob;
+            MobManager.Instance.mobs[7] = mob;
             return hitable;
         }
 
@@ -73,10 +72,9 @@ namespace MuckExpansionPack.Tests
         [Fact]
         public void HostChecksARemoteDaggerStrikeRollsItsDamageAndReturnsTheResult()
         {
-            InventoryUI ui = OffhandTests.LocalPlayer(Dagger());
+            HostLobby.Start(2, Dagger());
             HostLobby.AddPowerups("Red Pill", "Dracula", "Blue Pill", "Crimson Dagger");
-            WeaponRig(ui);
-            HostLobby.Start(2);
+            WeaponRig();
             OffhandTests.Unlock("DualWield");
             HitableMob mob = Mob(new Vector3(0f, 1f, 2f));
             ulong attacker = HostLobby.Remote(1);
@@ -152,10 +150,10 @@ namespace MuckExpansionPack.Tests
         [Fact]
         public void TheHostsOwnSwingsAlternateHandsAndEachStrikeHealsThroughLifesteal()
         {
-            InventoryUI ui = OffhandTests.LocalPlayer(Dagger());
+            HostLobby.Start(1, Dagger());
             HostLobby.AddPowerups("Red Pill", "Dracula", "Blue Pill", "Crimson Dagger");
-            UseInventory use = WeaponRig(ui);
-            HostLobby.Start(1);
+            InventoryUI ui = InventoryUI.Instance;
+            UseInventory use = WeaponRig();
             OffhandTests.Unlock("DualWield");
             HitableMob mob = Mob(new Vector3(0f, 0f, 2f));
             Player self = Server.clients[0].player;

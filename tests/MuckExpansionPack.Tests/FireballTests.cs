@@ -13,13 +13,12 @@ namespace MuckExpansionPack.Tests
         [Fact]
         public void EveryThirdRedSwordSwingFiresAFireballThatBurnsAMob()
         {
-            InventoryItem fireball = OffhandTests.Item("Fireball");
-            OffhandTests.LocalPlayer(OffhandTests.Item("Adamantite Sword", InventoryItem.ItemType.Sword), OffhandTests.Item("Red Gem"), OffhandTests.Item("Obamium bar"), OffhandTests.Item("Dragon Bar"), fireball);
-            fireball.prefab = new GameObject("Fireball Prefab");
-            fireball.prefab.AddComponent<Rigidbody>();
             // The delegate is set by the lobby opening, as the game opens it.
             GemToolFireballNetworkRuntime.NetworkAttackRequest = null;
             HostLobby.Start(1);
+            InventoryItem fireball = ItemManager.Instance.GetItemByName("Fireball");
+            fireball.prefab = new GameObject("Fireball Prefab");
+            fireball.prefab.AddComponent<Rigidbody>();
             InventoryItem sword = ItemManager.Instance.GetItemByName("Charizard's Arch Nemesis");
             Assert.NotNull(sword);
             GameManager.players[1].onlinePlayer.UpdateWeapon(sword.id);

@@ -12,8 +12,8 @@ namespace MuckExpansionPack.Tests
         [Fact]
         public void HostRelaysAndShowsEachPlayersOffhandBlockAndDragonSet()
         {
-            InventoryUI ui = OffhandTests.LocalPlayer();
             HostLobby.Start(2);
+            InventoryUI ui = InventoryUI.Instance;
             OffhandTests.Unlock("Shield");
             Transform hand = new GameObject("Hand.L").transform;
             hand.SetParent(GameManager.players[1].transform, false);

@@ -19,28 +19,22 @@ namespace MuckExpansionPack.Tests
             public string[] Strings;
         }
 
-        // Call after the local player and items exist: the lobby, the match started, every remote handshaken.
-        public static void Start(int remotes)
+        // The lobby hosted through the menu with the given items added to the game's table, the match started by the start packet, every remote handshaken;
+        // on top of the game scene: the local player's left-hand cell and first-person camera.
+        public static void Start(int remotes, params InventoryItem[] extra)
         {
-            GameObject net = Scene.Network(Host, "Host");
-            net.AddComponent<LobbyVisuals>();
-            new GameObject("GameManager").AddComponent<GameManager>();
-            // What entering the lobby does: the lobby starts, then opens.
-            Lobby lobby = SteamMatchmaking.CreateLobbyAsync(8).Result.Value;
-            SteamLobby.Instance.StartLobby(SteamClient.SteamId, lobby);
-            LobbyVisuals.Instance.OpenLobby(lobby);
-            for (int i = 1; i <= remotes; i++)
+            LobbyKit.Host(remotes);
+            if (extra.Length > 0)
             {
-                SteamLobby.Instance.AddPlayerToLobby(new Friend(Host + 100UL + (ulong)i));
+                ItemManager.Instance.allScriptableItems = ItemManager.Instance.allScriptableItems.Concat(extra).ToArray();
+                ItemManager.Instance.InitAllItems();
             }
-            MuckPackHandshakeDescriptor local = MuckPackHandshakePolicy.Create("0.1.88");
-            for (int i = 1; i <= remotes; i++)
-            {
-                Send(Remote(i), "daltetra.handshake", "hello", new[] { local.ProtocolVersion, local.CheckpointVersion }, local.PluginVersion, local.ItemCatalogFingerprint);
-            }
-            Scene.Step();
             SteamLobby.Instance.StartGame();
-            Scene.Step();
+            Scene.Step(2);
+            InventoryUI.Instance.leftHand = new GameObject("Left Hand").AddComponent<InventoryCell>();
+            MoveCamera camera = new GameObject("Camera").AddComponent<MoveCamera>();
+            camera.mainCam = camera.gameObject.AddComponent<Camera>();
+            InputManager.rightClick = KeyCode.Mouse1;
             for (int i = 1; i <= remotes; i++)
             {
                 Received(Remote(i));
@@ -138,9 +132,8 @@ namespace MuckExpansionPack.Tests
         [Fact]
         public void HostCutsAHitOnABlockingRemotePlayer()
         {
-            OffhandTests.LocalPlayer();
-            HostLobby.AddPowerups("Peanut Butter");
             HostLobby.Start(2);
+            HostLobby.AddPowerups("Peanut Butter");
             OffhandTests.Unlock("Shield");
             ulong victim = HostLobby.Remote(1);
             Server.clients[1].player.powerups = new int[ItemManager.Instance.allPowerups.Count];
@@ -178,9 +171,8 @@ namespace MuckExpansionPack.Tests
         [Fact]
         public void ImpactsTheClientReportsAndImpactsTheHostDecidesAreAllRelayed()
         {
-            OffhandTests.LocalPlayer();
-            HostLobby.AddPowerups("Peanut Butter");
             HostLobby.Start(2);
+            HostLobby.AddPowerups("Peanut Butter");
             OffhandTests.Unlock("Shield");
             ulong blocker = HostLobby.Remote(1);
             Server.clients[1].player.powerups = new int[ItemManager.Instance.allPowerups.Count];
