@@ -19,34 +19,14 @@ namespace MuckExpansionPack.Tests
 
         public void Dispose() => BepInEx.Paths.ConfigPath = fixtureConfigPath;
 
-        private static InventoryItem Item(string name)
-        {
-            var item = ScriptableObject.CreateInstance<InventoryItem>();
-            item.name = name;
-            return item;
-        }
-
-        private static InventoryUI Inventory(InventoryItem item, int amount)
-        {
-            InventoryUI ui = new GameObject("InventoryUI").AddComponent<InventoryUI>();
-            InventoryCell cell = new GameObject("Cell").AddComponent<InventoryCell>();
-            cell.transform.SetParent(ui.transform);
-            ui.cells.Add(cell);
-            ui.cells.Add(new GameObject("Cell2").AddComponent<InventoryCell>());
-            cell.ForceAddItem(item, amount);
-            return ui;
-        }
-
         [Fact]
         public void TheTraderSellsTeamAbilitiesForCoinsAndTheUnlockReachesEveryone()
         {
             Fresh();
             Host(true, ClientId);
             StartGame();
-            ItemManager items = new GameObject("ItemManager").AddComponent<ItemManager>();
-            items.allScriptableItems = new[] { Item("Coin"), Item("Mithril Shield"), Item("Wyvern Dagger") };
-            items.InitAllItems();
-            InventoryUI inventory = Inventory(items.GetItemByName("Coin"), 300);
+            InventoryUI inventory = InventoryUI.Instance;
+            inventory.cells[0].ForceAddItem(ItemManager.Instance.GetItemByName("Coin"), 300);
             new GameObject("Woodman").AddComponent<WoodmanTrades>();
             TraderInteract trader = new GameObject("Trader").AddComponent<TraderInteract>();
             trader.SetType(WoodmanBehaviour.WoodmanType.Trader, null);
@@ -127,11 +107,8 @@ namespace MuckExpansionPack.Tests
             Fresh();
             Host(true, ClientId);
             StartGame();
-            ItemManager items = new GameObject("ItemManager").AddComponent<ItemManager>();
-            items.allScriptableItems = new[] { Item("Coin") };
-            items.powerupsWhite = new[] { Power("Dumbbell"), Power("Jetpack") };
-            items.powerupsBlue = new[] { Power("Blue Pill"), Power("Red Pill") };
-            items.powerupsOrange = new[] { Power("Orange Juice"), Power("Bulldozer") };
+            ItemManager items = ItemManager.Instance;
+            items.powerupsBlue = items.powerupsBlue.Append(Power("Red Pill")).ToArray();
             items.InitAllItems();
             Player remote = Server.clients[1].player;
             remote.powerups = new int[items.allPowerups.Count];
@@ -142,7 +119,7 @@ namespace MuckExpansionPack.Tests
             OpenChest(chest);
             var offer = Received(ClientId).Single(e => e.Name == "ClientHandlePowerupReward");
             Assert.Equal(19, offer.Ints[0]);
-            Assert.Equal(new[] { 2, 3 }, new[] { offer.Ints[2], offer.Ints[3] }.OrderBy(i => i));
+            Assert.Equal(items.powerupsBlue.Select(p => p.id), new[] { offer.Ints[2], offer.Ints[3] }.OrderBy(i => i));
             Assert.InRange(offer.Ints[4], 19950, 20000);
             OpenChest(chest);
             Assert.DoesNotContain(Received(ClientId), e => e.Name == "ClientHandlePowerupReward");
@@ -159,7 +136,7 @@ namespace MuckExpansionPack.Tests
             var timedOut = Received(ClientId).Single(e => e.Name == "ClientHandlePowerupReward");
             Assert.Equal(20, timedOut.Ints[0]);
             Assert.Equal(second.Ints[1], timedOut.Ints[1]);
-            Assert.Equal(2, remote.powerups.Skip(2).Take(2).Sum());
+            Assert.Equal(2, items.powerupsBlue.Sum(p => remote.powerups[p.id]));
         }
     
 
@@ -167,10 +144,7 @@ namespace MuckExpansionPack.Tests
         public void PickingUpAPowerupShowsAnAcquisitionToastWithTheQuantityChange()
         {
             Fresh();
-            ItemManager items = new GameObject("ItemManager").AddComponent<ItemManager>();
-            items.allScriptableItems = new[] { Item("Coin") };
-            items.powerupsWhite = new[] { Power("Dumbbell"), Power("Jetpack") };
-            items.InitAllItems();
+            ItemContent.Init();
             PowerupInventory inventory = new GameObject("Player").AddComponent<PowerupInventory>();
 
             inventory.AddPowerup(1);

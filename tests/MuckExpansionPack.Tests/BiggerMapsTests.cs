@@ -24,7 +24,7 @@ namespace MuckExpansionPack.Tests
             LobbyKit.Type("Island Size", "250");
             LobbyKit.Type("Houses", "12");
             SteamLobby.Instance.StartGame();
-            Scene.Step();
+            Scene.Step(2);
             Assert.Equal(250, MapGenerator.mapChunkSize);
 
             StructureSpawner shrines = Spawner<StructureSpawner>("ShrineGenerator");
@@ -63,7 +63,7 @@ namespace MuckExpansionPack.Tests
             LobbyKit.Host(0);
             LobbyKit.Click("Map");
             SteamLobby.Instance.StartGame();
-            Scene.Step();
+            Scene.Step(2);
             Assert.False(MuckPackRuntime.CurrentSettings.MapSettings.Enabled);
             Assert.Equal(241, MapGenerator.mapChunkSize);
             LobbyKit.RestoreDefaults();

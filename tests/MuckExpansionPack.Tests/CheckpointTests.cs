@@ -114,10 +114,7 @@ namespace MuckExpansionPack.Tests
         // A client joined to the host's lobby, with the slot id the host's Welcome gives it.
         private static void JoinedClient(int myId)
         {
-            GameObject net = Scene.Network(ClientId, "Client");
-            Lobby lobby = Lobby.Create(HostId, 8);
-            SteamManager.Instance.currentLobby = lobby;
-            SteamLobby.Instance.StartLobby(HostId, lobby);
+            LobbyKit.Join();
             LocalClient.instance.myId = myId;
         }
 
@@ -214,16 +211,11 @@ namespace MuckExpansionPack.Tests
         public void ASecondMenuItemManagerRebindsToThePersistentOneInsteadOfReinitialising()
         {
             Fresh();
-            var network = new GameObject("NetworkController").AddComponent<NetworkController>();
-            ItemManager persistent = new GameObject("ItemManager").AddComponent<ItemManager>();
-            persistent.transform.SetParent(network.transform);
-            var rock = ScriptableObject.CreateInstance<InventoryItem>(); rock.name = "Rock";
-            persistent.allScriptableItems = new[] { rock };
-            persistent.InitAllItems();
+            ItemManager persistent = ItemContent.Init();
             int count = persistent.allItems.Count;
 
             ItemManager duplicate = new GameObject("MenuItemManager").AddComponent<ItemManager>();
-            duplicate.allScriptableItems = new[] { rock };
+            duplicate.allScriptableItems = persistent.allScriptableItems;
             duplicate.InitAllItems();
 
             Assert.Same(persistent, ItemManager.Instance);
@@ -286,17 +278,14 @@ namespace MuckExpansionPack.Tests
             var mode = Received(ClientId).Last(e => e.Name == "ClientHandleCheckpointEvent" && e.Ints[0] == 2);
             Assert.StartsWith("1|1|Alpha", mode.Strings[0]);
 
-            new GameObject("GameManager").AddComponent<GameManager>();
             GameManager.gameSettings = null;
-            SteamLobby.Instance.StartGame();
-            Scene.Step();
+            StartGame();
             Assert.Null(GameManager.gameSettings);
             Assert.Equal("ContinueReady", Session.ToString());
 
             Send(ClientId, 1, "muck.expansionpack.checkpoint.server", "ServerHandleCheckpointRequest", new[] { 3 }, "1");
             Scene.Step();
-            SteamLobby.Instance.StartGame();
-            Scene.Step();
+            StartGame();
             Assert.Equal(1234, GameManager.gameSettings.Seed);
             Assert.Equal(GameSettings.Difficulty.Gamer, GameManager.gameSettings.difficulty);
             Assert.Equal("Restoring", Session.ToString());
@@ -335,15 +324,10 @@ namespace MuckExpansionPack.Tests
             StartGame();
             UnityEngine.Object.Destroy(new GameObject("Bob").AddComponent<Dragon>().gameObject);
             Scene.Step();
-            var world = new GameObject("World");
-            world.AddComponent<ResourceManager>(); world.AddComponent<World>(); world.AddComponent<GameLoop>();
-            world.AddComponent<MobManager>(); world.AddComponent<MobSpawner>(); world.AddComponent<MobZoneManager>();
-            Scene.Step();
             TheOtherMuck.TheOtherMuckRuntime.BeginVoyage();
             for (int i = 0; i < 3000 && !TheOtherMuck.OtherMuckProgressionState.HasEnteredOtherMuck; i++) Scene.Step();
             Assert.True(TheOtherMuck.OtherMuckProgressionState.HasEnteredOtherMuck);
             int seed = Load(Path.Combine(dir, "checkpoint-slot-1.json")).Seed;
-            GameManager.instance.gameoverUi = new GameObject("GameoverUI").AddComponent<GameoverUI>().gameObject;
             Received(ClientId);
 
             GameManager.instance.GameOver(-2, 0f);
@@ -355,9 +339,6 @@ namespace MuckExpansionPack.Tests
             string generation = events.Single(e => e.Ints[0] == 6).Strings[0];
             Assert.Contains(events, e => e.Ints[0] == 4 && e.Strings[0] == generation);
 
-            UnityEngine.Object.Destroy(GameManager.instance.gameObject);
-            Scene.Step();
-            Menu.Start();
             Scene.Step();
             Assert.NotNull(Find("MuckExpansionPack_AutomaticCheckpointRestart"));
             Send(ClientId, 1, "muck.expansionpack.checkpoint.server", "ServerHandleCheckpointRequest", new[] { 3 }, revision);
@@ -366,31 +347,30 @@ namespace MuckExpansionPack.Tests
             Scene.Step(3);
             Assert.Contains(2, RawIds(ClientId));
             Assert.Equal(seed, GameManager.gameSettings.Seed);
-            Assert.Equal("Starting", Session.ToString());
+            Assert.Equal(GameManager.GameState.Game, GameManager.state);
+            Assert.Equal("Restoring", Session.ToString());
 
             // The client's restore fails on an unknown item: the host's menu loads again with its lobby usable.
             Received(ClientId);
             Send(ClientId, 1, "muck.expansionpack.checkpoint.server", "ServerHandleCheckpointRequest", new[] { 6 }, generation + "|Checkpoint restore preflight could not resolve item Lost.");
             Scene.Step();
             var fallback = Received(ClientId).Where(e => e.Name == "ClientHandleCheckpointEvent").ToList();
-            Menu.Start();
             Scene.Step();
             Assert.Null(Find("MuckExpansionPack_AutomaticCheckpointRestart"));
-            Assert.True(Menu.lobbyUi.activeSelf);
+            Assert.True(UnityEngine.Object.FindObjectOfType<MenuUI>().lobbyUi.activeSelf);
 
-            // The client, regrouped once for the restart, follows the fallback back into the lobby.
+            // The client, regrouped from its game for the restart, follows the fallback from the restarted game back into the lobby.
             Fresh();
             LobbyKit.Join();
-            MenuUI menu = LobbyVisuals.Instance.menuUi;
+            Scene.Load(1);
             HostEvent(6, -1, generation);
             HostEvent(4, -1, generation);
-            menu.Start();
             Scene.Step();
+            Assert.NotNull(Find("MuckExpansionPack_AutomaticCheckpointRestart"));
+            Scene.Load(1);
             foreach (var e in fallback) HostEvent(e.Ints[0], e.Ints[1], e.Strings[0]);
-            menu.lobbyUi.SetActive(false);
-            menu.Start();
             Scene.Step();
-            Assert.True(menu.lobbyUi.activeSelf);
+            Assert.True(UnityEngine.Object.FindObjectOfType<MenuUI>().lobbyUi.activeSelf);
             Assert.Null(Find("MuckExpansionPack_AutomaticCheckpointRestart"));
             Assert.Equal("Checkpoint restore preflight could not resolve item Lost.", StatusMessage.Instance.text.text);
         }
@@ -400,23 +380,13 @@ namespace MuckExpansionPack.Tests
         public void StartingTheChosenSaveRestoresLoadoutsPowerupsAndTheDayMatchedBySteamIdThenName()
         {
             string dir = Fresh();
-            var network = new GameObject("NetworkController").AddComponent<NetworkController>();
-            ItemManager items = new GameObject("ItemManager").AddComponent<ItemManager>();
-            items.transform.SetParent(network.transform);
-            var rock = ScriptableObject.CreateInstance<InventoryItem>(); rock.name = "Rock";
-            var coin = ScriptableObject.CreateInstance<InventoryItem>(); coin.name = "Coin";
-            items.allScriptableItems = new[] { coin, rock };
-            var dumbbell = ScriptableObject.CreateInstance<Powerup>(); dumbbell.name = "Dumbbell";
-            var jetpack = ScriptableObject.CreateInstance<Powerup>(); jetpack.name = "Jetpack";
-            items.powerupsWhite = new[] { dumbbell, jetpack };
-            items.InitAllItems();
             MuckPackCheckpointSave save = WriteSave(Path.Combine(dir, "checkpoint-slot-1.json"), "Alpha", 5);
             save.VanillaDay = 7;
             save.Players[0].Hp = 50f;
             save.Players[0].Slots.Add(new MuckPackSlotCheckpoint { Area = "hotbar", Index = 0, ItemName = "Rock", Amount = 5 });
             save.Players[0].Powerups.Add(new MuckPackPowerupCheckpoint { Name = "Dumbbell", Amount = 2 });
             save.Players.Add(new MuckPackPlayerCheckpoint { SteamId = "999", Username = ClientId.ToString() });
-            save.Players[1].Powerups.Add(new MuckPackPowerupCheckpoint { Name = "Jetpack", Amount = 3 });
+            save.Players[1].Powerups.Add(new MuckPackPowerupCheckpoint { Name = "Orange Juice", Amount = 3 });
             File.WriteAllText(Path.Combine(dir, "checkpoint-slot-1.json"), MuckPackCheckpointSerializer.Serialize(save));
             Host(true, ClientId);
             Click("MuckExpansionPack_ContinueMode");
@@ -425,15 +395,8 @@ namespace MuckExpansionPack.Tests
             Scene.Step();
 
             StartGame();
-            var world = new GameObject("World");
-            world.AddComponent<ResourceManager>(); world.AddComponent<World>(); world.AddComponent<GameLoop>();
-            world.AddComponent<MobManager>(); world.AddComponent<MobSpawner>(); world.AddComponent<MobZoneManager>();
-            var player = new GameObject("LocalPlayer");
-            player.AddComponent<PlayerMovement>(); PlayerStatus status = player.AddComponent<PlayerStatus>();
-            InventoryUI inventory = player.AddComponent<InventoryUI>();
-            inventory.hotkeyCells = new[] { new GameObject("Hotkey0").AddComponent<InventoryCell>() };
-            inventory.cells.Add(inventory.hotkeyCells[0]);
-            player.AddComponent<Hotbar>(); player.AddComponent<UseInventory>(); player.AddComponent<PowerupInventory>(); player.AddComponent<PowerupUI>();
+            InventoryUI inventory = InventoryUI.Instance;
+            PlayerStatus status = PlayerStatus.Instance;
             List<string> log = BepInEx.Logging.ManualLogSource.Lines;
             int logStart = log.Count;
             for (int i = 0; i < 600 && Session.ToString() == "Restoring"; i++) Scene.Step();
@@ -452,11 +415,10 @@ namespace MuckExpansionPack.Tests
             var restore = Received(ClientId).Single(e => e.Name == "ClientHandleCheckpointEvent" && e.Ints[0] == 3);
             Assert.Equal(1, restore.Ints[1]);
             MuckPackPlayerCheckpoint sent = MuckPackCheckpointSerializer.Deserialize(restore.Strings[0]).Players.Single();
-            Assert.Equal("Jetpack", sent.Powerups.Single().Name);
-            Assert.Equal(new[] { 0, 3 }, Server.clients[1].player.powerups);
+            Assert.Equal("Orange Juice", sent.Powerups.Single().Name);
+            Assert.Equal(new[] { 0, 3, 0 }, Server.clients[1].player.powerups);
 
             // The restored run can itself end in game over and continue from its checkpoint.
-            GameManager.instance.gameoverUi = new GameObject("GameoverUI").AddComponent<GameoverUI>().gameObject;
             GameManager.instance.GameOver(-2, 0f);
             Scene.Step(2);
             Click("ContinueFromCheckpointGameOver");
@@ -469,11 +431,7 @@ namespace MuckExpansionPack.Tests
         {
             Fresh();
             JoinedClient(1);
-            new GameObject("GameManager").AddComponent<GameManager>();
-            var world = new GameObject("World");
-            world.AddComponent<ResourceManager>(); world.AddComponent<World>(); world.AddComponent<GameLoop>();
-            world.AddComponent<MobManager>(); world.AddComponent<MobSpawner>(); world.AddComponent<MobZoneManager>();
-            Scene.Step();
+            Scene.Load(1);
             GameManager.gameSettings = new GameSettings(5, 0, 0, 1, 0, 1);
             HostEvent(1, -1, "1");
             var save = new MuckPackCheckpointSave { Seed = 5 };
@@ -481,10 +439,7 @@ namespace MuckExpansionPack.Tests
             HostEvent(5, 1, MuckPackCheckpointSerializer.Serialize(save));
             TheOtherMuck.TheOtherMuckRuntime.BeginVoyageFromNetwork();
             for (int i = 0; i < 3000 && !TheOtherMuck.OtherMuckProgressionState.HasEnteredOtherMuck; i++) Scene.Step();
-            var gameover = new GameObject("GameoverUI");
-            gameover.SetActive(false);
-            gameover.AddComponent<GameoverUI>();
-            GameManager.instance.gameoverUi = gameover;
+            GameObject gameover = GameManager.instance.gameoverUi;
 
             GameManager.instance.GameOver(-2, 0f);
             Scene.Step(2);
@@ -510,12 +465,8 @@ namespace MuckExpansionPack.Tests
             GameManager.instance.GameOver(-2, 0f);
             Scene.Step();
             GameManager.instance.ReturnToMenu();
-            // The menu scene loads: no GameManager, the main menu showing.
-            UnityEngine.Object.Destroy(GameManager.instance.gameObject);
-            Menu.lobbyUi.SetActive(false); Menu.mainUi.SetActive(true);
-            Scene.Step();
-            Menu.Start();
-            Scene.Step();
+            Scene.Step(2);
+            Menu = UnityEngine.Object.FindObjectOfType<MenuUI>();
             Assert.Equal("CHOOSE A SAVE TO REPLACE", Find("MuckExpansionPack_CheckpointSlots").transform.Find("Title").GetComponent<TMPro.TextMeshProUGUI>().text);
             Assert.Null(Find("CloseSlots"));
             Assert.StartsWith("Replace with new checkpoint\nOld4", Label("CheckpointSlot4"));

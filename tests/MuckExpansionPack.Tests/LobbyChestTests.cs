@@ -33,13 +33,6 @@ namespace MuckExpansionPack.Tests
         public void ChestIsClaimedWithinSixMetresAndRewardedAtStart()
         {
             LobbyKit.Host(1);
-            var items = new GameObject("ItemManager").AddComponent<ItemManager>();
-            Powerup dumbbell = ScriptableObject.CreateInstance<Powerup>();
-            dumbbell.name = "Dumbbell";
-            Powerup pill = ScriptableObject.CreateInstance<Powerup>();
-            pill.name = "Not Common";
-            items.powerupsWhite = new[] { pill, dumbbell };
-            items.InitAllItems();
 
             var background = new GameObject("Background");
             var chest = new GameObject("LootChestBlue");
@@ -58,15 +51,13 @@ namespace MuckExpansionPack.Tests
             Assert.Equal((int)MuckPackLobbyChestState.Consumed, opened.Ints[0]);
             Assert.Equal(1000, opened.Ints[4]);
             Assert.Equal("100", opened.Strings[1]);
-            Assert.Equal("Dumbbell", opened.Strings[2]);
+            Assert.Contains(opened.Strings[2], new[] { "Dumbbell", "Orange Juice" });
 
-            new GameObject("Player").AddComponent<PowerupInventory>();
-            new GameObject("PowerupUI").AddComponent<PowerupUI>();
             SteamLobby.Instance.StartGame();
             Scene.Step(3);
             int[] powerups = (int[])HarmonyLib.AccessTools.Field(typeof(PowerupInventory), "powerups").GetValue(PowerupInventory.Instance);
-            Assert.Equal(1, powerups[dumbbell.id]);
-            Assert.Equal(0, powerups[pill.id]);
+            Assert.Equal(1, powerups[ItemManager.Instance.stringToPowerupId[opened.Strings[2]]]);
+            Assert.Equal(1, powerups.Sum());
         }
     }
 }

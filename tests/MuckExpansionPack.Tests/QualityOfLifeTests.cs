@@ -32,27 +32,19 @@ namespace MuckExpansionPack.Tests
             }).ToArray();
         }
 
-        /// <summary>A local player in a match: items, inventory (2 hotbar + 2 bag cells), status, movement, hotbar.</summary>
+        /// <summary>A local player in a match loaded as the game loads it, with the base items and these on top.</summary>
         private static ItemManager LocalPlayer(params InventoryItem[] content)
         {
-            var items = new GameObject("ItemManager").AddComponent<ItemManager>();
-            items.allScriptableItems = content;
-            items.InitAllItems();
-            var ui = new GameObject("InventoryUI").AddComponent<InventoryUI>();
-            ui.inventoryParent = new GameObject("Bag").transform;
-            ui.hotkeysTransform = new GameObject("Hotkeys").transform;
-            Cells(ui.inventoryParent, 2, InventoryCell.CellType.Inventory);
-            ui.hotkeyCells = Cells(ui.hotkeysTransform, 2, InventoryCell.CellType.Inventory);
-            ui.FillCellList();
-            ui.allCells = ui.cells.ToArray();
-            var player = new GameObject("Player");
-            player.AddComponent<PlayerStatus>();
-            player.AddComponent<PlayerMovement>();
-            player.AddComponent<UseInventory>();
-            new GameObject("Hotbar").AddComponent<Hotbar>();
+            ItemManager items = ItemContent.Init(content);
+            Scene.Load(1);
             new GameObject("OtherInput").AddComponent<OtherInput>();
             new GameObject("StatusMessage").AddComponent<StatusMessage>().text = new GameObject("StatusText").AddComponent<TextMeshProUGUI>();
             return items;
+        }
+
+        private static InventoryItem Stack(string name, int amount)
+        {
+            return Item(name).Also(i => { i.id = ItemContent.Get(name).id; i.amount = amount; });
         }
 
         // Job 11: pickups go to the hotbar first, shift-click puts a stack into the open chest, and items are kept on death.
@@ -60,11 +52,10 @@ namespace MuckExpansionPack.Tests
         public void InventoryPicksUpToHotbarDepositsAndKeepsItemsOnDeath()
         {
             LobbyKit.RestoreDefaults();
-            Scene.Clear();
-            ItemManager items = LocalPlayer(Item("Wood"), Item("Rock"));
+            LocalPlayer();
             InventoryUI ui = InventoryUI.Instance;
-            ui.AddItemToInventory(Item("Wood").Also(i => { i.id = 0; i.amount = 5; }));
-            ui.AddItemToInventory(Item("Rock").Also(i => { i.id = 1; i.amount = 40; }));
+            ui.AddItemToInventory(Stack("Wood", 5));
+            ui.AddItemToInventory(Stack("Rock", 40));
             Assert.Equal("Wood", ui.hotkeyCells[0].currentItem.name);
             Assert.Equal("Rock", ui.hotkeyCells[1].currentItem.name);
 
@@ -75,12 +66,11 @@ namespace MuckExpansionPack.Tests
             chest.id = 3;
             var chestUi = new GameObject("ChestUI").AddComponent<ChestUI>();
             chestUi.cells = Cells(chestUi.transform, 2, InventoryCell.CellType.Chest);
-            chestUi.cells[0].currentItem = Item("Rock").Also(i => { i.id = 1; i.amount = 60; });
+            chestUi.cells[0].currentItem = Stack("Rock", 60);
             OtherInput.Instance.craftingState = OtherInput.CraftingState.Chest;
             OtherInput.Instance.currentChest = chest;
             OtherInput.Instance.chest = chestUi;
-            LocalClient local = new GameObject("LocalClient").AddComponent<LocalClient>();
-            local.serverHost = 555UL;
+            LocalClient.instance.serverHost = 555UL;
             LobbyKit.Drain(555UL);
             Input.SetKey(KeyCode.LeftShift, true);
             try
@@ -109,20 +99,20 @@ namespace MuckExpansionPack.Tests
         public void CustomModifiersTorchesAndStationsApply()
         {
             MuckPackRuntime.ApplySettings(MuckPackSettings.Create(PackGameMode.Classic, PackDifficultySet.Rebalanced, true, true, PackMultiplayerScaling.Vanilla, PackNightSpawning.Vanilla, 0, false, 241, 0, 0, 0, 0, 0, 0, 0, 100, 100, 100, 100, 100, 100, 50, 200, 50, 25), "host lobby");
-            Scene.Clear();
-            var torchPrefab = new GameObject("TorchPrefab");
+            var stationPrefab = new GameObject("DarkAnvilPrefab") { isPrefabAsset = true };
+            stationPrefab.SetActive(false);
+            ItemManager items = LocalPlayer(Item("Dark Anvil").Also(i => i.prefab = stationPrefab));
+            var torchPrefab = new GameObject("TorchPrefab") { isPrefabAsset = true };
             Light flame = new GameObject("Flame").AddComponent<Light>();
             flame.transform.SetParent(torchPrefab.transform);
             flame.range = 8f;
             flame.intensity = 2f;
-            var stationPrefab = new GameObject("DarkAnvilPrefab");
-            stationPrefab.SetActive(false);
-            ItemManager items = LocalPlayer(Item("Torch").Also(i => i.prefab = torchPrefab), Item("Dark Anvil").Also(i => i.prefab = stationPrefab));
+            ItemContent.Get("Torch").prefab = torchPrefab;
+            items.InitAllItems();
             items.InitAllItems();
             Assert.Equal(14f, flame.range, 3);
             Assert.Equal(2.5f, flame.intensity, 3);
 
-            new GameObject("ResourceManager").AddComponent<ResourceManager>();
             BuildManager builder = new GameObject("BuildManager").AddComponent<BuildManager>();
             GameObject station = builder.BuildItem(items.GetItemByName("Dark Anvil").id, 1, Vector3.zero);
             Assert.True(station.activeSelf);
@@ -150,17 +140,15 @@ namespace MuckExpansionPack.Tests
         [Fact]
         public void BowZoomsWithHintAndDeadPlayersAreGreyedOnTheMap()
         {
-            Scene.Clear();
             LocalPlayer(Item("Bow", InventoryItem.ItemType.Bow));
             InventoryUI.Instance.gameObject.SetActive(false);
-            InventoryUI.Instance.hotkeyCells[0].ForceAddItem(ItemManager.Instance.allItems[0], 1);
+            InventoryUI.Instance.hotkeyCells[0].ForceAddItem(ItemContent.Get("Bow"), 1);
             Hotbar.Instance.UpdateHotbar();
             var cameraRig = new GameObject("Camera").AddComponent<MoveCamera>();
             cameraRig.mainCam = cameraRig.gameObject.AddComponent<Camera>();
             cameraRig.mainCam.fieldOfView = 90f;
             new GameObject("CurrentSettings").AddComponent<CurrentSettings>().fov = 90f;
-            GameManager game = new GameObject("GameManager").AddComponent<GameManager>();
-            GameManager.state = GameManager.GameState.Game;
+            GameManager game = GameManager.instance;
             InputManager.rightClick = KeyCode.Mouse1;
             Scene.Step();
             GameObject hint = Object.FindObjectsOfType<GameObject>(true).Single(g => g.name == "Muck Expansion Bow Aim Hint");
