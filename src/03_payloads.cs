@@ -710,7 +710,6 @@ namespace MuckExpansionPack {
         private static IEnumerator ResumeCheckpointRoutine()
         {
             logInfo("Checkpoint restore coroutine entered on persistent plugin host.");
-            yield return null; // the game scene's own start (which resets The Other Muck) finishes first
             float timeout = Time.realtimeSinceStartup + 30f;
             float nextDiagnostic = 0f;
             MuckPackCheckpointRestoreReadiness readiness = GetRestoreReadiness();

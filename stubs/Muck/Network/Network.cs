@@ -1161,11 +1161,12 @@ public class GameManager : MonoBehaviour
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void Start()
     {
-        StartGame();
         foreach (KeyValuePair<int, string> player in roster)
         {
             SpawnPlayer(player.Key, player.Value);
         }
+        // The match begins once the scene has started.
+        Invoke(nameof(StartGame), 0f);
     }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
