@@ -11,23 +11,12 @@ namespace MuckExpansionPack.Tests
         [Fact]
         public void FourTotemsTakeTheOfferingSummonTheTrialAndPayOut()
         {
-            InventoryUI ui = OffhandTests.LocalPlayer(OffhandTests.Item("Ruby"), OffhandTests.Item("Raw Meat"), OffhandTests.Item("Wheat"));
-            HostLobby.AddPowerups("Dumbbell");
-            ItemManager.Instance.powerupsBlue = ItemManager.Instance.powerupsOrange = ItemManager.Instance.powerupsWhite;
-            HostLobby.Start(0);
-            GameObject island = new GameObject("Island");
-            island.AddComponent<ResourceManager>();
-            island.AddComponent<GameLoop>();
-            island.AddComponent<MobManager>();
-            MobSpawner spawner = island.AddComponent<MobSpawner>();
-            GameObject goblinPrefab = new GameObject("Goblin Prefab");
-            goblinPrefab.AddComponent<HitableMob>().maxHp = 100;
-            MobType goblin = ScriptableObject.CreateInstance<MobType>();
-            goblin.name = "Goblin";
-            goblin.behaviour = MuckScenes.Kind(goblin.name);
-            goblin.mobPrefab = goblinPrefab;
-            spawner.allMobs = new[] { goblin };
-            GameManager.instance.whatIsGround = 1 << LayerMask.NameToLayer("Ground");
+            LobbyKit.Host(0);
+            ItemManager.Instance.allScriptableItems = ItemManager.Instance.allScriptableItems.Concat(new[] { MuckScenes.Make("Ruby"), MuckScenes.Make("Raw Meat") }).ToArray();
+            ItemManager.Instance.InitAllItems();
+            SteamLobby.Instance.StartGame();
+            Scene.Step(2);
+            InventoryUI ui = InventoryUI.Instance;
             GameObject ground = new GameObject("Ground") { layer = LayerMask.NameToLayer("Ground") };
             ground.AddComponent<BoxCollider>().size = new Vector3(4000f, 1f, 4000f);
             Scene.Step();
@@ -50,7 +39,7 @@ namespace MuckExpansionPack.Tests
             Mob[] trial = MobManager.Instance.mobs.Values.ToArray();
             Assert.Equal(4, trial.Length);
             Assert.Equal(new[] { 1.35f, 1.35f, 1.35f, 5f }, trial.Select(m => m.multiplier));
-            Assert.Equal("Brute Goblin", trial[3].name);
+            Assert.StartsWith("Brute ", trial[3].name);
 
             foreach (Mob mob in trial)
             {
@@ -58,7 +47,7 @@ namespace MuckExpansionPack.Tests
             }
             Scene.Step(40);
             GameObject[] drops = ItemManager.Instance.list.Values.ToArray();
-            Assert.Contains(drops, d => d.name == "Dumbbell");
+            Assert.Contains(drops, d => new[] { "Dumbbell", "Orange Juice", "Berserk" }.Contains(d.name));
             Assert.Contains(drops, d => d.name == "Coin" && d.GetComponent<Item>().item.amount == 200);
             Assert.Equal("Ancient trial", totem.GetName());
         }

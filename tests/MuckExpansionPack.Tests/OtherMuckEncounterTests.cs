@@ -110,8 +110,8 @@ namespace MuckExpansionPack.Tests
             ((Interactable)pillar).Interact();
             Scene.Step();
             int[] spawned = MobManager.Instance.mobs.Keys.Except(before).ToArray();
-            Assert.Equal(4 + 1, spawned.Length); // Easy: four enemies and one brute
-            Assert.Equal(1, spawned.Count(id => MobManager.Instance.mobs[id].gameObject.name.StartsWith("Brute ")));
+            Assert.Equal(6 + 2, spawned.Length); // Normal (the lobby's default): six enemies and two brutes
+            Assert.Equal(2, spawned.Count(id => MobManager.Instance.mobs[id].gameObject.name.StartsWith("Brute ")));
             Assert.NotNull(pillar.GetComponent<OtherMuckPillarBeacon>());
 
             KillAll(spawned);

@@ -18,7 +18,7 @@ namespace MuckExpansionPack.Tests
         /// <summary>The host's own player moves and sees through PlayerMovement, as in the game.</summary>
         private static PlayerMovement AddLocalMovement()
         {
-            PlayerMovement movement = GameManager.players[0].gameObject.AddComponent<PlayerMovement>();
+            PlayerMovement movement = PlayerMovement.Instance;
             movement.orientation = new GameObject("Orientation").transform;
             movement.orientation.SetParent(movement.transform, false);
             return movement;
@@ -243,7 +243,7 @@ namespace MuckExpansionPack.Tests
         {
             Run.StartHostGame(0);
             PlayerMovement movement = AddLocalMovement();
-            PlayerStatus status = movement.gameObject.AddComponent<PlayerStatus>();
+            PlayerStatus status = PlayerStatus.Instance;
             InventoryItem scuba = ItemManager.Instance.GetItemByName("Scuba Gear");
             Assert.Equal(InventoryItem.ItemTag.ArmorHelmet, scuba.tag);
             Assert.Equal(new[] { "Black Lung", "Obsidian Bar" }, scuba.requirements.Select(r => r.item.name));
@@ -322,7 +322,6 @@ namespace MuckExpansionPack.Tests
             {
                 MobType woodman = Run.AddMobs("Goblin", "Woodman")[1];
                 GameObject mobs = MobSpawner.Instance.gameObject;
-                mobs.AddComponent<MobZoneManager>();
                 mobs.AddComponent<WoodmanTrades>();
                 bar = mobs.AddComponent<MobHpBar>();
                 GameObject interact = new GameObject("Interact");
@@ -378,17 +377,7 @@ namespace MuckExpansionPack.Tests
             Scene.Step();
 
             // A new session: the host picks the saved run and starts it again.
-            Run.StartHostGame(0);
-            Run.AddFirstIslandContent();
-            PlayerMovement movement = AddLocalMovement();
-            GameObject local = movement.gameObject;
-            local.AddComponent<PlayerStatus>();
-            InventoryUI inventory = local.AddComponent<InventoryUI>();
-            inventory.cells.Add(new GameObject("Cell").AddComponent<InventoryCell>());
-            local.AddComponent<Hotbar>();
-            local.AddComponent<UseInventory>();
-            local.AddComponent<PowerupInventory>();
-            local.AddComponent<PowerupUI>();
+            LobbyKit.Host(0);
             // The host picks the save Bob's defeat wrote from the save list, as the checkpoint menu does.
             System.Type checkpoints = typeof(MuckPackRuntime).Assembly.GetTypes().Single(t => t.Name == "MuckPackCheckpointRuntime");
             object save = ((System.Collections.IEnumerable)checkpoints.GetMethod("GetAvailableSaves").Invoke(null, null)).Cast<object>().First();
@@ -396,14 +385,15 @@ namespace MuckExpansionPack.Tests
             Assert.True((bool)checkpoints.GetMethod("TryArmContinueSave").Invoke(null, args), (string)args[1]);
             BepInEx.Logging.ManualLogSource.Lines.Clear();
             SteamLobby.Instance.StartGame();
-            Scene.Step();
+            Scene.Step(2);
+            Run.AddFirstIslandContent();
             FrameLoop.Run(20f, 0.1f);
 
             Assert.Equal(TheOtherMuckState.OnOtherMuck, TheOtherMuckRuntime.State);
             Assert.Contains(BepInEx.Logging.ManualLogSource.Lines, l => l.Contains("Checkpoint restore completed successfully."));
-            Vector3 flat = movement.transform.position - TheOtherMuckRuntime.IslandCenter;
+            Vector3 flat = PlayerMovement.Instance.transform.position - TheOtherMuckRuntime.IslandCenter;
             flat.y = 0f;
-            Assert.True(flat.magnitude < TheOtherMuckPlacementPolicy.TerrainSize / 2f, movement.transform.position.ToString());
+            Assert.True(flat.magnitude < TheOtherMuckPlacementPolicy.TerrainSize / 2f, PlayerMovement.Instance.transform.position.ToString());
             // Leaving the continued run, as a full lobby close does, so later tests start unarmed.
             checkpoints.GetMethod("ResetSession").Invoke(null, null);
         }

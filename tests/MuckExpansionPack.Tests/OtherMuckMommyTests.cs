@@ -38,9 +38,7 @@ namespace MuckExpansionPack.Tests
         private static Interactable ReadyOrb()
         {
             OtherMuckRun.HostOnIsland();
-            GameObject game = GameObject.Find("Game");
-            game.AddComponent<PowerupInventory>();
-            game.AddComponent<ProjectileController>();
+            GameManager.instance.gameObject.AddComponent<ProjectileController>();
             GameObject splash = new GameObject("Fireball Splash") { isPrefabAsset = true };
             splash.AddComponent<ImpactDamage>().radius = 6f;
             splash.GetComponent<ImpactDamage>().decreaseWithDistance = true;
@@ -50,14 +48,11 @@ namespace MuckExpansionPack.Tests
             EnemyProjectile projectile = ball.AddComponent<EnemyProjectile>();
             projectile.hitFx = splash;
             projectile.hideFxDistance = 1000f;
-            InventoryItem fireball = ScriptableObject.CreateInstance<InventoryItem>();
-            fireball.name = "Fireball";
+            InventoryItem fireball = ItemManager.Instance.GetItemByName("Fireball");
             fireball.prefab = ball;
             fireball.attackDamage = 40;
             fireball.bowComponent = ScriptableObject.CreateInstance<BowComponent>();
             fireball.bowComponent.projectileSpeed = 100f;
-            fireball.id = ItemManager.Instance.allItems.Keys.Max() + 1;
-            ItemManager.Instance.allItems[fireball.id] = fireball;
             GameObject bob = MobSpawner.Instance.allMobs.First(t => t.name == "Bob").mobPrefab;
             bob.AddComponent<MobServerDragon>();
             ProjectileAttackNoGravity attack = bob.AddComponent<ProjectileAttackNoGravity>();
@@ -69,11 +64,11 @@ namespace MuckExpansionPack.Tests
             bobMob.attackAnimations = new[] { new AnimationClip { name = "Bite" }, new AnimationClip { name = "FireBreath" } };
             bobMob.attackTimes = new[] { 1f, 2f };
 
-            GameObject host = GameManager.players[0].gameObject;
+            GameObject host = PlayerMovement.Instance.gameObject; // the host's own body
             host.AddComponent<Rigidbody>();
             host.AddComponent<CapsuleCollider>();
-            host.AddComponent<PlayerMovement>().playerCam = new GameObject("Camera").transform;
-            host.AddComponent<PlayerStatus>();
+            HarmonyLib.Traverse.Create(PlayerMovement.Instance).Field("rb").SetValue(host.GetComponent<Rigidbody>());
+            PlayerMovement.Instance.playerCam = new GameObject("Camera").transform;
             GameManager.players[1].gameObject.AddComponent<CapsuleCollider>().gameObject.layer = LayerMask.NameToLayer("Player");
 
             OtherMuckRun.CompleteAllPillars();
@@ -205,23 +200,10 @@ namespace MuckExpansionPack.Tests
         [Fact]
         public void AJoinedClientShowsTheHostsMeteorAndFollowsTheMommysLatestPhaseOnly()
         {
-            Scene.Clear();
-            GameObject net = Scene.Network(201UL, "Client");
-            GameObject game = new GameObject("Game");
-            game.AddComponent<GameManager>();
-            game.AddComponent<MobManager>();
-            MobType bob = ScriptableObject.CreateInstance<MobType>();
-            bob.name = "Bob";
-            bob.behaviour = MobType.MobBehaviour.GroundedDragon;
-            bob.boss = true;
-            bob.mobPrefab = new GameObject("Bob Prefab");
-            bob.mobPrefab.AddComponent<BobMob>();
-            game.AddComponent<MobSpawner>().allMobs = new[] { bob };
-            Lobby lobby = Lobby.Create(100UL, 8);
-            SteamManager.Instance.currentLobby = lobby;
-            SteamLobby.Instance.StartLobby(100UL, lobby);
-            GameManager.state = GameManager.GameState.Game;
-            TheOtherMuckRuntime.ResetForNewGame();
+            LobbyKit.Join();
+            Scene.Load(1);
+            MobType bob = MobSpawner.Instance.allMobs.First(t => t.name == "Bob");
+            Lobby lobby = SteamManager.Instance.currentLobby;
             void Send(MuckPackNetworkEvent e, string payload, params int[] extra) =>
                 OtherMuckRun.Envelope(100UL, 0, "muck.expansionpack.events.client", "ClientHandlePackEvent", new[] { (int)e, 0, -1 }.Concat(extra).ToArray(), payload);
             Send(MuckPackNetworkEvent.ProgressionSnapshot, string.Empty, new OtherMuckNetworkSnapshot(TheOtherMuckState.OtherBobSummoned, 15, false, false, false, 0, 0, 0, 2, false, false, -1, -1, 0,

@@ -1,6 +1,4 @@
 using System.Linq;
-using Steamworks;
-using Steamworks.Data;
 using TheOtherMuck;
 using UnityEngine;
 using Xunit;
@@ -12,45 +10,16 @@ namespace MuckExpansionPack.Tests
     {
         internal const int Seed = 7177;
 
-        private static InventoryItem Item(string name, InventoryItem.ItemType type = InventoryItem.ItemType.Item)
-        {
-            InventoryItem item = ScriptableObject.CreateInstance<InventoryItem>();
-            item.name = name;
-            item.type = type;
-            return item;
-        }
-
-        /// <summary>A hosted match with the given number of remote players, the base items the mod copies and a boat with its wheel.</summary>
+        /// <summary>A hosted match on the seed with the given number of remote players, started from the lobby, and a boat with its wheel.</summary>
         internal static void StartHostGame(int remotes)
         {
-            Scene.Clear();
-            GameObject net = Scene.Network(100UL, "Host");
-            net.AddComponent<ResourceManager>();
-            net.AddComponent<World>().water = new GameObject("Water").transform;
-            ItemManager items = net.AddComponent<ItemManager>();
-            items.allScriptableItems = new[] { "Coin", "Apple", "Coal", "Blue Gem", "Anvil", "Rock", "Red Gem", "Yellow Gem", "Green Gem", "Pink Gem", "Iron Helmet" }.Select(n => Item(n)).ToArray();
-            items.allScriptableItems[1].tag = InventoryItem.ItemTag.Food;
-            items.allScriptableItems[10].type = InventoryItem.ItemType.Armor;
-            items.allScriptableItems[10].tag = InventoryItem.ItemTag.ArmorHelmet;
-            items.InitAllItems();
-            new GameObject("GameManager").AddComponent<GameManager>();
+            LobbyKit.Host(remotes);
+            LobbyKit.Type(MuckPackLobbyText.SeedLabel, Seed.ToString());
+            SteamLobby.Instance.StartGame();
+            Scene.Step(2);
             GameObject boat = new GameObject("Boat");
             boat.AddComponent<Boat>().wheel = new GameObject("Wheel");
             boat.GetComponent<Boat>().wheel.transform.SetParent(boat.transform);
-            SteamLobby.Instance.StartLobby(SteamClient.SteamId, SteamMatchmaking.CreateLobbyAsync(8).Result.Value);
-            for (int i = 0; i < remotes; i++)
-            {
-                SteamLobby.Instance.AddPlayerToLobby(new Friend(201UL + (ulong)i));
-            }
-            // The match starts the way the game's StartGame handler starts it (the pack's lobby handshake is another issue's job).
-            GameManager.players.Clear();
-            GameManager.gameSettings = new GameSettings(Seed, 0, 0, (int)GameSettings.Difficulty.Normal, 0, 1);
-            GameManager.instance.StartGame();
-            for (int i = 0; i <= remotes; i++)
-            {
-                GameManager.instance.SpawnPlayer(i, i == 0 ? "Host" : "P" + i);
-            }
-            Scene.Step();
         }
 
         [Fact]
@@ -146,29 +115,25 @@ namespace MuckExpansionPack.Tests
             }
         }
 
-        /// <summary>Spawner, manager and loop with the mob types the mod looks for by name.</summary>
+        /// <summary>The game scene's mob types with these names (one it lacks is added to the spawner); the loop spawns the first.</summary>
         internal static MobType[] AddMobs(params string[] names)
         {
-            GameObject mobs = new GameObject("Mobs");
-            mobs.AddComponent<MobManager>();
-            GameObject prefabs = new GameObject("Mob Prefabs");
-            prefabs.SetActive(false);
-            MobType[] types = names.Select((name, i) =>
-            {
-                MobType type = ScriptableObject.CreateInstance<MobType>();
-                type.name = name;
-                type.id = i;
-                type.behaviour = MuckScenes.Kind(name);
-                type.mobPrefab = new GameObject(name);
-                type.mobPrefab.transform.SetParent(prefabs.transform);
-                type.mobPrefab.AddComponent<HitableMob>().maxHp = 100;
-                return type;
-            }).ToArray();
-            mobs.AddComponent<MobSpawner>().allMobs = types;
-            GameLoop loop = mobs.AddComponent<GameLoop>();
-            loop.mobs = new[] { new GameLoop.MobSpawn { mob = types[0], maxWeight = 1f, currentWeight = 1f } };
+            MobType[] types = names.Select(name => MobSpawner.Instance.allMobs.FirstOrDefault(t => t.name == name) ?? AddMobType(name)).ToArray();
+            GameLoop.Instance.mobs = new[] { new GameLoop.MobSpawn { mob = types[0], maxWeight = 1f, currentWeight = 1f } };
             GameLoop.currentMobCap = 50;
             return types;
+        }
+
+        private static MobType AddMobType(string name)
+        {
+            MobType type = ScriptableObject.CreateInstance<MobType>();
+            type.name = name;
+            type.id = MobSpawner.Instance.allMobs.Length;
+            type.behaviour = MuckScenes.Kind(name);
+            type.mobPrefab = new GameObject(name) { isPrefabAsset = true };
+            type.mobPrefab.AddComponent<HitableMob>().maxHp = 100;
+            MobSpawner.Instance.allMobs = MobSpawner.Instance.allMobs.Append(type).ToArray();
+            return type;
         }
 
         internal static void ArriveOnOtherMuck(int remotes, System.Action content = null)
@@ -223,9 +188,6 @@ namespace MuckExpansionPack.Tests
             ArriveOnOtherMuck(1, () =>
             {
                 bob = AddMobs("Golem", "Bob")[1];
-                bob.behaviour = MobType.MobBehaviour.GroundedDragon;
-                bob.boss = true;
-                bob.mobPrefab.AddComponent<BobMob>();
                 bob.mobPrefab.AddComponent<Dragon>();
                 Boat.Instance.dragonBoss = bob;
             });

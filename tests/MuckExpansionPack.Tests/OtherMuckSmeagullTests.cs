@@ -27,8 +27,8 @@ namespace MuckExpansionPack.Tests
         public void SmeagullThrowsBouldersShieldsItselfBehindSupportWavesAndDropsThePortalKey()
         {
             OtherMuckRun.HostOnIsland();
-            GameManager.players[0].gameObject.AddComponent<PlayerMovement>().playerCam = new GameObject("Camera").transform; // the host's own body
-            PlayerStatus host = GameManager.players[0].gameObject.AddComponent<PlayerStatus>();
+            PlayerMovement.Instance.playerCam = new GameObject("Camera").transform;
+            PlayerStatus host = PlayerStatus.Instance; // the host's own body
             MobManager.Instance.GetNextId(); // an id already used this run: the unspawned prefabs' hitables carry id 0
             TheOtherMuckRuntime.ApplyNetworkSnapshot(new OtherMuckNetworkSnapshot(TheOtherMuckState.Complete, 4, false, true, true, 0, 0, 0, 2, true, false, -1, -1, 0));
             TheOtherMuckRuntime.SpawnPostStormPortalSequence(); // as the storm's end does
@@ -36,11 +36,11 @@ namespace MuckExpansionPack.Tests
             Mob smeagull = MobManager.Instance.mobs.Values.Single(m => m.name == "Smeagull");
             OtherMuckMommyTests.PackEvents(201UL);
 
-            // A volley of boulders (Easy: four) falls on the players after its warning circles; clients are shown the same strikes.
+            // A volley of boulders (Normal, the lobby's default: six) falls on the players after its warning circles; clients are shown the same strikes.
             OtherMuckRun.Run(2.05f);
             string[][] strikes = OtherMuckMommyTests.PackEvents(201UL).Where(e => e.ints[0] == (int)MuckPackNetworkEvent.SmeagullBoulderStrike).Select(e => e.text.Split('|')).ToArray();
-            Assert.Equal(4, strikes.Length);
-            Assert.Equal(4, Object.FindObjectsOfType<Transform>().Count(t => t.name == "Boulder Impact Warning"));
+            Assert.Equal(6, strikes.Length);
+            Assert.Equal(6, Object.FindObjectsOfType<Transform>().Count(t => t.name == "Boulder Impact Warning"));
             Vector3[] impacts = strikes.Select(p => new Vector3(float.Parse(p[0], CultureInfo.InvariantCulture), float.Parse(p[1], CultureInfo.InvariantCulture), float.Parse(p[2], CultureInfo.InvariantCulture))).ToArray();
             host.transform.position = impacts[0]; // the host stands under the first boulder
             float hp = host.hp;
