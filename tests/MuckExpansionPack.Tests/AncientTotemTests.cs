@@ -12,8 +12,7 @@ namespace MuckExpansionPack.Tests
         public void FourTotemsTakeTheOfferingSummonTheTrialAndPayOut()
         {
             LobbyKit.Host(0);
-            ItemManager.Instance.allScriptableItems = ItemManager.Instance.allScriptableItems.Concat(new[] { MuckScenes.Make("Ruby"), MuckScenes.Make("Raw Meat") }).ToArray();
-            ItemManager.Instance.InitAllItems();
+            ItemContent.Add(MuckScenes.Make("Ruby"), MuckScenes.Make("Raw Meat"));
             SteamLobby.Instance.StartGame();
             Scene.Step(2);
             InventoryUI ui = InventoryUI.Instance;

@@ -11,13 +11,18 @@ namespace MuckExpansionPack.Tests
         {
             Scene.Clear();
             Scene.Load(0);
-            ItemManager manager = ItemManager.Instance;
             if (extra.Length > 0)
             {
-                manager.allScriptableItems = manager.allScriptableItems.Concat(extra).ToArray();
-                manager.InitAllItems();
+                Add(extra);
             }
-            return manager;
+            return ItemManager.Instance;
+        }
+
+        /// <summary>Adds items the game's content lacks to its item table, which is filled again as at start.</summary>
+        public static void Add(params InventoryItem[] items)
+        {
+            ItemManager.Instance.allScriptableItems = ItemManager.Instance.allScriptableItems.Concat(items).ToArray();
+            ItemManager.Instance.InitAllItems();
         }
 
         public static CraftingUI.Tab Tab(string label, params InventoryItem[] items)

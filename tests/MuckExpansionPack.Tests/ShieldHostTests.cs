@@ -26,8 +26,7 @@ namespace MuckExpansionPack.Tests
             LobbyKit.Host(remotes);
             if (extra.Length > 0)
             {
-                ItemManager.Instance.allScriptableItems = ItemManager.Instance.allScriptableItems.Concat(extra).ToArray();
-                ItemManager.Instance.InitAllItems();
+                ItemContent.Add(extra);
             }
             SteamLobby.Instance.StartGame();
             Scene.Step(2);
