@@ -45,9 +45,7 @@ namespace MuckExpansionPack.Tests
 
         internal static void Host(bool handshake, params ulong[] remotes)
         {
-            SteamClient.SteamId = HostId; SteamClient.Name = "Host"; SteamClient.IsValid = true;
-            Scene.Load(0);
-            Menu = UnityEngine.Object.FindObjectOfType<MenuUI>();
+            Menu = LobbyKit.Menu(HostId, "Host").GetComponent<MenuUI>();
             Menu.StartLobby();
             foreach (ulong remote in remotes)
             {
