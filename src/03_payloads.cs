@@ -703,7 +703,7 @@ namespace MuckExpansionPack {
             {
                 return;
             }
-            CheckpointAvailableForCurrentRun = true;
+            CheckpointAvailableForCurrentRun = true; restoreFallbackStarted = false;
             restoreGameManager = manager; HoldLoadingOverlay(); coroutineHost.StartCoroutine(ResumeCheckpointRoutine());
         }
 

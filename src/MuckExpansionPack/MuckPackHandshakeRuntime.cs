@@ -62,9 +62,12 @@ namespace MuckExpansionPack
 
         [HarmonyPatch(typeof(MenuUI), "LeaveLobby")]
         [HarmonyPostfix]
-        private static void MenuLeaveLobbyPostfix()
+        private static void MenuLeaveLobbyPostfix(bool __runOriginal)
         {
-            ResetLobbyState();
+            if (__runOriginal)
+            {
+                ResetLobbyState();
+            }
         }
 
         [HarmonyPatch(typeof(SteamLobby), "StartGame")]

@@ -314,6 +314,64 @@ namespace MuckExpansionPack.Tests
         }
     
 
+        // Back from the save picker keeps the lobby, and with it each client's handshake: Start goes through with no rejoin.
+        [Fact]
+        public void BackFromTheSavePickerKeepsEveryClientsHandshake()
+        {
+            string dir = Fresh();
+            WriteSave(Path.Combine(dir, "checkpoint-slot-1.json"), "Alpha", 1);
+            Host(true, ClientId);
+            Click("MuckExpansionPack_ContinueMode");
+            Menu.LeaveLobby();
+            Scene.Step(4);
+            Click("MuckExpansionPack_NewGameMode");
+            SteamLobby.Instance.StartGame();
+            Assert.DoesNotContain("handshake", StatusMessage.Instance.text.text);
+            Assert.Contains(2, RawIds(ClientId));
+        }
+
+        // A restore that fails (the save names an item the game lacks) brings the host and its client back to the lobby, each time it is started from there.
+        [Fact]
+        public void ARestoreThatFailsAgainFromTheSameLobbyRegroupsAgain()
+        {
+            string dir = Fresh();
+            MuckPackCheckpointSave save = WriteSave(Path.Combine(dir, "checkpoint-slot-1.json"), "Alpha", 5);
+            save.Players[0].Slots.Add(new MuckPackSlotCheckpoint { Area = "hotbar", Index = 0, ItemName = "Lost", Amount = 1 });
+            File.WriteAllText(Path.Combine(dir, "checkpoint-slot-1.json"), MuckPackCheckpointSerializer.Serialize(save));
+            Host(true, ClientId);
+            Click("MuckExpansionPack_ContinueMode");
+            Click("CheckpointSlot1");
+            Send(ClientId, 1, "muck.expansionpack.checkpoint.server", "ServerHandleCheckpointRequest", new[] { 3 }, "1");
+            Scene.Step();
+            var regroups = new List<string>();
+            for (int attempt = 0; attempt < 2; attempt++)
+            {
+                Received(ClientId);
+                StartGame();
+                for (int i = 0; i < 2400 && UnityEngine.Object.FindObjectOfType<MenuUI>() == null; i++) Scene.Step();
+                Scene.Step();
+                Assert.True(UnityEngine.Object.FindObjectOfType<MenuUI>().lobbyUi.activeSelf);
+                regroups.Add(Received(ClientId).Single(e => e.Name == "ClientHandleCheckpointEvent" && e.Ints[0] == 4).Strings[0]);
+            }
+
+            // The client fails its restore in each run started from the lobby, and reports it each time.
+            Fresh();
+            LobbyKit.Join();
+            HostEvent(2, -1, "1|1|Alpha");
+            foreach (string generation in regroups)
+            {
+                LobbyKit.Drain(HostId);
+                LobbyKit.StartPacket();
+                HostEvent(3, 1, MuckPackCheckpointSerializer.Serialize(save));
+                bool reported = false;
+                for (int i = 0; i < 600 && !reported; i++) { Scene.Step(); reported = Received(HostId, 1).Any(e => e.Name == "ServerHandleCheckpointRequest" && e.Ints[0] == 6); }
+                Assert.True(reported);
+                HostEvent(4, -1, generation);
+                HostEvent(7, -1, generation + "|failed");
+                Assert.True(UnityEngine.Object.FindObjectOfType<MenuUI>().lobbyUi.activeSelf);
+            }
+        }
+
         [Fact]
         public void GameOverOnTheOtherMuckOffersContinueFromCheckpointAndRegroupsTheLobby()
         {

@@ -69,6 +69,12 @@ namespace MuckExpansionPack.Tests
         public static void JoinGame()
         {
             Join();
+            StartPacket();
+        }
+
+        /// <summary>The host's start packet reaches the joined client (201), naming it player 1 after the host's 0: the game scene loads.</summary>
+        public static void StartPacket()
+        {
             using (var packet = new Packet(2))
             {
                 foreach (int value in new[] { 1, 1234, 0, 0, 1, 0, 1, 2, 0 }) packet.Write(value);
