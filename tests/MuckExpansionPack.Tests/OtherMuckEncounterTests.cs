@@ -71,9 +71,10 @@ namespace MuckExpansionPack.Tests
             for (float t = 0f; t < seconds; t += 0.1f) FrameLoop.Step(0.1f);
         }
 
-        public static void HostOnIsland(int remotes = 1)
+        public static void HostOnIsland(int remotes = 1, System.Action lobby = null)
         {
             LobbyKit.Host(remotes);
+            lobby?.Invoke();
             SteamLobby.Instance.StartGame();
             Scene.Step(2);
             Assert.True(TheOtherMuckRuntime.DebugBeginVoyageWithoutCheckpoint());

@@ -269,6 +269,29 @@ namespace MuckExpansionPack.Tests
             Assert.Equal(0f, mask());
         }
     
+        // Held under water at zero stamina (the lobby's Stamina Regen % at 0): without the gear the player drowns and jump can't lift it; with it, no hp is lost and jump swims up.
+        [Fact]
+        public void ScubaGearKeepsAPlayerWithNoStaminaSwimmingUnderWater()
+        {
+            OtherMuckRun.HostOnIsland(0, () => { LobbyKit.Click("Custom"); LobbyKit.Type("Stamina Regen %", "0"); });
+            PlayerStatus status = PlayerStatus.Instance;
+            Transform body = PlayerMovement.Instance.transform;
+            Vector3 underWater = new Vector3(TheOtherMuckRuntime.IslandCenter.x, -5f, TheOtherMuckRuntime.IslandCenter.z);
+            Input.SetKey(KeyCode.Space, true);
+            for (int gear = 0; gear < 2; gear++)
+            {
+                status.UpdateArmor(0, gear == 0 ? -1 : ItemManager.Instance.GetItemByName("Scuba Gear").id);
+                body.position = underWater;
+                status.stamina = 0f;
+                status.hp = 100f;
+                Scene.Step(60);
+                Assert.Equal(gear == 0, status.hp < 100f);
+                Assert.Equal(gear == 0 ? -5f : -0.2f, body.position.y, 2);
+            }
+            Input.SetKey(KeyCode.Space, false);
+            LobbyKit.RestoreDefaults();
+        }
+
         [Fact]
         public void CoalAndObsidianNodesOnTheIsland()
         {

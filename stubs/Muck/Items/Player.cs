@@ -23,6 +23,7 @@ public class PlayerStatus : MonoBehaviour
     private float staminaDrainRate = 10f;
     private float staminaRegenRate = 10f;
     private float jumpDrain = 10f;
+    private float drownDamage = 5f;
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void Awake()
@@ -39,9 +40,19 @@ public class PlayerStatus : MonoBehaviour
         }
     }
 
+    private void Start()
+    {
+        InvokeRepeating(nameof(SlowUpdate), 0.5f, 0.5f);
+    }
+
+    // Twice a second: a player under water with no stamina left drowns a little.
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void SlowUpdate()
     {
+        if (PlayerMovement.Instance != null && PlayerMovement.Instance.IsUnderWater() && stamina <= 0f)
+        {
+            LoseHp(drownDamage);
+        }
     }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -151,6 +162,7 @@ public class PlayerMovement : MonoBehaviour
     private float maxWalkSpeed = 6.5f;
     private float maxRunSpeed = 13f;
     private float fallSpeed;
+    private float swimUpSpeed = 4f;
     private Rigidbody rb;
     private Collider playerCollider;
 
@@ -168,7 +180,14 @@ public class PlayerMovement : MonoBehaviour
 
     private void FixedUpdate()
     {
-        Movement();
+        if (IsUnderWater())
+        {
+            WaterMovement();
+        }
+        else
+        {
+            Movement();
+        }
     }
 
     // Walks along the movement axes (relative to orientation when set) at the walking speed.
@@ -180,9 +199,15 @@ public class PlayerMovement : MonoBehaviour
         transform.position += (basis.right * input.x + basis.forward * input.z) * maxWalkSpeed * Time.fixedDeltaTime;
     }
 
+    // Swims along the movement axes, and up with the jump key (space) while there is stamina.
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void WaterMovement()
     {
+        Movement();
+        if (Input.GetKey(KeyCode.Space) && PlayerStatus.Instance != null && PlayerStatus.Instance.stamina > 0f)
+        {
+            transform.position += Vector3.up * swimUpSpeed * Time.fixedDeltaTime;
+        }
     }
 
     public Vector3 GetVelocity()
