@@ -65,7 +65,7 @@ namespace MuckExpansionPack.Tests
             Scene.Step();
         }
 
-        /// <summary>The joined client (201) gets the host's start packet, which names it player 1 after the host's 0: the game scene loads.</summary>
+        /// <summary>The local user (201) joins the lobby of 100 and gets its start packet.</summary>
         public static void JoinGame()
         {
             Join();
