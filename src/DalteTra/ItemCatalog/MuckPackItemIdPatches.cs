@@ -61,6 +61,7 @@ internal static class MuckPackItemIdPatches
             _ = manager.allItems.Remove(staleId);
         }
 
+        List<InventoryItem> unassigned = [];
         foreach (KeyValuePair<int, InventoryItem> pair in expected)
         {
             if (manager.allItems.TryGetValue(pair.Key, out InventoryItem occupant) && occupant != pair.Value)
@@ -69,11 +70,20 @@ internal static class MuckPackItemIdPatches
                     "Cannot assign stable custom item ID " + pair.Key + " to " + pair.Value.name +
                     " because it is already used by " + (occupant != null ? occupant.name : "an unknown item") +
                     ". All players must use the same mod profile.");
+                unassigned.Add(pair.Value);
                 continue;
             }
 
             pair.Value.id = pair.Key;
             manager.allItems[pair.Key] = pair.Value;
+        }
+
+        foreach (InventoryItem item in unassigned)
+        {
+            if (!manager.allItems.ContainsKey(item.id))
+            {
+                manager.allItems[item.id] = item;
+            }
         }
 
         MuckPackRuntime.LogInfo("Normalized " + expected.Count + " custom item IDs for multiplayer.");
