@@ -709,6 +709,12 @@ namespace TheOtherMuck
             public GltfTextureInfo BaseColorTexture;
             [System.Runtime.Serialization.DataMember(Name = "roughnessFactor")]
             public float RoughnessFactor = 1.0f;
+
+            [System.Runtime.Serialization.OnDeserializing]
+            private void SetDefaults(System.Runtime.Serialization.StreamingContext context)
+            {
+                RoughnessFactor = 1.0f;
+            }
         }
 
         [System.Runtime.Serialization.DataContract]
