@@ -326,10 +326,11 @@ namespace IxdeTia
                 uvs.Add(new Vector2(u + (i % 2) * 0.18f, 0f));
             }
 
-            for (int i = 1; i < points.Length - 1; i++)
+            List<int> cap = TriangulatePolygon(points);
+            for (int i = 0; i < cap.Count; i += 3)
             {
-                AddTriangle(triangles, offset, offset + i, offset + i + 1);
-                AddTriangle(triangles, offset + points.Length, offset + points.Length + i + 1, offset + points.Length + i);
+                AddTriangle(triangles, offset + cap[i], offset + cap[i + 1], offset + cap[i + 2]);
+                AddTriangle(triangles, offset + points.Length + cap[i], offset + points.Length + cap[i + 2], offset + points.Length + cap[i + 1]);
             }
 
             for (int i = 0; i < points.Length; i++)
@@ -337,6 +338,67 @@ namespace IxdeTia
                 int next = (i + 1) % points.Length;
                 AddQuad(triangles, offset + i, offset + next, offset + points.Length + next, offset + points.Length + i);
             }
+        }
+
+        private static List<int> TriangulatePolygon(Vector2[] points)
+        {
+            List<int> result = new List<int>();
+            List<int> remaining = new List<int>();
+            float area = 0f;
+            for (int i = 0; i < points.Length; i++)
+            {
+                remaining.Add(i);
+                Vector2 p = points[i];
+                Vector2 q = points[(i + 1) % points.Length];
+                area += p.x * q.y - q.x * p.y;
+            }
+
+            while (remaining.Count > 3)
+            {
+                int ear = 0;
+                for (int i = 0; i < remaining.Count; i++)
+                {
+                    Vector2 a = points[remaining[(i + remaining.Count - 1) % remaining.Count]];
+                    Vector2 b = points[remaining[i]];
+                    Vector2 c = points[remaining[(i + 1) % remaining.Count]];
+                    if (Cross(a, b, c) * area <= 0f)
+                    {
+                        continue;
+                    }
+                    bool inside = false;
+                    for (int j = 0; j < remaining.Count && !inside; j++)
+                    {
+                        Vector2 p = points[remaining[j]];
+                        if (p == a || p == b || p == c)
+                        {
+                            continue;
+                        }
+                        inside = Cross(a, b, p) * area > 0f && Cross(b, c, p) * area > 0f && Cross(c, a, p) * area > 0f;
+                    }
+                    if (!inside)
+                    {
+                        ear = i;
+                        break;
+                    }
+                }
+                result.Add(remaining[(ear + remaining.Count - 1) % remaining.Count]);
+                result.Add(remaining[ear]);
+                result.Add(remaining[(ear + 1) % remaining.Count]);
+                remaining.RemoveAt(ear);
+            }
+
+            if (remaining.Count == 3)
+            {
+                result.Add(remaining[0]);
+                result.Add(remaining[1]);
+                result.Add(remaining[2]);
+            }
+            return result;
+        }
+
+        private static float Cross(Vector2 a, Vector2 b, Vector2 p)
+        {
+            return (b.x - a.x) * (p.y - a.y) - (b.y - a.y) * (p.x - a.x);
         }
 
         private static void AddQuad(List<int> triangles, int a, int b, int c, int d)
