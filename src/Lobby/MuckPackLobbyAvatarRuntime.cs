@@ -137,6 +137,7 @@ namespace MuckExpansionPack
         {
             if (MaterialCache.TryGetValue(steamId, out var materials)) materials.Restore();
             PaletteRoster.Remove(steamId);
+            ColorRequests.Remove(steamId);
             Colors.Remove(steamId);
             ConfirmedColors.Remove(steamId);
             MaterialCache.Remove(steamId);

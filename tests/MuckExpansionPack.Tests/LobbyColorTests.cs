@@ -11,6 +11,7 @@ namespace MuckExpansionPack.Tests
     {
         private static readonly Color Blue = new Color(0.1f, 0.35f, 0.68f, 1f);
         private static readonly Color Purple = new Color(0.46f, 0.16f, 0.62f, 1f);
+        private static readonly Color Teal = new Color(0.08f, 0.68f, 0.72f, 1f);
 
         private static Material Skin(int slot)
         {
@@ -43,6 +44,15 @@ namespace MuckExpansionPack.Tests
             Scene.Step();
             Assert.Contains(LobbyKit.Envelopes(201UL, 0), e => e.Name == "ClientHandleLobbyAvatar" && e.Ints[0] == 3 && e.Strings[0] == context[1] + "|" + context[2]);
             Assert.NotEqual(Purple, Skin(1).color);
+
+            // After a pick, 201 leaves and rejoins with a restarted game, whose requests count from 1 again.
+            SteamNetworking.SendP2PPacketFrom(201UL, LobbyKit.HostId, LobbyKit.Envelope(LobbyKit.ToServer, "muck.expansionpack.lobbyavatar.server", "ServerHandleLobbyAvatar",
+                new[] { 2, 5, 0, 0, 0, 5 }, context[1] + "|" + context[2]), 1);
+            Scene.Step();
+            Assert.Equal(Teal, Skin(1).color);
+            SteamLobby.Instance.RemovePlayerFromLobby(new Friend(201UL));
+            SteamLobby.Instance.AddPlayerToLobby(new Friend(201UL));
+            LobbyKit.Hello(201UL, "0.1.88");
             SteamNetworking.SendP2PPacketFrom(201UL, LobbyKit.HostId, LobbyKit.Envelope(LobbyKit.ToServer, "muck.expansionpack.lobbyavatar.server", "ServerHandleLobbyAvatar",
                 new[] { 2, 3, 0, 0, 0, 2 }, context[1] + "|" + context[2]), 1);
             Scene.Step();
