@@ -207,6 +207,7 @@ namespace MuckExpansionPack
             [DataMember(Name = "baseColorFactor")] public float[] BaseColorFactor;
             [DataMember(Name = "metallicFactor")] public float MetallicFactor;
             [DataMember(Name = "roughnessFactor")] public float RoughnessFactor = .5f;
+            [OnDeserializing] private void SetDefaults(StreamingContext context) { RoughnessFactor = .5f; }
         }
 
         [DataContract] private sealed class GltfMesh { [DataMember(Name = "primitives")] public GltfPrimitive[] Primitives; }
