@@ -170,7 +170,7 @@ namespace TheOtherMuck
             }
 
             var value = mobName ?? string.Empty;
-            foreach (var item in VanillaBaseHp)
+            foreach (var item in VanillaBaseHp.OrderByDescending(entry => entry.Key.Length))
             {
                 if (value.IndexOf(item.Key, StringComparison.OrdinalIgnoreCase) >= 0)
                 {
