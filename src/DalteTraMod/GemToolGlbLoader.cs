@@ -157,7 +157,7 @@ namespace IxdeTia
         [DataContract] private sealed class MeshDef { [DataMember(Name = "primitives")] public Primitive[] Primitives; }
         [DataContract] private sealed class Primitive { [DataMember(Name = "attributes")] public Dictionary<string, int> Attributes; [DataMember(Name = "indices")] public int Indices; [DataMember(Name = "material")] public int? Material; }
         [DataContract] private sealed class MaterialDef { [DataMember(Name = "pbrMetallicRoughness")] public Pbr Pbr; [DataMember(Name = "emissiveFactor")] public float[] Emissive; }
-        [DataContract] private sealed class Pbr { [DataMember(Name = "baseColorFactor")] public float[] BaseColor; [DataMember(Name = "metallicFactor")] public float Metallic; [DataMember(Name = "roughnessFactor")] public float Roughness = 1; }
+        [DataContract] private sealed class Pbr { [DataMember(Name = "baseColorFactor")] public float[] BaseColor; [DataMember(Name = "metallicFactor")] public float Metallic; [DataMember(Name = "roughnessFactor")] public float Roughness = 1; [OnDeserializing] private void SetDefaults(StreamingContext context) { Roughness = 1; } }
         [DataContract] private sealed class Accessor { [DataMember(Name = "bufferView")] public int View; [DataMember(Name = "byteOffset")] public int Offset; [DataMember(Name = "componentType")] public int Component; [DataMember(Name = "count")] public int Count; }
         [DataContract] private sealed class View { [DataMember(Name = "byteOffset")] public int Offset; [DataMember(Name = "byteStride")] public int Stride; }
     }
