@@ -15,7 +15,7 @@ namespace MuckExpansionPack.Tests
             return spawner;
         }
 
-        // Job 12: the host's map settings size the island, the spawner counts, the chunks, the terrain mesh and the colour texture; a later game without the modifier is vanilla again.
+        // The host's map settings size the island, the spawner counts, the chunks, the terrain mesh and the colour texture; a later game without the modifier is vanilla again.
         [Fact]
         public void BigMapSettingsShapeTheWorldAndAreUndoneWhenOff()
         {

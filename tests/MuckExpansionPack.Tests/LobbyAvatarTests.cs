@@ -8,7 +8,7 @@ namespace MuckExpansionPack.Tests
     [Collection(GameCollection.Name)]
     public sealed class LobbyAvatarTests
     {
-        // Job 7: the host walks and jumps its lobby avatar within 38 m of home, and relays a client's request clamped to its speed.
+        // The host walks and jumps its lobby avatar within 38 m of home, and relays a client's request clamped to its speed.
         [Fact]
         public void AvatarWalksJumpsAndTheHostRelaysClampedPositions()
         {

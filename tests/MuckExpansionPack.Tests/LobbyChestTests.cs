@@ -28,7 +28,7 @@ namespace MuckExpansionPack.Tests
             Scene.Step();
         }
 
-        // Job 9: E within 6 m claims the lobby's chest, the host picks a common powerup, every client is told, the winner gets it at the match start.
+        // E within 6 m claims the lobby's chest, the host picks a common powerup, every client is told, the winner gets it at the match start.
         [Fact]
         public void ChestIsClaimedWithinSixMetresAndRewardedAtStart()
         {

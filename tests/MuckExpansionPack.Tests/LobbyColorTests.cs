@@ -18,7 +18,7 @@ namespace MuckExpansionPack.Tests
             return LobbyVisuals.Instance.lobbyPlayers[slot].GetComponentInChildren<MeshRenderer>().materials[0];
         }
 
-        // Job 8: the colour panel recolours the host's avatar, the host's roster carries each player's choice, and the colours follow into the match.
+        // The colour panel recolours the host's avatar, the host's roster carries each player's choice, and the colours follow into the match.
         [Fact]
         public void ColoursAreChosenSyncedAndAppliedInGame()
         {

@@ -9,7 +9,7 @@ namespace MuckExpansionPack.Tests
     [Collection(GameCollection.Name)]
     public sealed class LobbyNetworkTests
     {
-        // Job 4: the host answers each hello and refuses to start while a client is unverified or different.
+        // The host answers each hello and refuses to start while a client is unverified or different.
         [Fact]
         public void HostAnswersHelloAndBlocksStartUntilAllClientsMatch()
         {
@@ -37,7 +37,7 @@ namespace MuckExpansionPack.Tests
             Assert.Contains(LobbyKit.Envelopes(201UL, 0), e => e.Name == "ClientHandlePackSettings" && e.Ints[31] != int.MinValue);
         }
 
-        // Job 4, client side: hello on opening the lobby, retried each second until the host answers; a rejection is shown.
+        // Client side: hello on opening the lobby, retried each second until the host answers; a rejection is shown.
         [Fact]
         public void ClientSendsHelloUntilTheHostAnswers()
         {
@@ -58,7 +58,7 @@ namespace MuckExpansionPack.Tests
             Assert.DoesNotContain(LobbyKit.Envelopes(LobbyKit.HostId, 1), e => e.Name == "hello");
         }
 
-        // Job 5: named packets travel in the two envelope ids; a client takes them only from the host, the host only from members on the right channel.
+        // Named packets travel in the two envelope ids; a client takes them only from the host, the host only from members on the right channel.
         [Fact]
         public void TransportDropsPacketsFromTheWrongSender()
         {

@@ -10,7 +10,7 @@ namespace MuckExpansionPack.Tests
     [Collection(GameCollection.Name)]
     public sealed class LobbySettingsTests
     {
-        // Job 1: defaults, the lobby panel read into ApplySettings at start, the 28-int packet form.
+        // Defaults, the lobby panel read into ApplySettings at start, the 28-int packet form.
         [Fact]
         public void HostPanelIsReadIntoTheRuntimeAndSentAsPacketInts()
         {
@@ -51,7 +51,7 @@ namespace MuckExpansionPack.Tests
             LobbyKit.RestoreDefaults();
         }
 
-        // Job 2: a joined client shows and applies the host's values read-only; a different seed at start is reported.
+        // A joined client shows and applies the host's values read-only; a different seed at start is reported.
         [Fact]
         public void ClientAppliesHostSettingsAndChecksTheSeed()
         {
@@ -86,7 +86,7 @@ namespace MuckExpansionPack.Tests
             LobbyKit.RestoreDefaults();
         }
 
-        // Job 3: Host creates one owned lobby (callbacks suppressed for it) and reuses it on a second Host press.
+        // Host creates one owned lobby (callbacks suppressed for it) and reuses it on a second Host press.
         [Fact]
         public void HostCreatesAndReusesItsLobby()
         {

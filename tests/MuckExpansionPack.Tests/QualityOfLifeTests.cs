@@ -47,7 +47,7 @@ namespace MuckExpansionPack.Tests
             return Item(name).Also(i => { i.id = ItemContent.Get(name).id; i.amount = amount; });
         }
 
-        // Job 11: pickups go to the hotbar first, shift-click puts a stack into the open chest, and items are kept on death.
+        // Pickups go to the hotbar first, shift-click puts a stack into the open chest, and items are kept on death.
         [Fact]
         public void InventoryPicksUpToHotbarDepositsAndKeepsItemsOnDeath()
         {
@@ -94,7 +94,7 @@ namespace MuckExpansionPack.Tests
             Assert.Equal("Helmet", PlayerStatus.Instance.armor[0].name);
         }
 
-        // Job 11: with custom modifiers the stamina and revive settings apply; torches burn brighter once however often items load; custom stations are active when built.
+        // With custom modifiers the stamina and revive settings apply; torches burn brighter once however often items load; custom stations are active when built.
         [Fact]
         public void CustomModifiersTorchesAndStationsApply()
         {
@@ -136,7 +136,7 @@ namespace MuckExpansionPack.Tests
             Assert.Equal(30f, grave.timeLeft);
         }
 
-        // Job 11: a held bow zooms on right click with a 5 s "Right click to aim" hint; dead players' map markers are greyed until they respawn.
+        // A held bow zooms on right click with a 5 s "Right click to aim" hint; dead players' map markers are greyed until they respawn.
         [Fact]
         public void BowZoomsWithHintAndDeadPlayersAreGreyedOnTheMap()
         {

@@ -9,7 +9,7 @@ namespace MuckExpansionPack.Tests
     [Collection(GameCollection.Name)]
     public sealed class SettingsMenuTests
     {
-        // Job 10: the settings menu gains "Get Unstuck" (4.5 m up, no cooldown) and a FOV slider reaching 120.
+        // The settings menu gains "Get Unstuck" (4.5 m up, no cooldown) and a FOV slider reaching 120.
         [Fact]
         public void SettingsMenuGetsUnstuckButtonAndWiderFov()
         {

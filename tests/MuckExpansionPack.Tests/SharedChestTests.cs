@@ -42,7 +42,7 @@ namespace MuckExpansionPack.Tests
             }
         }
 
-        // Job 6: one chest open for several players; the second of two withdrawals of the same stack is refused and rolled back by what that player took.
+        // One chest open for several players; the second of two withdrawals of the same stack is refused and rolled back by what that player took.
         [Theory]
         [InlineData(10, 0, 0, 10, 12, 2)] // both take the whole stack
         [InlineData(20, 12, 15, 5, 9, 4)] // the first takes 8 of 20; the second, still seeing 20, takes 5
