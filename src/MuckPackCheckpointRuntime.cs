@@ -192,7 +192,7 @@ namespace MuckExpansionPack {
             {
                 loadedSaves.Add(new MuckPackCheckpointCandidate(PendingSavePath, save, false));
             }
-            for (int slot = 1; slot <= 6; slot++)
+            for (int slot = 1; slot <= MuckPackCheckpointPolicy.MaxSaveSlots; slot++)
             {
                 string path = GetSlotPath(slot);
                 if (TryLoadCheckpoint(path, out save))
@@ -229,7 +229,7 @@ namespace MuckExpansionPack {
         }
         public static bool AssignPendingToSlot(int slot) {
             MuckPackCheckpointSave save;
-            if (slot < 1 || slot > 6 || !TryLoadCheckpoint(PendingSavePath, out save)) return false;
+            if (slot < 1 || slot > MuckPackCheckpointPolicy.MaxSaveSlots || !TryLoadCheckpoint(PendingSavePath, out save)) return false;
             try {
                 if (String.IsNullOrWhiteSpace(save.DisplayName))
                 {
@@ -243,13 +243,13 @@ namespace MuckExpansionPack {
             } catch (Exception ex) { logWarning("Could not assign pending checkpoint to slot " + slot + ": " + ex.Message); return false; }
         }
         public static bool DeleteSlot(int slot) {
-            if (slot < 1 || slot > 6) return false;
+            if (slot < 1 || slot > MuckPackCheckpointPolicy.MaxSaveSlots) return false;
             try { string path = GetSlotPath(slot); if (File.Exists(path)) File.Delete(path); return true; }
             catch (Exception ex) { logWarning("Could not delete checkpoint slot " + slot + ": " + ex.Message); return false; }
         }
         public static bool RenameSlot(int slot, string displayName) {
             MuckPackCheckpointSave save;
-            if (slot < 1 || slot > 6 || !TryLoadCheckpoint(GetSlotPath(slot), out save)) return false;
+            if (slot < 1 || slot > MuckPackCheckpointPolicy.MaxSaveSlots || !TryLoadCheckpoint(GetSlotPath(slot), out save)) return false;
             try {
                 save.DisplayName = String.IsNullOrWhiteSpace(displayName) ? MuckPackCheckpointPolicy.GetDefaultSaveName(slot, DateTime.Now) : displayName.Trim();
                 File.WriteAllText(GetSlotPath(slot), MuckPackCheckpointSerializer.Serialize(save));
@@ -1486,7 +1486,7 @@ namespace MuckExpansionPack {
 
         private static IEnumerable<int> GetOccupiedSlots()
         {
-            for (int slot = 1; slot <= 6; slot++)
+            for (int slot = 1; slot <= MuckPackCheckpointPolicy.MaxSaveSlots; slot++)
             {
                 if (File.Exists(GetSlotPath(slot))) yield return slot;
             }
@@ -1506,7 +1506,7 @@ namespace MuckExpansionPack {
 
         private static int ResolveNormalSlot(string path)
         {
-            for (int slot = 1; slot <= 6; slot++)
+            for (int slot = 1; slot <= MuckPackCheckpointPolicy.MaxSaveSlots; slot++)
             {
                 if (String.Equals(path, GetSlotPath(slot), StringComparison.OrdinalIgnoreCase)) return slot;
             }

@@ -388,7 +388,7 @@ namespace MuckExpansionPack
 
             transform.localPosition = MuckPackRemoteGripPolicy.LeftDaggerPosition;
             transform.localRotation = Quaternion.Euler(MuckPackRemoteGripPolicy.UprightLeftRotation);
-            var scale = MuckPackRemoteGripPolicy.LocalScale(0.57324f, transform.parent.lossyScale);
+            var scale = MuckPackRemoteGripPolicy.LocalScale(MuckPackRemoteGripPolicy.DaggerWorldScale, transform.parent.lossyScale);
             transform.localScale = new Vector3(-scale.x, scale.y, scale.z);
             if (transform.childCount > 0)
                 MuckPackAuthoredPose.RemoteLeftDagger.SetLocal(transform.GetChild(0));

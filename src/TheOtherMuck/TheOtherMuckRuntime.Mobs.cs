@@ -517,7 +517,7 @@ namespace TheOtherMuck
 
         private static float GetMobTypeBaseHp(MobType mobType)
         {
-            return mobType != null ? 60f * OtherMuckArrivalScalingPolicy.GetVanillaHpRatio(mobType.name) : 60f;
+            return mobType != null ? OtherMuckArrivalScalingPolicy.CommonReferenceHp * OtherMuckArrivalScalingPolicy.GetVanillaHpRatio(mobType.name) : OtherMuckArrivalScalingPolicy.CommonReferenceHp;
         }
 
         private static float GetCompensatingSpawnMultiplier(float baseHp, float desiredHp)
@@ -533,7 +533,7 @@ namespace TheOtherMuck
                 return OtherBobBossMultiplier * OtherMuckArrivalScalingPolicy.EncounterHealthMultiplier(useBobRatio);
             }
 
-            float referenceBaseHp = useBobRatio ? 60f * OtherMuckArrivalScalingPolicy.EncounterHealthMultiplier(true) : OtherMuckArrivalScalingPolicy.GetVanillaHpRatio(mobType.name);
+            float referenceBaseHp = useBobRatio ? OtherMuckArrivalScalingPolicy.MommyCommonHpRatio * OtherMuckArrivalScalingPolicy.EncounterHealthMultiplier(true) : OtherMuckArrivalScalingPolicy.GetVanillaHpRatio(mobType.name);
             float sourceScale = Mathf.Max(0.01f, sourcePlayerScale);
             float desiredHp = arrivalScalingSnapshot.CommonHpAtArrival * referenceBaseHp * sourceScale * OtherMuckArrivalScalingPolicy.GetHpDayMultiplier(arrivalScalingSnapshot.Difficulty, OtherMuckProgressionState.OtherMuckDay);
             float current = GameManager.instance != null ? Mathf.Max(0.01f, GameManager.instance.MobHpMultiplier()) : 1f;
@@ -544,7 +544,7 @@ namespace TheOtherMuck
         {
             if (arrivalScalingSnapshot == null || mobType == null)
             {
-                return 60f;
+                return OtherMuckArrivalScalingPolicy.SmeagullCommonHpRatio;
             }
 
             float desiredHp = OtherMuckArrivalScalingPolicy.GetSmeagullHpTarget(arrivalScalingSnapshot.CommonHpAtArrival) * OtherMuckArrivalScalingPolicy.GetHpDayMultiplier(arrivalScalingSnapshot.Difficulty, OtherMuckProgressionState.OtherMuckDay);
