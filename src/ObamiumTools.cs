@@ -476,8 +476,7 @@ namespace ObamiumToolsMod
 
         private static Color RecolorFlatToolPixel(Color source)
         {
-            Color recolored = new Color(ToolColor.r, ToolColor.g, ToolColor.b, source.a);
-            return recolored;
+            return new Color(ToolColor.r, ToolColor.g, ToolColor.b, source.a);
         }
 
         private static Color RecolorHandlePixel(Color source)

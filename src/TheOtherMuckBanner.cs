@@ -20,18 +20,18 @@ namespace TheOtherMuck
                 return;
             }
 
-            DayUi dayUi = (UnityEngine.Object)GameManager.instance == (UnityEngine.Object)null
+            DayUi dayUi = GameManager.instance == null
                 ? null
                 : GameManager.instance.dayUi;
-            if ((UnityEngine.Object)dayUi != (UnityEngine.Object)null)
+            if (dayUi != null)
             {
                 dayUi.CancelInvoke("StartFade");
                 dayUi.gameObject.SetActive(false);
             }
             GameObject banner = ShowOverlayBannerLocal("The Other Muck", 5f);
-            if ((UnityEngine.Object)dayUi != (UnityEngine.Object)null &&
-                (UnityEngine.Object)dayUi.sfx != (UnityEngine.Object)null &&
-                (UnityEngine.Object)dayUi.sfx.clip != (UnityEngine.Object)null)
+            if (dayUi != null &&
+                dayUi.sfx != null &&
+                dayUi.sfx.clip != null)
             {
                 AudioSource source = banner.AddComponent<AudioSource>();
                 source.playOnAwake = false;
@@ -128,7 +128,7 @@ namespace TheOtherMuck
             Canvas[] canvases = UnityEngine.Object.FindObjectsOfType<Canvas>();
             foreach (Canvas canvas in canvases)
             {
-                if ((UnityEngine.Object)canvas != (UnityEngine.Object)null &&
+                if (canvas != null &&
                     canvas.gameObject.name == TheOtherMuckCleanupPolicy.OverlayBannerName)
                 {
                     UnityEngine.Object.Destroy(canvas.gameObject);

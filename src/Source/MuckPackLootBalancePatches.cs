@@ -114,7 +114,7 @@ namespace MuckExpansionPack
         public static int? GetVillagerBuyPriceOverride(string itemName)
         {
             return !string.IsNullOrEmpty(itemName) && VillagerBuyPriceOverrides.TryGetValue(itemName, out int price)
-                ? price : (int?)null;
+                ? price : null;
         }
 
         public static bool ShouldRemoveRandomChestLoot(string itemName)

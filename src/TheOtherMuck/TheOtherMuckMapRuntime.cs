@@ -356,7 +356,7 @@ namespace TheOtherMuck
       {
          uint hash = StableHash((identity ?? string.Empty).Trim().ToLowerInvariant() + "|" +
             Quantize(x) + "|" + Quantize(y) + "|" + Quantize(z));
-         uint range = (uint)(MaximumResourceId - MinimumResourceId + 1);
+         uint range = MaximumResourceId - MinimumResourceId + 1;
          return MinimumResourceId + (int)(hash % range);
       }
 

@@ -405,8 +405,7 @@ namespace TheOtherMuck
                     return deckHit.Value.point + Vector3.up * 0.85f;
             }
 
-            Vector3 deckFallback = boatTransform.TransformPoint(new Vector3(localRay.x, Mathf.Max(5.5f, 7.25f), localRay.z));
-            return deckFallback;
+            return boatTransform.TransformPoint(new Vector3(localRay.x, Mathf.Max(5.5f, 7.25f), localRay.z));
         }
 
         private static void DropBobsHeartRewards(Vector3 basePosition)

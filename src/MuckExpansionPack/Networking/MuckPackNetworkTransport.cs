@@ -115,7 +115,7 @@ namespace MuckExpansionPack.Networking
                 }
 
                 ulong leaderSteamId = LocalClient.instance != null
-                    ? (ulong)LocalClient.instance.serverHost.Value
+                    ? LocalClient.instance.serverHost.Value
                     : 0UL;
                 bool senderMatchesLeader = leaderSteamId != 0UL && sender.Value == leaderSteamId;
                 int clientId;
