@@ -1,6 +1,6 @@
 using MuckExpansionPack.Networking;
 using BepInEx;
-using Facepunch.Steamworks;
+using Steamworks;
 using HarmonyLib;
 using System;
 using System.Collections.Generic;

@@ -184,9 +184,3 @@ namespace Steamworks.Data
         }
     }
 }
-
-namespace Facepunch.Steamworks
-{
-    // The mod names this namespace in a using directive; the stand-in holds nothing else in it.
-    internal static class NamespaceMarker { }
-}
