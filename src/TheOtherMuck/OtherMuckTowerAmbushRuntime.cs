@@ -115,7 +115,7 @@ namespace TheOtherMuck
             for(int i=0;i<anchors.Length;i++)foreach(PlayerManager player in GameManager.players.Values)if(player!=null&&!player.dead&&!player.disconnected&&!latch.IsTriggered(i)){
                 // The client movement simulation uses PlayerMovement.transform.
                 // PlayerManager transform can remain stale and cause zero travel.
-                Vector3 playerPosition=LocalClient.instance!=null&&player.id==LocalClient.instance.myId&&PlayerMovement.Instance!=null?PlayerMovement.Instance.transform.position:player.transform.position;
+                Vector3 playerPosition=PlayerPosition(player);
                 if(Floor(playerPosition,out Vector3 point)&&Mathf.Abs(playerPosition.y-point.y)<=5f)
                 {
                     Vector3 relative=point-anchors[i];
@@ -125,6 +125,7 @@ namespace TheOtherMuck
                 }
             }
         }
+        internal static Vector3 PlayerPosition(PlayerManager p){return LocalClient.instance!=null&&p.id==LocalClient.instance.myId&&PlayerMovement.Instance!=null?PlayerMovement.Instance.transform.position:p.transform.position;}
         private void SpawnPending()
         {
             int target=OtherMuckTowerAmbushPolicy.GroupSize(pendingGroup);
@@ -182,7 +183,6 @@ namespace TheOtherMuck
     {
         private Mob mob; private Vector3 landing; private Vector3 start; private float elapsed; private float nextMovement; private bool priorEnabled;
         public bool Falling { get; private set; }
-        private static Vector3 PlayerPosition(PlayerManager p){return LocalClient.instance!=null&&p.id==LocalClient.instance.myId&&PlayerMovement.Instance!=null?PlayerMovement.Instance.transform.position:p.transform.position;}
         public void Bind(Mob target, Vector3 floor)
         {
             mob=target;landing=floor;start=target.transform.position;Falling=start.y-floor.y>.3f;priorEnabled=mob.enabled;mob.agent.enabled=false;
@@ -212,12 +212,13 @@ namespace TheOtherMuck
             if(!LocalClient.serverOwner||Time.time<nextMovement||mob.agent==null||!mob.agent.enabled||!mob.agent.isOnNavMesh)return;
             nextMovement=Time.time+.25f;
             PlayerManager target=null;float best=36f*36f;
-            if(GameManager.players!=null)foreach(PlayerManager p in GameManager.players.Values)if(p!=null&&!p.dead&&!p.disconnected&&Mathf.Abs(PlayerPosition(p).y-mob.transform.position.y)<=10f){float d=(PlayerPosition(p)-mob.transform.position).sqrMagnitude;if(d<best){best=d;target=p;}}
+            if(GameManager.players!=null)foreach(PlayerManager p in GameManager.players.Values)if(p!=null&&!p.dead&&!p.disconnected){Vector3 at=OtherMuckTowerAmbushRuntime.PlayerPosition(p);if(Mathf.Abs(at.y-mob.transform.position.y)<=10f){float d=(at-mob.transform.position).sqrMagnitude;if(d<best){best=d;target=p;}}}
             mob.target=target!=null?target.transform:null;mob.targetPlayerId=target!=null?target.id:-1;ServerSend.SendMobTarget(mob.id,mob.targetPlayerId);
             if(target==null){mob.agent.ResetPath();return;}
             if((mob.IsAttacking()&&mob.stopOnAttack)||mob.knocked||!mob.ready)return;
             var query=new NavMeshQueryFilter{agentTypeID=mob.agent.agentTypeID,areaMask=-1};
-            if(NavMesh.SamplePosition(PlayerPosition(target),out NavMeshHit hit,6f,query)&&Mathf.Abs(hit.position.y-PlayerPosition(target).y)<6f){mob.SetDestination(hit.position);ServerSend.MobSetDestination(mob.id,hit.position);}
+            Vector3 targetPosition=OtherMuckTowerAmbushRuntime.PlayerPosition(target);
+            if(NavMesh.SamplePosition(targetPosition,out NavMeshHit hit,6f,query)&&Mathf.Abs(hit.position.y-targetPosition.y)<6f){mob.SetDestination(hit.position);ServerSend.MobSetDestination(mob.id,hit.position);}
         }
     }
 }
